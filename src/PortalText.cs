@@ -1077,6 +1077,17 @@ namespace RenteRo.External
         }
 
         /// <summary>
+        /// The wording of a key in the given language (normalized first). A key with no row gives
+        /// the fallback, or the key itself when no fallback is passed, so callers can pass plain
+        /// data through and can detect a missing row with an empty fallback.
+        /// </summary>
+        internal static string Get(string key, string language, string? fallback = null)
+        {
+            if (key == null || !Rows.TryGetValue(key, out var row)) return fallback ?? key ?? "";
+            return row[Array.IndexOf(LanguageOptions, NormalizeLanguage(language))];
+        }
+
+        /// <summary>
         /// Builds the job label shown for a staff member. A custom title takes priority over the
         /// fixed role. Only the five known roles are translated, and any other role text is
         /// returned as it is. The language argument is passed straight to Get without going through

@@ -81,9 +81,4 @@ namespace RenteRo.External
             app.Run();
         }
     }
-
-    internal sealed class PortalError : Exception
-    {
-        public PortalError(string code) : base(code) { }
-    }
 }

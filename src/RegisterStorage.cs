@@ -212,6 +212,28 @@ namespace RenteRo.External
                 .Select(JObject.Parse)
                 .ToDictionary(row => (string)row["entity"], row => row["body"]?["at"]);
         }
+        /// <summary>
+        /// The current version of one entity, chosen as Records chooses it, or null when that
+        /// entity has no version of the kind.
+        /// </summary>
+        public JObject Latest(string kind, string entity) => Records(kind).FirstOrDefault(row => (string)row["entity"] == entity);
+        public JObject Record(string kind, string entity) => Latest(kind, entity);
+        /// <summary>
+        /// Saves a request for the CEO as a new invoiceRequest record, the kind the request list
+        /// reads, in state requested and owned by User. An invoiceReturn request takes the action
+        /// requestReturn; other requests carry their own action.
+        /// </summary>
+        public JObject Request(string kind, JObject body)
+        {
+            var request = new JObject(body) { ["state"] = "requested", ["owner"] = User };
+            if (kind == "invoiceReturn") request["action"] = "requestReturn";
+            return Save("invoiceRequest", request);
+        }
+        /// <summary>
+        /// Moves a request to another state by saving a new version of it; a request that is no
+        /// longer current is refused with record_conflict, as Save refuses a stale prior.
+        /// </summary>
+        public JObject Request(string kind, JObject record, string state) => Save(kind, new JObject((JObject)record["body"]) { ["state"] = state }, record);
         public void UpdateDraft(string name, JObject data) => Query("INSERT OR REPLACE INTO drafts VALUES(?,?)", name, data.ToString(Formatting.None));
         public JObject Save(string kind, JObject body, JObject prior = null, string closeDraft = null)
         {

@@ -74,8 +74,8 @@ namespace RenteRo.External
                 // The foreach variable is fresh on each pass, so each of the two buttons captures
                 // its own mode.
                 foreach (var mode in new[] { "customerPaymentHistory", "customerDebtReceipts" }) buttons[mode] = row => Screen(() => CustomerHistory(row, mode, () => Customers(search, start, debtFilter)));
-                buttons["customerPrintBalance"] = row => PrintCustomerBalance(row);
-                if (CanPayCustomerDebt) buttons["customerPayDebt"] = row => PayCustomerDebt(row, () => Customers(search, start, debtFilter));
+                buttons["customerPrintBalance"] = row => OutputCustomerBalance(row);
+                if (CanPayCustomerDebt) buttons["customerPayDebt"] = row => Screen(() => CustomerPayment(row, () => Customers(search, start, debtFilter)));
             }
             buttons["customerCashHistory"] = row => Screen(() => CustomerHistory(row, "customerCashHistory", () => Customers(search, start, debtFilter)));
             if (CanManageCustomerPrices) buttons["customerPrices"] = row => Screen(() => CustomerPrices(row, () => Customers(search, start, debtFilter)));
@@ -88,8 +88,8 @@ namespace RenteRo.External
             // zero; the limit cell reads "balance / limit", or the unlimited text when the body
             // has no debtLimit.
             inventoryList = new InventoryList(T, columns.ToArray(), customers.Select(row => new InventoryList.Row(row, new[] {
-                FormatDisplayDate((string)row["id"]), RecordName(row), (string)Body(row)["contact"] ?? "", (string)Body(row)["city"] ?? ""
-            }.Concat(canViewDebt ? new[] { ledgers[Id(row)].Balance > 0 ? Rm(ledgers[Id(row)].OpenedToday) : "Rm0.00", Rm(ledgers[Id(row)].Balance), (string)Body(row)["debtLimit"] != null ? Rm(ledgers[Id(row)].Balance) + " / " + Rm((long)Body(row)["debtLimit"]) : T("customerUnlimitedDebt") } : Array.Empty<string>())
+                Id(row), RecordName(row), (string)Body(row)["contact"] ?? "", (string)Body(row)["city"] ?? ""
+            }.Concat(canViewDebt ? new[] { ledgers[Id(row)].Balance > 0 ? Rm(ledgers[Id(row)].Today) : "Rm0.00", Rm(ledgers[Id(row)].Balance), (string)Body(row)["debtLimit"] != null ? Rm(ledgers[Id(row)].Balance) + " / " + Rm((long)Body(row)["debtLimit"]) : T("customerUnlimitedDebt") } : Array.Empty<string>())
             .Concat(new[] { (bool?)Body(row)["enabled"] == false ? T("inactiveRecord") : T("customerActive") }).ToArray())).ToList(), "customerAdd", canEdit ? "customerEdit" : "viewSelected", "customer", canEdit, row => Screen(() => CustomerEditor(row, () => Customers(search, start, debtFilter))), () => Screen(() => Customers()), 10, search, start, "customerListSearch", (row, term) => row.Cells.Any(cell => TextMatches(cell, term)) || TextMatches((string)row.Record["id"], term) || TextMatches((string)Body(row.Record)["buyerId"], term), canViewDebt ? filters : null, "customerDebtFilter", canViewDebt ? debtFilter : null, buttons, null, "catalogEmpty", null, null, null);
             // The list search matches any shown cell, the record id or the buyer id; debt filters
             // are passed only to staff who may view debt.
@@ -154,7 +154,7 @@ namespace RenteRo.External
             var points = Input("loyaltyStartingPoints", (((long?)body["memberPoints"] ?? 0) / 100M).ToString("0.##"));
             if (original != null) {
                 var balance = Loyalty.Balance(original, register.Records("sale"));
-                Caption(() => T("loyaltyBalance") + ": " + balance.LoyaltyPointAmount(), false);
+                Caption(() => F("loyaltyBalance", balance.ToString("0.##")), false);
             }
             var level = CatalogChoice("customerMemberLevel", (string)body["memberLevel"] ?? "normal", "normal", "silver", "gold", "vip");
             // The membership fields show only for the member type (index 2); the limit choice can
@@ -172,34 +172,25 @@ namespace RenteRo.External
             // Save builds a second copy of the original body, so any fields this form does not
             // show are kept.
             if (canEdit) Nav("saveLocal", () => { var edited = (JObject)body.DeepClone();
-                edited["name"] = name.Text.Trim(); edited["contact"] = phone.Text.Trim(); edited["state"] = state.Text.Trim();
-                edited["city"] = RequireText(city, "city"); edited["address"] = address.Text.Trim(); edited["buyerId"] = buyerId.Text.Trim();
+                edited["name"] = CatalogName(name.Text); edited["contact"] = CustomerText(phone, 200); edited["state"] = CustomerText(state, 100);
+                edited["city"] = CustomerText(city, 100); edited["address"] = CustomerText(address, 250); edited["buyerId"] = CustomerText(buyerId, 30);
                 edited["customerType"] = (new[] { "seller", "workers", "member" })[type.SelectedIndex]; edited["member"] = type.SelectedIndex == 2;
                 edited["enabled"] = status.SelectedIndex == 0;
                 // Choosing unlimited stores an explicit null, which the list and limit check read
-                // as no limit.
-                if (configureLimit) edited["debtLimit"] = limitMode.SelectedIndex == 0 ? (JToken)null : Warehouse.Amount(limitAmount.Text);
-                // Points are parsed with the invariant culture and rounded away from zero: 0.005
-                // gives 1. Overflow throws inside checked, and non-members always store 0.
-                edited["memberCode"] = memberCode.Text.Trim(); edited["memberPoints"] = type.SelectedIndex == 2 ? checked((long)Math.Round(decimal.Parse(points.Text.Trim(), CultureInfo.InvariantCulture) * 100M, MidpointRounding.AwayFromZero)) : 0L;
+                // as no limit. Only a CEO on a register that supports limits may set one.
+                if (configureLimit) {
+                    if (registerRole != "CEO" || !customerDebtLimitSupported) throw new PortalError("ceo_required");
+                    edited["debtLimit"] = limitMode.SelectedIndex == 0 ? JValue.CreateNull() : new JValue(Units(limitAmount.Text, 100, 0L, MaximumCountedCash));
+                }
+                // Points are entered in whole and hundredths: 12.5 stores 1250. Non-members always
+                // store 0.
+                edited["memberCode"] = CustomerText(memberCode, 80); edited["memberPoints"] = type.SelectedIndex == 2 ? Units(points.Text.Trim(), 100, 0L, 999999999L) : 0L;
                 edited["memberLevel"] = (new[] { "normal", "silver", "gold", "vip" })[level.SelectedIndex];
-                // The customer's own record id is passed, 0 for a new one, with the record whose
-                // member code is being checked.
-                ValidateCustomerMemberCode(edited, original == null ? 0L : (long)Media(original)["recordId"]);
-                // A new customer saves with record id 0 and version 0; Media(original)?[...]
-                // avoids dereferencing a null original.
-                Confirm(() => Screen(() => { var local = Save("customer", (long?)Media(original)?["recordId"] ?? 0L, null, original == null ? 0L : (long)Media(original)["version"], edited);
-                    string successKey;
-                    // A missing enabled flag on the original counts as enabled, so only a change
-                    // from explicit false to true reports re-enabling, and only a change from
-                    // enabled to false reports disabling.
-                    if (original == null) successKey = "customerAddedReceipt";
-                    else if ((bool)edited["enabled"] && (bool?)Body(original)["enabled"] == false) successKey = "customerEnabledReceipt";
-                    else if (!(bool)edited["enabled"] && (bool?)Body(original)["enabled"] != false) successKey = "customerRecordDisabled";
-                        else successKey = "customerUpdatedReceipt";
-                    // After the receipt, the editor reopens on the saved body, so the next save
-                    // uses that record's version.
-                    Receipt(successKey, "entityId", edited["id"], "recordName", (string)edited["name"], "phone", (string)edited["contact"] ?? "", "customerAddress", (string)edited["address"] ?? "", F("rowChanges", Changes(original == null ? new JObject() : Body(original), edited, "customerRecordMessage", "customerType", "customerDebtLimit", "customerMemberCode", "loyaltyStartingPoints", "customerMemberLevel")), () => CustomerEditor(local.Body, back)); })); }, true);
+                // The permission is checked again at save time; the save passes the original
+                // version as prior, so a record changed meanwhile is refused with record_conflict.
+                RequirePermission("customerEdit");
+                register.Save("customer", edited, original, null);
+                back(); }, true);
             Nav("cancel", back, false); }
 
         string DebtLimitText(JObject body)
@@ -348,49 +339,65 @@ namespace RenteRo.External
             // pickers show at that moment.
             Action returnToHistory = () => CustomerHistory(customer, mode, back, starts.SelectedDate, ends.SelectedDate);
             // The pay button appears only while the customer still owes something.
-            if (CanPayCustomerDebt && ledger.Balance > 0) SettingsAction(actions, "customerPayDebt", () => PayCustomerDebt(customer, returnToHistory, true), true);
+            if (CanPayCustomerDebt && ledger.Balance > 0) SettingsAction(actions, "customerPayDebt", () => Screen(() => CustomerPayment(customer, returnToHistory)), true);
             // Both bounds compare whole days, so a record later on the to-date is still kept; the
             // result is reversed from ledger order.
-            var shown = allRows.Where(row => (!from.HasValue || StartOfDay((DateTime)Media(row)["occurredAt"]) >= from.Value.Date) && (!to.HasValue || StartOfDay((DateTime)Media(row)["occurredAt"]) <= to.Value.Date)).Reverse().ToList();
+            var shown = allRows.Where(row => (!from.HasValue || CustomerLedger.Time(row).Date >= from.Value.Date) && (!to.HasValue || CustomerLedger.Time(row).Date <= to.Value.Date)).Reverse().ToList();
             var historyCard = SettingsCard(mode);
             var search = Input("filterList", "");
             var table = StockTable(historyCard, (debtReceipts ? new[] { "invoiceDate", "receiptNumber", "customerGrossDebt", "customerPaidAmount", "balance", "stockPaymentStatus" } : new[] { "invoiceDate", "receiptNumber", "paymentMethod", "amount", "customerPaymentNote" }).Concat(paymentHistory ? new[] { "customerPaymentAppliedTo" } : Array.Empty<string>()).ToArray(), Enumerable.Empty<string[]>());
             table.CanUserSortColumns = false; table.MaxHeight = 510; table.MinHeight = 235;
-            // Only height jumps of 50 pixels or more refit the window, so small layout shifts do
-            // not keep resizing it.
-            table.SizeChanged += (_, e) => { if (Math.Abs(e.HeightChanged ? e.NewSize.Height - e.PreviousSize.Height : 0) >= 50) FitToViewport(); };
-            Action contentChanged = () => { if (table.ActualHeight + 50 >= CustomerHistoryTableMaximumHeight()) FitToViewport(); };
-            FitToViewport();
             ScrollViewer.SetHorizontalScrollBarVisibility(table, ScrollBarVisibility.Auto);
 
             var actionPanel = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 10, 0, 0) }; historyCard.Children.Add(actionPanel);
             // The button handlers read this variable when clicked, and refresh reassigns it, so
             // they always index the list currently shown.
             List<JObject> filtered = new List<JObject>();
-            var open = SettingsAction(actionPanel, "invoiceViewReceipt", () => Screen(() => Window(filtered[table.SelectedIndex], returnToHistory)));
-            var paySelected = debtReceipts && CanPayCustomerDebt ? SettingsAction(actionPanel, "customerPaySelectedReceipt", () => PayCustomerReceipt(customer, filtered[table.SelectedIndex], returnToHistory), true) : null;
+            var open = SettingsAction(actionPanel, "invoiceViewReceipt", () => Screen(() => Receipt(filtered[table.SelectedIndex], returnToHistory, "back")));
+            var paySelected = debtReceipts && CanPayCustomerDebt ? SettingsAction(actionPanel, "customerPaySelectedReceipt", () => Screen(() => CustomerPayment(customer, returnToHistory, Id(filtered[table.SelectedIndex]))), true) : null;
             // A record whose "voided" flag is true cannot be opened or paid, even when it is
             // selected.
-            table.SelectionChanged += (_, __) => { var enabled = table.SelectedIndex >= 0 && (bool?)Media(filtered[table.SelectedIndex])["voided"] != true; open.IsEnabled = enabled; if (paySelected != null) paySelected.IsEnabled = enabled; };
+            table.SelectionChanged += (_, __) => { var enabled = table.SelectedIndex >= 0 && (bool?)Body(filtered[table.SelectedIndex])["voided"] != true; open.IsEnabled = enabled; if (paySelected != null) paySelected.IsEnabled = enabled; };
             // Double-clicking acts like the open button, and only while that button is enabled.
             table.MouseDoubleClick += (_, __) => { if (open.IsEnabled) open.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); };
             // The search term is trimmed and lowercased, then matched against every value in the
             // record.
             Action refresh = () => { var needle = search.Text.Trim().ToLowerInvariant();
-                filtered = shown.Where(row => string.IsNullOrEmpty(needle) || EnumerateValues(row).Any(value => TextMatches(value, needle))).ToList();
+                filtered = shown.Where(row => string.IsNullOrEmpty(needle) || row.Descendants().OfType<JValue>().Any(value => TextMatches(value.ToString(CultureInfo.InvariantCulture), needle))).ToList();
                 // Payment rows show the ledger amount negated. Debt rows show the receipt's gross,
                 // what has been paid toward it and the remainder floored at zero: gross 1000 with
                 // 1200 paid shows 0. A payment with no receipt it applies to is labelled as a
                 // prepayment.
-                table.Rows(filtered.Select(row => (paymentHistory ? new[] { CustomerHistoryDateTime(row), Receipt(row), ((string)Body(row)["method"]).StaffMethod(), Rm(-CustomerLedger.Amount(row)), (string)Body(row)["note"] ?? "" } : debtReceipts ? new[] { CustomerHistoryDateTime(row), Receipt(row), Rm(CustomerLedger.ReceiptGrossDebt(row)), Rm(ledger.PaidFor(Id(row))), Rm(Math.Max(0, CustomerLedger.ReceiptGrossDebt(row) - ledger.PaidFor(Id(row)))), CustomerLedger.StockPaymentStatus(row) } : new[] { CustomerHistoryDateTime(row), Receipt(row), PostPayment.Label(Payment(row)), Rm(CustomerLedger.Amount(row)), PostPayment.Note(row) }).Concat(paymentHistory ? new[] { ledger.AppliedTo(row, debtNumbers, InvoiceTime) ?? T("customerInvoicePrepayment") } : Array.Empty<string>()).ToArray()).ToArray());
+                table.ItemsSource = filtered.Select(row => (paymentHistory ? new[] { CustomerHistoryDateTime(row), HistoryNumber(row), HistoryMethod(row), Rm(-CustomerLedger.Amount(row)), (string)Body(row)["note"] ?? "" } : debtReceipts ? new[] { CustomerHistoryDateTime(row), HistoryNumber(row), Rm(CustomerLedger.ReceiptGrossDebt(row)), Rm(ledger.PaidFor(Id(row))), Rm(Math.Max(0, CustomerLedger.ReceiptGrossDebt(row) - ledger.PaidFor(Id(row)))), T(ledger.StockPaymentStatus(row)) } : new[] { CustomerHistoryDateTime(row), HistoryNumber(row), HistoryMethod(row), Rm(CustomerLedger.Amount(row)), (string)Body(row)["note"] ?? "" }).Concat(paymentHistory ? new[] { ledger.AppliedTo(row, debtNumbers, DebtMonthLabel) ?? T("customerInvoicePrepayment") } : Array.Empty<string>()).ToArray()).ToList();
                 // The first row is selected after each refresh; with no rows, both action buttons
                 // are disabled.
-                if (table.Items.Count > 0) table.SelectedIndex = 0; else { open.IsEnabled = false; if (paySelected != null) paySelected.IsEnabled = false; }
-                contentChanged(); };
+                if (table.Items.Count > 0) table.SelectedIndex = 0; else { open.IsEnabled = false; if (paySelected != null) paySelected.IsEnabled = false; } };
             search.TextChanged += (_, __) => Screen(refresh);
             refresh();
             formColumn = null;
         }
+
+        /// <summary>
+        /// The history's date cell: the record's time in Malaysia, short date and time.
+        /// </summary>
+        string CustomerHistoryDateTime(JObject row) => CustomerLedger.Time(row).ToString("g", DisplayCulture);
+
+        /// <summary>
+        /// The history's number cell: a sale's receipt number, a debt payment's receipt when it has
+        /// one, else the reference or the record id.
+        /// </summary>
+        static string HistoryNumber(JObject row)
+        {
+            var body = Body(row);
+            var reference = (string)body["reference"] ?? Id(row);
+            if ((string)row["kind"] == "sale") return SalesInvoiceRecord.DisplayNumber(reference, Id(row));
+            return string.IsNullOrEmpty((string)body["receipt"]) ? reference : (string)body["receipt"];
+        }
+
+        /// <summary>
+        /// The payment method in the display language; an empty method shows as a dash.
+        /// </summary>
+        string HistoryMethod(JObject row) => string.IsNullOrEmpty((string)Body(row)["method"]) ? "—" : T((string)Body(row)["method"]);
 
         /// <summary>
         /// Builds a date picker that can be set only from its calendar, defaulting the shown month

@@ -33,12 +33,14 @@ using WinForms = System.Windows.Forms;
 namespace RenteRo.External {
     public partial class StaffPortal {
         private sealed partial class fb {
+            public StaffPortal bji;
+            public Panel actions;
             /// <summary>
             /// Builds one tile: icon badge, chevron and a label row. The label text is only set by
             /// Relabel, which is registered through Bind rather than assigned here. Clicks go
             /// through the tile's OnClick so every tile action runs inside RunAction.
             /// </summary>
-            internal void bjn(string title, string icon, string color, Func<Task> open) { ActionTile b = new ActionTile(); b.owner = this; b.title = title; b.open = open; Grid content = new Grid(); content.RowDefinitions.Add(new RowDefinition()); content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); content.Children.Add(new Border { Width = 46, Height = 46, CornerRadius = new CornerRadius(15), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Background = DeskPalette.Brush(color), Child = RegisterDashboard.Icon(icon, Brushes.White, 24, "DeskInk") }); Viewbox chevron = RegisterDashboard.Icon("arrow", null, 15, "DeskMuted"); chevron.HorizontalAlignment = HorizontalAlignment.Right; chevron.VerticalAlignment = VerticalAlignment.Top; content.Children.Add(chevron); b.label = new TextBlock { FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) }; Grid.SetRow(b.label, 1); content.Children.Add(b.label); b.button = new Button { Style = (Style)bji.deskForms["Tile"], Content = content }; bji.Bind(new Action(b.Relabel)); b.button.Click += new RoutedEventHandler(b.OnClick); actions.Children.Add(b.button); }
+            internal void bjn(string title, string icon, string color, Func<Task> open) { ActionTile b = new ActionTile(); b.owner = this; b.title = title; b.open = open; Grid content = new Grid(); content.RowDefinitions.Add(new RowDefinition()); content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); content.Children.Add(new Border { Width = 46, Height = 46, CornerRadius = new CornerRadius(15), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Background = DeskPalette.Brush(color), Child = RegisterDashboard.Icon(icon, Brushes.White, 24, "DeskInk") }); Viewbox chevron = RegisterDashboard.Icon("arrow", null, 15, "DeskMuted"); chevron.HorizontalAlignment = HorizontalAlignment.Right; chevron.VerticalAlignment = VerticalAlignment.Top; content.Children.Add(chevron); b.label = new TextBlock { FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) }; Grid.SetRow(b.label, 1); content.Children.Add(b.label); b.button = new Button { Style = (Style)bji.FindResource("Tile"), Content = content }; bji.Bind(new Action(b.Relabel)); b.button.Click += new RoutedEventHandler(b.OnClick); actions.Children.Add(b.button); }
         }
 
         /// <summary>

@@ -36,6 +36,8 @@ namespace RenteRo.External
     {
         private sealed partial class InventoryRefresh
         {
+            public InventoryView inventory;
+            public InventoryList list;
             /// <summary>
             /// Reuses the list's current Search and Offset, so a redraw after sync keeps the user's
             /// filter and page.
@@ -49,8 +51,84 @@ namespace RenteRo.External
                 // never fetch/render again when the portal has left those views or the work is terminal.
                 if (inventory.db == inventory.portal.register && list == inventory.portal.inventoryList &&
                     inventory.portal.statusKey == null)
-                    inventory.ShowInventory(list.Search, list.Offset);
+                    inventory.Reopen(list.Search, list.Offset);
             }
+        }
+
+        /// <summary>
+        /// Loyalty policy editor: the earning settings of the local loyaltyPolicy record beside
+        /// a worked example and the help texts. The save goes through LoyaltySettingsScope.Save.
+        /// </summary>
+        private void LoyaltySettings()
+        {
+            RequirePermission("loyaltyManage");
+            DeskPage("loyaltySettings", Dashboard);
+            Card.MaxWidth = 1100;
+            var settings = new LoyaltySettingsScope { portal = this, db = register };
+            if (!loyaltySupported || settings.db == null)
+            {
+                Caption(settings.ApiRequiredText).TextWrapping = TextWrapping.Wrap;
+                return;
+            }
+            settings.existing = settings.db.Records(new[] { "loyaltyPolicy" }).FirstOrDefault();
+            JObject policy = settings.existing == null ? new JObject() : Body(settings.existing);
+            settings.layout = new UniformGrid { Columns = 1 };
+            settings.layout.SizeChanged += settings.OnLayoutSizeChanged;
+            Fields.Children.Add(settings.layout);
+            StackPanel LoyaltyPanel()
+            {
+                var panel = new StackPanel();
+                var card = new Border
+                {
+                    Child = panel, CornerRadius = new CornerRadius(22), BorderThickness = new Thickness(1),
+                    Padding = new Thickness(24, 20, 24, 22), Margin = new Thickness(8, 16, 8, 0)
+                };
+                card.SetResourceReference(Border.BackgroundProperty, "DeskCard");
+                card.SetResourceReference(Border.BorderBrushProperty, "DeskStroke");
+                settings.layout.Children.Add(card);
+                return panel;
+            }
+            CheckBox Flag(Panel parent, string key, bool value)
+            {
+                var label = new TextBlock { TextWrapping = TextWrapping.Wrap };
+                var box = new CheckBox { Content = label, IsChecked = value, Margin = new Thickness(0, 10, 0, 0) };
+                var flag = new FlagLabel { flag = (box, key), label = label, settings = settings };
+                Bind(flag.Refresh);
+                parent.Children.Add(box);
+                return box;
+            }
+            StackPanel form = LoyaltyPanel();
+            settings.Card(form, "loyaltyConfiguration", "loyaltySettings");
+            settings.enabled = Flag(form, "loyaltyEnabled", (bool?)policy["enabled"] == true);
+            settings.Text(form, "loyaltyThreshold").Margin = new Thickness(0, 12, 0, 5);
+            long? rate = (long?)policy["centsPerPoint"];
+            settings.threshold = new TextBox { Text = rate == null ? "" : AmountText(rate.Value) };
+            Bind(() => System.Windows.Automation.AutomationProperties.SetName(settings.threshold, T("loyaltyThreshold")));
+            form.Children.Add(settings.threshold);
+            settings.wholesale = Flag(form, "loyaltyWholesale", (bool?)policy["includeWholesale"] == true);
+            settings.Text(form, "loyaltySyncHelp", 13, false, "DeskMuted").Margin = new Thickness(0, 12, 0, 0);
+            settings.status = DeskParts.Text(13, true, "DeskWarning");
+            settings.status.Margin = new Thickness(0, 8, 0, 0);
+            form.Children.Add(settings.status);
+            var actions = new WrapPanel();
+            form.Children.Add(actions);
+            SettingsAction(actions, "saveLocal", settings.Save, true);
+            StackPanel help = LoyaltyPanel();
+            settings.Card(help, "loyaltyCalculation", "loyaltySettings");
+            settings.Text(help, "loyaltyCalculationHelp", 13, false, "DeskMuted").TextWrapping = TextWrapping.Wrap;
+            settings.Text(help, "loyaltyExample", 14, true).Margin = new Thickness(0, 12, 0, 4);
+            settings.exampleInput = DeskParts.Text(13, false, "DeskInk");
+            settings.equation = DeskParts.Text(15, true, "DeskInk");
+            help.Children.Add(settings.exampleInput);
+            help.Children.Add(settings.equation);
+            settings.Text(help, "loyaltyEligibleTitle", 14, true).Margin = new Thickness(0, 12, 0, 4);
+            settings.Text(help, "loyaltyEligibilityHelp", 13, false, "DeskMuted").TextWrapping = TextWrapping.Wrap;
+            settings.Text(help, "loyaltyUseTitle", 14, true).Margin = new Thickness(0, 12, 0, 4);
+            settings.Text(help, "loyaltyUseHelp", 13, false, "DeskMuted").TextWrapping = TextWrapping.Wrap;
+            settings.threshold.TextChanged += settings.OnThresholdChanged;
+            Bind(settings.UpdateExample);
+            settings.RenderStatus();
+            formColumn = null;
         }
 
         /// <summary>
@@ -515,18 +593,18 @@ namespace RenteRo.External
                     {
                         TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 3, 0, 3)
                     });
-                AddPayslipRows(info, flow);
+                AddPairTable(info, flow);
                 foreach (var section in sections)
                 {
                     flow.Blocks.Add(new Paragraph(new Run(section.Item1)) { FontWeight = FontWeights.Bold });
-                    AddPayslipRows(section.Item2, flow);
+                    AddPairTable(section.Item2, flow);
                 }
                 // The balance line is left out when balance is null.
                 if (balance != null)
                     flow.Blocks.Add(new Paragraph(new Run(balance)));
                 // Signature captions print as one row, with a row of underscores beneath as
                 // signing lines.
-                AddPayslipRows(new[]
+                AddPairTable(new[]
                 {
                     (signatures[0], signatures[1]),
                     ("________________________", "________________________")
@@ -543,7 +621,7 @@ namespace RenteRo.External
             {
                 // The suggested file name includes the slip's period; nothing is written if the
                 // dialog is cancelled.
-                var dialog = portal.PdfSaveDialog("DEMOSHOP " + portal.T("payslip") + " " + (string)slip["period"] + ".pdf");
+                var dialog = portal.PdfSaveDialog((string)portal.shop?["store_name"] + " " + portal.T("payslip") + " " + (string)slip["period"] + ".pdf");
                 if (dialog.ShowDialog(portal) == true)
                     PayslipPdf.SaveDocument(document, dialog.FileName);
             }

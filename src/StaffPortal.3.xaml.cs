@@ -180,7 +180,7 @@ namespace RenteRo.External {
         StaffPortal.ExpenseForm form = new StaffPortal.ExpenseForm();
         form.scope = this;
         owner.DeskPage("profitLossAddExpense", new Action(this.ReturnToProfitLoss));
-        owner.SettingsCard((string) null, (string) null);
+        owner.SettingsCard((string) null, (Panel) null);
         owner.Caption(new Func<string>(this.MonthCaption), true);
         // Today's date in Malaysia time is the default if it falls within the month; otherwise the
         // first of the month is. dateTime2 is the exclusive end, so a month starting on the 1st
@@ -474,7 +474,7 @@ namespace RenteRo.External {
       {
         // Needs both the syncRowError result from tw and a non-null id, so rows without an id are
         // never picked.
-        return StaffPortal.tw(item) == "syncRowError" && (string) item["id"] != null;
+        return StaffPortal.SyncRowStatus(item) == "syncRowError" && (string) item["id"] != null;
       }
 
       internal string SyncId(JObject item)
@@ -495,7 +495,7 @@ namespace RenteRo.External {
 
       internal bool IsFailedSync((JObject Row, JObject Sync) item)
       {
-        return StaffPortal.tw(item.Sync) == "syncRowError";
+        return StaffPortal.SyncRowStatus(item.Sync) == "syncRowError";
       }
 
       internal string SyncRowId((JObject Row, JObject Sync) item)

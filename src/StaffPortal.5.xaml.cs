@@ -28,61 +28,72 @@ using PdfSharp.Fonts;
 
 namespace RenteRo.External {
     public partial class StaffPortal : Window {
-        private sealed partial class dm {
+        private sealed partial class SalesInvoicesView {
             /// <summary>
             /// Checked ids decide what is output, and the list keeps the order of matches, not the
-            /// order of checking. When nothing is checked, the invoice from bcx is used, so a
+            /// order of checking. When nothing is checked, the invoice from Selected is used, so a
             /// focused row can be output without ticking it. If both are empty, an empty list is
             /// still passed on.
             /// </summary>
-            internal Task bdh(string format) {
+            internal Task PrintSelected(string format) {
                 var selectedInvoices = matches.Where(invoice => selected.Contains(invoice.Id)).ToList();
                 if (selectedInvoices.Count == 0) {
-                    var focused = bcx();
+                    var focused = Selected();
                     if (focused != null) selectedInvoices.Add(focused);
                 }
-                return bbe.OutputSalesInvoices(selectedInvoices, store, source, format);
+                return portal.OutputSalesInvoices(selectedInvoices, store, source, format);
             }
             internal bool bdi(SalesInvoiceRecord invoice) {
                 return selected.Contains(invoice.Id);
             }
             internal void bdj(object b, SelectionChangedEventArgs __) {
-                bcz();
+                RefreshPreview();
             }
             internal void bdk(object b, MouseButtonEventArgs e) {
                 // Only clicks that land inside a DataGridRow and outside the first column call
-                // bda, so header clicks, empty grid space and the first column do nothing here.
-                if (!ReferenceEquals(table.CurrentColumn, table.Columns[0]) && ItemsControl.ContainerFromElement(table, e.OriginalSource as DependencyObject) is DataGridRow) bda();
+                // ViewSelected, so header clicks, empty grid space and the first column do nothing here.
+                if (!ReferenceEquals(table.CurrentColumn, table.Columns[0]) && ItemsControl.ContainerFromElement(table, e.OriginalSource as DependencyObject) is DataGridRow) ViewSelected();
             }
             internal async void bdl(object b, KeyEventArgs e) {
                 if (e.Key == Key.F5) {
                     // Handled is set even for auto-repeat, so a held F5 never reaches other
-                    // handlers, while bck runs only once per physical press.
+                    // handlers, while RefreshAction runs only once per physical press.
                     e.Handled = true;
-                    if (!e.IsRepeat) await bbe.RunAction(bck);
+                    if (!e.IsRepeat) await portal.RunAction(RefreshAction);
                 }
             }
             internal void bdm(object b, RoutedEventArgs __) {
                 // Removal needs the same delegate instance that was added to
                 // Fields.PreviewKeyDown, otherwise the handler stays attached.
-                bbe.Fields.PreviewKeyDown -= keyboard;
+                portal.Fields.PreviewKeyDown -= keyboard;
             }
             internal void bdn(object b, SelectionChangedEventArgs __) {
                 pageSize = (int)pageLength.SelectedItem;
                 // Paging restarts at the first page; with offset 40 and a new size of 100, keeping
                 // the offset would start mid-page.
                 offset = 0;
-                bdb();
+                UpdateSelection();
             }
             internal async void bdo(object b, KeyEventArgs e) {
                 if (e.Key == Key.Return) {
                     e.Handled = true;
                     // The delegate is cached in bbm, so every Return press reuses one instance.
-                    await bbe.RunAction(bbm ?? (bbm = bdp));
+                    await portal.RunAction(bbm ?? (bbm = bdp));
                 }
             }
             internal Task bdp() {
-                return bbe.Screen(bdd);
+                return portal.Screen(ApplyFilters);
+            }
+            public Func<Task> bbm;
+            /// <summary>
+            /// F5 and the refresh button sync first, then reload the sales and reapply the filters
+            /// in force, unless the register, the window or the page changed during the sync.
+            /// </summary>
+            internal async Task RefreshAction() {
+                await portal.SyncRegister();
+                if (source != portal.register || portal.closed || !portal.Fields.Children.Contains(layout)) return;
+                reads = LoadInvoices();
+                Filter();
             }
         }
         private sealed class dn {
@@ -102,27 +113,27 @@ namespace RenteRo.External {
         }
         private sealed class dp {
             public System.Func<Task> action;
-            public StaffPortal.dm bds;
+            public StaffPortal.SalesInvoicesView bds;
             internal async void bdt(object b, RoutedEventArgs __) {
-                await bds.bbe.RunAction(action);
+                await bds.portal.RunAction(action);
             }
         }
         private sealed class dq {
             public System.Func<int> page;
-            public StaffPortal.dm bdu;
+            public StaffPortal.SalesInvoicesView bdu;
             public System.Action bdv;
             internal Task bdw() {
-                return bdu.bbe.Screen(bdv ?? (bdv = new Action(bdx)));
+                return bdu.portal.Screen(bdv ?? (bdv = new Action(bdx)));
             }
             internal void bdx() {
                 // page is invoked when the action runs, not when the handler was built, so it
                 // yields the current page number.
-                bdu.bbw(page.Invoke());
+                bdu.ShowPage(page.Invoke());
             }
         }
         private sealed class dr {
             public string current;
-            public StaffPortal.dm bdy;
+            public StaffPortal.SalesInvoicesView bdy;
             internal bool bdz(StaffPortal.InvoiceGridRow row) {
                 return row.Invoice.Id == current;
             }
@@ -132,10 +143,10 @@ namespace RenteRo.External {
             public StaffPortal.dr bea;
             public System.Action beb;
             internal Task bec() {
-                return bea.bdy.bbe.Screen(beb ?? (beb = new Action(bed)));
+                return bea.bdy.portal.Screen(beb ?? (beb = new Action(bed)));
             }
             internal void bed() {
-                bea.bdy.bbw(target);
+                bea.bdy.ShowPage(target);
             }
         }
         private sealed class dt {
@@ -208,7 +219,7 @@ namespace RenteRo.External {
                 try { counted = Units(cash.Text.Trim(), 100, 0, MaximumCountedCash); return null; } catch (PortalError) { return bfi.T("invalid_amount"); }
             }
         }
-        private sealed partial class ee {
+        private sealed partial class SettlementHistoryView {
             public DataGrid table;
             public HashSet<string> selection;
             public List<SelectableRegisterRow> visible;

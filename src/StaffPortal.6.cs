@@ -22,7 +22,6 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RenteRo.Printing;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 

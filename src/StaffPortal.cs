@@ -57,6 +57,79 @@ public partial class StaffPortal : Window
     }
 
     /// <summary>
+    /// The counter attendance page: a scan box sent through RecordAttendance, check-in by phone,
+    /// and the day's staff list with each member's current attendance state. action and name
+    /// are the outcome of the scan that reopened the page (both null when opened from the
+    /// dashboard).
+    /// </summary>
+    private async Task Attendance(DateTime? day, string action, string name)
+    {
+        RequirePermission("attendanceUse");
+        JToken company = shop;
+        DateTime today = day ?? CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow).Date;
+        JArray staff = null; string listError = null;
+        try { staff = (await Request("staff", new JObject { ["company_id"] = company["id"] }))["active"] as JArray; }
+        catch (PortalError error) { listError = error.Message; }
+        if (closed || !ReferenceEquals(shop, company)) return;
+        DeskPage("attendanceCounter", Dashboard);
+        var scanCard = SettingsCard();
+        Caption(() => T("attendanceCounterScan"));
+        // The outcome of the last scan stays on the page until the next one.
+        Caption(() => action == null ? T("attendanceReady") : name == null ? F("scanRecorded", T(action)) : F("scanStaffRecorded", name, T(action)), true);
+        var code = Input("recordAttendance");
+        code.KeyDown += async (_, e) =>
+        {
+            if (e.Key != System.Windows.Input.Key.Enter || code.Text.Trim().Length == 0) return;
+            e.Handled = true;
+            string scanned = code.Text.Trim();
+            await RunAction(() => RecordAttendance(company, today, scanned));
+        };
+        code.Loaded += (_, _) => code.Focus();
+        Caption(() => T("attendanceScannerHelp"));
+        var actions = new WrapPanel();
+        scanCard.Children.Add(actions);
+        SettingsAction(actions, "attendancePhone", async () =>
+        {
+            string confirmed = await AttendanceByPhone(company);
+            if (confirmed != null && !closed && ReferenceEquals(shop, company)) await Attendance(today, confirmed, null);
+        });
+        SettingsCard("attendanceStaffList");
+        var members = (staff ?? new JArray()).OfType<JObject>().OrderBy(member => (string)member["name"]).ToList();
+        Caption(() => F("attendanceStaffCount", members.Count));
+        var search = Input("attendanceSearchStaff");
+        var empty = Caption(() => T(listError ?? (members.Count == 0 ? "attendanceNoStaff" : "attendanceNoMatch")));
+        var table = StockTable(FormFields, new[] { "attendanceStaffName", "attendanceCurrent", "attendanceLatest" }, Enumerable.Empty<string[]>());
+        void Render()
+        {
+            string term = search.Text.Trim();
+            var rows = members.Select(member => new[] { (string)member["name"] ?? "", AttendanceStatus(member["attendance"] as JObject),
+                member["attendance"] is JObject last && last["time"] != null ? AttendanceTime(last).ToString("HH:mm", DisplayCulture) : "—" })
+                .Where(row => term.Length == 0 || row.Any(cell => TextMatches(cell, term))).ToList();
+            table.ItemsSource = rows;
+            empty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+        search.TextChanged += (_, _) => Render();
+        Render();
+        formColumn = null;
+    }
+
+    /// <summary>
+    /// The status text for a member's latest attendance entry: no entry is not clocked in, and a
+    /// break or off-site start shows until its end returns the member to the store.
+    /// </summary>
+    private string AttendanceStatus(JObject attendance)
+    {
+        switch ((string)attendance?["action"])
+        {
+            case "clockIn": case "breakEnd": case "outsideEnd": return T("staffInStore");
+            case "breakStart": return T("staffOnBreak");
+            case "outsideStart": return T("staffOutside");
+            case "clockOut": return T("staffClockedOut");
+            default: return T("staffNotClocked");
+        }
+    }
+
+    /// <summary>
     /// Encodes the link as a QR symbol with error-correction level M, renders it to PNG at 10
     /// pixels per module, and decodes that PNG into a WPF bitmap.
     /// </summary>
@@ -103,11 +176,14 @@ public partial class StaffPortal : Window
         var query = new JObject { ["code"] = code };
         string confirmedAction = null;
         bool expired = false;
-        PortalError failure = null;
+        Exception failure = null;
         // Cancelled from the dialog's Closed handler; the using disposes it when the method exits.
         using var polling = new CancellationTokenSource();
         var dialog = PhoneAttendanceDialog(code, expiresIn, out var qr, out var countdown);
-        var poll = Task.CompletedTask;
+        // The status poll (ba/bb) starts when the dialog loads and confirms or closes it.
+        var state = new ba { expiresIn = expiresIn, timer = watch, countdown = countdown, anu = this, query = query, dialog = dialog, polling = polling };
+        var poller = new bb { anx = state };
+        dialog.Loaded += poller.any;
         dialog.Loaded += (_, _) =>
         {
             // Loaded runs once the dialog is shown, so the first countdown value counts the
@@ -119,7 +195,8 @@ public partial class StaffPortal : Window
             polling.Cancel();
         };
         ShowDeskDialog(dialog);
-        await poll;
+        await (poller.poll ?? Task.CompletedTask);
+        confirmedAction = state.confirmed; expired = state.expired; failure = state.failure;
         // Window closure/shop navigation already tore down the surface. Do not present a confirmed outcome against a newer staff context.
         if (confirmedAction == null && !expired && !closed && ReferenceEquals(shop, company))
         {
@@ -377,18 +454,17 @@ public partial class StaffPortal : Window
         Fields.Children.Add(panels);
         // From here on, helper calls add their controls to the form column.
         formColumn = form;
-        Caption(() => T(original == null ? "newProductTitle" : "productSettings"), true);
+        Caption(() => T("productBasic"), true);
         var name = Input("productName", (string)old["name"] ?? "");
         var barcode = Input("barcode", (string)old["barcode"] ?? "");
-        if (original == null) Caption(() => T("barcodeScanSoon"), false).FontSize = 12;
+        if (original == null) Caption(() => T("barcodeAuto"), false).FontSize = 12;
         var category = SearchCatalog("categoryLookup", categories, (string)old["category"]);
         var packRules = new StackPanel();
         form.Children.Add(packRules);
         // The parent product lookup and the pack size go into packRules, nested inside form.
         formColumn = packRules;
-        // Only other products that already have a packSize can be chosen as parent; the product
-        // itself is excluded.
-        var parent = SearchCatalog("parentProduct", products.Where(row => Id(row) != (original == null ? "" : Id(original)) && Body(row)["packSize"] != null).ToList(), (string)old["parent"], true, null);
+        // The product itself is excluded; which packaging may be a parent is set by SetAllowed below.
+        var parent = SearchCatalog("parentProduct", products.Where(row => Id(row) != (original == null ? "" : Id(original))).ToList(), (string)old["parent"], true, null);
         var packSize = Input("unitsInPack", ((long?)old["packSize"] ?? 1).ToString());
         formColumn = form;
         var eligible = CatalogFlag("myKasihLabel", (bool?)old["myKasih"] ?? false);
@@ -396,9 +472,9 @@ public partial class StaffPortal : Window
         // earnsPoints is null when loyalty is unsupported, and the save then stores true.
         var earnsPoints = loyaltySupported ? CatalogFlag("loyaltyEligibleProduct", (bool?)old["earnsPoints"] ?? false) : null;
         formColumn = wrap;
-        Caption(() => T("cashierSettings"), true);
+        Caption(() => T("productPricing"), true);
         var saleUnit = CatalogChoice("productSaleUnit", (string)old["saleUnit"] ?? "unit", "unit", "kg");
-        var byWeight = Caption(() => T("productSaleUnitHint"), false);
+        var byWeight = Caption(() => T("productKgPricing"), false);
         byWeight.FontSize = 12;
         DeskFieldPair(wrap, out var leftMoney, out var rightMoney);
         formColumn = leftMoney;
@@ -407,8 +483,13 @@ public partial class StaffPortal : Window
         var retail = Input("retail", AmountText((long?)old["retail"] ?? 0));
         formColumn = wrap;
         var packaging = CatalogChoice("packaging", (string)old["packType"] ?? "unit", "unit", "pack", "carton");
-        // The by-weight hint is shown only while the packaging is "unit".
-        void RefreshPackaging() => byWeight.Visibility = packaging.SelectedItem != null && (string)((ComboBoxItem)packaging.SelectedItem).Tag != "unit" ? Visibility.Collapsed : Visibility.Visible;
+        // Pack rules are hidden for single units. A pack may only have a unit as its parent, and a
+        // carton a unit or a pack; rows without packType count as units.
+        void RefreshPackaging()
+        {
+            string pack = ChoiceKey(packaging); packRules.Visibility = pack == "unit" ? Visibility.Collapsed : Visibility.Visible;
+            parent.SetAllowed(row => { string kind = (string)Body(row)["packType"] ?? "unit"; return kind == "unit" || (pack == "carton" && kind == "pack"); });
+        }
         packaging.SelectionChanged += (_, _) => RefreshPackaging();
         RefreshPackaging();
         DeskFieldPair(wrap, out var leftPricing, out var rightPricing);
@@ -435,12 +516,13 @@ public partial class StaffPortal : Window
         formColumn = rightLedger;
         // The kg field is filled only for bag or MyKasih ledgers, with grams shown as kilograms:
         // 2500 shows as 2.5, and a missing value defaults to 1000 and shows as 1.
-        var kg = ConditionalInput("kgUnit", ((string)old["book"] == "bagBook" || (string)old["book"] == "mykBook") ? ((decimal)((long?)old["kgUnit"] ?? 1000) / 1000).ToString(DisplayCulture) : "", () => book.SelectedItem != null && ((string)((ComboBoxItem)book.SelectedItem).Tag == "bagBook" || (string)((ComboBoxItem)book.SelectedItem).Tag == "mykBook"), book, saleUnit);
-        var bookKg = Caption(() => T("kgHint"), false);
+        // The kg-per-item field applies only to a weighed book when the item is not sold by kg.
+        var kg = ConditionalInput("kgUnit", ((string)old["book"] == "bagBook" || (string)old["book"] == "mykBook") ? ((decimal)((long?)old["kgUnit"] ?? 1000) / 1000).ToString(DisplayCulture) : "", () => ChoiceKey(book) != "generalBook" && ChoiceKey(saleUnit) != "kg", book, saleUnit);
+        var bookKg = Caption(() => T("stockBookMeasuredKg"), false);
         bookKg.FontSize = 12;
         // The kg hint needs both a bag or MyKasih ledger and the kg sale unit, so it listens to
         // both choices.
-        void RefreshBookKg() => bookKg.Visibility = book.SelectedItem != null && (Equals(((ComboBoxItem)book.SelectedItem).Tag, "bagBook") || Equals(((ComboBoxItem)book.SelectedItem).Tag, "mykBook")) && Equals(((ComboBoxItem)saleUnit.SelectedItem)?.Tag, "kg") ? Visibility.Visible : Visibility.Collapsed;
+        void RefreshBookKg() { byWeight.Visibility = Equals(((ComboBoxItem)saleUnit.SelectedItem)?.Tag, "kg") ? Visibility.Visible : Visibility.Collapsed; bookKg.Visibility = book.SelectedItem != null && (Equals(((ComboBoxItem)book.SelectedItem).Tag, "bagBook") || Equals(((ComboBoxItem)book.SelectedItem).Tag, "mykBook")) && Equals(((ComboBoxItem)saleUnit.SelectedItem)?.Tag, "kg") ? Visibility.Visible : Visibility.Collapsed; }
         saleUnit.SelectionChanged += (_, _) => RefreshBookKg();
         book.SelectionChanged += (_, _) => RefreshBookKg();
         RefreshBookKg();
@@ -460,61 +542,60 @@ public partial class StaffPortal : Window
             if (db == null) return;
             // Permission is checked again at click time, because it may have been withdrawn while
             // the page was open.
-            if (!CanEditCatalog("product", original == null)) { ShowError(TPlain("role_required")); return; }
+            if (!CanEditCatalog("product", original == null)) { ShowStatus("role_required"); return; }
             try
             {
-                string ledger = ChoiceKey(book);
+                // Checks and the stored row as in the catalogue rules (bo.aqm): fields the form does
+                // not touch are kept from a clone of old; any failed check throws before saving.
+                var catalog = db.Records("product");
+                var row = (JObject)old.DeepClone();
+                row["name"] = CatalogName(name.Text);
+                // A category is required for new products and for products that already had one.
+                if (category.Selected == null && (original == null || !string.IsNullOrEmpty((string)old["category"]))) throw new PortalError("categoryRequired");
+                row["category"] = Id(category.Selected);
+                // A blank barcode keeps the existing code, or gets one from NewBarcode.
+                string code = barcode.Text.Trim();
+                if (code.Length > 100) throw new PortalError("invalid");
+                if (code.Length == 0) { string existing = (string)old["barcode"]; code = string.IsNullOrEmpty(existing) ? NewBarcode(catalog) : existing; }
+                if (catalog.Any(other => Id(other) != Id(original) && string.Equals(((string)Body(other)["barcode"])?.Trim(), code, StringComparison.OrdinalIgnoreCase))) throw new PortalError("barcode_used");
+                row["barcode"] = code;
+                row["myKasih"] = eligible.IsChecked == true;
+                if (earnsPoints != null) row["earnsPoints"] = earnsPoints.IsChecked == true;
+                row["enabled"] = active.IsChecked == true;
+                row["cost"] = Units(cost.Text, 100, 0, 99999999);
+                long retailPrice = Units(retail.Text, 100, 0, 99999999);
+                row["retail"] = retailPrice;
                 string pack = ChoiceKey(packaging);
-                // Index 1 is "percentMode", following the order of choices given to CatalogChoice.
-                string pricing = pricingMode.SelectedIndex == 1 ? "percentMode" : "priceMode";
-                // A percent wholesale price is stored only for a pack or carton without a parent;
-                // in every other case the fixed wholesale amount is used, even if percent mode is
-                // selected.
-                bool percentPrice = pricing == "percentMode" && pack != "unit" && parent.Selected == null;
+                if (pack != "unit" && parent.Selected == null) throw new PortalError("parentRequired");
+                // A product that already has children cannot become a carton, nor a pack while a
+                // pack lists it as parent.
+                if (original != null && pack != "unit" && catalog.Any(other => (string)Body(other)["parent"] == Id(original) && (pack == "carton" || (string)Body(other)["packType"] == "pack"))) throw new PortalError("packUsed");
+                row["packType"] = pack;
+                row["parent"] = pack == "unit" ? "" : Id(parent.Selected);
+                row["packSize"] = pack == "unit" ? 1 : Units(packSize.Text, 1, 1, 10000);
+                // A percentage is stored as discountBps (1 to 10000) and the wholesale price is
+                // derived from retail, rounding half up.
+                long percentage = ChoiceKey(pricingMode) == "percentMode" ? Units(percent.Text, 100, 1, 10000) : 0;
+                row["discountBps"] = percentage;
+                row["wholesale"] = percentage > 0 ? (retailPrice * (10000 - percentage) + 5000) / 10000 : Units(fixedPrice.Text, 100, 0, 99999999);
+                row["promo"] = ChoiceKey(offer) == "offerOn" ? Units(promoPrice.Text, 100, 1, 99999999) : 0;
+                row["memberPrice"] = ChoiceKey(member) == "memberOn" ? Units(memberPrice.Text, 100, 1, 99999999) : 0;
+                string ledger = ChoiceKey(book);
                 string selectedSaleUnit = ChoiceKey(saleUnit);
-                // A pack with a parent and a blank barcode gets a new, unused barcode; otherwise
-                // the typed barcode is trimmed and used.
-                string generatedBarcode = pack != "unit" && parent.Selected != null && string.IsNullOrWhiteSpace(barcode.Text) ? NewBarcode(products) : barcode.Text.Trim();
-                // Pack size falls back to 1 when the text does not parse and is raised to at least
-                // 1: "abc" and "-3" give 1, and "12" gives 12.
-                long units = long.TryParse(packSize.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedUnits) ? Math.Max(1, parsedUnits) : 1;
-                // The row is built fresh from the controls, but bags and packBreakdown are copied
-                // from the stored record. Unused price fields are stored as 0; a percent of 12.5
-                // becomes 1250 basis points, rounded away from zero. kgUnit is 1000 unless a bag
-                // or MyKasih ledger is sold by kg.
-                var row = new JObject
-                {
-                    ["id"] = original == null ? TopUpConfig.TimestampId() : Id(original),
-                    ["name"] = name.Text.Trim(),
-                    ["cost"] = ParseAmount(cost.Text),
-                    ["retail"] = ParseAmount(retail.Text),
-                    ["wholesale"] = percentPrice ? 0 : ParseAmount(fixedPrice.Text),
-                    ["discountBps"] = percentPrice ? (int)Math.Round(ParseWholePercent(percent.Text) * 100, MidpointRounding.AwayFromZero) : 0,
-                    ["promo"] = offer.SelectedIndex == 1 ? ParseAmount(promoPrice.Text) : 0,
-                    ["memberPrice"] = member.SelectedIndex == 1 ? ParseAmount(memberPrice.Text) : 0,
-                    ["myKasih"] = eligible.IsChecked == true,
-                    ["earnsPoints"] = earnsPoints == null || earnsPoints.IsChecked == true,
-                    ["category"] = category.Selected == null ? "" : RecordName(category.Selected),
-                    ["barcode"] = generatedBarcode,
-                    ["enabled"] = active.IsChecked == true,
-                    ["book"] = ledger,
-                    ["kgUnit"] = (ledger == "bagBook" || ledger == "mykBook") && selectedSaleUnit == "kg" ? ParseKg(kg.Text) : 1000,
-                    ["packType"] = pack,
-                    ["parent"] = pack != "unit" && parent.Selected != null ? Id(parent.Selected) : null,
-                    ["packSize"] = pack != "unit" ? units : (long?)null,
-                    ["bags"] = (long?)old["bags"] ?? 0,
-                    ["packBreakdown"] = old["packBreakdown"],
-                    ["saleUnit"] = selectedSaleUnit
-                };
-                ApplyCatalogPricing(row, old);
+                row["book"] = ledger;
+                row["saleUnit"] = selectedSaleUnit;
+                if (selectedSaleUnit != "kg" && ledger != "generalBook" && string.IsNullOrWhiteSpace(kg.Text)) throw new PortalError("stockBookWeightRequired");
+                // Items sold by kg always get 1000; a general book keeps the stored kgUnit.
+                row["kgUnit"] = selectedSaleUnit == "kg" ? 1000 : ledger == "generalBook" ? (long?)old["kgUnit"] ?? 1000 : Units(kg.Text, 1000, 1, 99999999);
+                RequirePermission(original == null ? "productAdd" : "productEdit");
                 db.Save("product", row, original);
                 // The page is left only after a successful save; on any error the page stays open
                 // with its input.
                 back();
             }
             // Day-close/alert can flush the same database between validation and write; report the entry failure rather than crashing.
-            catch (PortalError ex) { ShowError(TPlain(ex.Message)); }
-            catch (IOException) { ShowError(TPlain("error")); }
+            catch (PortalError ex) { ShowStatus(ex.Message); Status.BringIntoView(); }
+            catch (IOException) { ShowStatus("error"); }
         }, true);
         // Cancel leaves the page without saving.
         ActionButton("cancel", back, false);
@@ -625,5 +706,18 @@ public partial class StaffPortal : Window
             ["company_id"] = company["id"]
         });
         ShowJobs(company, (JArray)result["jobs"], back);
+    }
+}
+
+/// <summary>
+/// Typography for figures that change in place: tabular lining digits keep a ticking number at a
+/// fixed width.
+/// </summary>
+internal static class TextFeatures
+{
+    public static void FontFeatures(TextBlock text)
+    {
+        Typography.SetNumeralAlignment(text, FontNumeralAlignment.Tabular);
+        Typography.SetNumeralStyle(text, FontNumeralStyle.Lining);
     }
 }

@@ -19,6 +19,7 @@ namespace RenteRo.External
     {
         sealed partial class CatalogLookup
         {
+            public JObject Selected => Value;
             /// <summary>
             /// Keeps rows that pass allowed and are not disabled, but the current Value stays
             /// listed even if disabled. A name matches case-insensitively by current culture. A

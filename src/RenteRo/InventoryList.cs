@@ -383,7 +383,7 @@ internal sealed class InventoryList : StackPanel {
     /// bind to by index.
     /// </summary>
     internal sealed class Row {
-        public Row(JObject record, string[] cells) { Record = record; Cells = cells; }
+        public Row(JObject record, params string[] cells) { Record = record; Cells = cells; }
         public JObject Record { get; }
         public string[] Cells { get; }
     }
