@@ -59,8 +59,8 @@ namespace RenteRo.External
             paper.SelectedIndex = thermal ? 1 : 0;
             AutomationProperties.SetName(paper, text("receiptPaper"));
             controls.Children.Add(paper);
-            previous = PageButton("‹", text("previous"));
-            next = PageButton("›", text("next"));
+            previous = PageButton("‹", text("previousPage"));
+            next = PageButton("›", text("nextPage"));
             pageNumber = new TextBlock { VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(7, 0, 7, 0) };
             pageNumber.SetResourceReference(TextBlock.ForegroundProperty, "DeskMuted");

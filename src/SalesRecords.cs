@@ -208,4 +208,33 @@ namespace RenteRo.External
         /// </summary>
         private static long LineTotal(JToken item) { return ((long)item["qty"] * (long)item["price"] + 500) / 1000; }
     }
+
+    /// <summary>
+    /// A delivery note for one sale: numbered items with barcode and quantity but no prices, the
+    /// recipient details typed on the delivery-note page, and two signature lines.
+    /// </summary>
+    internal static class DeliveryOrder
+    {
+        public static string Number(SalesInvoiceRecord invoice) { return "DO-" + invoice.Number; }
+        /// <summary>
+        /// details holds recipient, address, contact, note and a yyyy-MM-dd date, each possibly
+        /// empty; blank ones are left out except the recipient.
+        /// </summary>
+        public static SalesReceipt Document(SalesInvoiceRecord invoice, JObject shop, JObject details, Func<string, string> translate,
+            CultureInfo culture, Func<string, JObject> productVersion)
+        {
+            var info = new List<(string Label, string Value)> { (translate("deliveryNumber"), Number(invoice)), (translate("deliverySource"), invoice.Number) };
+            if (DateTime.TryParseExact((string)details["date"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+                info.Add((translate("deliveryDateLabel"), date.ToString("d", culture)));
+            info.Add((translate("deliveryRecipient"), (string)details["recipient"]));
+            foreach (var (key, label) in new[] { ("address", "deliveryAddress"), ("contact", "contact"), ("note", "deliveryNote") })
+                if (!string.IsNullOrWhiteSpace((string)details[key])) info.Add((translate(label), (string)details[key]));
+            var items = invoice.Items.Select((item, index) => new[] { (index + 1).ToString(culture),
+                string.IsNullOrWhiteSpace((string)item["name"]) ? "—" : (string)item["name"],
+                SalesInvoiceRecord.ItemBarcode(item, productVersion), SaleAmounts.QuantityText(item, culture) }).ToArray();
+            return new SalesReceipt(SalesInvoiceRecord.StoreHeader(shop, translate, "deliveryOrder"), info.ToArray(), items,
+                new (string, string)[0], -1, new[] { "deliveryLine", "productName", "barcode", "deliveryQty" }.Select(translate).ToArray(),
+                translate("deliveryOrder"), null, new[] { translate("deliveryPrepared"), translate("deliveryReceived") });
+        }
+    }
 }

@@ -128,8 +128,8 @@ namespace RenteRo.External {
 			// Statement and analysis actions are added only for users with stockView, and each one
 			// checks the permission again when used.
 			if (CanOperate("stockView")) {
-				extra["supplierActivity"] = row => { RequirePermission("stockView"); SupplierStatement(row, () => Suppliers(search, offset)); return Task.CompletedTask; };
-				extra["supplierStockAnalysis"] = row => { RequirePermission("stockView"); SupplierStockAnalysis(row, () => Suppliers(search, offset)); return Task.CompletedTask; };
+				extra["supplierActivity"] = row => RunAction(() => Screen(() => { RequirePermission("stockView"); SupplierStatement(row, () => Suppliers(search, offset)); }));
+				extra["supplierStockAnalysis"] = row => RunAction(() => Screen(() => { RequirePermission("stockView"); SupplierStockAnalysis(row, () => Suppliers(search, offset)); }));
 			}
 			// Rows are sorted by record name, and the status cell is translated from the enabled
 			// flag, which counts as true when missing. A supplier with no registration time shows
@@ -137,13 +137,15 @@ namespace RenteRo.External {
 			inventoryList = new InventoryList(
 				T,
 				columns,
-				db.Records("supplier").OrderBy(RecordName).Select(row => new InventoryList.Row(new[] {
-					RecordName(row), Text(row["phone"]), CustomerCityText(row), CustomerStateText(row), U(Bool(row["enabled"], true) ? "customerActive" : "inactiveRecord"), Text(row["address"]), SupplierLocation(row), registered.TryGetValue(Id(row), out var stamp) ? stamp.ToString("dd-MMM-yyyy HH:mm") : "—", Id(row)
-				}, row)).ToList(),
+				db.Records("supplier").OrderBy(RecordName).Select(row => new InventoryList.Row(row, new[] {
+					RecordName(row), (string)Body(row)["contact"] ?? "", (string)Body(row)["city"] ?? "", (string)Body(row)["state"] ?? "", T((bool?)Body(row)["enabled"] ?? true ? "customerActive" : "inactiveRecord"), (string)Body(row)["address"] ?? "", SupplierLocation(Body(row)), registered.TryGetValue(Id(row), out var stamp) && stamp != null && stamp.Type != JTokenType.Null ? ((DateTime)stamp).ToString("dd-MMM-yyyy HH:mm") : "—", Id(row)
+				})).ToList(),
 				"supplierAdd", canEdit ? "supplierEdit" : "viewSelected", "supplierList", canEdit,
-				row => { RequirePermission("supplierEdit"); SupplierEditor(row, () => Suppliers(search, offset)); return Task.CompletedTask; }, () => { RequirePermission("supplierEdit"); SupplierEditor(null, () => Suppliers(search, offset)); return Task.CompletedTask; },
+				row => RunAction(() => Screen(() => { if (row == null) RequirePermission("supplierEdit"); SupplierEditor(row, () => Suppliers(search, offset)); })),
+				// Refresh syncs, then reopens at the same search and page only if the list is still shown.
+				() => RunAction(async () => { var list = inventoryList; await SyncRegister(); if (!closed && ReferenceEquals(db, register) && ReferenceEquals(list, inventoryList) && statusKey == null) Suppliers(list.Search, list.Offset); }),
 				10, search, offset, "supplierListSearch",
-				(row, term) => row.Cells.Any(value => TextMatches(value, term)) || TextMatches((string)row.Record["id"], term), extraActions: extra, emptyKey: "supplierListEmpty"
+				(row, term) => row.Cells.Any(value => TextMatches(value, term)) || TextMatches((string)row.Record["id"], term), rowActions: extra, emptyKey: "supplierListEmpty"
 			);
 			inventoryList.FitTableToViewport(Scroll);
 			Fields.Children.Add(inventoryList);
@@ -173,7 +175,7 @@ namespace RenteRo.External {
 			formColumn = panel;
 			var address = Input("supplierAddress", (string)body["address"] ?? ""); address.MaxLength = 250;
 			var location = Input("supplierLocation", (string)body["location"] ?? ""); location.MaxLength = 250;
-			var status = CatalogChoice("catalogStatus", Bool(body["enabled"], true) ? "customerActive" : "inactiveRecord", "customerActive", "inactiveRecord");
+			var status = CatalogChoice("catalogStatus", (bool?)body["enabled"] ?? true ? "customerActive" : "inactiveRecord", "customerActive", "inactiveRecord");
 			panel.IsEnabled = canEdit;
 			formColumn = null;
 			if (canEdit) Nav("saveLocal", () => {
@@ -200,27 +202,32 @@ namespace RenteRo.External {
 		void SupplierStatement(JObject supplier, Action back) {
 			RequirePermission("stockView");
 			DeskPage("supplierActivity", back);
-			// Gathers stock-in, stock-return and supplier-payment records whose body supplier_id
+			// Gathers stock-in, stock-return and supplier-payment records whose body party
 			// matches this supplier, newest first by CustomerLedger.Time.
 			var items = register.Records("stockIn", "stockReturn", "supplierPayment")
-				.Where(row => Id(Body(row)["supplier_id"]) == Id(supplier))
+				.Where(row => (string)Body(row)["party"] == Id(supplier))
 				.OrderByDescending(CustomerLedger.Time).ToList();
 			// Voided records are skipped. Payments reduce the balance, and non-debt purchases and
 			// returns add nothing. A debt return subtracts its total, and a debt stock-in adds its
 			// total minus InitialStockPaid. For example, a debt stock-in of 500 with 200 paid up
 			// front adds 300, and a later payment of 100 leaves a balance of 200.
-			var balance = items.Where(row => !Bool(Body(row)["voided"])).Sum(row => {
+			var balance = items.Where(row => (bool?)Body(row)["voided"] != true).Sum(row => {
 				var body = Body(row); var kind = (string)row["kind"]; var total = (long)body["total"];
 				if (kind == "supplierPayment") return -total;
 				if ((string)body["method"] != "debt") return 0L;
 				return kind == "stockReturn" ? -total : total - InitialStockPaid(row);
 			});
-			Caption(() => U("supplierStatementFor").Replace("{0}", RecordName(supplier)), true);
-			Caption(() => U("supplierBalance").Replace("{0}", ToMoney(balance)), true);
-			// Each row is labelled by its kind and described by PurchaseText. Opening one shows
-			// its audit record, with a back action that rebuilds this statement.
-			BrowseRecords(items, row => U(Kind((string)row["kind"])), PurchaseText,
-				row => OpenRecordPage("auditRecord", () => SupplierStatement(supplier, back), () => RecordAudit(row)));
+			Caption(() => RecordName(supplier), true);
+			Caption(() => T("balance") + " · " + Rm(balance), true);
+			// Each row shows its time, kind and total, with voided records marked rather than
+			// hidden; the search also matches the reference and record id. Opening a stock-in shows
+			// its invoice details, anything else its receipt, and back rebuilds this statement.
+			string Label(JObject row) => CustomerLedger.Time(row).ToString("g", DisplayCulture) + " · " + T((string)row["kind"]) + " · " +
+				Rm((long)Body(row)["total"]) + (((bool?)Body(row)["voided"]).GetValueOrDefault() ? " · " + T("voided") : "");
+			BrowseRecords(items, Label, row => Label(row) + " " + (string)Body(row)["reference"] + " " + Id(row), row => {
+				Action reopen = () => SupplierStatement(supplier, back);
+				if ((string)row["kind"] == "stockIn") StockInvoiceDetails(row, reopen); else Receipt(row, reopen, "back");
+			});
 		}
 		void SupplierStockAnalysis(JObject supplier, Action back, DateTime? from = null, DateTime? to = null) {
 			RequirePermission("stockView");
@@ -245,14 +252,21 @@ namespace RenteRo.External {
 			filters.Children.Add(toolbar);
 			// View report rebuilds the whole page with the parsed dates, so if both parse to null
 			// the month-to-date default applies again.
-			SettingsAction(toolbar, "viewReport", () => { SupplierStockAnalysis(supplier, back, CustomerHistoryParse(start.Text), CustomerHistoryParse(historyEnd.Text)); return Task.CompletedTask; }, true, false);
-			var rows = report.Items.Values.Where(item => item.Supplier == Id(supplier)).OrderBy(item => item.Name).ToList();
+			SettingsAction(toolbar, "viewReport", () => { if (start.SelectedDate > historyEnd.SelectedDate) throw new PortalError("invalid_date_range"); SupplierStockAnalysis(supplier, back, start.SelectedDate, historyEnd.SelectedDate); return Task.CompletedTask; }, true, false);
+			// Names and barcodes come from the report's product details; amounts are in cents and
+			// quantities in thousandths.
+			string Name(SupplierInventoryReport.Item item) => item.Product != null && report.ProductDetails.TryGetValue(item.Product, out var details) ? (string)details["name"] ?? "" : "";
+			string Barcode(SupplierInventoryReport.Item item) => item.Product != null && report.ProductDetails.TryGetValue(item.Product, out var details) ? (string)details["barcode"] ?? "" : "";
+			string ToMoney(decimal cents) => "RM " + (cents / 100m).ToString("N2", DisplayCulture);
+			string Qty(decimal thousandths) => (thousandths / 1000m).ToString("#,0.###", DisplayCulture);
+			// Only this supplier's products with some received, sold or remaining quantity are listed.
+			var rows = report.Items.Values.Where(item => item.Supplier == Id(supplier) && (item.ReceivedQty > 0 || item.SoldQty > 0 || item.RemainingQty > 0)).OrderBy(Name).ToList();
 			var totals = SettingsCard(); var grid = new System.Windows.Controls.Primitives.UniformGrid {Columns = 5}; totals.Children.Add(grid);
 			// Adds one labelled money cell to the five-column totals grid; the calls below fill
 			// exactly five cells.
 			void Metric(string key, decimal value) {
 				var cell = new StackPanel {Margin = new Thickness(0, 0, 12, 8)};
-				cell.Children.Add(new TextBlock {Text = U(key)});
+				cell.Children.Add(new TextBlock {Text = T(key)});
 				cell.Children.Add(new TextBlock {Text = ToMoney(value), FontWeight = FontWeights.SemiBold});
 				grid.Children.Add(cell);
 			}
@@ -264,19 +278,19 @@ namespace RenteRo.External {
 			formColumn = totals;
 			// The returns-credited line appears only when the report holds a credit entry for this
 			// supplier.
-			if (report.ReturnCredits.TryGetValue(Id(supplier), out var returned)) Caption(() => U("supplierAnalysisReturnsCredited").Replace("{0}", ToMoney(returned)));
-			Caption(() => U("supplierAnalysisCostRule"));
-			if (report.Items.Values.Any(item => item.Supplier == Id(supplier) && item.ClosingApproximate)) Caption(() => U("supplierAnalysisClosingApproximate"));
+			if (report.ReturnCredits.TryGetValue(Id(supplier), out var returned)) Caption(() => T("supplierAnalysisReturns") + " · " + ToMoney(returned));
+			Caption(() => T("supplierAnalysisBasis"));
+			if (report.Items.Values.Any(item => item.Supplier == Id(supplier) && report.IncompleteProducts.Contains(item.Product))) Caption(() => T("supplierAnalysisUnmatched"));
 			var products = SettingsCard("supplierAnalysisProducts", null);
 			var search = Input("customerPriceSearch", "");
-			var empty = Caption(() => U("supplierAnalysisProductsEmpty"));
+			var empty = Caption(() => T("supplierAnalysisEmpty"));
 			var table = StockTable(products, new[] {"productName", "barcode", "supplierAnalysisReceivedQty", "supplierAnalysisReceivedValue", "supplierAnalysisSoldQty", "supplierAnalysisRevenue", "supplierAnalysisProfit", "closingStock", "supplierAnalysisStockValue"}, Enumerable.Empty<string[]>());
 			table.MaxHeight = 410; table.CanUserSortColumns = false;
 			table.Columns[0].Width = new DataGridLength(2, DataGridLengthUnitType.Star); table.Columns[0].MinWidth = 145;
 			var compare = SettingsCard("supplierAnalysisCompare", null);
-			Caption(() => U("supplierAnalysisCompareFor"));
+			Caption(() => T("supplierAnalysisCompareHelp"));
 			var compared = Caption(() => "", true);
-			var noPurchases = Caption(() => U("supplierAnalysisCompareEmpty"));
+			var noPurchases = Caption(() => T("supplierAnalysisCompareEmpty"));
 			var compareTable = StockTable(compare, new[] {"supplier", "supplierAnalysisAvgCost", "supplierAnalysisReceivedQty", "supplierAnalysisReceivedValue"}, Enumerable.Empty<string[]>());
 			compareTable.CanUserSortColumns = false;
 			var supplierNames = register.Records("supplier").ToDictionary(Id, RecordName);
@@ -293,7 +307,7 @@ namespace RenteRo.External {
 				compare.Visibility = item == null ? Visibility.Collapsed : Visibility.Visible;
 				if (item == null) return;
 				// The barcode is appended after " / " only when it is non-empty.
-				compared.Text = U("supplierAnalysisCompareFor").Replace("{0}", item.Name + (item.Barcode.Length == 0 ? "" : " / " + item.Barcode));
+				compared.Text = Name(item) + (Barcode(item).Length == 0 ? "" : " / " + Barcode(item));
 				// An item with no product compares against nothing, and a supplier id missing from
 				// supplierNames is shown as the raw id.
 				var purchases = (item.Product == null ? Array.Empty<SupplierInventoryReport.Item>() : comparedByProduct[item.Product])
@@ -303,7 +317,7 @@ namespace RenteRo.External {
 						row.ReceivedQty,
 						row.ReceivedValue
 					})
-					.OrderBy(row => row.Name)
+					.OrderBy(row => row.AverageCost)
 					.ToArray();
 				noPurchases.Visibility = purchases.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
 				compareTable.Visibility = purchases.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
@@ -315,11 +329,11 @@ namespace RenteRo.External {
 				var term = search.Text.Trim();
 				// An empty search term shows every row; otherwise a row is kept when its name or
 				// barcode matches.
-				var matches = term.Length == 0 ? rows : rows.Where(item => TextMatches(item.Name, term) || TextMatches(item.Barcode, term)).ToList();
+				var matches = term.Length == 0 ? rows : rows.Where(item => TextMatches(Name(item), term) || TextMatches(Barcode(item), term)).ToList();
 				itemsByCells.Clear();
 				table.ItemsSource = matches.Select(item => {
 					var cells = new[] {
-						item.Name, item.Barcode, Qty(item.ReceivedQty), ToMoney(item.ReceivedValue), Qty(item.SoldQty), ToMoney(item.Revenue), ToMoney(item.Revenue - item.SoldCost), Qty(item.RemainingQty), ToMoney(item.RemainingValue)
+						Name(item), Barcode(item), Qty(item.ReceivedQty), ToMoney(item.ReceivedValue), Qty(item.SoldQty), ToMoney(item.Revenue), ToMoney(item.Revenue - item.SoldCost), Qty(item.RemainingQty), ToMoney(item.RemainingValue)
 					};
 					itemsByCells[cells] = item;
 					return cells;
@@ -337,6 +351,10 @@ namespace RenteRo.External {
 			formColumn = null; Render();
 		}
 		/// <summary>
+		/// The register kind of MyKasih product records.
+		/// </summary>
+		const string MyKasihProductKind = "myKasihProduct";
+		/// <summary>
 		/// Keeps one pause flag per company, formatted with the invariant culture, e.g. company 42
 		/// gives "SyncPaused-42".
 		/// </summary>
@@ -345,12 +363,13 @@ namespace RenteRo.External {
 		/// Saves the flag, updates the in-memory state, cancels any pending drain request when
 		/// pausing, then reapplies the register schedule and refreshes the queue display.
 		/// </summary>
-		void SetSyncPaused(bool paused) {
+		Task SetSyncPaused(bool paused) {
 			SaveSetting(SyncPauseSetting((long)shop["id"]), paused ? "yes" : "no");
 			syncPaused = paused;
 			if (paused) syncDrainRequested = false;
 			ApplyRegisterSchedule();
 			UpdateQueue();
+			return Task.CompletedTask;
 		}
 
 		/// <summary>
@@ -384,7 +403,7 @@ namespace RenteRo.External {
 				case "supplier": return CanEditContact(kind);
 				// A sale needs cashiering, and also cashierPrice when any line has manualPrice
 				// set.
-				case "sale": return CanOperate("cashiering") && (CanOperate("cashierPrice") || !((JArray)Body(record)["lines"]).Any(line => Bool(line["manualPrice"])));
+				case "sale": return CanOperate("cashiering") && (CanOperate("cashierPrice") || !((JArray)Body(record)["lines"]).Any(line => (bool?)line["manualPrice"] == true));
 				case "saleReturn": return CanOperate("invoiceReturn");
 				case "invoiceRequest":
 				case "invoiceAdjustment": return CanOperate("invoiceRequest");

@@ -1,9 +1,8 @@
 /*
  * Runs the staff screens for quotations and expenses. A quotation list filters register records by
  * search text, shows them ten per page, keeps ticked record ids in a shared set, previews the
- * focused row, and prints, saves or loads quotes into the cashier. A quotation line editor builds
- * a JArray of lines from picked products, with checks on quantity, price, line count and total. An
- * expense entry posts to the profit-loss endpoint. The list refreshes through Reload → ApplyFilter
+ * focused row, and prints, saves or loads quotes into the cashier. An expense entry (ExpenseForm)
+ * posts to the profit-loss endpoint. The list refreshes through Reload → ApplyFilter
  * → ShowPage → ShowFocused → UpdateStatus. Most actions check again that the source register is
  * still the portal's register, because a dialog or await may let it change.
  */

@@ -1,7 +1,6 @@
 /*
- * These nested helpers run the portal's staff screens. A quotation editor collects line items and
- * saves a customer quotation. Request lists and rows let a CEO review invoice change requests, and
- * an invoice adjustment form either files a request or saves the change directly. A stock book
+ * These nested helpers run the portal's staff screens. Request lists and rows let a CEO review
+ * invoice change requests, and an invoice adjustment form either files a request or saves the change directly. A stock book
  * view builds daily, size and movement tables and can print them. Most click handlers hand a
  * synchronous method to Screen, and rule failures are reported by throwing PortalError with a
  * message key. State comes from fields the portal fills in, such as the register source, the line

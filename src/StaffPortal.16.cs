@@ -341,5 +341,81 @@ namespace RenteRo.External
             /// </summary>
             public StaffPortal asl; public DeskDialog dialog; public TextBlock error; public Border warning; public ComboBox method; public long subtotal; public TextBox tender; public TextBlock due; public Func<string, long> pointsFor; public TextBlock pointsLabel; public StackPanel cash; public JObject buyer; public TextBlock change; public SalePaymentChoice result; public ComboBox paper;
         }
+
+        /// <summary>
+        /// Adds a labelled choice to the payment dialog. Each item shows the translated key and
+        /// keeps the key in Tag; the first one is selected.
+        /// </summary>
+        private void AddPaymentSelect(DeskDialog dialog, ComboBox box, string labelKey, string[] keys)
+        {
+            TextBlock label = DeskParts.Text(13, true, "DeskMuted");
+            label.Text = T(labelKey);
+            label.Margin = new Thickness(0, 12, 0, 5);
+            dialog.Form.Children.Add(label);
+            foreach (string key in keys)
+                box.Items.Add(new ComboBoxItem { Content = T(key), Tag = key });
+            box.SelectedIndex = 0;
+            System.Windows.Automation.AutomationProperties.SetName(box, T(labelKey));
+            dialog.Form.Children.Add(box);
+        }
+
+        /// <summary>
+        /// Cash is due rounded to 5 sen, other methods the exact subtotal. The tendered box and the
+        /// change show only for cash; a blank tender means exact cash, so the change is zero. The
+        /// points line shows what the chosen method earns, and any earlier warning is cleared.
+        /// </summary>
+        private void RefreshSalePayment(long subtotal, JObject buyer, Func<string, long> pointsFor, ComboBox method, TextBox tender, TextBlock due, TextBlock pointsLabel, StackPanel cash, TextBlock change, TextBlock error, Border warning)
+        {
+            string key = ChoiceKey(method);
+            bool isCash = key == "cash";
+            long amount = isCash ? SaleAmounts.CashTotal(subtotal) : subtotal;
+            due.Text = T("saleTotal") + "  " + Rm(amount);
+            pointsLabel.Text = pointsFor == null ? "" : F("loyaltyAward", pointsFor(key));
+            pointsLabel.Visibility = pointsFor == null ? Visibility.Collapsed : Visibility.Visible;
+            cash.Visibility = isCash ? Visibility.Visible : Visibility.Collapsed;
+            string text = tender.Text.Trim();
+            try { change.Text = Rm(text.Length == 0 ? 0 : Math.Max(0, Units(text, 100, 0, MaximumCountedCash) - amount)); }
+            catch (PortalError) { change.Text = "—"; }
+            error.Text = "";
+            warning.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Returns the chosen payment, or null with the error shown in the warning. Cash totals are
+        /// rounded to 5 sen; a blank tender is exact cash and a short one is refused.
+        /// </summary>
+        private SalePaymentChoice ReadSalePayment(long subtotal, JObject buyer, Func<string, long> pointsFor, ComboBox method, ComboBox paper, TextBox tender, TextBlock error, Border warning)
+        {
+            string key = ChoiceKey(method);
+            long total = key == "cash" ? SaleAmounts.CashTotal(subtotal) : subtotal;
+            long tendered = total;
+            try
+            {
+                if (key == "cash" && !string.IsNullOrWhiteSpace(tender.Text))
+                {
+                    tendered = Units(tender.Text.Trim(), 100, 0, MaximumCountedCash);
+                    if (tendered < total) throw new PortalError("saleCashShort");
+                }
+            }
+            catch (PortalError problem)
+            {
+                error.Text = T(problem.Message);
+                warning.Visibility = Visibility.Visible;
+                tender.Focus();
+                tender.SelectAll();
+                return null;
+            }
+            return new SalePaymentChoice { Method = key, Paper = ChoiceKey(paper), Total = total, Tendered = tendered };
+        }
+
+        /// <summary>
+        /// Enter in the tendered box pays, as the dialog's pay button does.
+        /// </summary>
+        private static void TenderKeyDown(DeskDialog dialog, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter || e.IsRepeat) return;
+            e.Handled = true;
+            dialog.Accept.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        }
     }
 }

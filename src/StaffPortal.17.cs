@@ -41,6 +41,15 @@ namespace RenteRo.External
     {
         private sealed partial class SaleReturnDetail
         {
+            public StaffPortal portal;
+            public RegisterStorage source;
+            public JObject record;
+            public JObject body;
+            public bool ceo;
+            public string resolution;
+            public Action back;
+            public FrameworkElement card;
+
             internal async Task SaveReturn(string stateAfter, string cancelReason = null)
             {
                 // Re-reads the return from the register so the save is checked against stored data
@@ -221,6 +230,13 @@ namespace RenteRo.External
             public Border scan;
             public Border party;
             public ScrollChangedEventHandler fit;
+            public Action setBusy;
+            public Action setReady;
+            public Action readyForScan;
+            public Action<JObject, bool> repriceFor;
+            public Func<JObject, JObject, bool, JObject, JObject> priceLine;
+            public Func<Task> leaveSale;
+            public TextBlock quoteNumber;
 
             internal long LinesTotal()
             {
@@ -255,7 +271,7 @@ namespace RenteRo.External
                 // Lines with a current or earlier customer price are rebuilt from the product, so
                 // stale fields from that price are dropped. Other lines are copied.
                 JObject priced = mode != null || line["customerPrice"] != null
-                    ? BuildLine(current, (long)line["qty"]) : (JObject)line.DeepClone();
+                    ? NewLine(current, (long)line["qty"]) : (JObject)line.DeepClone();
                 long listPrice = SalePrice(priced, wholesale, selectedCustomer);
                 long cost = (long?)Body(current)["cost"] ?? 0;
                 priced["price"] = listPrice;

@@ -16,6 +16,8 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
 
 namespace RenteRo.External {
 	public partial class StaffPortal : Window {
@@ -102,7 +104,7 @@ namespace RenteRo.External {
 			}
 			internal void ShowCartActionsText()
 			{
-				searchProduct.Content = portal.T("saleFindProduct") + "  ·  F10";
+				searchProduct.Content = portal.T("saleFindProduct");
 				clearCart.Content = portal.T("saleClearCart");
 			}
 			internal void ArrangeActionBar()
@@ -438,6 +440,300 @@ namespace RenteRo.External {
 				redraw();
 				showSelection();
 			}
+		}
+
+		/// <summary>
+		/// Cash and sale totals are capped at RM 999,999,999.99, the largest total a sale line
+		/// array may reach.
+		/// </summary>
+		internal const long MaximumCountedCash = SaleAmounts.MaxTotal;
+
+		/// <summary>
+		/// Reads a quantity typed in natural units into thousandths (1.5 gives 1500). Items sold by
+		/// the unit take whole units only; weighed lines and lines without a sale unit (fractional
+		/// quotation lines) take up to three decimals.
+		/// </summary>
+		private static long ReadSaleQuantity(string text, string saleUnit)
+		{
+			long qty = Units((text ?? "").Trim(), 1000, 1, SaleAmounts.MaxQuantity);
+			if (saleUnit == "unit" && qty % 1000 != 0) throw new PortalError("saleWholeUnits");
+			return qty;
+		}
+
+		/// <summary>
+		/// Builds a cart line for product at its list price. The line keeps the product's prices,
+		/// units, stock book and loyalty and MyKasih flags, which pricing, receipts and stock read
+		/// from the line. Packs are resolved up to two parent levels through lookup, as stock lines
+		/// are, giving the base product, the unit factor and the parent versions.
+		/// </summary>
+		private static JObject CreateSaleLine(JObject product, long qty, bool wholesale, Func<string, JObject> lookup)
+		{
+			JObject value = Body(product);
+			JObject baseProduct = product;
+			long factor = 1;
+			JArray packVersions = new JArray();
+			for (int level = 0; level < 2 && !string.IsNullOrEmpty((string)Body(baseProduct)["parent"]); level++)
+			{
+				factor = checked(factor * ((long?)Body(baseProduct)["packSize"]).GetValueOrDefault(1));
+				string parent = (string)Body(baseProduct)["parent"];
+				baseProduct = lookup(parent) ?? throw new PortalError("missing_reference");
+				packVersions.Add(baseProduct["id"]);
+			}
+			JObject line = new JObject
+			{
+				["product"] = Id(product), ["version"] = product["id"], ["name"] = RecordName(product), ["barcode"] = value["barcode"],
+				["qty"] = qty, ["retail"] = (long?)value["retail"] ?? 0, ["wholesale"] = (long?)value["wholesale"] ?? 0,
+				["promo"] = (long?)value["promo"] ?? 0, ["memberPrice"] = (long?)value["memberPrice"] ?? 0,
+				["saleUnit"] = value["saleUnit"] ?? "unit", ["book"] = value["book"] ?? "generalBook", ["kgUnit"] = value["kgUnit"] ?? 1000,
+				["myKasih"] = (bool?)value["myKasih"] ?? false, ["earnsPoints"] = (bool?)value["earnsPoints"] ?? false,
+				["baseProduct"] = Id(baseProduct), ["factor"] = factor, ["packVersions"] = packVersions
+			};
+			line["price"] = SalePrice(line, wholesale, null);
+			return line;
+		}
+
+		/// <summary>
+		/// Opens the till: a retail or wholesale sale, or the sale of a quotation. The cart comes
+		/// back from the register's draft (the quotation's draft, or one draft each for retail and
+		/// wholesale), so leaving the till and coming back keeps it. The screen is a header with the
+		/// sale type, cashier, date and buyer; the scan row (barcode, product, quantity, add); the
+		/// cart with edit and delete on each row; the selected line, buyer and totals with Pay; and
+		/// the action bar (find product, customer display, clear cart) with the alert line.
+		/// </summary>
+		private void OpenSaleCart(bool wholesale, JObject quotation)
+		{
+			RequirePermission("cashiering");
+			var screen = new SaleScreen
+			{
+				portal = this, saleRegister = register, wholesale = wholesale, quotation = quotation,
+				draftKey = quotation != null ? QuotationDraftKey(quotation) : (wholesale ? "wholesale-sale" : "retail-sale"),
+				staffName = string.IsNullOrWhiteSpace(UsernameValue.Text) ? signedInEmail : UsernameValue.Text,
+				products = register.Records("product"), productRevision = register.RecordRevision
+			};
+			JObject draft = register.Draft(screen.draftKey);
+			screen.lines = draft?["lines"] as JArray ?? new JArray();
+			screen.initialCustomer = (string)draft?["party"] ?? (quotation == null ? null : (string)Body(quotation)["party"]);
+			screen.customer = register.Records("customer").FirstOrDefault(screen.IsInitialCustomer);
+
+			DeskPage(wholesale ? "wholesaleSale" : "sale", null);
+			Card.MaxWidth = double.PositiveInfinity; Card.Margin = new Thickness(12); Card.Padding = new Thickness(16);
+			Border Section(UIElement child)
+			{
+				var section = new Border { Child = child, CornerRadius = new CornerRadius(18), Padding = new Thickness(12), Margin = new Thickness(0, 0, 0, 8), BorderThickness = new Thickness(1) };
+				section.SetResourceReference(Border.BackgroundProperty, "DeskCard");
+				section.SetResourceReference(Border.BorderBrushProperty, "DeskStroke");
+				return section;
+			}
+			TextBlock Pair(Panel panel, out TextBlock label)
+			{
+				var pair = new StackPanel { Margin = new Thickness(0, 0, 24, 0) };
+				label = DeskParts.Text(12, true, "DeskMuted");
+				TextBlock value = DeskParts.Text(15, true, "DeskInk");
+				pair.Children.Add(label); pair.Children.Add(value); panel.Children.Add(pair);
+				return value;
+			}
+			screen.root = new Grid();
+			foreach (GridLength height in new[] { GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto, GridLength.Auto })
+				screen.root.RowDefinitions.Add(new RowDefinition { Height = height, MinHeight = height.IsStar ? 160 : 0 });
+
+			// Header: back, sale type, cashier, date, buyer and the quotation number.
+			var headerRow = new DockPanel();
+			screen.backText = new TextBlock();
+			var back = new Button { Content = screen.backText, Margin = new Thickness(0, 0, 18, 0), MinHeight = 36, Padding = new Thickness(14, 4, 14, 4), VerticalAlignment = VerticalAlignment.Center };
+			back.Click += async (_, __) => await RunAction(screen.Leave);
+			RegisterPageBack(back);
+			DockPanel.SetDock(back, Dock.Left);
+			headerRow.Children.Add(back);
+			var headerFacts = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
+			headerRow.Children.Add(headerFacts);
+			screen.modeValue = Pair(headerFacts, out screen.modeLabel);
+			screen.cashierValue = Pair(headerFacts, out screen.cashierLabel);
+			screen.dateValue = Pair(headerFacts, out screen.dateLabel);
+			screen.buyerValue = Pair(headerFacts, out screen.buyerLabel);
+			if (quotation != null)
+			{
+				screen.quoteNumber = DeskParts.Text(15, true, "DeskAccent");
+				screen.quoteNumber.VerticalAlignment = VerticalAlignment.Bottom;
+				headerFacts.Children.Add(screen.quoteNumber);
+			}
+			screen.header = Section(headerRow);
+
+			// Scan row: barcode, product pick, quantity and add.
+			var scanBar = new WrapPanel();
+			TextBox Field(double width, string key, Func<TextBox> create, out StackPanel field)
+			{
+				field = ScanField(scanBar, width);
+				TextBlock caption = DeskParts.Text(12, true, "DeskMuted");
+				caption.Margin = new Thickness(0, 0, 0, 4);
+				Bind(() => caption.Text = T(key));
+				field.Children.Add(caption);
+				TextBox box = create?.Invoke();
+				if (box != null) field.Children.Add(box);
+				return box;
+			}
+			screen.code = Field(240, "barcode", () => new TextBox { MinHeight = 38 }, out _);
+			Field(320, "product", null, out StackPanel productField);
+			screen.productBox = new ComboBox { MinHeight = 38, IsEditable = false, Style = (Style)FindResource("DeskSelect") };
+			productField.Children.Add(screen.productBox);
+			PopulateSaleProducts(screen.productBox, screen.products, null);
+			screen.quantity = Field(150, "quantity", () => new TextBox { MinHeight = 38, Text = "1" }, out _);
+			screen.add = new Button { MinHeight = 38, Margin = new Thickness(6, 20, 6, 8), Padding = new Thickness(16, 4, 16, 4), Style = (Style)FindResource("DeskPrimaryButton") };
+			scanBar.Children.Add(screen.add);
+			screen.scan = Section(scanBar);
+
+			// Cart: name, quantity, price, amount and the row buttons, with the empty text over it.
+			screen.grid = new GridView();
+			foreach (var (field, key) in new[] { ("Name", "productName"), ("Quantity", "lineQty"), ("Price", "linePrice"), ("Amount", "lineTotal") })
+			{
+				var column = new GridViewColumn { DisplayMemberBinding = new System.Windows.Data.Binding(field) };
+				Bind(() => screen.Translate(column, key));
+				screen.grid.Columns.Add(column);
+			}
+			screen.actions = new GridViewColumn { CellTemplate = RowActions() };
+			screen.grid.Columns.Add(screen.actions);
+			screen.list = new ListView { View = screen.grid, SelectionMode = SelectionMode.Single, Margin = new Thickness(0, 0, 0, 8) };
+			screen.empty = DeskParts.Text(15, false, "DeskMuted");
+			screen.empty.HorizontalAlignment = HorizontalAlignment.Center;
+			screen.empty.VerticalAlignment = VerticalAlignment.Center;
+			screen.empty.IsHitTestVisible = false;
+			var cart = new Grid();
+			cart.Children.Add(screen.list);
+			cart.Children.Add(screen.empty);
+
+			// Selected line and buyer on the left; totals and Pay on the right.
+			var partyGrid = new Grid();
+			partyGrid.ColumnDefinitions.Add(new ColumnDefinition());
+			partyGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+			var buyerColumn = new StackPanel { Margin = new Thickness(0, 0, 16, 0) };
+			partyGrid.Children.Add(buyerColumn);
+			screen.selectedName = DeskParts.Text(17, true, "DeskInk");
+			screen.selectedMath = DeskParts.Text(14, false, "DeskMuted");
+			screen.selectedAmount = DeskParts.Text(17, true, "DeskInk");
+			buyerColumn.Children.Add(screen.selectedName);
+			buyerColumn.Children.Add(screen.selectedMath);
+			buyerColumn.Children.Add(screen.selectedAmount);
+			screen.customerAccount = new Button { MinHeight = 38, Margin = new Thickness(0, 12, 0, 6), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(14, 4, 14, 4) };
+			screen.customerAccount.IsEnabled = quotation == null;
+			buyerColumn.Children.Add(screen.customerAccount);
+			DeskFieldPair(buyerColumn, out StackPanel buyerIdColumn, out StackPanel memberColumn);
+			TextBox Detail(Panel column, string key)
+			{
+				TextBlock caption = DeskParts.Text(12, true, "DeskMuted");
+				Bind(() => caption.Text = T(key));
+				var box = new TextBox { IsReadOnly = true, IsTabStop = false, MinHeight = 34 };
+				Bind(() => AutomationProperties.SetName(box, T(key)));
+				column.Children.Add(caption); column.Children.Add(box);
+				return box;
+			}
+			screen.buyerIdBox = Detail(buyerIdColumn, "saleBuyerId");
+			screen.memberBox = Detail(memberColumn, "member");
+			var totals = new StackPanel { MinWidth = 260 };
+			Grid.SetColumn(totals, 1);
+			partyGrid.Children.Add(totals);
+			var figures = new UniformGrid { Columns = 2 };
+			totals.Children.Add(figures);
+			StackPanel Cell() { var cell = new StackPanel { Margin = new Thickness(4, 0, 4, 0) }; figures.Children.Add(cell); return cell; }
+			screen.mykCount = Figure(Cell(), false, out screen.mykCountLabel);
+			screen.mykAmount = Figure(Cell(), false, out screen.mykAmountLabel);
+			screen.nonMyk = Figure(Cell(), false, out screen.nonMykLabel);
+			screen.rounding = Figure(Cell(), false, out screen.roundingLabel);
+			screen.totalLabel = Figure(totals, true, out screen.totalCaption);
+			screen.totalLabel.FontSize = 30;
+			screen.pay = new Button { MinHeight = 48, Margin = new Thickness(0, 10, 0, 0), FontSize = 17, Style = (Style)FindResource("DeskPrimaryButton") };
+			totals.Children.Add(screen.pay);
+			screen.party = Section(partyGrid);
+
+			// Action bar: find product, customer display and clear cart, with the alert beside or below.
+			screen.footer = new Grid();
+			screen.footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+			screen.footer.ColumnDefinitions.Add(new ColumnDefinition());
+			screen.footer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+			screen.footer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+			screen.cartActions = new WrapPanel();
+			screen.footer.Children.Add(screen.cartActions);
+			Button BarButton() { var button = new Button { MinHeight = 38, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(14, 4, 14, 4) }; screen.cartActions.Children.Add(button); return button; }
+			screen.searchProduct = BarButton();
+			screen.displayToggle = BarButton();
+			screen.clearCart = BarButton();
+			screen.alertText = DeskParts.Text(13, true, "DeskDangerInk");
+			screen.alertText.TextWrapping = TextWrapping.Wrap;
+			AutomationProperties.SetLiveSetting(screen.alertText, AutomationLiveSetting.Assertive);
+			screen.alert = new Border { Child = screen.alertText, Padding = new Thickness(12, 6, 12, 6), CornerRadius = new CornerRadius(12), Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Center };
+			screen.alert.SetResourceReference(Border.BackgroundProperty, "DeskDangerSoft");
+			screen.footer.Children.Add(screen.alert);
+
+			UIElement[] rows = { screen.header, screen.scan, cart, screen.party, screen.footer };
+			for (int row = 0; row < rows.Length; row++) { Grid.SetRow(rows[row], row); screen.root.Children.Add(rows[row]); }
+			Fields.Children.Add(screen.root);
+
+			// The handlers reach each other through these delegates.
+			screen.total = screen.LinesTotal;
+			screen.redraw = screen.DrawCart;
+			screen.showSelection = screen.DrawSelection;
+			screen.showBuyer = screen.ShowBuyerDetails;
+			screen.tick = screen.ShowDate;
+			screen.find = screen.FindAndAdd;
+			screen.addLine = screen.AddFromInput;
+			screen.remove = screen.RemoveLine;
+			screen.edit = screen.EditLine;
+			screen.complete = screen.CompleteSale;
+			screen.pick = screen.SelectedProduct;
+			screen.resumeBarcode = screen.OnResumeBarcode;
+			screen.fit = screen.FitScrollChanged;
+			screen.repriceFor = screen.PriceLines;
+			screen.priceLine = screen.PriceLine;
+			screen.leaveSale = screen.Leave;
+			// While a step that opens dialogs runs, the scan row takes no input; ready gives it back
+			// and returns focus to the barcode box once layout settles, readyForScan at once.
+			screen.setBusy = () => screen.scan.IsEnabled = false;
+			screen.setReady = () => { screen.scan.IsEnabled = true; screen.ResumeBarcode(); };
+			screen.readyForScan = () => { screen.scan.IsEnabled = true; screen.FocusBarcode(); };
+			// Errors of this page show in its alert line, and the scan row is ready again after one.
+			showPageStatus = message => { screen.ShowAlert(message); if (message != null) screen.readyForScan(); };
+
+			screen.clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+			screen.clock.Tick += screen.ClockTicked;
+			screen.clock.Tick += screen.OnRecordsChanged;
+			screen.root.Unloaded += screen.StopClock;
+			screen.root.Loaded += screen.OnLoaded;
+			screen.root.Unloaded += screen.OnUnloaded;
+			screen.root.Loaded += screen.FitLoaded;
+			screen.root.Unloaded += screen.FitUnloaded;
+			foreach (FrameworkElement part in new FrameworkElement[] { screen.header, screen.scan, screen.party, screen.footer })
+				part.SizeChanged += screen.FitSizeChanged;
+			screen.displayToggle.Loaded += screen.DisplayToggleLoaded;
+			screen.displayToggle.Unloaded += screen.DisplayToggleUnloaded;
+			screen.list.SizeChanged += screen.SizeGridColumns;
+			screen.list.SelectionChanged += screen.ListSelectionChanged;
+			screen.footer.SizeChanged += screen.FooterSizeChanged;
+			screen.searchProduct.SizeChanged += screen.SearchSizeChanged;
+			screen.displayToggle.SizeChanged += screen.ToggleSizeChanged;
+			screen.clearCart.SizeChanged += screen.ClearSizeChanged;
+			screen.customerAccount.Click += screen.CustomerAccountClicked;
+			screen.searchProduct.Click += screen.SearchProductClicked;
+			screen.displayToggle.Click += screen.DisplayToggleClicked;
+			screen.add.Click += (_, __) => screen.OnProductAction();
+			screen.clearCart.Click += (_, __) => screen.OnCartAction();
+			screen.pay.Click += (_, __) => screen.OnCompleteClick();
+			screen.code.KeyDown += (_, e) => screen.OnCodeKeyDown(e);
+			screen.list.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler((_, e) => screen.OnRowButtonClick(e)));
+			screen.root.PreviewKeyDown += screen.SaleKeyDown;
+
+			Bind(screen.ShowHeaderText);
+			Bind(screen.ShowDate);
+			if (quotation != null) Bind(() => screen.ShowQuotationNumber(screen.quoteNumber));
+			Bind(screen.ApplyBackText);
+			Bind(screen.ShowAddText);
+			Bind(screen.ApplyAutomationNames);
+			Bind(screen.ShowActionsHeader);
+			Bind(screen.ShowEmptyText);
+			Bind(screen.ShowCartActionsText);
+			Bind(screen.ShowDisplayToggle);
+			Bind(screen.ShowTotalsText);
+			Bind(screen.ShowPayText);
+			screen.PriceLines(screen.customer, false);
+			Bind(screen.RedrawAll);
+			screen.clock.Start();
 		}
 	}
 }

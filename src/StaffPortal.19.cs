@@ -1,6 +1,6 @@
 /*
  * Handles the staff window's checkout input: key, button and row events each hand a cached or
- * per-row delegate to awe.RunAction rather than doing the work inline. CompleteSale reads and
+ * per-row delegate to portal.RunAction rather than doing the work inline. CompleteSale reads and
  * changes the nested class's shared cart state (lines, customer, products, quotation, wholesale,
  * draftKey) in a fixed order. It checks permissions, revalidates the cart and customer, optionally
  * syncs the register and then asks for payment. The sale is saved before the drawer, display and
@@ -34,16 +34,15 @@ namespace RenteRo.External
 {
     public partial class StaffPortal : Window, IComponentConnector
     {
-        private sealed partial class cv
+        private sealed partial class SaleScreen
         {
-            private async void OnProductAction()
+            internal async void OnProductAction()
             {
-                // The delegate is created on first use and cached in awn, so every click passes
-                // the same instance to RunAction.
-                await awe.RunAction(awn ?? (awn = azb));
+                // Hands the named screen method to RunAction, as the other handlers do.
+                await portal.RunAction(AddClickedScreen);
             }
 
-            private async void OnCodeKeyDown(KeyEventArgs e)
+            internal async void OnCodeKeyDown(KeyEventArgs e)
             {
                 if (e.Key != Key.Return)
                 {
@@ -58,15 +57,15 @@ namespace RenteRo.External
                 {
                     return;
                 }
-                await awe.RunAction(awo ?? (awo = azd));
+                await portal.RunAction(AddKeyScreen);
             }
 
-            private async void OnCartAction()
+            internal async void OnCartAction()
             {
-                await awe.RunAction(awq ?? (awq = azg));
+                await portal.RunAction(ClearCartScreen);
             }
 
-            private async void OnRowButtonClick(RoutedEventArgs e)
+            internal async void OnRowButtonClick(RoutedEventArgs e)
             {
                 // Each click gets its own dj, so the row captured for the queued action cannot be
                 // overwritten by a later click.
@@ -83,52 +82,52 @@ namespace RenteRo.External
                     return;
                 }
                 e.Handled = true;
-                // Only the tag "delete" takes the bas path; any other tag, including none, goes to
-                // bau.
+                // Only the tag "delete" takes the RemoveRow path; any other tag, including none, goes
+                // to EditRow.
                 if ((string)button.Tag == "delete")
                 {
-                    await awe.RunAction(new Func<Task>(rowState.bas));
+                    await portal.RunAction(() => rowState.RemoveRow(rowState.row));
                 }
                 else
                 {
-                    await awe.RunAction(new Func<Task>(rowState.bau));
+                    await portal.RunAction(() => rowState.EditRow(rowState.row));
                 }
             }
 
-            private async Task CompleteSale()
+            internal async Task CompleteSale()
             {
                 dk state = new dk();
                 state.baw = this;
                 // Permissions are checked here and again just before saving, so the save is gated
                 // by the state at that moment and not only at the start.
-                awe.RequirePermission("cashiering");
+                portal.RequirePermission("cashiering");
                 if (lines.Any(line => ((bool?)line["manualPrice"]).GetValueOrDefault()))
                 {
-                    awe.RequirePermission("cashierPrice");
+                    portal.RequirePermission("cashierPrice");
                 }
-                state.current = awe.register;
+                state.current = portal.register;
                 if (quotation != null && customer == null)
                 {
                     throw new PortalError("invalid_quotation_customer");
                 }
-                if (!awe.saleManualPriceSupported && lines.Any(line => ((bool?)line["manualPrice"]).GetValueOrDefault()))
+                if (!portal.saleManualPriceSupported && lines.Any(line => ((bool?)line["manualPrice"]).GetValueOrDefault()))
                 {
                     throw new PortalError("saleManualPriceUnavailable");
                 }
-                axc();
+                RefreshProducts();
                 // A missing "enabled" value counts as enabled, because null != false holds. Keys
                 // compare ordinally, and a duplicate product id makes ToDictionary throw.
                 state.activeProducts = products
                     .Where(row => (bool?)StaffPortal.Body(row)["enabled"] != false)
                     .ToDictionary(row => StaffPortal.Id(row), row => SaleAmounts.IsWeighed(StaffPortal.Body(row)), StringComparer.Ordinal);
-                if (lines.Any(new Func<JToken, bool>(state.bax)))
+                if (lines.Any(new Func<JToken, bool>(state.IsRetiredProduct)))
                 {
-                    axg();
+                    setReady();
                     throw new PortalError("saleCartInactiveProduct");
                 }
-                if (lines.Any(new Func<JToken, bool>(state.bay)))
+                if (lines.Any(new Func<JToken, bool>(state.WeighingChanged)))
                 {
-                    axg();
+                    setReady();
                     throw new PortalError("saleUnitChanged");
                 }
                 if (customer != null)
@@ -137,30 +136,30 @@ namespace RenteRo.External
                     // compared. A missing match gives null, which differs from the current id, so
                     // the customer is cleared and the sale is refused.
                     JObject found = state.current.Records(new string[] { "customer" })
-                        .FirstOrDefault(row => StaffPortal.Id(row) == StaffPortal.Id(customer) && (bool?)StaffPortal.Body(row)["enabled"] != false);
+                        .FirstOrDefault(CustomerStillEnabled);
                     if ((string)found?["id"] != (string)customer["id"])
                     {
                         customer = found;
-                        axa(customer, false);
+                        PriceLines(customer, false);
                         redraw();
                         if (customer == null)
                         {
-                            axg();
+                            setReady();
                             throw new PortalError("saleCustomerInactive");
                         }
                     }
                 }
                 // Runs for every checkout, whether or not the customer record was replaced above.
-                axa(customer, true);
+                PriceLines(customer, true);
                 redraw();
-                if (awe.customerPricingSupported && customer != null)
+                if (portal.customerPricingSupported && customer != null)
                 {
                     // Only lines without a manual price take part, and each rule id is listed once
                     // however many lines share it.
                     string[] ruleIds = lines
                         .Where(line => !((bool?)line["manualPrice"]).GetValueOrDefault())
-                        .Select(aws ?? (aws = azm))
-                        .Where(new Func<JObject, bool>(state.baz))
+                        .Select(CustomerPriceFor)
+                        .Where(new Func<JObject, bool>(state.IsSyncPending))
                         .Select(rule => (string)rule["id"])
                         .Distinct()
                         .ToArray();
@@ -168,25 +167,25 @@ namespace RenteRo.External
                     {
                         // Syncing awaits, so the register or window may have changed meanwhile; in
                         // that case the checkout stops without an error.
-                        await awe.SyncRegister();
-                        if (state.current != awe.register || awe.closed)
+                        await portal.SyncRegister();
+                        if (state.current != portal.register || portal.closed)
                         {
                             return;
                         }
-                        if (ruleIds.Any(new Func<string, bool>(state.bba)))
+                        if (ruleIds.Any(new Func<string, bool>(state.IsUnsynced)))
                         {
                             throw new PortalError("customerPriceNeedsSync");
                         }
-                        axc();
+                        RefreshProducts();
                         // Products and the customer are checked again after the sync. Unlike the
                         // lookup above, the customer is always reloaded here.
-                        if (lines.Any(line => !products.Any(row => StaffPortal.Id(row) == (string)line["product"] && (bool?)StaffPortal.Body(row)["enabled"] != false)))
+                        if (lines.Any(ProductUnavailable))
                         {
                             throw new PortalError("saleCartInactiveProduct");
                         }
                         customer = state.current.Records(new string[] { "customer" })
-                            .FirstOrDefault(row => StaffPortal.Id(row) == StaffPortal.Id(customer) && (bool?)StaffPortal.Body(row)["enabled"] != false);
-                        axa(customer, false);
+                            .FirstOrDefault(CustomerStillListed);
+                        PriceLines(customer, false);
                         if (customer == null)
                         {
                             redraw();
@@ -207,16 +206,16 @@ namespace RenteRo.External
                 {
                     throw new PortalError("invalid");
                 }
-                state.policy = awe.loyaltySupported ? state.current.LatestPublished("loyaltyPolicy") : null;
+                state.policy = portal.loyaltySupported ? state.current.LatestPublished("loyaltyPolicy") : null;
                 state.isMember = party != null && ((bool?)StaffPortal.Body(party)["member"]).GetValueOrDefault();
                 // The points function goes to the dialog only when a loyalty policy exists and the
                 // customer is a member; otherwise the dialog gets null.
-                SalePaymentChoice choice = awe.ConfirmSalePayment(amount, party, state.policy != null && state.isMember ? new Func<string, long>(state.bbb) : null);
+                SalePaymentChoice choice = portal.ConfirmSalePayment(amount, party, state.policy != null && state.isMember ? new Func<string, long>(state.EarnedPoints) : null);
                 // A null choice means the dialog was cancelled; a changed or closed register also
                 // abandons the sale without saving.
-                if (choice == null || state.current != awe.register || awe.closed)
+                if (choice == null || state.current != portal.register || portal.closed)
                 {
-                    axg();
+                    setReady();
                     return;
                 }
                 string method = choice.Method;
@@ -242,7 +241,7 @@ namespace RenteRo.External
                 }
                 // Points are stored only when positive, together with the policy id they were
                 // computed under.
-                long points = state.bbb(method);
+                long points = state.EarnedPoints(method);
                 if (points > 0L)
                 {
                     sale["loyaltyPolicy"] = state.policy["id"];
@@ -256,10 +255,10 @@ namespace RenteRo.External
                     sale["tendered"] = choice.Tendered;
                     sale["change"] = choice.Tendered - choice.Total;
                 }
-                awe.RequirePermission("cashiering");
+                portal.RequirePermission("cashiering");
                 if (lines.Any(line => ((bool?)line["manualPrice"]).GetValueOrDefault()))
                 {
-                    awe.RequirePermission("cashierPrice");
+                    portal.RequirePermission("cashierPrice");
                 }
                 // Saving happens before the cart is reset, so a failed save leaves the lines and
                 // customer in place.
@@ -277,11 +276,11 @@ namespace RenteRo.External
                 }
                 // lines is already empty here, so the display shows the paid total with no items;
                 // change is passed only for cash.
-                awe.UpdateDisplay(
+                portal.UpdateDisplay(
                     lines,
                     choice.Total,
                     wholesale,
-                    (party == null) ? awe.T("saleWalkIn") : StaffPortal.RecordName(party),
+                    (party == null) ? portal.T("saleWalkIn") : StaffPortal.RecordName(party),
                     (method == "cash") ? choice.Tendered - choice.Total : (long?)null);
                 // The finally block runs even when opening the drawer or printing throws, so the
                 // window still moves on after a sale that was already saved.
@@ -289,38 +288,38 @@ namespace RenteRo.External
                 {
                     if (method == "cash")
                     {
-                        await awe.OpenSaleDrawer();
+                        await portal.OpenSaleDrawer();
                     }
                     // Printing is skipped when the customer chose saleNoPrint or when the register
                     // changed or closed during the drawer await.
-                    if (choice.Paper != "saleNoPrint" && state.current == awe.register && !awe.closed)
+                    if (choice.Paper != "saleNoPrint" && state.current == portal.register && !portal.closed)
                     {
-                        awe.PrintSalesReceipts(new SalesReceipt[]
+                        portal.PrintSalesReceipts(new SalesReceipt[]
                         {
-                            awe.RenderableReceipt(new SalesInvoiceRecord(saved), (JObject)awe.shop, state.current)
+                            portal.RenderableReceipt(new SalesInvoiceRecord(saved), (JObject)portal.shop, state.current)
                         }, choice.Paper == "print58", 58.0, null);
                     }
                 }
                 finally
                 {
                     // A quotation checkout reopens the sale cart with continuingCheckout set; any
-                    // other checkout calls axg.
-                    if (quotation != null && state.current == awe.register && !awe.closed)
+                    // other checkout calls setReady.
+                    if (quotation != null && state.current == portal.register && !portal.closed)
                     {
                         continuingCheckout = true;
-                        awe.SaleCart(wholesale);
+                        portal.SaleCart(wholesale);
                     }
                     else
                     {
-                        axg();
+                        setReady();
                     }
                 }
             }
 
-            private async void OnCompleteClick()
+            internal async void OnCompleteClick()
             {
                 // Hands complete to RunAction, as the other handlers do with their delegates.
-                await awe.RunAction(complete);
+                await portal.RunAction(complete);
             }
         }
     }

@@ -74,7 +74,7 @@ namespace RenteRo.External
                 // The foreach variable is fresh on each pass, so each of the two buttons captures
                 // its own mode.
                 foreach (var mode in new[] { "customerPaymentHistory", "customerDebtReceipts" }) buttons[mode] = row => Screen(() => CustomerHistory(row, mode, () => Customers(search, start, debtFilter)));
-                buttons["customerPrintBalance"] = row => OutputCustomerBalance(row);
+                buttons["customerPrintBalance"] = row => RunAction(() => OutputCustomerBalance(row));
                 if (CanPayCustomerDebt) buttons["customerPayDebt"] = row => Screen(() => CustomerPayment(row, () => Customers(search, start, debtFilter)));
             }
             buttons["customerCashHistory"] = row => Screen(() => CustomerHistory(row, "customerCashHistory", () => Customers(search, start, debtFilter)));
@@ -89,7 +89,7 @@ namespace RenteRo.External
             // has no debtLimit.
             inventoryList = new InventoryList(T, columns.ToArray(), customers.Select(row => new InventoryList.Row(row, new[] {
                 Id(row), RecordName(row), (string)Body(row)["contact"] ?? "", (string)Body(row)["city"] ?? ""
-            }.Concat(canViewDebt ? new[] { ledgers[Id(row)].Balance > 0 ? Rm(ledgers[Id(row)].Today) : "Rm0.00", Rm(ledgers[Id(row)].Balance), (string)Body(row)["debtLimit"] != null ? Rm(ledgers[Id(row)].Balance) + " / " + Rm((long)Body(row)["debtLimit"]) : T("customerUnlimitedDebt") } : Array.Empty<string>())
+            }.Concat(canViewDebt ? new[] { ledgers[Id(row)].Balance > 0 ? Rm(ledgers[Id(row)].Today) : Rm(0), Rm(ledgers[Id(row)].Balance), (string)Body(row)["debtLimit"] != null ? Rm(ledgers[Id(row)].Balance) + " / " + Rm((long)Body(row)["debtLimit"]) : T("customerUnlimitedDebt") } : Array.Empty<string>())
             .Concat(new[] { (bool?)Body(row)["enabled"] == false ? T("inactiveRecord") : T("customerActive") }).ToArray())).ToList(), "customerAdd", canEdit ? "customerEdit" : "viewSelected", "customer", canEdit, row => Screen(() => CustomerEditor(row, () => Customers(search, start, debtFilter))), () => Screen(() => Customers()), 10, search, start, "customerListSearch", (row, term) => row.Cells.Any(cell => TextMatches(cell, term)) || TextMatches((string)row.Record["id"], term) || TextMatches((string)Body(row.Record)["buyerId"], term), canViewDebt ? filters : null, "customerDebtFilter", canViewDebt ? debtFilter : null, buttons, null, "catalogEmpty", null, null, null);
             // The list search matches any shown cell, the record id or the buyer id; debt filters
             // are passed only to staff who may view debt.

@@ -40,11 +40,12 @@ namespace RenteRo.External {
     /// Interaction logic for StaffPortal.xaml
     /// </summary>
     public partial class StaffPortal : Window {
+        private sealed partial class SaleScreen {
         /// <summary>
         /// Handles keys for the whole sale screen: F12 pays and F10 leaves from anywhere, while Up,
         /// Down, Insert and Delete act on cart lines only when the code box or the list has focus.
         /// </summary>
-        private async void SaleKeyDown(object _, KeyEventArgs e) {
+        internal async void SaleKeyDown(object _, KeyEventArgs e) {
             // WPF reports F10, and keys pressed with Alt, as Key.System with the real key in
             // SystemKey, so without this F10 would never match.
             Key key = e.Key == Key.System ? e.SystemKey : e.Key;
@@ -53,13 +54,13 @@ namespace RenteRo.External {
                 // F12 never starts a second payment and the key does not reach other controls.
                 e.Handled = true;
                 if (!e.IsRepeat && pay.IsEnabled)
-                    await RunAction(complete);
+                    await portal.RunAction(complete);
                 return;
             }
             if (key == Key.F10) {
                 e.Handled = true;
                 if (!e.IsRepeat)
-                    await RunAction(leaveSale);
+                    await portal.RunAction(leaveSale);
                 return;
             }
             if (!code.IsKeyboardFocusWithin && !list.IsKeyboardFocusWithin)
@@ -81,111 +82,70 @@ namespace RenteRo.External {
                 return;
             e.Handled = true;
             if (!e.IsRepeat)
-                await RunAction(() => Screen(() => {
+                await portal.RunAction(() => portal.Screen(() => {
                     if (key == Key.Insert)
                         edit(row.Index);
                     else
                         remove(row.Index);
                 }));
         }
-        private static bool IsProduct(JObject row, string productId) {
-            return Id(row) == productId;
-        }
-        /// <summary>
-        /// Passes null as the fourth argument of Catalog, so the review goes through the same path
-        /// as an ordinary catalog lookup.
-        /// </summary>
-        private JObject ReviewLine(JObject line,
-                JObject selectedCustomer, bool review) {
-            return Catalog(line, selectedCustomer, review, null);
-        }
-        private void ShowQuotationNumber(TextBlock quoteNumber) {
-            quoteNumber.Text = T("quotationNumber") + " · "
+        internal void ShowQuotationNumber(TextBlock quoteNumber) {
+            quoteNumber.Text = portal.T("quotationNumber") + " · "
                 + QuotationNumber(quotation);
         }
-        private void Translate(GridViewColumn column, string key) {
-            column.Header = T(key);
+        internal void Translate(GridViewColumn column, string key) {
+            column.Header = portal.T(key);
+        }
         }
         /// <summary>
-        /// Stores the parsed quantity in the qty field and returns null on success. On a
-        /// PortalError it returns the translated message instead, so the caller treats a non-null
-        /// result as the error to show.
+        /// One row button click: the sale screen and the row it was pressed on.
         /// </summary>
-        private string ReadQuantity(string value) {
-            try { qty = Units(value.Trim(), 1000, 1, 99999999); }
-            catch (PortalError e) { return T(e.Message); }
-            return null;
+        private sealed class dj {
+            public SaleScreen bap;
+            public SaleRow row;
+        internal Task RemoveRow(SaleRow row) {
+            return bap.portal.Screen(() => bap.remove(row.Index));
+        }
+        internal Task EditRow(SaleRow row) {
+            return bap.portal.Screen(() => bap.edit(row.Index));
+        }
         }
         /// <summary>
-        /// Checks both dialog fields and writes them into the cart line. It returns null on success
-        /// or a translated error, and never changes the line when any check fails.
+        /// One checkout's checks: the register it started on, the enabled products (id to weighed),
+        /// and the loyalty policy and membership the points are computed from.
         /// </summary>
-        private string Apply(TextBox qtyField, JObject line, TextBox priceField,
-                long priorPrice) {
-            // Tracks which field is being parsed, so the catch can focus and select the field that
-            // failed.
-            TextBox invalid = qtyField;
-            try {
-                long qty = ReadSaleQuantity(qtyField.Text,
-                    (string)line["saleUnit"]);
-                invalid = priceField;
-                // The price is parsed with factor 100 and bounds 0 to 99999999. An empty or
-                // out-of-range entry raises PortalError, which the catch turns into a message.
-                long price = Units(priceField.Text, 100, 0, 99999999);
-                // Keeping the prior price needs no permission. Any change needs both the
-                // manual-price feature and the cashierPrice operation. The check runs before qty
-                // is written, so a refused price leaves the quantity unchanged as well.
-                if (price != priorPrice
-                    && (!saleManualPriceSupported
-                        || !CanOperate("cashierPrice")))
-                    return T("role_required");
-                line["qty"] = qty;
-                // A changed price marks the line as manual and drops the customer-price keys, so a
-                // customer price can no longer replace the typed one.
-                if (price != priorPrice) {
-                    line["price"] = price;
-                    line["manualPrice"] = true;
-                    line.Remove("customerPrice");
-                    line.Remove("customerPricePending");
-                }
-                return null;
-            } catch (PortalError error) {
-                invalid.Focus();
-                invalid.SelectAll();
-                return T(error.Message);
-            }
-        }
-        private Task RemoveRow(SaleRow row) {
-            return Screen(() => remove(row.Index));
-        }
-        private Task EditRow(SaleRow row) {
-            return Screen(() => edit(row.Index));
-        }
+        private sealed class dk {
+            public SaleScreen baw;
+            public RegisterStorage current;
+            public Dictionary<string, bool> activeProducts;
+            public JObject policy;
+            public bool isMember;
         /// <summary>
         /// A line counts as retired when its product id is no longer a key of activeProducts.
         /// </summary>
-        private bool IsRetiredProduct(JToken line) {
+        internal bool IsRetiredProduct(JToken line) {
             return !activeProducts.ContainsKey((string)line["product"]);
         }
         /// <summary>
         /// Looks the product up directly, so it expects a product that IsRetiredProduct has already
         /// found in activeProducts. The stored value is compared with the line's weighed flag.
         /// </summary>
-        private bool WeighingChanged(JToken line) {
+        internal bool WeighingChanged(JToken line) {
             return SaleAmounts.IsWeighed(line) != activeProducts[(string)line["product"]];
         }
-        private bool IsSyncPending(JObject rule) {
+        internal bool IsSyncPending(JObject rule) {
             // A null rule counts as not pending.
             return rule != null && current.SyncState((string)rule["id"])
                 == "saleSyncPending";
         }
-        private bool IsUnsynced(string id) {
+        internal bool IsUnsynced(string id) {
             // Any state other than saleSyncComplete counts as unsynced, including the pending
             // state.
             return current.SyncState(id) != "saleSyncComplete";
         }
-        private long EarnedPoints(string method) {
-            return Loyalty.Earned(policy, isMember, wholesale, method, lines);
+        internal long EarnedPoints(string method) {
+            return Loyalty.Earned(policy, isMember, baw.wholesale, method, baw.lines);
+        }
         }
 
         private sealed partial class SalesInvoicesView {

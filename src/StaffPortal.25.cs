@@ -383,7 +383,7 @@ namespace RenteRo.External
                         // written, so an unauthorised choice is never saved.
                         portal.RequirePermission("deviceSettings");
                         printer = printDialog.PrintQueue.FullName;
-                        SaveSetting("RegisterPrinter", printer);
+                        portal.SaveSetting("RegisterPrinter", printer);
                     }
                     UpdatePrinter();
                     // Clears any earlier drawer message, which may no longer apply to the new
@@ -403,10 +403,10 @@ namespace RenteRo.External
                         portal.SetDeviceStatus(drawerOutcome, "deviceSelectPhysicalPrinter", true);
                         return;
                     }
-                    SaveSetting("DrawerOnCash", openOnCash.IsChecked == true ? "yes" : "no");
+                    portal.SaveSetting("DrawerOnCash", openOnCash.IsChecked == true ? "yes" : "no");
                     // Only index 1 is stored as "1". Index 0, or -1 when nothing is selected, is
                     // stored as "0".
-                    SaveSetting("RegisterDrawerPin", pins.SelectedIndex == 1 ? "1" : "0");
+                    portal.SaveSetting("RegisterDrawerPin", pins.SelectedIndex == 1 ? "1" : "0");
                     portal.SetDeviceStatus(drawerOutcome, "deviceSettingsSaved", false);
                 });
             }
@@ -547,6 +547,209 @@ namespace RenteRo.External
         private sealed partial class jg
         {
             public InventoryList list; public StaffPortal.InventoryView cfl;
+            /// <summary>
+            /// Adds a product or category and, as an edit does, returns to the list at the search
+            /// and offset captured before the editor opened.
+            /// </summary>
+            internal Task cfm()
+            {
+                return cfl.portal.Screen(() =>
+                {
+                    string term = list.Search;
+                    int start = list.Offset;
+                    Action back = () => cfl.Reopen(term, start);
+                    if (cfl.product)
+                    {
+                        cfl.portal.EditProduct(null, back);
+                        return;
+                    }
+                    if (cfl.portal.EditCategory(null) && ReferenceEquals(cfl.db, cfl.portal.register) && !cfl.portal.closed)
+                        back();
+                });
+            }
+        }
+        private sealed partial class it
+        {
+            public DataGrid table; public StaffPortal cbb; public Func<Task> cce; public Func<JObject, IEnumerable<string>> cbt;
+        }
+        private sealed partial class InventoryRefresh
+        {
+            public InventoryView inventory; public InventoryList list;
+        }
+
+        /// <summary>
+        /// The product or category list: rows from the register built by InventoryView, edit and
+        /// add through its Edit/Add, and refresh syncing first and redrawing at the same search and
+        /// page if the list is still shown.
+        /// </summary>
+        private void OpenInventory(string kind, string search, int offset)
+        {
+            bool product = kind == "product";
+            RequirePermission(product ? "productView" : "categoryView");
+            DeskPage(kind, Dashboard);
+            Card.MaxWidth = 1460;
+            var db = register;
+            var view = new InventoryView { portal = this, product = product, registered = db.RegistrationTimes("category"), kind = kind, db = db };
+            var refresh = new InventoryRefresh { inventory = view };
+            string[] columns = product
+                ? new[] { "entityId", "productName", "barcode", "myKasihLabel", "listPrice", "syncColumn" }
+                : new[] { "entityId", "categoryName", "registeredAt", "catalogStatus", "updatedAt", "syncColumn" };
+            inventoryList = new InventoryList(T, columns, db.Records(kind).OrderBy(RecordName).Select(view.BuildRow).ToList(),
+                product ? "addProduct" : "addCategory", CanEditCatalog(kind, false) ? (product ? "editProduct" : "editCategory") : "viewSelected",
+                kind, CanEditCatalog(kind, true), row => row == null ? view.Add() : view.Edit(row), () => RunAction(refresh.SyncAndRefresh),
+                10, search, offset);
+            refresh.list = inventoryList;
+            inventoryList.FitTableToViewport(Scroll);
+            Fields.Children.Add(inventoryList);
+        }
+
+        /// <summary>
+        /// The device settings page: receipt printer, cash drawer and customer display cards over
+        /// one DeviceSettingsView, which holds the chosen printer and saves the settings.
+        /// </summary>
+        private void Devices()
+        {
+            RequirePermission("deviceSettings");
+            DeskPage("devices", Dashboard);
+            Card.MaxWidth = 1180;
+            var view = new DeviceSettingsView { portal = this, printer = ReadSetting("RegisterPrinter"), cards = new UniformGrid { Columns = 3 } };
+            view.cards.SizeChanged += view.OnCardsSizeChanged;
+            view.cards.Unloaded += view.OnUnloaded;
+            Fields.Children.Add(view.cards);
+            StackPanel DeviceCard(string titleKey, DevicePreview.Type type, out DevicePreview picture)
+            {
+                var border = DeskParts.Card(out var content);
+                border.Margin = new Thickness(0, 16, 10, 0);
+                view.cards.Children.Add(border);
+                var title = DeskParts.Text(17, true);
+                Bind(() => title.Text = T(titleKey));
+                content.Children.Add(title);
+                picture = new DevicePreview(type);
+                content.Children.Add(picture);
+                return content;
+            }
+            TextBlock Note(Panel card)
+            {
+                var text = DeskParts.Text(13, false, "DeskMuted");
+                text.Margin = new Thickness(0, 8, 0, 0);
+                card.Children.Add(text);
+                return text;
+            }
+            // Receipt printer.
+            var printerCard = DeviceCard("printer", DevicePreview.Type.Printer, out view.printerPicture);
+            view.printerName = DeskParts.Text(14, true);
+            printerCard.Children.Add(view.printerName);
+            view.printerOutcome = Note(printerCard);
+            var printerActions = new WrapPanel();
+            printerCard.Children.Add(printerActions);
+            SettingsAction(printerActions, "choosePrinter", view.ChoosePrinter, true);
+            view.printTest = SettingsAction(printerActions, "devicePrintTest", view.TestPrinter);
+            view.updatePrinterText = () => view.printerName.Text = view.PrinterText();
+            Bind(view.updatePrinterText);
+            // Cash drawer: open after a cash sale, and the DK pin it is wired to.
+            var drawerCard = DeviceCard("deviceDrawer", DevicePreview.Type.Drawer, out view.drawerPicture);
+            var drawerHelp = Note(drawerCard);
+            view.checkboxLabel = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            view.openOnCash = new CheckBox { Content = view.checkboxLabel, IsChecked = ReadSetting("DrawerOnCash") == "yes", Margin = new Thickness(0, 10, 0, 0) };
+            drawerCard.Children.Add(view.openOnCash);
+            var pinCaption = Note(drawerCard);
+            view.pins = new ComboBox { MinHeight = 32, Margin = new Thickness(0, 4, 0, 0) };
+            foreach (string key in new[] { "pin2", "pin5" })
+            {
+                var option = new OptionText { key = key, option = new ComboBoxItem(), view = view };
+                Bind(option.Refresh);
+                view.pins.Items.Add(option.option);
+            }
+            view.pins.SelectedIndex = ReadSetting("RegisterDrawerPin") == "1" ? 1 : 0;
+            drawerCard.Children.Add(view.pins);
+            view.drawerOutcome = Note(drawerCard);
+            var drawerActions = new WrapPanel();
+            drawerCard.Children.Add(drawerActions);
+            SettingsAction(drawerActions, "saveLocal", view.SaveDrawer, true);
+            view.drawerTest = SettingsAction(drawerActions, "deviceDrawerTest", view.TestDrawer);
+            view.updateDrawerText = () => { drawerHelp.Text = view.DrawerHelpText(); pinCaption.Text = view.DrawerPinText(); AutomationProperties.SetName(view.pins, pinCaption.Text); view.UpdateCheckboxLabel(); };
+            Bind(view.updateDrawerText);
+            // Customer display on a second monitor.
+            var displayCard = DeviceCard("saleDisplay", DevicePreview.Type.Monitor, out _);
+            var displayHelp = Note(displayCard);
+            view.displayOutcome = Note(displayCard);
+            var displayActions = new WrapPanel();
+            displayCard.Children.Add(displayActions);
+            view.displayToggle = SettingsAction(displayActions, "saleDisplayOn", view.ToggleDisplay);
+            view.updateDisplayText = () => displayHelp.Text = view.DisplayHelpText();
+            Bind(view.updateDisplayText);
+            view.updateToggle = view.UpdateDisplayToggle;
+            Bind(view.updateToggle);
+            CustomerDisplayChanged += view.UpdateDisplayToggle;
+            // Status messages of this page show under the display card rather than in the shared
+            // status line.
+            showPageStatus = view.ShowDisplayOutcome;
+            formColumn = null;
+            view.UpdatePrinter();
+        }
+
+        /// <summary>
+        /// Shows the sending text and plays the device picture, runs send on a worker thread, then
+        /// shows the sent text, or the failed text as an error.
+        /// </summary>
+        private async Task TestDevice(DevicePreview picture, TextBlock outcome, string sendingKey, string sentKey, string failedKey, Action send)
+        {
+            SetDeviceStatus(outcome, sendingKey, false);
+            picture.Play();
+            try
+            {
+                await Task.Run(send);
+                SetDeviceStatus(outcome, sentKey, false);
+            }
+            catch (Exception)
+            {
+                SetDeviceStatus(outcome, failedKey, true);
+            }
+        }
+
+        /// <summary>
+        /// Shows the translated key under a device card, in the danger ink for an error; a null key
+        /// clears and hides it.
+        /// </summary>
+        private void SetDeviceStatus(TextBlock outcome, string key, bool error)
+        {
+            outcome.Text = key == null ? "" : T(key);
+            outcome.Visibility = key == null ? Visibility.Collapsed : Visibility.Visible;
+            outcome.SetResourceReference(TextBlock.ForegroundProperty, error ? "DeskDangerInk" : "DeskMuted");
+        }
+
+        /// <summary>
+        /// Prints a short test slip (heading, shop, time, printer) on the named printer through GDI
+        /// printing, which may run off the UI thread. Throws when the printer is not installed.
+        /// </summary>
+        private static void PrintDeviceTest(string printer, string heading, string shopName, string time)
+        {
+            using (var document = new System.Drawing.Printing.PrintDocument())
+            {
+                document.PrinterSettings.PrinterName = printer;
+                if (!document.PrinterSettings.IsValid) throw new InvalidOperationException("printer_missing");
+                document.DocumentName = heading;
+                // No progress window: the job is sent from a worker thread.
+                document.PrintController = new System.Drawing.Printing.StandardPrintController();
+                document.PrintPage += (_, e) =>
+                {
+                    using (var title = new System.Drawing.Font("Segoe UI", 11, System.Drawing.FontStyle.Bold))
+                    using (var body = new System.Drawing.Font("Segoe UI", 9))
+                    {
+                        // Receipt paper is narrow, so the slip uses the whole page width with a
+                        // small inset instead of the default one-inch margins.
+                        var area = new System.Drawing.RectangleF(4, 4, Math.Max(1, e.PageBounds.Width - 8), e.PageBounds.Height - 8);
+                        foreach (var (text, font) in new[] { (heading, title), (shopName, body), (time, body), (printer, body) })
+                        {
+                            e.Graphics.DrawString(text, font, System.Drawing.Brushes.Black, area);
+                            float used = e.Graphics.MeasureString(text, font, (int)area.Width).Height + 4;
+                            area = new System.Drawing.RectangleF(area.X, area.Y + used, area.Width, Math.Max(1, area.Height - used));
+                        }
+                    }
+                    e.HasMorePages = false;
+                };
+                document.Print();
+            }
         }
     }
 }

@@ -36,8 +36,6 @@ namespace RenteRo.External
     {
         private sealed partial class InventoryRefresh
         {
-            public InventoryView inventory;
-            public InventoryList list;
             /// <summary>
             /// Reuses the list's current Search and Offset, so a redraw after sync keeps the user's
             /// filter and page.
@@ -455,7 +453,16 @@ namespace RenteRo.External
                 // closing or losing its register while the dialog was open.
                 if (!portal.ShowDeskDialog(dialog) || portal.closed || portal.register == null)
                     return;
-                var response = await portal.Request("payroll/post", body, false, System.Threading.CancellationToken.None);
+                // The first request prepares the slip (generate with attendance, save without);
+                // the second repeats the body with the payroll id, the preview token and the
+                // confirmed flag to make it final.
+                var saved = await portal.Request(attendanceSupported ? "payroll/generate" : "payroll/save", body, false, System.Threading.CancellationToken.None);
+                var confirmation = (JObject)body.DeepClone();
+                if (attendanceSupported) confirmation.Remove("paid_on");
+                confirmation["payroll_id"] = saved["payroll_id"];
+                confirmation["preview_token"] = ((JObject)saved["slip"])?.Property("preview_token")?.Value;
+                confirmation["confirmed"] = true;
+                var response = await portal.Request(attendanceSupported ? "payroll/confirm" : "payroll/create", confirmation, false, System.Threading.CancellationToken.None);
                 var slip = (JObject)response["slip"];
                 // The member's debt is replaced with the balance returned on the slip, so later
                 // screens show the balance after this repayment.
@@ -492,7 +499,7 @@ namespace RenteRo.External
                 long normalMinutes = Units(payroll.normal.Text, 1, 1, 1440);
                 var body = (JObject)payroll.query.DeepClone();
                 body["normal_minutes"] = normalMinutes;
-                JObject result = await payroll.portal.Request("payroll/read", body, false, System.Threading.CancellationToken.None);
+                JObject result = await payroll.portal.Request("payroll/calculate", body, false, System.Threading.CancellationToken.None);
                 // A returned slip is shown in place of the form.
                 if (result["slip"] is JObject slip)
                 {

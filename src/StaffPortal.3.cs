@@ -69,6 +69,41 @@ namespace RenteRo.External {
             if(editable) barcode.Focus();
         }
         /// <summary>
+        /// Lists the register's MyKasih products ten to a page, searchable by barcode, name or
+        /// category. Opening a row edits it (or shows it read-only without edit rights), add opens
+        /// an empty editor, and both come back to the same search and page.
+        /// </summary>
+        private void MyKasihProducts(string search, int offset) {
+            RequirePermission("myKasihView");
+            DeskPage("myKasih", Dashboard);
+            Card.MaxWidth = 1460;
+            var db = register;
+            InventoryList shown = null;
+            var rows = db.Records(MyKasihProductKind).OrderBy(RecordName).Select(row => new InventoryList.Row(row,
+                Barcode(row), RecordName(row) ?? "", (string)Body(row)["category"] ?? "",
+                T((long?)row["seq"] > 0 ? "syncedRecord" : "pendingRecord"))).ToList();
+            // The search and page are read when a row is opened, so back returns to where the
+            // user left the list.
+            Func<JObject, Task> open = row => Screen(() => {
+                string term = shown.Search;
+                int start = shown.Offset;
+                EditMyKasihProduct(row, () => MyKasihProducts(term, start));
+            });
+            // Refresh syncs first and redraws at the same search and page only while this list is
+            // still the one shown.
+            Func<Task> refresh = () => RunAction(async () => {
+                await SyncRegister();
+                if (ReferenceEquals(db, register) && !closed && ReferenceEquals(shown, inventoryList) && statusKey == null)
+                    MyKasihProducts(shown.Search, shown.Offset);
+            });
+            shown = inventoryList = new InventoryList(T, new[] { "barcode", "productName", "myKasihOptionalCategory", "syncColumn" }, rows,
+                "addMyKasihProduct", CanEditCatalog("myKasih", false) ? "editMyKasihProduct" : "viewSelected", "myKasih",
+                CanEditCatalog("myKasih", true), open, refresh, 10, search, offset, "myKasihSearch",
+                (row, term) => row.Cells.Any(value => TextMatches(value, term)) || TextMatches((string)row.Record["entity"], term));
+            inventoryList.FitTableToViewport(Scroll);
+            Fields.Children.Add(inventoryList);
+        }
+        /// <summary>
         /// Reads the trimmed barcode from a record's body and gives an empty string when it is
         /// missing, so the duplicate test never compares against null.
         /// </summary>
@@ -119,111 +154,98 @@ namespace RenteRo.External {
             DeskPage("payslip", back);
             SettingsCard(null);
             StaffIdentity(member);
-            Caption(() => T("payrollSetupNotice"));
+            // The form's values and handlers live in PayrollPostScope, which Post reads when the
+            // post button runs.
+            var payroll = new PayrollPostScope { portal = this, query = query, member = member, back = back, onSaved = onSaved };
             // Stops with a notice when the member has no salary or payroll is not enabled for
             // them. Nothing below, including the post button, is built in that case.
             if(data["salary"] == null || data["salary"].Type == JTokenType.Null || !((bool?)data["enabled"] ?? false)) {
-                Caption(() => T("payrollNoStaffList"));
+                Caption(payroll.SalaryMissingText);
                 formColumn = null;
                 return;
             }
-            var debt = (long)data["debt"];
-            var basePay = (long)data["salary"];
-            var supportsDetails = (bool?)data["payroll_details_supported"] ?? false;
-            var attendanceSupported = (bool?)data["payroll_attendance_supported"] ?? false;
-            var rate = (long?)data["ot_rate"] ?? 0;
-            Caption(() => T("payrollEarningsNotice"), true);
+            payroll.debt = (long)data["debt"];
+            payroll.basePay = (long)data["salary"];
+            payroll.supportsDetails = (bool?)data["payroll_details_supported"] ?? false;
+            payroll.attendanceSupported = (bool?)data["payroll_attendance_supported"] ?? false;
+            payroll.rate = (long?)data["ot_rate"] ?? 0;
+            Caption(payroll.BaseText, true);
             // Adds an extra notice only for members whose position is not "CEO" and whose base pay
             // is under the fixed figure in this check, and only for periods at or after the one in
             // the check. Periods are compared as "yyyy-MM" strings in ordinal order.
-            if((string)member["position"] != "CEO" && basePay < 170000 && string.CompareOrdinal((string)query["period"], "2025-08") >= 0) Caption(() => T("payrollEpfStaffOnly"));
-            Caption(() => T("payrollPrerequisiteNotice"));
-            // Most inputs exist only in some layouts, so they start as null and are filled only by
-            // the branches that use them.
-            TextBox identity = null, phone = null, hours = null, epf = null, socso = null, normal = null;
-            TextBox paymentReference = null;
-            Field paymentMethod = null;
-            DatePicker paidOn = null;
+            if((string)member["position"] != "CEO" && payroll.basePay < 170000 && string.CompareOrdinal(payroll.Period(), "2025-08") >= 0) Caption(payroll.MinimumReviewText);
+            Caption(payroll.OvertimeRateText);
             // Overtime minutes and the normal minutes they were calculated for start from the
             // server's values. The attendance handlers below overwrite or clear them.
-            long? otMinutes = (long?)data["ot_minutes"], calculatedFor = (long?)data["normal_minutes"];
+            payroll.otMinutes = (long?)data["ot_minutes"];
+            payroll.calculatedFor = (long?)data["normal_minutes"];
             // Exemption is read from the "not_applicable" marker on each statutory scheme.
             var epfExempt = (string)data["kwsp"] == "not_applicable";
             var socsoExempt = (string)data["perkeso"] == "not_applicable";
-            if(supportsDetails) {
+            if(payroll.supportsDetails) {
                 StackPanel identityColumn;
                 StackPanel contactColumn;
                 DeskFieldPair(SettingsCard(null), out identityColumn, out contactColumn);
                 // Points formColumn at each column in turn so the identity box goes to the left
                 // column and the phone box to the right.
                 formColumn = identityColumn;
-                identity = Input("payrollIdentity", (string)data["identity_no"] ?? "");
-                identity.MaxLength = 32;
+                payroll.identity = Input("payrollIdentity", (string)data["identity_no"] ?? "");
+                payroll.identity.MaxLength = 32;
                 formColumn = contactColumn;
-                phone = Input("payrollPhone", (string)data["phone"] ?? "");
-                phone.MaxLength = 40;
+                payroll.phone = Input("payrollPhone", (string)data["phone"] ?? "");
+                payroll.phone.MaxLength = 40;
                 var hoursCard = SettingsCard("payrollHours");
-                Caption(() => T("payrollSystemNotice"));
                 StackPanel statutoryColumn;
                 StackPanel amountColumn;
-                if(attendanceSupported) {
-                    normal = Input("payrollNormalMinutes",
-                        calculatedFor?.ToString(CultureInfo.CurrentCulture) ?? "");
-                    Caption(() => T("payrollCalculatedMinutes"));
-                    var overtime = Caption(() => "");
-                    var missing = Caption(() => "");
+                if(payroll.attendanceSupported) {
+                    Caption(payroll.AttendanceRuleText).TextWrapping = TextWrapping.Wrap;
+                    payroll.normal = Input("payrollNormalMinutes",
+                        payroll.calculatedFor?.ToString(CultureInfo.CurrentCulture) ?? "");
+                    var overtime = new PayrollOvertimeScope {
+                        payroll = payroll, overtime = new TextBlock { Margin = new Thickness(0, 8, 0, 0) },
+                        missing = new TextBlock { TextWrapping = TextWrapping.Wrap }
+                    };
+                    overtime.missing.SetResourceReference(TextBlock.ForegroundProperty, "DeskWarning");
+                    hoursCard.Children.Add(overtime.overtime);
+                    hoursCard.Children.Add(overtime.missing);
                     var actions = new WrapPanel();
                     hoursCard.Children.Add(actions);
-                    // Sends the typed normal minutes to the server and stores the overtime it
-                    // returns. This is the only way to set otMinutes again once the normal minutes
-                    // have been edited.
-                    SettingsAction(actions, "payrollCalculateAttendance", async () => {
-                        var calculated = await Request("payroll/calculate", new JObject {
-                            ["company_id"] = query["company_id"],
-                            ["staff_id"] = query["staff_id"],
-                            ["period"] = query["period"],
-                            ["normal_minutes"] = Units(normal.Text, 60, 0, 10000L * 60L)
-                        });
-                        otMinutes = (long)calculated["ot_minutes"];
-                        calculatedFor = (long)calculated["normal_minutes"];
-                        ShowMinutes(otMinutes, (long?)calculated["incomplete_shifts"] ?? 0);
-                    }, false, false);
+                    // Asks the server for the overtime at the typed normal minutes and stores it
+                    // on the scope. This is the only way to set otMinutes again once the normal
+                    // minutes have been edited.
+                    SettingsAction(actions, "payrollCalculateAttendance", overtime.Calculate, false, false);
                     // Any edit to normal minutes discards the earlier overtime result, so the post
-                    // step refuses with payroll_overtime_required until the calculation is run
-                    // again.
-                    normal.TextChanged += (_, __) => {
-                        otMinutes = null;
-                        calculatedFor = null;
-                        ShowMinutes(null, 0);
-                    };
-                    ShowMinutes(otMinutes, (long?)data["incomplete_shifts"] ?? 0);
+                    // step refuses until the calculation is run again.
+                    payroll.normal.TextChanged += overtime.OnNormalChanged;
+                    overtime.ShowOvertime(payroll.otMinutes, (long?)data["incomplete_shifts"] ?? 0);
                 } else
-                    hours = Input("payrollHours", "0");
+                    payroll.hours = Input("payrollHours", "0");
                 var statutoryCard = SettingsCard("payrollStatutory");
-                if(attendanceSupported) {
-                    Caption(() => T("payrollMinimumWageNotice"));
+                if(payroll.attendanceSupported) {
+                    Caption(payroll.StatutoryReviewText).TextWrapping = TextWrapping.Wrap;
                 }
                 DeskFieldPair(statutoryCard, out statutoryColumn, out amountColumn);
                 formColumn = statutoryColumn;
                 // In attendance mode the statutory boxes start blank for the member to fill in,
                 // but an exempt scheme is fixed at "0" and disabled. Without attendance both start
                 // at "0" and stay editable.
-                epf = Input("payrollEpf", attendanceSupported && !epfExempt ? "" : "0");
-                epf.IsEnabled = !attendanceSupported || !epfExempt;
+                payroll.epf = Input("payrollEpf", payroll.attendanceSupported && !epfExempt ? "" : "0");
+                payroll.epf.IsEnabled = !payroll.attendanceSupported || !epfExempt;
                 formColumn = amountColumn;
-                socso = Input("payrollSocso", attendanceSupported && !socsoExempt ? "" : "0");
-                socso.IsEnabled = !attendanceSupported || !socsoExempt;
+                payroll.socso = Input("payrollSocso", payroll.attendanceSupported && !socsoExempt ? "" : "0");
+                payroll.socso.IsEnabled = !payroll.attendanceSupported || !socsoExempt;
             }
             // Each call returns a live list that the add and remove buttons grow and shrink. It is
             // read only when the post button runs.
-            var bonuses = AdjustmentRows("payrollBonus", "payrollAddBonus");
-            var deductions = AdjustmentRows("payrollDeduction", "payrollAddDeduction");
+            payroll.bonuses = AdjustmentRows("payrollBonus", "payrollAddBonus");
+            payroll.deductions = AdjustmentRows("payrollDeduction", "payrollAddDeduction");
             SettingsCard(null);
-            var loan = Input("payrollLoanPayment", "0");
+            Caption(payroll.BalanceText);
+            payroll.loan = Input("payrollLoanPayment", "0");
             // Loan repayment can be typed only while the server reports outstanding debt above
             // zero.
-            loan.IsEnabled = debt > 0;
-            if(attendanceSupported) {
+            payroll.loan.IsEnabled = payroll.debt > 0;
+            if(payroll.attendanceSupported) {
                 var paymentCard = SettingsCard("payrollPayment");
                 StackPanel paymentColumn;
                 StackPanel methodColumn;
@@ -231,66 +253,17 @@ namespace RenteRo.External {
                 formColumn = paymentColumn;
                 // Payment date, method and reference are asked for only in the attendance layout.
                 // The date defaults to today in Malaysia time.
-                paidOn = CustomerHistoryDate("payrollPaidOn", CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow).Date);
+                payroll.paidOn = CustomerHistoryDate("payrollPaidOn", CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow).Date);
                 formColumn = methodColumn;
-                paymentMethod = CatalogChoice("paymentMethod", "transfer", new[] { "transfer", "cash" });
+                payroll.paymentMethod = CatalogChoice("paymentMethod", "transfer", new[] { "transfer", "cash" });
                 formColumn = paymentCard;
-                paymentReference = Input("payrollPaymentReference", "");
-                paymentReference.MaxLength = 100;
+                payroll.paymentReference = Input("payrollPaymentReference", "");
+                payroll.paymentReference.MaxLength = 100;
             }
             // Made once per form, so every post attempt from this form sends the same
-            // client_request_id.
-            var requestKey = Guid.NewGuid().ToString("N");
-            ActionButton("payrollPost", () => Screen(async () => {
-                // Refuses to post in attendance mode until overtime has been calculated for the
-                // current normal minutes.
-                if(attendanceSupported && !otMinutes.HasValue) throw new PortalError("payroll_overtime_required");
-                var body = new JObject {
-                    ["company_id"] = query["company_id"], ["staff_id"] = query["staff_id"], ["period"] = query["period"],
-                    ["bonuses"] = ReadAdjustments(bonuses), ["deductions"] = ReadAdjustments(deductions),
-                    ["loan_payment"] = Units(loan.Text, 100, 0, 99999999999L),
-                    ["client_request_id"] = requestKey
-                };
-                if(attendanceSupported) {
-                    // The reference must contain at least one letter or digit, so "--" or spaces
-                    // alone are rejected.
-                    if(!paymentReference.Text.Any(char.IsLetterOrDigit)) throw new PortalError("payroll_payment_reference_required");
-                    body["normal_minutes"] = Units(normal.Text, 60, 0, 10000L * 60L);
-                    body["ot_minutes"] = otMinutes.Value;
-                    body["paid_on"] = paidOn.SelectedDate.Value.ToString("yyyy-MM-dd");
-                    body["payment_method"] = paymentMethod.Text;
-                    body["payment_reference"] = paymentReference.Text.Trim();
-                } else {
-                    if(supportsDetails) {
-                        body["identity_no"] = identity.Text.Trim();
-                        body["phone"] = phone.Text.Trim();
-                        body["epf"] = Units(epf.Text, 100, 0, 99999999999L);
-                        body["socso"] = Units(socso.Text, 100, 0, 99999999999L);
-                    }
-                    // Outside the attendance layout, hours are posted with a factor of 100 and
-                    // bounds of 0 to 1000000.
-                    body["hours"] = Units(hours.Text, 100, 0, 10000L * 100L);
-                }
-                // The first request only prepares the slip, generate or save depending on the
-                // layout. The member then sees the preview notice, and if they decline, nothing
-                // more is sent.
-                var saved = await Request(attendanceSupported ? "payroll/generate" : "payroll/save", body);
-                if(!await Confirm(() => T("payrollPreviewNotice"))) return;
-                // The confirmation repeats the posted body, removes paid_on in the attendance
-                // layout, and adds the payroll id and confirmed flag.
-                var confirmation = new JObject(body);
-                if(attendanceSupported) confirmation.Remove("paid_on");
-                confirmation["payroll_id"] = saved["payroll_id"];
-                // Takes the preview token from the returned slip when there is one. A missing slip
-                // or missing property leaves it null.
-                confirmation["preview_token"] = ((JObject)saved["slip"])?.Property("preview_token")?.Value;
-                confirmation["confirmed"] = true;
-                var create = await Request(attendanceSupported ? "payroll/confirm" : "payroll/create", confirmation);
-                // Callers that pass onSaved take the confirmed slip themselves. Otherwise the slip
-                // is shown, and going back returns to this page's back action.
-                if(onSaved == null) ShowPayslip((JObject)create["slip"], back);
-                else onSaved((JObject)create["slip"]);
-            }));
+            // request_key.
+            payroll.requestKey = Guid.NewGuid().ToString("N");
+            ActionButton("payrollPost", payroll.Post, true);
             formColumn = null;
         }
         /// <summary>
@@ -363,6 +336,9 @@ namespace RenteRo.External {
         private void ShowPayslip(JObject slip, Action back) {
             DeskPage("payslip", back);
             Card.MaxWidth = 960;
+            // The slip and the lists built from it are kept in a PayslipScope, whose Print and
+            // SavePdf draw the same lines as the screen.
+            var payslip = new PayslipScope { portal = this, slip = slip };
             // Keeps only the company header lines that are present and not blank, in this fixed
             // order.
             var company = new[] {
@@ -373,9 +349,7 @@ namespace RenteRo.External {
                 (T("recordName"), (string)slip["staff"]),
                 (T("payrollPaidOn"), StaffPayDate(slip)),
                 (T("payrollIdentity"), (string)slip["identity_no"] ?? "—"),
-                (T("position"), Catalog(
-                    CatalogValue(slip["staff_position"]),
-                    "details_staff_positions")),
+                (T("position"), payslip.PositionText()),
                 (T("payrollPhone"), (string)slip["phone"] ?? "—")
             };
             if((string)slip["payment_method"] != null)
@@ -383,36 +357,36 @@ namespace RenteRo.External {
             if(!string.IsNullOrWhiteSpace((string)slip["payment_reference"]))
                 info.Add((T("payrollPaymentReference"),
                     (string)slip["payment_reference"]));
-            var earnings = new List<(string, string)> { (T("payrollBase"), Rm("base")) };
+            var earnings = new List<(string, string)> { (T("payrollBase"), payslip.Money("base")) };
             // Overtime is listed only when the slip has ot_hours. Exact minutes are shown when
             // present. Otherwise ot_hours is read as hundredths, so 250 shows as "2.5".
             if(slip["ot_hours"] != null) {
                 var duration = slip["ot_minutes"] != null ? OvertimeDuration((long)slip["ot_minutes"]) :
                     ((decimal)(long)slip["ot_hours"] / 100).ToString("0.##", DisplayCulture);
-                earnings.Add((F("payrollOtLine", duration, Rm((long?)slip["ot_rate"] ?? 0)), Rm("ot_pay")));
+                earnings.Add((F("payrollOtLine", duration, Rm((long?)slip["ot_rate"] ?? 0)), payslip.Money("ot_pay")));
             }
             // Bonus and deduction lines are prefixed with the translated heading and a middle dot.
             // A missing array adds no lines.
             foreach(var row in (JArray)slip["bonuses"] ?? new JArray()) earnings.Add((T("payrollBonus") + " · " + (string)row["reason"], Rm((long)row["amount"])));
-            earnings.Add((T("payrollGross"), Rm("gross")));
+            earnings.Add((T("payrollGross"), payslip.Money("gross")));
             var deductions = new List<(string, string)>();
-            if(slip["epf"] != null) deductions.Add((T("payrollEpf"), Rm("epf")));
-            if(slip["socso"] != null) deductions.Add((T("payrollSocso"), Rm("socso")));
+            if(slip["epf"] != null) deductions.Add((T("payrollEpf"), payslip.Money("epf")));
+            if(slip["socso"] != null) deductions.Add((T("payrollSocso"), payslip.Money("socso")));
             foreach(var row in (JArray)slip["deductions"] ?? new JArray()) deductions.Add((T("payrollDeduction") + " · " + (string)row["reason"], Rm((long)row["amount"])));
             // A null loan_payment compares as not greater than zero, so the loan line and the
             // balance line below appear only for a positive repayment.
-            if((long?)slip["loan_payment"] > 0) deductions.Add((T("payrollLoanPayment"), Rm("loan_payment")));
+            if((long?)slip["loan_payment"] > 0) deductions.Add((T("payrollLoanPayment"), payslip.Money("loan_payment")));
             // The total is gross minus net, not a sum of the listed lines. For example, gross
             // 300000 and net 270000 give 30000.
             deductions.Add((T("payrollTotalDeductions"), Rm((long)slip["gross"] - (long)slip["net"])));
-            deductions.Add((T("payrollNet"), Rm("net")));
+            deductions.Add((T("payrollNet"), payslip.Money("net")));
             var signatures = new[] { T("payrollManagerSign"), T("payrollStaffSign") };
             var sections = new[] {
                 (T("payrollEarnings"), earnings),
                 (T("payrollDeductions"), deductions)
             };
             var balance = (long?)slip["loan_payment"] > 0
-                ? F("staffBalance", Rm("loan_balance")) : null;
+                ? F("staffBalance", payslip.Money("loan_balance")) : null;
             var card = SettingsCard(null);
             // Passes true to Caption only for a line equal to the first company line.
             foreach(var line in company) Caption(() => line, line == company.FirstOrDefault()).TextAlignment = TextAlignment.Center;
@@ -441,12 +415,15 @@ namespace RenteRo.External {
             if(balance != null) Caption(() => balance);
             var documentActions = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
             card.Children.Add(documentActions);
-            var payrollDoc = PayslipPdf.Create(T("payslip"), company, info, sections,
+            payslip.company = company;
+            payslip.info = info;
+            payslip.sections = sections;
+            payslip.signatures = signatures;
+            payslip.balance = balance;
+            payslip.document = PayslipPdf.Create(T("payslip"), company, info, sections,
                 T("amount"), signatures, balance);
-            SettingsAction(documentActions, "payrollPrint",
-                () => Screen(() => PrintPdf(payrollDoc)), false, false);
-            SettingsAction(documentActions, "payrollPdf",
-                () => Screen(async () => await Save(payrollDoc, T("payslip"), "payslip.pdf", "PDF|*.pdf")), true, false);
+            SettingsAction(documentActions, "payrollPrint", payslip.PrintAsync, false, false);
+            SettingsAction(documentActions, "payrollPdf", payslip.SavePdfAsync, true, false);
             formColumn = null;
         }
         /// <summary>
@@ -456,28 +433,30 @@ namespace RenteRo.External {
         private void Login() {
             ShowIdentity(null);
             Page("loginTitle", true);
-            Caption(() => T("browserLogin"), false).SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+            // The password pair and its reveal toggle keep their state in a LoginScope, so
+            // relabelling on a language change never flips the reveal.
+            var login = new LoginScope { portal = this };
+            Caption(login.LoginHintText, false).SetResourceReference(TextBlock.ForegroundProperty, "Muted");
             ActionButton("google", GoogleSignIn, false, true, false);
-            Nav("scanSignIn", ScanSignIn, false);
-            var help = Caption(() => T("scanSignInHelp"));
+            var help = Caption(login.EmailInsteadText);
             help.TextAlignment = System.Windows.TextAlignment.Center;
             help.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
-            var email = Input("email", "");
-            Caption(() => T("password"));
+            login.email = Input("email", "");
+            Caption(login.PasswordText);
             // The right padding of 48 leaves room for the eye button, which sits over the end of
             // the box in the same grid cell.
             var passwordPadding = new Thickness(12, 8, 48, 8);
-            var password = new PasswordBox { Padding = passwordPadding };
-            var visiblePassword = new TextBox {
+            login.password = new PasswordBox { Padding = passwordPadding };
+            login.visiblePassword = new TextBox {
                 Padding = passwordPadding, Visibility = Visibility.Collapsed, IsUndoEnabled = false
             };
-            var eye = new System.Windows.Shapes.Path {
+            login.eye = new System.Windows.Shapes.Path {
                 Width = 20, Height = 20, Stretch = Stretch.Uniform, StrokeThickness = 1.6,
                 StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round
             };
-            eye.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "Ink");
-            var toggle = new Button {
-                Content = eye, Width = 36, MinHeight = 32, Padding = new Thickness(0),
+            login.eye.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "Ink");
+            login.toggle = new Button {
+                Content = login.eye, Width = 36, MinHeight = 32, Padding = new Thickness(0),
                 Background = Brushes.Transparent, BorderBrush = Brushes.Transparent,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -486,36 +465,28 @@ namespace RenteRo.External {
             // Password box, plain text box and toggle share one grid cell. Only one of the two
             // text boxes is visible at a time.
             var passwordPair = new Grid();
-            passwordPair.Children.Add(password);
-            passwordPair.Children.Add(visiblePassword);
-            passwordPair.Children.Add(toggle);
+            passwordPair.Children.Add(login.password);
+            passwordPair.Children.Add(login.visiblePassword);
+            passwordPair.Children.Add(login.toggle);
             Fields.Children.Add(passwordPair);
-            var revealed = false;
-            var openEye = Geometry.Parse("M 2,12 C 6,4 18,4 22,12 C 18,20 6,20 2,12 Z M 15,12 A 3,3 0 1 1 9,12 A 3,3 0 1 1 15,12");
-            var crossedEye = Geometry.Parse("M 2,12 C 4,8 8,6 12,6 C 16,6 20,8 22,12 C 21,14 19,16 17,17 M 13,18 C 8,18 4,16 2,12 M 3,3 L 21,21");
-            // Each toggle copies the hidden password into the visible box, swaps which box is
-            // shown, switches the icon and tooltip, and moves focus to the box now shown.
-            Action showPassword = () => {
-                revealed = !revealed;
-                visiblePassword.Text = password.Password;
-                password.Visibility = revealed ? Visibility.Collapsed : Visibility.Visible;
-                visiblePassword.Visibility = revealed ? Visibility.Visible : Visibility.Collapsed;
-                eye.Data = revealed ? crossedEye : openEye;
-                toggle.ToolTip = T(revealed ? "hidePassword" : "showPassword");
-                (revealed ? (Control)visiblePassword : password).Focus();
-            };
-            Bind(showPassword);
-            toggle.Click += (_, __) => showPassword();
+            login.openEye = Geometry.Parse("M 2,12 C 6,4 18,4 22,12 C 18,20 6,20 2,12 Z M 15,12 A 3,3 0 1 1 9,12 A 3,3 0 1 1 15,12");
+            login.crossedEye = Geometry.Parse("M 2,12 C 4,8 8,6 12,6 C 16,6 20,8 22,12 C 21,14 19,16 17,17 M 13,18 C 8,18 4,16 2,12 M 3,3 L 21,21");
+            Bind(login.RenderNames);
+            login.toggle.Click += login.OnToggleClick;
             ActionButton("login", async () => {
                 var data = await Request("auth/login", new JObject {
-                    ["email"] = email.Text.Trim(),
-                    ["password"] = (revealed ? visiblePassword.Text : password.Password)
+                    ["email"] = login.email.Text.Trim(),
+                    ["password"] = (login.revealed ? login.visiblePassword.Text : login.password.Password)
                         .Normalize(NormalizationForm.FormKC)
                 }, true);
                 // A server answer of "otp_required" leads to the code page with the challenge id.
-                // Any other successful answer goes straight to AfterSignIn.
+                // Any other successful answer is the session itself: it is stored like the
+                // other sign-in paths before AfterSignIn.
                 if(data["status"]?.ToString() == "otp_required") Otp((string)data["challengeId"]);
-                else await AfterSignIn();
+                else {
+                    SetSession(data);
+                    await AfterSignIn();
+                }
             }).IsDefault = true;
         }
         /// <summary>

@@ -46,40 +46,41 @@ namespace RenteRo.External {
             formColumn = right;
             var end = CustomerHistoryDate("stockBookTo", last);
             formColumn = filter;
+            // The page's state lives in StockBookView, which builds the rows, the tables and the
+            // print.
+            var view = new StockBookView { portal = this, start = start, end = end, book = book, back = back, first = first, last = last, report = report };
             var buttons = new WrapPanel { Margin = new Thickness(0, 7, 0, 0) };
             filter.Children.Add(buttons);
             SettingsAction(buttons, "viewReport", async () => {
                 // Empty pickers keep the previous dates. The assignments inside Compare update the
-                // captured first and last, which the print caption and the rebuilt report then
-                // use.
+                // captured first and last, and the page is rebuilt for them.
                 if (DateTime.Compare((first = start.SelectedDate ?? first).Date, (last = end.SelectedDate ?? last).Date) > 0) throw new PortalError("invalid_date_range");
                 if (last.Date > today) throw new PortalError("future_date_not_allowed");
-                report = new DailyStockBook(book, first, last, register);
+                StockReport(book, back, first, last);
             }, true, false);
-            // The lambda reads the captured report variable, so evaluating it after viewReport
-            // shows the rebuilt report, not the first one.
-            Caption(() => BookStatement(report));
-            if (report.HasShortage) Caption(() => T("stockBookShortage"));
+            Caption(view.BasisCaption);
+            if (report.HasShortage) Caption(view.ShortageCaption);
             // With no days there are no tables and no print button, and formColumn is cleared
             // before the early return so later fields are not added to the filter card.
-            if (report.Days.Count == 0) { Caption(() => T("customerStatementEmpty")); formColumn = null; return; }
+            if (report.Days.Count == 0) { Caption(view.EmptyCaption); formColumn = null; return; }
             var dayStockColumns = new[] { "openingStock", "stockReceived", "stockSold", "stockReturned", "closingStock" };
             // Eight headers that must line up with the eight cells built for each day below.
             var dailyColumns = new[] { "invoiceDate" }.Concat(dayStockColumns).Concat(new[] { "stockBookPurchaseCost", "stockBookSalesValue" }).ToArray();
-            var dailyRows = report.Days.Select(v => new[] { F(v.Item1.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), F(AmountText(v.Item2.Opening)), F(AmountText(v.Item2.StockIn)), F(AmountText(v.Item2.Sold)), F(AmountText(v.Item2.StockReturned)), F(AmountText(v.Item2.Closing)), F(Rm(v.Item3.Cost)), F(Rm(v.Item3.Sales)) }).ToList();
+            var dailyRows = report.Days.Select(v => view.DailyRow(v)).ToList();
             var sizesColumns = new[] { "invoiceDate", "stockBookBagSize" }.Concat(dayStockColumns).ToArray();
-            var sizeRows = report.Sizes.Select(v => new[] { F(v.Item1.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), F(T("stockBookBagSize").Replace("{0}", AmountText(v.Item2))), F(AmountText(v.Item3.Opening)), F(AmountText(v.Item3.StockIn)), F(AmountText(v.Item3.Sold)), F(AmountText(v.Item3.StockReturned)), F(AmountText(v.Item3.Closing)) }).ToList();
+            var sizeRows = report.Sizes.Select(v => view.SizeRow(v)).ToList();
             // Only mykBook gets the extra buyer column, and the row builder adds a matching
             // BuyerId cell under the same flag so row and header lengths agree.
             var oil = book == "mykBook"; var movementColumns = new[] { "invoiceDate", "stockBookMovementType", "stockBookReference", "productName", "stockBookParty", "stockBookWeight", "amount" };
             if (oil) movementColumns = movementColumns.Concat(new[] { "saleBuyerId" }).ToArray();
-            var movementRows = report.Movements.Select(v => new[] { F(v.At.LocalDateTime.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)), F(T(v.MovementKey)), F(v.Reference), F(v.ProductLabel), F(v.Party), F(AmountText(v.StockMilligrams)), F(Rm(v.AmountCents)) }.Concat(oil ? new[] { F(v.BuyerId) } : new string[0]).ToArray()).ToList();
-            CreateTable("stockBookDaily", dailyColumns, dailyRows, 400);
-            if (sizeRows.Count > 0) CreateTable("stockBookRiceSizes", sizesColumns, sizeRows, 320);
-            CreateTable("stockBookMovement", movementColumns, movementRows, 320);
+            view.oil = oil; var movementRows = report.Movements.Select(view.MovementRow).ToList();
+            view.dailyColumns = dailyColumns; view.dailyRows = dailyRows; view.sizesColumns = sizesColumns; view.sizeRows = sizeRows; view.movementColumns = movementColumns; view.movementRows = movementRows;
+            view.AddTable("stockBookDaily", dailyColumns, dailyRows, 400);
+            if (sizeRows.Count > 0) view.AddTable("stockBookRiceSizes", sizesColumns, sizeRows, 320);
+            view.AddTable("stockBookMovement", movementColumns, movementRows, 320);
             // The print button is added to the same button row as viewReport, after the tables are
             // built, so it appears only when the report has days.
-            formColumn = filter; SettingsAction(buttons, "stockBookPrint", () => { MonthlyBookPrint(book); return Task.CompletedTask; }, false, false);
+            formColumn = filter; SettingsAction(buttons, "stockBookPrint", view.PrintClicked, false, false);
             formColumn = null;
         }
         /// <summary>
@@ -278,6 +279,11 @@ namespace RenteRo.External {
         /// the first record does not fit, the array is removed and null is returned, so the caller
         /// sends that change on its own.
         /// </summary>
+        /// <summary>
+        /// At most 50 pending changes and 256 KB of JSON go out in one batch request; 50 is also
+        /// the page size of the record lists.
+        /// </summary>
+        const int SyncBatchCount = 50, SyncBatchBytes = 256 * 1024;
         static JArray AddRegisterBatch(RegisterStorage db, JObject request) {
             var batch = new JArray(); request["changes"] = batch;
             var size = Encoding.UTF8.GetByteCount(request.ToString(Formatting.None));
@@ -331,7 +337,7 @@ namespace RenteRo.External {
             bool match(JObject row) => searchable(row).IndexOf(search.Text.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0 || Id(row).IndexOf(search.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
             // An offset past the end snaps back to the start of the last page. For example, total
             // 120 and offset 150 give (119/50)*50 = 100, and total 0 gives 0.
-            refresh = () => {var total = rows.Where(match).Count(); if (offset >= total) offset = Math.Max(0, (total - 1) / 50 * 50); page = rows.Where(match).Skip(offset).Take(50).ToList(); list.ItemsSource = page.Select(display).ToList(); count.Content = PageText(total);CommandUpdated();};
+            refresh = () => {var total = rows.Where(match).Count(); if (offset >= total) offset = Math.Max(0, (total - 1) / 50 * 50); page = rows.Where(match).Skip(offset).Take(50).ToList(); list.ItemsSource = page.Select(display).ToList(); count.Text = total == 0 ? "0" : (offset + 1) + "–" + (offset + page.Count) + " / " + total;};
             // Each new search goes back to the first page. Enter and double-click both open the
             // selected row from the current page.
             Bind(refresh); search.TextChanged += (sender, args) => {offset = 0; refresh();}; Action choose = () => {if (list.SelectedIndex >= 0) open(page[list.SelectedIndex]);}; list.MouseDoubleClick += (sender, args) => choose();

@@ -2,11 +2,10 @@
  * Staff desk screens for sale returns: a searchable receipt picker, a per-receipt or all-receipt
  * return list, a return request form and a return detail page. ReturnBalance totals what earlier
  * returns have already used up on a receipt, ReturnAmount prices a new return against that
- * balance, and the form and detail pages send record plans through SendStorage. A request from the
- * CEO role is prepared as a transition that carries stock and sales records; requests from other
- * roles are stored as plain records that wait for approval. Every page checks the invoiceReturn
- * operation first, and an action that changes state returns to its page through
- * ConsumeReturnIfAccepted.
+ * balance, and the form and detail pages save saleReturn versions through SaveInvoiceOperation. A
+ * return from the CEO role is saved as approved; returns from other roles are saved as requested and
+ * wait for approval. Every page checks the invoiceReturn operation first, and an action that changes
+ * state syncs and goes back to the list.
  */
 using System;
 using System.Collections.Generic;
@@ -61,7 +60,7 @@ namespace RenteRo.External {
    var item=new ListBoxItem{Content=content,MinHeight=42,Tag=row,IsSelected=current==Id(row)};if(rowValue!=null)item.ToolTip=rowValue(row);results.Items.Add(item);if(current==Id(row))results.SelectedItem=item;}
   // With selectFirst, the top row is taken when nothing matched current. Each refresh clears any
   // earlier validation error.
-  if(selectFirst&&results.SelectedItem==null&&results.Items.Count>0)results.SelectedIndex=0;dialog.Error.Text="";}
+  if(selectFirst&&results.SelectedItem==null&&results.Items.Count>0)results.SelectedIndex=0;}
  search.TextChanged+=(sender,e)=>refresh();
  // Up and Down in the search box move the list selection without leaving the box, clamped to the
  // first and last row. From no selection, both keys land on row 0.
@@ -72,7 +71,7 @@ namespace RenteRo.External {
  // Validation passes for any selected row, because a row's tag is either null (walk-in) or a
  // record. When nothing is selected, it shows the same empty or no-match message that refresh
  // uses.
- dialog.FocusOnOpen(search,false);dialog.SetConfirmation(T("select"),false,()=>{if(results.SelectedItem is ListBoxItem hit)return hit.Tag==null||hit.Tag is JObject;dialog.Error.Text=available.Count==0?T("salesRecordsEmpty"):T("noResults");return false;});dialog.Accept.IsDefault=true;
+ dialog.FocusOnOpen(search,false);dialog.SetConfirmation(T("select"),false,()=>{if(results.SelectedItem is ListBoxItem hit)return hit.Tag==null||hit.Tag is JObject;empty.Text=available.Count==0?T("salesRecordsEmpty"):T("noResults");return false;});dialog.Accept.IsDefault=true;
  results.MouseDoubleClick+=(sender,e)=>{if(results.SelectedItem is ListBoxItem)dialog.Accept.Command?.Execute(dialog.Accept.CommandParameter);};
  // The list is filled before the dialog opens, so the initial selection exists at first paint.
  refresh();bool confirmed=ShowDeskDialog(dialog)&&results.SelectedItem is ListBoxItem;selected=confirmed?((ListBoxItem)results.SelectedItem).Tag as JObject:null;return confirmed;}
@@ -129,14 +128,14 @@ namespace RenteRo.External {
  if(!CanOperate("invoiceReturn"))throw new PortalError("role_required");
  DeskPage("saleReturns",back);var source=register;
  // When returns aren't supported, the page shows only a notice and no list or actions.
- if(!saleReturnsSupported){Caption(()=>T("saleReturnUnavailable")).TextWrapping=TextWrapping.Wrap;return;}
+ if(!saleReturnsSupported){Caption(()=>T("saleReturnApiRequired")).TextWrapping=TextWrapping.Wrap;return;}
  var card=SettingsCard();var actions=new WrapPanel();
  // A receipt context adds its summary and a request button, which is disabled on voided receipts.
  // After a request, the editor's back action rebuilds this list.
- if(receipt!=null){var invoice=new SalesInvoiceRecord(receipt);Caption(()=>{var lines=TextLines("receiptCountLine",invoice.Items.Count(),Rm(invoice.Total));if(invoice.Date!=null)lines.Add(invoice.Date.Value.ToString("U",Locale()));return string.Join(Environment.NewLine,lines);},true);SettingsAction(actions,"requestReturn",()=>{SaleReturnEditor(receipt,()=>SaleReturns(receipt,back));return Task.CompletedTask;},true).IsEnabled=!invoice.Voided;}
+ if(receipt!=null){var invoice=new SalesInvoiceRecord(receipt);Caption(()=>{var lines=new List<string>{T("receiptNumber")+" · "+invoice.Number,F("receiptCountLine",invoice.Items.Count(),Rm(invoice.Total))};if(invoice.Date!=null)lines.Add(invoice.Date.Value.ToString("F",DisplayCulture));return string.Join(Environment.NewLine,lines);},true);SettingsAction(actions,"requestReturn",()=>{SaleReturnEditor(receipt,()=>SaleReturns(receipt,back));return Task.CompletedTask;},true).IsEnabled=!invoice.Voided;}
  var search=Input("filterList",filter);card.Children.Add(actions);
  var table=StockTable(card,new[]{"receiptNumber","invoiceDate","saleReturnResolution","saleReturnRefund","saleReturnStatus"},Enumerable.Empty<string[]>());
- table.Margin=new Thickness(0,9,0,0);table.MaxHeight=450;table.SelectionMode=DataGridSelectionMode.Single;var rows=new Dictionary<string[],JObject>();var empty=Caption(()=>T("saleReturnsEmpty"));
+ table.Margin=new Thickness(0,9,0,0);table.MaxHeight=450;table.SelectionMode=DataGridSelectionMode.Single;var rows=new Dictionary<string[],JObject>();var empty=Caption(()=>T("saleReturnNoRecords"));
  // The selected table row is an array of cell strings, so the rows map leads back from it to its
  // return record.
  var open=SettingsAction(actions,"saleReturnView",()=>{if(table.SelectedItem is string[] selected&&rows.TryGetValue(selected,out var row))SaleReturnDetails(row,()=>SaleReturns(receipt,back,search.Text));return Task.CompletedTask;},false);
@@ -147,13 +146,17 @@ namespace RenteRo.External {
  // The receipt number comes from the sale version that the return refers to, so it shows the
  // reference as it was at that version. When that version is missing, DisplayNumber gets a null
  // reference plus the receipt id.
- void Refresh(){var query=search.Text.Trim();rows.Clear();foreach(var row in ReturnRows(source,receipt==null?null:receipt.GetValue("id")?.ToString())){JObject body=Body(row),sales=source.RecordVersion("sale",(string)body["receiptVersion"]);var sync=source.SyncState((string)row["id"]);string receiptNo=SalesInvoiceRecord.DisplayNumber((string)sales?["body"]?["reference"],(string)body["receipt"]),resolution=(string)body["resolution"],status=ReturnStatusKey((string)body["state"]);
-  // The query matches any displayed cell, ignoring case under the current culture. Exchanges show
+ void Refresh(){var query=search.Text.Trim();rows.Clear();foreach(var row in ReturnRows(source,receipt==null?null:Id(receipt))){JObject body=Body(row),sales=source.RecordVersion("sale",(string)body["receiptVersion"]);var sync=source.SyncState((string)row["id"]);string receiptNo=SalesInvoiceRecord.DisplayNumber((string)sales?["body"]?["reference"],(string)body["receipt"]),resolution=(string)body["resolution"],status=ReturnStatusKey((string)body["state"]);
+  // The query matches any displayed cell, the raw receipt id or the reason, ignoring case under the
+  // current culture. Exchanges show
   // "-" for the refund, and a sync state, when present, is appended to the status.
-  string[] cells={receiptNo,((DateTimeOffset)body["saleDate"]).ToString("yyyy-MM-dd HH:mm"),T(ReturnResolutionKey(resolution)),resolution=="exchange"?"-":Rm((long)body["total"]),T(status)+(sync==null?"":" · "+T(sync))};if((query==""||cells.Any(cell=>cell.IndexOf(query,StringComparison.CurrentCultureIgnoreCase)>=0))&&!rows.ContainsKey(cells))rows.Add(cells,row);}
+  string[] cells={receiptNo,(sales==null?CustomerLedger.Time(row):CustomerLedger.Time(sales)).ToString("yyyy-MM-dd HH:mm"),T(ReturnResolutionKey(resolution)),resolution=="exchange"?"-":Rm((long)body["total"]),T(status)+(sync==null?"":" · "+T(sync))};if((query==""||cells.Concat(new[]{(string)body["receipt"],(string)body["reason"]}).Any(cell=>cell?.IndexOf(query,StringComparison.CurrentCultureIgnoreCase)>=0))&&!rows.ContainsKey(cells))rows.Add(cells,row);}
   // The first row is selected after each rebuild so that View is ready to use.
-  table.ItemsSource=rows.Keys;if(table.Items.Count>0)table.SelectedIndex=0;empty.Visibility=rows.Count==0?Visibility.Visible:Visibility.Collapsed;}
- Refresh();formColumn=null;}
+  table.ItemsSource=rows.Keys.ToList();if(table.Items.Count>0)table.SelectedIndex=0;empty.Visibility=rows.Count==0?Visibility.Visible:Visibility.Collapsed;}
+ Refresh();formColumn=null;
+ // Local records show at once; a sync then runs in the background and redraws the rows only if the
+ // window, the register and this page are unchanged.
+ _=SyncRefresh();async Task SyncRefresh(){await SyncRegister();if(!closed&&source==register&&Fields.Children.Contains(card.Parent as UIElement))Refresh();}}
         /// <summary>
         /// Return request form for one receipt. The CEO role approves in the same step; other roles
         /// create a request.
@@ -167,38 +170,58 @@ namespace RenteRo.External {
  // balance.
  var invoice=new SalesInvoiceRecord(current);var initial=ReturnBalance(source,invoice);bool ceo=registerRole=="CEO";
  DeskPage("requestReturn",back);var card=SettingsCard();
- Caption(()=>{var lines=TextLines("receiptCountLine",invoice.Items.Count(),Rm(invoice.Total));if(invoice.Date!=null)lines.Add(invoice.Date.Value.ToString("U",Locale()));return string.Join(Environment.NewLine,lines);},true);Caption(()=>T("saleReturnSubtitle")).TextWrapping=TextWrapping.Wrap;
+ Caption(()=>{var lines=new List<string>{T("receiptNumber")+" · "+invoice.Number,F("receiptCountLine",invoice.Items.Count(),Rm(invoice.Total))};if(invoice.Date!=null)lines.Add(invoice.Date.Value.ToString("F",DisplayCulture));return string.Join(Environment.NewLine,lines);},true);Caption(()=>T("chooseReturnItems")).TextWrapping=TextWrapping.Wrap;
  var inputs=new Dictionary<int,TextBox>();
  // Every line shows its remaining quantity (sold minus consumed, never below 0), but only lines
  // with some left get an input, keyed by line index.
- for(int index=0;index<invoice.Items.Count;index++){var line=invoice.Items[index];long remaining=Math.Max(0,(long)line["qty"]-initial.Quantity[index]);var label=Caption(()=>string.Format(Strings["saleReturnRemaining"],line["name"],remaining),true);label.TextWrapping=TextWrapping.Wrap;if(remaining==0)continue;var box=new TextBox{Text="0",MaxLength=16,MaxWidth=200,HorizontalAlignment=HorizontalAlignment.Left,MinWidth=126};AutomationProperties.SetName(box,T("quantity")+" · "+(string)line["name"]);card.Children.Add(box);inputs.Add(index,box);}
+ // Weighed lines start at their full remaining weight, counted lines at 1.
+ for(int index=0;index<invoice.Items.Count;index++){var line=invoice.Items[index];long remaining=Math.Max(0,(long)line["qty"]-initial.Quantity[index]);var label=Caption(()=>(string)line["name"]+" · "+F("saleReturnAvailable",SaleAmounts.QuantityText(new JObject{["qty"]=remaining,["saleUnit"]=line["saleUnit"]},DisplayCulture)),true);label.TextWrapping=TextWrapping.Wrap;if(remaining==0)continue;var box=new TextBox{Text=SaleAmounts.IsWeighed(line)?((decimal)remaining/1000m).ToString("0.###",DisplayCulture):"1",MaxLength=16,MaxWidth=200,HorizontalAlignment=HorizontalAlignment.Left,MinWidth=126};AutomationProperties.SetName(box,T("quantity")+" · "+(string)line["name"]);card.Children.Add(box);inputs.Add(index,box);}
  var outcome=SettingsCard("saleReturnResolution");var choice=new ComboBox{MinHeight=36};AutomationProperties.SetName(choice,T("saleReturnResolution"));foreach(string value in new[]{"exchange","cash","transfer"})choice.Items.Add(new ComboBoxItem{Tag=value,Content=T(ReturnResolutionKey(value))});outcome.Children.Add(choice);
  var reason=Input("reason","");reason.MaxLength=400;var preview=Caption(()=>string.Empty,true);preview.TextWrapping=TextWrapping.Wrap;var actions=new WrapPanel();outcome.Children.Add(actions);
  foreach(var box in inputs.Values)box.TextChanged+=(sender,e)=>ReturnPreview();
  choice.SelectionChanged+=(sender,e)=>ReturnPreview();
  void ReturnPreview(){
   preview.Text=string.Empty;if(!(choice.SelectedItem is ComboBoxItem selectedItem))return;
-  // Nothing is shown until a resolution is picked. Any failure while building or pricing the
-  // items, such as unreadable quantities, falls back to the subtitle hint.
-  try{var resolution=(string)selectedItem.Tag;var amount=ReturnAmount(invoice,BuildReturnItems(invoice,inputs),initial,resolution);preview.Text=ReturnOutcome(resolution,amount)+Environment.NewLine+T(ceo?"saleReturnReady":"saleReturnAwait");}catch(Exception){preview.Text=T("saleReturnSubtitle");}}
- var approve=SettingsAction(actions,ceo?"saleReturnApprove":"requestReturn",async()=>{var body=new JObject{{"inputSchemaVersion",ReturnSchemaVersion},{"receipt",current["id"]},{"resolution",choice.SelectedItem is ComboBoxItem value?(string)value.Tag:null},{"reason",reason.Text},{"items",BuildReturnItems(invoice,inputs)}};
-  // The CEO role confirms against a freshly computed balance, so returns that landed after the
-  // page opened are reflected in the amount shown.
-  if(ceo&&!ConfirmReturnApproval((string)body["resolution"],ReturnAmount(invoice,(JArray)body["items"],ReturnBalance(source,invoice),(string)body["resolution"])))return;
-  // The stored total is recomputed once more from the latest balance, just before the plan is
-  // built.
-  var amount=ReturnAmount(invoice,(JArray)body["items"],ReturnBalance(source,invoice),(string)body["resolution"]);body["total"]=amount;
-  // For the CEO role the new record is prepared as a transition from no prior record, together
-  // with its stock and sales records. The record is re-parsed from compact JSON into a separate
-  // object.
-  if(ceo){var preparation=source.PrepareTransition("saleReturn",null,body,ReturnActor());ReturnPlan=new JObject{["records"]=new JArray(JObject.Parse(preparation.Record.ToString(Formatting.None))),["stock"]=new JArray(preparation.Stock),["salesRecords"]=new JArray(preparation.SalesRecords)};}
-  else ReturnPlan=new JObject{["records"]=new JArray(source.PrepareRecord("saleReturn",null,body))};
-  // Each submission is sent under a fresh key, then ConsumeReturnIfAccepted decides whether to go
-  // back.
-  await SendStorage("saleReturn/"+Guid.NewGuid().ToString(),ReturnPlan);RecoverCertainReceiptError();await ConsumeReturnIfAccepted(back);},true);
+  // Nothing is shown until a resolution is picked. A quantity that cannot be read or exceeds the
+  // balance shows its error text instead.
+  try{var resolution=(string)selectedItem.Tag;var items=ReturnLines(initial.Quantity);if(items.Count>0)preview.Text=ReturnOutcome(resolution,ReturnAmount(invoice,items,initial,resolution))+Environment.NewLine+T("saleReturnAwaitApproval");}catch(PortalError error){preview.Text=T(error.Message);}}
+ var approve=SettingsAction(actions,ceo?"saleReturnApprove":"requestReturn",async()=>{
+  // The save is refused if the window closed or the register or role changed since the editor
+  // opened.
+  if(closed||source!=register||ceo!=(registerRole=="CEO"))throw new PortalError("record_conflict");
+  var resolution=choice.SelectedItem is ComboBoxItem value?(string)value.Tag:null;var why=reason.Text.Trim();
+  if(resolution==null)throw new PortalError("saleReturnChooseResolution");
+  if(why.Length==0)throw new PortalError("invalid_reason");
+  // The receipt is read again: it must still be the version the editor opened and not be voided.
+  var live=source.Records("sale").FirstOrDefault(row=>Id(row)==invoice.Id);
+  if(live==null||(string)live["id"]!=(string)current["id"]||StockVoid(live))throw new PortalError("record_conflict");
+  // A refund on a debt receipt needs its customer and nothing left unpaid on the receipt; an
+  // exchange skips this check.
+  if(resolution!="exchange"&&invoice.Method=="debt"){var customer=source.Records("customer").FirstOrDefault(row=>Id(row)==(string)Body(current)["party"]);if(customer==null||CustomerAccount(customer).Remaining(current)>0)throw new PortalError("returnUnpaidDebt");}
+  // The balance is recomputed here, so returns saved since the page opened are counted and a
+  // quantity beyond what is left throws returnQuantityChanged.
+  var used=ReturnBalance(source,invoice);var items=ReturnLines(used.Quantity);if(items.Count==0)throw new PortalError("invalid_lines");
+  long total=ReturnAmount(invoice,items,used,resolution);
+  // The CEO confirms the amount and the return is stored as approved; anyone else's is stored as
+  // requested.
+  if(ceo&&!ConfirmReturnApproval(resolution,total))return;
+  var body=new JObject{["receipt"]=invoice.Id,["receiptVersion"]=(string)current["id"],["items"]=items,["owner"]=source.User,["reason"]=why,["resolution"]=resolution,["total"]=total,["state"]=ceo?"approved":"requested"};
+  await SaveInvoiceOperation("saleReturn",body,null,back);},true);
  // With no line left to return, submission is disabled and the hint is shown.
- approve.IsEnabled=inputs.Count>0;if(inputs.Count==0)Caption(()=>T("saleReturnSubtitle"));
- formColumn=null;}
+ approve.IsEnabled=inputs.Count>0;if(inputs.Count==0)Caption(()=>T("saleReturnNoQuantity"));
+ formColumn=null;
+ // Turns the inputs into return lines against a given balance. An empty box counts as zero, and
+ // lines with zero are left out.
+ JArray ReturnLines(long[] used){
+  var lines=new JArray();
+  foreach(var input in inputs){
+   var line=invoice.Items[input.Key];var text=input.Value.Text.Trim();long remaining=(long)line["qty"]-used[input.Key];
+   long requested=text.Length==0?0:Units(text,1000,0,(long)line["qty"]);
+   if(requested>remaining)throw new PortalError("returnQuantityChanged");
+   // Unit-sold lines must be whole units, so 1500 thousandths is refused and 2000 passes.
+   if((string)line["saleUnit"]=="unit"&&requested%1000!=0)throw new PortalError("saleWholeUnits");
+   if(requested>0)lines.Add(new JObject{["line"]=input.Key,["qty"]=requested});}
+  return lines;}}
         string ReturnOutcome(string resolution,long amount)=>T(ReturnResolutionKey(resolution))+(resolution=="exchange"?"":" · "+Rm(amount));
  /// <summary>
  /// Asks the CEO role to confirm the outcome and refund; returns whether they accepted.
@@ -215,29 +238,26 @@ namespace RenteRo.External {
  DeskPage("saleReturn",back);var source=register;var body=Body(record);var sales=source.RecordVersion("sale",(string)body["receiptVersion"]);string receiptNo=SalesInvoiceRecord.DisplayNumber((string)sales?["body"]?["reference"],(string)body["receipt"]);
  // While the record's sync is pending, every state-changing action is hidden.
  string resolution=(string)body["resolution"],state=(string)body["state"];bool pending=source.SyncState((string)record["id"])=="saleSyncPending",ceo=registerRole=="CEO";
- var card=SettingsCard();Caption(()=>T("saleReturnTitle")+" · "+receiptNo,true);Caption(()=>T(ReturnResolutionKey(resolution))+(resolution=="exchange"?"":" · "+Rm((long)body["total"])));Caption(()=>T(ReturnStatusKey(state)));Caption(()=>string.Join(Environment.NewLine,TextLines("saleReturnDisplay",((DateTimeOffset)body["saleDate"]).ToString("F",Locale()),(string)body["by"],((DateTimeOffset)body["at"]).ToString("F",Locale())))).TextWrapping=TextWrapping.Wrap;
- if(body["cancelReason"]!=null)Caption(()=>string.Format(Strings["saleReturnCancelDisplay"],(string)body["cancelReason"])).TextWrapping=TextWrapping.Wrap;
- if(pending||state=="requested")Caption(()=>T(pending?"saleReturnAwaitSync":"saleReturnAwait")).TextWrapping=TextWrapping.Wrap;
+ var card=SettingsCard();var detail=new SaleReturnDetail{portal=this,source=source,record=record,body=body,ceo=ceo,resolution=resolution,back=back,card=card};Caption(()=>T("saleReturn")+" · "+receiptNo,true);Caption(()=>T(ReturnResolutionKey(resolution))+(resolution=="exchange"?"":" · "+Rm((long)body["total"])));Caption(()=>T(ReturnStatusKey(state)));Caption(()=>T("reason")+" · "+(string)body["reason"]+Environment.NewLine+CustomerLedger.Time(record).ToString("F",DisplayCulture)).TextWrapping=TextWrapping.Wrap;
+ if(body["cancelReason"]!=null)Caption(()=>detail.CancelReasonCaption(body)).TextWrapping=TextWrapping.Wrap;
+ if(pending||state=="requested")Caption(()=>T(pending?"pendingRecord":"saleReturnAwaitApproval")).TextWrapping=TextWrapping.Wrap;
  var sold=sales?["body"]?["lines"] as JArray;
- StockTable(card,new[]{"productName","quantity"},((JArray)body["items"]).Select(item=>new[]{(string)item["name"],QuantityText((long)item["qty"])})).Margin=new Thickness(0,10,0,0);
+ // Return items name a line of the sold receipt version, which gives their name and unit.
+ StockTable(card,new[]{"productName","quantity"},((JArray)body["items"]).Select(item=>{int line=(int)item["line"];var purchased=sold!=null&&line>=0&&line<sold.Count?sold[line]:null;return new[]{(string)purchased?["name"]??(line+1).ToString(DisplayCulture),SaleAmounts.QuantityText(new JObject{["qty"]=item["qty"],["saleUnit"]=purchased?["saleUnit"]},DisplayCulture)};})).Margin=new Thickness(0,10,0,0);
  var actions=new WrapPanel();card.Children.Add(actions);
- SettingsAction(actions,"refresh",()=>{SaleReturnDetails(record,back);return Task.CompletedTask;},false);
- // A requested return can be approved by the CEO role, which sends stock and sales records, or
- // rejected, which sends the record alone.
- if(!pending&&ceo&&state=="requested"){SettingsAction(actions,"saleReturnApprove",async()=>{if(!ConfirmDesk(T("saleReturnApprove"),ReturnOutcome(resolution,(long)body["total"])))return;var candidate=source.PrepareTransition("saleReturn",record,new JObject{{"state","approved"}},ReturnActor());ReturnPlan=new JObject{["records"]=new JArray(JObject.Parse(candidate.Record.ToString(Formatting.None))),["stock"]=new JArray(candidate.Stock),["salesRecords"]=new JArray(candidate.SalesRecords)};await SendStorage(Id(record),ReturnPlan);RecoverCertainReceiptError();await ConsumeReturnIfAccepted(()=>SaleReturnDetails(record,back));},true);SettingsAction(actions,"rejectLoan",async()=>{if(!ConfirmDesk(T("rejectLoan"),T("saleReturnRejectPrompt")))return;var candidate=source.PrepareTransition("saleReturn",record,new JObject{{"state","rejected"}},ReturnActor());ReturnPlan=new JObject{["records"]=new JArray(JObject.Parse(candidate.Record.ToString(Formatting.None)))};await SendStorage(Id(record),ReturnPlan);RecoverCertainReceiptError();await ConsumeReturnIfAccepted(()=>SaleReturnDetails(record,back));},false);}
+ SettingsAction(actions,"refresh",detail.RefreshDetails,false);
+ // A requested return can be approved or rejected by the CEO role. Each action saves a new version
+ // of the return through SaleReturnDetail, syncs, and goes back to the list.
+ if(!pending&&ceo&&state=="requested"){SettingsAction(actions,"saleReturnApprove",detail.ApproveReturn,true);SettingsAction(actions,"rejectLoan",detail.RejectReturn,false);}
  // From approved, the CEO role cancels directly; other roles can only ask for cancellation.
- if(!pending&&state=="approved")SettingsAction(actions,ceo?"saleReturnCancel":"saleReturnRequestCancel",async()=>{
-  var dialog=new DeskDialog(this,darkPalette,T(ceo?"saleReturnCancel":"saleReturnRequestCancel"),T(ceo?"saleReturnCancelPrompt":"saleReturnRequestCancelPrompt"),"saleHistory",T("cancel"),520);var reason=dialog.Input("reason","");dialog.SetConfirmation(T(ceo?"confirm":"submit"),false,null);if(!ShowDeskDialog(dialog))return;
-  // A cancellation request carries empty stock and sales lists, so nothing is reversed until the
-  // CEO role decides.
-  var newState=ceo?"cancelled":"cancelRequested";var candidate=source.PrepareTransition("saleReturn",record,new JObject{{"state",newState},{"cancelReason",reason.Text}},ReturnActor());ReturnPlan=new JObject{["records"]=new JArray(JObject.Parse(candidate.Record.ToString(Formatting.None))),["stock"]=ceo?new JArray(candidate.Stock):new JArray(),["salesRecords"]=ceo?new JArray(candidate.SalesRecords):new JArray()};await SendStorage(Id(record),ReturnPlan);RecoverCertainReceiptError();await ConsumeReturnIfAccepted(()=>SaleReturnDetails(record,back));},false);
- // For a pending cancellation, approval moves the return to cancelled with stock and sales
- // records. Rejection puts it back to approved with no prompt and no stock or sales changes.
- if(!pending&&ceo&&state=="cancelRequested"){SettingsAction(actions,"saleReturnApproveCancel",async()=>{if(!ConfirmDesk(T("saleReturnApproveCancel"),T("saleReturnApproveCancelPrompt")))return;var candidate=source.PrepareTransition("saleReturn",record,new JObject{{"state","cancelled"}},ReturnActor());ReturnPlan=new JObject{["records"]=new JArray(JObject.Parse(candidate.Record.ToString(Formatting.None))),["stock"]=new JArray(candidate.Stock),["salesRecords"]=new JArray(candidate.SalesRecords)};await SendStorage(Id(record),ReturnPlan);RecoverCertainReceiptError();await ConsumeReturnIfAccepted(()=>SaleReturnDetails(record,back));},true);SettingsAction(actions,"rejectLoan",async()=>{var candidate=source.PrepareTransition("saleReturn",record,new JObject{{"state","approved"}},ReturnActor());ReturnPlan=new JObject{["records"]=new JArray(JObject.Parse(candidate.Record.ToString(Formatting.None)))};await SendStorage(Id(record),ReturnPlan);RecoverCertainReceiptError();await ConsumeReturnIfAccepted(()=>SaleReturnDetails(record,back));},false);}
+ if(!pending&&state=="approved")SettingsAction(actions,ceo?"saleReturnCancel":"saleReturnRequestCancel",detail.CancelReturn,false);
+ // For a pending cancellation, approval moves the return to cancelled. Rejection puts it back to
+ // approved.
+ if(!pending&&ceo&&state=="cancelRequested"){SettingsAction(actions,"saleReturnApproveCancel",detail.AcceptReturnCancel,true);SettingsAction(actions,"rejectLoan",detail.RejectReturnCancel,false);}
  // History compares each version with the one before it: approved after cancelRequested reads as a
  // rejected cancellation, and the cancel reason is shown on requests and on cancellations made
  // directly from approved.
- SettingsCard("history");string earlierState=null;foreach(var version in source.SaleReturnVersions(Id(record))){var step=Body(version);string current=(string)step["state"];var key=earlierState=="cancelRequested"&&current=="approved"?"saleReturnCancellationRejected":ReturnStatusKey(current);Caption(()=>T(key)).TextWrapping=TextWrapping.Wrap;if(current=="cancelRequested"||earlierState=="approved"&&current=="cancelled")Caption(()=>string.Format(Strings["saleReturnCancelDisplay"],(string)step["cancelReason"])).TextWrapping=TextWrapping.Wrap;earlierState=current;}
+ SettingsCard("history");string earlierState=null;foreach(var version in source.SaleReturnVersions(Id(record))){var step=Body(version);string current=(string)step["state"];var key=earlierState=="cancelRequested"&&current=="approved"?"saleReturnCancellationRejected":ReturnStatusKey(current);Caption(()=>detail.VersionCaption(version,key)).TextWrapping=TextWrapping.Wrap;if(current=="cancelRequested"||earlierState=="approved"&&current=="cancelled")Caption(()=>detail.CancelReasonCaption(step)).TextWrapping=TextWrapping.Wrap;earlierState=current;}
  formColumn=null;
         }
         /// <summary>

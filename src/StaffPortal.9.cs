@@ -129,6 +129,156 @@ namespace RenteRo.External
         }
 
         /// <summary>
+        /// Opens the sales invoice history: it builds a SalesInvoicesView over the open register,
+        /// lays out its filters, grid, pager, preview and commands, wires its handlers and loads
+        /// the sales. Commands act on the grid's highlighted invoice or on the ticked ones.
+        /// </summary>
+        void SalesInvoices()
+        {
+            RequirePermission("invoiceView");
+            DeskPage("saleHistory", Dashboard);
+            Card.MaxWidth = 1720;
+            Card.Margin = new Thickness(16, 16, 16, 18);
+            var view = new SalesInvoicesView
+            {
+                portal = this, source = register, store = (JObject)shop.DeepClone(),
+                selected = new HashSet<string>(StringComparer.Ordinal), pageSize = 10,
+                matches = new List<SalesInvoiceRecord>(), filters = new WrapPanel()
+            };
+            Fields.Children.Add(view.filters);
+            view.start = view.DateFilter("invoiceFrom");
+            view.end = view.DateFilter("invoiceTo");
+            view.method = view.ChoiceFilter("paymentMethod", 140, "invoiceAll", "cash", "qr", "transfer", "debt");
+            view.kind = view.ChoiceFilter("saleType", 130, "invoiceAll", "sale", "wholesaleSale");
+            view.query = view.TextFilter("invoiceSearch", 220);
+            view.amount = view.TextFilter("invoiceExactAmount", 126);
+            view.pageLength = new ComboBox { Style = (Style)FindResource("DeskSelect"), MinHeight = 37 };
+            foreach (var size in new[] { 10, 20, 50, 100 })
+                view.pageLength.Items.Add(size);
+            view.pageLength.SelectedIndex = 0;
+            view.AddFilter("invoicePageSize", view.pageLength, 125);
+            view.myKasih = new CheckBox { Content = T("invoiceHasMyKasih"), Margin = new Thickness(0, 8, 0, 0) };
+            view.AddFilter("myKasihLabel", view.myKasih, 175);
+
+            var actions = new WrapPanel { Margin = new Thickness(0, 4, 0, 6) };
+            Fields.Children.Add(actions);
+            var footer = new WrapPanel { Margin = new Thickness(0, 6, 0, 4) };
+            Fields.Children.Add(footer);
+            // The preview sits beside the table until Resize stacks it under the table.
+            view.layout = new Grid { Height = 460, ClipToBounds = true };
+            view.layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.9, GridUnitType.Star) });
+            view.layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            view.layout.RowDefinitions.Add(new RowDefinition());
+            view.layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(0) });
+            Fields.Children.Add(view.layout);
+            view.table = new DataGrid
+            {
+                IsReadOnly = true, AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false,
+                CanUserSortColumns = false, CanUserReorderColumns = false, HeadersVisibility = DataGridHeadersVisibility.Column,
+                SelectionMode = DataGridSelectionMode.Single, SelectionUnit = DataGridSelectionUnit.FullRow,
+                GridLinesVisibility = DataGridGridLinesVisibility.Horizontal
+            };
+            view.table.SetResourceReference(Control.ForegroundProperty, "DeskInk");
+            view.table.SetResourceReference(DataGrid.HorizontalGridLinesBrushProperty, "DeskStroke");
+            AutomationProperties.SetName(view.table, T("saleHistory"));
+            ScrollViewer.SetHorizontalScrollBarVisibility(view.table, ScrollBarVisibility.Auto);
+            // The tick is enabled only on rows whose invoice can be selected (not voided).
+            var tick = RegisterSelectionColumn();
+            tick.CellTemplate.VisualTree.SetBinding(UIElement.IsEnabledProperty, new System.Windows.Data.Binding("CanSelect"));
+            view.table.Columns.Add(tick);
+            var headers = new[] { "receiptNumber", "invoiceDate", "paymentMethod", "saleType", "customer", "itemCount", "amount" };
+            var widths = new[] { 108.0, 142, 102, 104, 110, 48, 89 };
+            for (var column = 0; column < headers.Length; column++)
+            {
+                var cell = new System.Windows.Data.Binding("Cells[" + column + "]");
+                var style = new Style(typeof(TextBlock));
+                style.Setters.Add(new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("DeskInk")));
+                style.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
+                style.Setters.Add(new Setter(ToolTipService.ToolTipProperty, cell));
+                view.table.Columns.Add(new DataGridTextColumn
+                {
+                    Header = T(headers[column]), Binding = cell, ElementStyle = style,
+                    MinWidth = widths[column], Width = new DataGridLength(1, DataGridLengthUnitType.Star)
+                });
+            }
+            view.layout.Children.Add(view.table);
+            view.preview = new SalesReceiptPreview(T, false);
+            view.previewTitle = DeskParts.Text(15, true, "DeskInk");
+            view.previewTitle.Margin = new Thickness(0, 0, 0, 7);
+            var previewActions = new WrapPanel();
+            var previewPanel = new DockPanel { ClipToBounds = true };
+            DockPanel.SetDock(view.previewTitle, Dock.Top);
+            DockPanel.SetDock(previewActions, Dock.Top);
+            previewPanel.Children.Add(view.previewTitle);
+            previewPanel.Children.Add(previewActions);
+            previewPanel.Children.Add(view.preview);
+            view.previewCard = new Border
+            {
+                Child = previewPanel, Margin = new Thickness(12, 0, 0, 0), Padding = new Thickness(11, 9, 11, 10),
+                CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(1)
+            };
+            view.previewCard.SetResourceReference(Border.BorderBrushProperty, "DeskStroke");
+            view.previewCard.SetResourceReference(Border.BackgroundProperty, "DeskCard");
+            Grid.SetColumn(view.previewCard, 1);
+            view.layout.Children.Add(view.previewCard);
+            view.layout.SizeChanged += view.Resize;
+            FitDeskPanels(view.layout, view.PreviewHeight);
+
+            view.summary = DeskParts.Text(13, false, "DeskMuted");
+            view.summary.Margin = new Thickness(0, 8, 12, 0);
+            footer.Children.Add(view.summary);
+            view.countLabel = DeskParts.Text(13, false, "DeskMuted");
+            view.countLabel.Margin = new Thickness(0, 8, 12, 0);
+            footer.Children.Add(view.countLabel);
+            view.first = view.PageButton(footer, "firstPage", "«", () => 1);
+            view.previous = view.PageButton(footer, "previousPage", "‹", view.PreviousPage);
+            view.pageNumbers = new WrapPanel();
+            footer.Children.Add(view.pageNumbers);
+            view.next = view.PageButton(footer, "nextPage", "›", view.NextPage);
+            view.last = view.PageButton(footer, "lastPage", "»", view.PageCount);
+
+            view.ActionButton(actions, "filterList", view.ApplyFiltersAction, true);
+            view.ActionButton(actions, "invoiceClearFilters", view.ClearFiltersAction);
+            view.ActionButton(actions, "refresh", view.RefreshAction);
+            view.view = view.ActionButton(previewActions, "invoiceViewReceipt", view.ViewAction);
+            if (CanOperate("invoicePrint"))
+            {
+                view.print58 = view.ActionButton(actions, "print58", view.Print58Action);
+                view.printA4 = view.ActionButton(actions, "printA4", view.PrintA4Action);
+                view.savePdf = view.ActionButton(actions, "invoicePdf", view.PdfAction);
+            }
+            if (CanOperate("deliveryOrder"))
+                view.delivery = view.ActionButton(previewActions, "deliveryOrder", view.DeliveryAction);
+            if (CanOperate("invoiceRequest"))
+            {
+                // The CEO adjusts an invoice directly; other roles file a change request.
+                view.request = view.ActionButton(previewActions, registerRole == "CEO" ? "invoiceAdjust" : "invoiceNewRequest", view.EditAction);
+                if (invoiceAdjustmentSupported)
+                    view.deactivate = view.ActionButton(previewActions, "deactivateInvoice", view.DeactivateAction);
+                view.ActionButton(actions, "invoiceRequest", view.RequestAction);
+            }
+            if (registerRole == "CEO")
+                view.adjustmentHistory = view.ActionButton(previewActions, "invoiceAdjustmentHistory", view.HistoryAction);
+            if (CanOperate("invoiceReturn"))
+            {
+                view.saleReturn = view.ActionButton(previewActions, "saleReturn", view.SaleReturnAction);
+                view.ActionButton(actions, "saleReturns", view.NewSaleReturnAction);
+            }
+
+            view.table.SelectionChanged += view.bdj;
+            view.table.MouseDoubleClick += view.bdk;
+            // The same delegate instance is removed again by bdm when the page unloads.
+            view.keyboard = view.bdl;
+            Fields.PreviewKeyDown += view.keyboard;
+            view.layout.Unloaded += view.bdm;
+            view.pageLength.SelectionChanged += view.bdn;
+            view.query.PreviewKeyDown += view.bdo;
+            view.amount.PreviewKeyDown += view.bdo;
+            view.reads = view.LoadInvoices();
+            view.ApplyFilters();
+        }
+
+        /// <summary>
         /// Prints the receipts or saves them as one PDF. It returns early for an empty list, a
         /// closed window or a replaced register. Receipts are rendered only when needed, so on the
         /// PDF path they are built after the save dialog has been confirmed and everything has been
@@ -143,9 +293,10 @@ namespace RenteRo.External
             RequirePermission("invoicePrint");
             if (invoices.Count == 0 || closed || !ReferenceEquals(source, register))
                 return;
-            SalesReceipt[] Receipts() => invoices
-                .Select(record => RenderableReceipt(record, store, source))
-                .ToArray();
+            // Each receipt is rebuilt from the register's current version of its sale; a missing
+            // or voided sale stops the whole batch with invoiceDeactivatedUnavailable.
+            var output = new dt { source = source, invoices = invoices, bee = this, store = store };
+            SalesReceipt[] Receipts() => output.bef();
             // The format print58 goes to a thermal printer. Any other format except pdf, printA4
             // included, is printed as a non-thermal page.
             if (format != "pdf")
@@ -164,13 +315,11 @@ namespace RenteRo.External
             if (saveDialog.ShowDialog(this) != true ||
                 closed || !ReferenceEquals(source, register))
                 return;
-            // Receipts are built here on the calling thread, and only the pagination and file save
+            // Receipts are built here on the calling thread, and only the layout and file save
             // run on a worker thread.
-            var pages = Receipts();
-            await Task.Run(() => PdfOutput.Save(
-                saveDialog.FileName, SalesReceiptLayout.PaginateBatch(
-                    pages, false, PdfOutput.Width,
-                    PdfOutput.Height)));
+            output.save = saveDialog;
+            output.pages = Receipts();
+            await Task.Run(output.beg);
         }
 
         /// <summary>
@@ -378,6 +527,242 @@ namespace RenteRo.External
                 null,
                 false,
                 false);
+        }
+
+        /// <summary>
+        /// Builds one settlement report per closing record, in the order given.
+        /// </summary>
+        SalesReceipt[] SettlementHistoryDocuments(RegisterStorage db, JObject[] records) =>
+            records.Select(row => SettlementDocument(Body(row), row)).ToArray();
+
+        /// <summary>
+        /// Saves reports as one A4 PDF under a name the user confirms; the file is written on a
+        /// worker thread once the window is still open on the same register.
+        /// </summary>
+        async Task SaveSettlementPdf(RegisterStorage db, SalesReceipt[] reports, string name)
+        {
+            var file = PdfSaveDialog(name + ".pdf");
+            if (file.ShowDialog(this) == true && !closed && ReferenceEquals(register, db))
+                await Task.Run(() => SalesReceiptLayout.SavePdf(reports, file.FileName));
+        }
+
+        /// <summary>
+        /// Closes the shift. The page shows the sales that no settlement lists yet as an open
+        /// report, with prints on 58 mm or 85 mm rolls and an A4 PDF. Closing asks for the counted
+        /// cash (ed checks it and refuses when the unsettled sales changed since the page opened),
+        /// saves a "settlement" record holding the snapshot and the count, shows it and syncs.
+        /// </summary>
+        void Settlement()
+        {
+            RequirePermission("settlementView");
+            DeskPage("settlement", Dashboard);
+            Card.MaxWidth = 900;
+            var db = register;
+            var sales = UnsettledSales(db);
+            var snapshot = SettlementSnapshot(sales);
+            var report = SettlementDocument(snapshot, null);
+            var close = new ed { bfi = this, db = db, versions = sales.Select(row => (string)row["id"]).ToHashSet() };
+            var card = SettingsCard();
+            if (sales.Count == 0) Caption(() => T("settlementEmpty"));
+            else
+            {
+                Caption(() => F("settlementSummary", sales.Count,
+                    sales.Sum(row => (Body(row)["lines"] as JArray)?.Count ?? 0), Rm((long)snapshot["total"])), true);
+                Caption(() => F("settlementExpectedCash", Rm((long)snapshot["salesByMethod"]["cash"])));
+            }
+            var preview = new SalesReceiptPreview(T, true) { Height = 490, Margin = new Thickness(0, 9, 0, 8) };
+            card.Children.Add(preview);
+            preview.Show(report);
+            var actions = new WrapPanel();
+            card.Children.Add(actions);
+            if (sales.Count > 0 && CanOperate("settlementClose"))
+                SettingsAction(actions, "closeSettlement", async () =>
+                {
+                    if (closed || !ReferenceEquals(register, db)) return;
+                    if (sales.Count > settlementReceiptLimit) throw new PortalError("settlementReceiptLimit");
+                    var dialog = new DeskDialog(this, darkPalette, T("closeSettlement"),
+                        F("settlementExpectedCash", Rm((long)snapshot["salesByMethod"]["cash"])), "settlement", T("cancel"));
+                    close.cash = dialog.AddInput(T("settlementCountedCashInput"), "");
+                    dialog.FocusOnOpen(close.cash);
+                    dialog.SetFormSubmit(T("closeSettlement"), () => close.bfk() ?? (close.bfj() ? null : T("settlementSalesChanged")));
+                    if (!ShowDeskDialog(dialog) || closed || !ReferenceEquals(register, db)) return;
+                    var body = (JObject)snapshot.DeepClone();
+                    body["countedCash"] = close.counted;
+                    var saved = db.Save("settlement", body);
+                    // Both ways out of the closing go to the history, focused on this closing.
+                    Action history = () => OpenSettlementHistory(null, null, "", new HashSet<string>(), Id(saved));
+                    SettlementDetails(saved, history, history);
+                    ShowStatus("settlementSyncPending");
+                    await SyncRegister();
+                    if (closed || !ReferenceEquals(register, db)) return;
+                    var state = db.SyncState((string)saved["id"]);
+                    ShowStatus(state == "saleSyncReview" ? "settlementSyncReview" : state == "saleSyncPending" ? "settlementSyncPending" : null);
+                }, true);
+            SettingsAction(actions, "settlementPrint58", () => Screen(() => PrintSalesReceipts(new[] { report }, true, 58)));
+            SettingsAction(actions, "settlementPrint85", () => Screen(() => PrintSalesReceipts(new[] { report }, true, 85)));
+            SettingsAction(actions, "settlementSaveA4", () => SaveSettlementPdf(db, new[] { report },
+                T("settlementOpenReport") + " " + CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+            SettingsAction(actions, "settlementHistory", () => Screen(() => OpenSettlementHistory(null, null, "", new HashSet<string>(), null)));
+            formColumn = null;
+        }
+
+        /// <summary>
+        /// Shows one closing as its report, with prints and PDF. back is the page's back action
+        /// and history the action behind its history button.
+        /// </summary>
+        void SettlementDetails(JObject closing, Action back, Action history)
+        {
+            RequirePermission("settlementView");
+            DeskPage("settlementViewClosing", back);
+            Card.MaxWidth = 900;
+            var db = register;
+            var report = SettlementDocument(Body(closing), closing);
+            var card = SettingsCard();
+            var preview = new SalesReceiptPreview(T, true) { Height = 490, Margin = new Thickness(0, 9, 0, 8) };
+            card.Children.Add(preview);
+            preview.Show(report);
+            var actions = new WrapPanel();
+            card.Children.Add(actions);
+            SettingsAction(actions, "settlementPrint58", () => Screen(() => PrintSalesReceipts(new[] { report }, true, 58)), true);
+            SettingsAction(actions, "settlementPrint85", () => Screen(() => PrintSalesReceipts(new[] { report }, true, 85)));
+            SettingsAction(actions, "printA4", () => Screen(() => PrintSalesReceipts(new[] { report }, false)));
+            SettingsAction(actions, "settlementSaveA4", () => SaveSettlementPdf(db, new[] { report },
+                T("settlement") + " " + SalesInvoiceRecord.DisplayNumber(null, Id(closing))));
+            SettingsAction(actions, "settlementHistory", () => Screen(history));
+            formColumn = null;
+        }
+
+        /// <summary>
+        /// Lists the closings newest first with date and text filters. The dates, search text,
+        /// ticked ids and focused closing are passed in, so a reopened history keeps them.
+        /// </summary>
+        void OpenSettlementHistory(DateTime? from, DateTime? to, string search, HashSet<string> selection, string focus)
+        {
+            RequirePermission("settlementView");
+            DeskPage("settlementHistory", Settlement);
+            Card.MaxWidth = 1200;
+            var view = new SettlementHistoryView { bfl = this, db = register, selection = selection, visible = new List<SelectableRegisterRow>() };
+            view.card = SettingsCard();
+            view.from = CustomerHistoryDate("invoiceFrom", from);
+            view.to = CustomerHistoryDate("invoiceTo", to);
+            view.search = Input("settlementSearch", search ?? "");
+            var actions = new WrapPanel();
+            view.card.Children.Add(actions);
+            view.open = SettingsAction(actions, "settlementViewClosing", view.bfs, true);
+            view.roll = SettingsAction(actions, "settlementPrint58", view.bfv);
+            view.a4 = SettingsAction(actions, "printA4", view.bfu);
+            view.pdf = SettingsAction(actions, "settlementSaveA4", view.bfw);
+            SettingsAction(actions, "invoiceClearFilters", view.bfx);
+            SettingsAction(actions, "refresh", view.bfz);
+            view.table = new DataGrid
+            {
+                IsReadOnly = true, AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false,
+                HeadersVisibility = DataGridHeadersVisibility.Column, SelectionMode = DataGridSelectionMode.Single,
+                SelectionUnit = DataGridSelectionUnit.FullRow, MinHeight = 65, MaxHeight = 460, Margin = new Thickness(0, 9, 0, 0)
+            };
+            view.table.Columns.Add(RegisterSelectionColumn());
+            var headers = new[] { "receiptNumber", "settlementClosedAt", "settlementReceipts" }.Concat(SettlementMethods)
+                .Concat(new[] { "settlementTotalSales", "settlementCountedCash" }).ToArray();
+            for (var column = 0; column < headers.Length; column++)
+                view.table.Columns.Add(new DataGridTextColumn
+                {
+                    Header = T(headers[column]), Binding = new System.Windows.Data.Binding("Cells[" + column + "]"),
+                    MinWidth = 72, Width = new DataGridLength(1, DataGridLengthUnitType.Star)
+                });
+            view.card.Children.Add(view.table);
+            view.status = DeskParts.Text(13, false, "DeskMuted");
+            view.status.Margin = new Thickness(0, 8, 0, 0);
+            view.card.Children.Add(view.status);
+            view.search.TextChanged += view.bgd;
+            view.from.SelectedDateChanged += view.bge;
+            view.to.SelectedDateChanged += view.bgf;
+            view.table.SelectionChanged += view.bgg;
+            view.table.MouseDoubleClick += async (_, e) =>
+            {
+                if (ItemsControl.ContainerFromElement(view.table, e.OriginalSource as DependencyObject) is DataGridRow)
+                    await RunAction(view.bfs);
+            };
+            view.records = view.db.Records("settlement").OrderByDescending(CustomerLedger.Time).ThenBy(Id).ToList();
+            view.bgc(focus);
+            formColumn = null;
+        }
+
+        /// <summary>
+        /// Lays out a plain-text receipt for the chosen printer through bx.
+        /// </summary>
+        System.Windows.Documents.DocumentPaginator ReceiptPaginator(string receipt, bool thermal, PrintDialog dialog,
+            System.Printing.PageImageableArea area) =>
+            new bx { area = area, dialog = dialog, thermal = thermal }.arr(receipt);
+
+        /// <summary>
+        /// Opens the delivery note of one sale (the record row): recipient, address, contact, date
+        /// and note start from the draft saved on this PC, or else from the sale and its customer,
+        /// and the preview follows the edits. DeliveryOrderView saves the draft, prints and saves
+        /// the PDF.
+        /// </summary>
+        void DeliveryOrderPage(JObject sale, Action back)
+        {
+            RequirePermission("deliveryOrder");
+            var invoice = new SalesInvoiceRecord(sale);
+            if (invoice.Voided) throw new PortalError("invoiceLocked");
+            DeskPage("deliveryOrder", back);
+            Card.MaxWidth = 1320;
+            var view = new DeliveryOrderView
+            {
+                sale = Body(sale), portal = this, invoice = invoice, store = (JObject)shop.DeepClone(),
+                source = register, draftKey = "deliveryOrder:" + invoice.Id
+            };
+            var draft = view.source.Draft(view.draftKey);
+            var party = Body(view.source.Records("customer").FirstOrDefault(view.IsParty) ?? new JObject { ["body"] = new JObject() });
+            view.panels = new Grid { Height = 560 };
+            view.panels.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            view.panels.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            view.panels.RowDefinitions.Add(new RowDefinition());
+            view.panels.RowDefinitions.Add(new RowDefinition { Height = new GridLength(0) });
+            Fields.Children.Add(view.panels);
+            var form = new StackPanel();
+            view.panels.Children.Add(new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            formColumn = form;
+            Caption(view.SourceText, true);
+            Caption(view.NumberText);
+            view.recipient = Input("deliveryRecipient", (string)draft?["recipient"] ?? invoice.Customer);
+            view.address = Input("deliveryAddress", (string)draft?["address"] ?? (string)party["address"] ?? "");
+            view.contact = Input("contact", (string)draft?["contact"] ?? (string)party["contact"] ?? "");
+            view.date = CustomerHistoryDate("deliveryDate", DateTime.TryParseExact((string)draft?["date"], "yyyy-MM-dd",
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var day) ? day : (DateTime?)null);
+            view.note = Input("deliveryNote", (string)draft?["note"] ?? "");
+            view.note.AcceptsReturn = true;
+            view.note.MinHeight = 70;
+            view.confirmation = Caption(() => T("deliverySaved"));
+            view.confirmation.Visibility = Visibility.Collapsed;
+            view.commands = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+            form.Children.Add(view.commands);
+            // AddCommand takes its button back out of Fields, so FormFields must be Fields here.
+            formColumn = null;
+            view.AddCommand("deliverySave", view.SaveDraft, true);
+            view.AddCommand("printA4", view.Print);
+            view.AddCommand("print58", view.PrintAlternate);
+            view.AddCommand("invoicePdf", view.SavePdf);
+            view.preview = new SalesReceiptPreview(T, false);
+            view.previewCard = new Border
+            {
+                Child = view.preview, Margin = new Thickness(12, 0, 0, 0), Padding = new Thickness(11, 9, 11, 10),
+                CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(1)
+            };
+            view.previewCard.SetResourceReference(Border.BorderBrushProperty, "DeskStroke");
+            view.previewCard.SetResourceReference(Border.BackgroundProperty, "DeskCard");
+            Grid.SetColumn(view.previewCard, 1);
+            view.panels.Children.Add(view.previewCard);
+            view.panels.SizeChanged += view.OnSizeChanged;
+            FitDeskPanels(view.panels, view.PreviewHeight);
+            view.previewDelay = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+            view.previewDelay.Tick += view.OnPreviewTimer;
+            view.textChanged = view.OnTextChanged;
+            foreach (var box in new[] { view.recipient, view.address, view.contact, view.note })
+                box.TextChanged += view.textChanged;
+            view.date.SelectedDateChanged += view.OnSelectionChanged;
+            view.panels.Unloaded += view.OnUnloaded;
+            view.ShowPreview();
         }
     }
 }

@@ -176,7 +176,8 @@ public partial class StaffPortal : Window
         // printer setter saves only while the deviceSettings permission is held.
         dashboard = new RegisterDashboard((string)shop["store_name"], registerRole, PortalText.Position(registerRole, registerJobTitle, language), CanOperate,
             string.IsNullOrWhiteSpace(UsernameValue.Text) ? signedInEmail : UsernameValue.Text, pendingOffers, register != null, dashboardSection, T,
-            key => RunAction(() => DashboardAction(key)), () => ReadSetting("RegisterPrinter"), name => { if (CanOperate("deviceSettings")) SaveSetting("RegisterPrinter", name); }, language, SetLanguage);
+            key => RunAction(() => DashboardAction(key)), () => ReadSetting("RegisterPrinter"), name => { if (CanOperate("deviceSettings")) SaveSetting("RegisterPrinter", name); }, language, SetLanguage,
+            ReadSetting(ThemeSetting), SetTheme);
         dashboard.ApplyPalette(darkPalette); DashboardHost.Content = dashboard; Scroll.Visibility = Visibility.Collapsed; AccountHeader.Visibility = Visibility.Collapsed;
         DashboardHost.Visibility = Visibility.Visible; RefreshClassicStatus(); ShowStartupWindow();
     }
@@ -211,7 +212,7 @@ public partial class StaffPortal : Window
             case "quotations": Quotations(); break;
             case "stockIn": StockInvoices("", 0, null, null, "invoiceAll", "invoiceAll", false); break;
             case "stockBook": StockBook(); break;
-            case "syncStatus": SyncMenu(); break; case "attendance": await Attendance(null, null, null); break;
+            case "syncStatus": SyncStatus(); break; case "attendance": await Attendance(null, null, null); break;
             case "staffLoans": await StaffInformation(); break; case "devices": Devices(); break;
             case "settlement": Settlement(); break; case "profitLoss": await OpenProfitLoss(); break; case "store": EditStore(); break; case "loyaltySettings": LoyaltySettings(); break;
         }

@@ -89,8 +89,8 @@ public partial class StaffPortal
         var details = SettingsCard(null, null);
         TextBox? name = job is null ? Input("jobName", "") : null;
         if (name is not null) name.MaxLength = 80;
-        else Caption(() => RecordName((JObject)job!), true);
-        Caption(() => T("jobPermissionsHelp"), false).TextWrapping = TextWrapping.Wrap;
+        else Caption(() => (string)job!["title"], true);
+        Caption(() => T("jobPermissionsIntro"), false).TextWrapping = TextWrapping.Wrap;
         var sections = new WrapPanel { Margin = new(0, 8, 0, 0) };
         details.Children.Add(sections);
         var active = PositionPermissions(job);
@@ -116,21 +116,21 @@ public partial class StaffPortal
                 };
                 Bind(() =>
                 {
-                    choice.Content = T("jobAction_" + key);
-                    choice.ToolTip = T("jobActionDescription_" + key);
+                    choice.Content = T("jobPerm_" + key);
+                    choice.ToolTip = T("jobHelp_" + key);
                 });
                 FormFields.Children.Add(choice);
                 // `Dictionary.Add` throws if the same action key appears in two sections, so keys
                 // must be unique across `JobPermissionSections`.
                 choices.Add(key, choice);
-                var text = Caption(() => T("jobActionDescription_" + key), false);
+                var text = Caption(() => T("jobHelp_" + key), false);
                 text.Margin = new(24, 3, 0, 0);
                 text.TextWrapping = TextWrapping.Wrap;
                 // An action that depends on another gets a hint naming the parent action.
                 // `Refresh` shows the hint only while the dependent checkbox is disabled.
                 if (JobPermissionDependencies.TryGetValue(key, out var parent))
                 {
-                    var hint = Caption(() => F("jobActionDependencyHelp", T("jobAction_" + parent)), false);
+                    var hint = Caption(() => F("jobPermissionPrerequisite", T("jobPerm_" + parent)), false);
                     hint.Margin = new(24, 0, 0, 0);
                     hint.TextWrapping = TextWrapping.Wrap;
                     hints.Add(key, hint);
@@ -161,17 +161,21 @@ public partial class StaffPortal
         var footerCard = SettingsCard(null, null);
         var footer = new WrapPanel();
         footerCard.Children.Add(footer);
-        SettingsAction(footer, job is null ? "addJob" : "saveLocal", () => Screen(() =>
+        SettingsAction(footer, job is null ? "addJob" : "saveLocal", async () =>
         {
-            // Saves the ticked keys in sorted order, with `CreateJob` for a new job and
-            // `SetJobPermissions` by id for an existing one. It then returns through `back`, not
-            // to the jobs list.
-            if (job is null) server.CreateJob(name!.Text, [.. choices.Where(choice => choice.Value.IsChecked == true).Select(choice => choice.Key).OrderBy(key => key)]);
-            else server.SetJobPermissions((string)job["id"]!, [.. choices.Where(choice => choice.Value.IsChecked == true).Select(choice => choice.Key).OrderBy(key => key)]);
-            back();
-        }), true);
+            // Posts the ticked keys in sorted order to "jobs/add", with the trimmed title for a new
+            // job and its job_id for an existing one. A key left ticked while its prerequisite is
+            // off (so its box is disabled) is not sent. It then returns through `back`, not to the
+            // jobs list.
+            var request = new JObject { ["company_id"] = company["id"], ["permission_model"] = 2,
+                ["permissions"] = new JArray(choices.Where(choice => choice.Value.IsChecked == true && choice.Value.IsEnabled).Select(choice => choice.Key).OrderBy(key => key, StringComparer.Ordinal)) };
+            if (job is null) request["title"] = name!.Text.Trim();
+            else request["job_id"] = job["id"];
+            await Request("jobs/add", request, false);
+            if (!closed) back();
+        }, true);
         // Cancel goes back to the jobs list, not to the page that opened it.
-        SettingsAction(footer, "cancel", () => EachTask(cancel), false);
+        SettingsAction(footer, "cancel", () => Screen(cancel), false);
         formColumn = null;
     }
 
@@ -187,7 +191,7 @@ var db = register;
 var ledger = CustomerAccount(customer);
 var months = ledger.MonthlyBalances().ToArray();
 var dialog = new DeskDialog(this, darkPalette, T("customerBalanceStatement"), RecordName(customer), "saleHistory", T("cancel"), 560);
-var statement = dialog.AddFormatChoice("customerBalanceFormat",
+var statement = FormatChoice(dialog, "customerBalanceFormat",
     ("receipts", "customerBalanceByReceipt"), ("months", "customerBalanceByMonth"), ("balance", "customerBalanceOnly"));
 // Index 2 is the "balance" choice, so the default is a statement with only the balance total.
 statement.SelectedIndex = 2;
@@ -210,12 +214,12 @@ dialog.Form.Children.Add(monthPanel);
 // The month list is visible only while the "months" layout is chosen.
 statement.SelectionChanged += (_, _) => monthPanel.Visibility = ChoiceKey(statement) == "months"
     ? Visibility.Visible : Visibility.Collapsed;
-var output = dialog.AddFormatChoice("customerBalanceOutput", ("pdf", "invoicePdf"), ("a4", "printA4"), ("58", "print58"));
+var output = FormatChoice(dialog, "customerBalanceOutput", ("pdf", "invoicePdf"), ("a4", "printA4"), ("58", "print58"));
 output.SelectedIndex = 0;
-dialog.SetConfirmation(() => ChoiceKey(output) == "pdf" ? T("invoicePdf") : T("printInvoice"), false);
-// The confirm label follows the output choice: the PDF label for "pdf" and the print label for
-// either paper size.
-output.SelectionChanged += (_, _) => dialog.SetConfirmation(() => ChoiceKey(output) == "pdf" ? T("invoicePdf") : T("printInvoice"), false);
+dialog.SetConfirmation(T("invoicePdf"), false);
+// The confirm label follows the output choice: the PDF label for "pdf" and the print label of the
+// chosen paper size.
+output.SelectionChanged += (_, _) => dialog.Accept.Content = T(ChoiceKey(output) == "pdf" ? "invoicePdf" : ChoiceKey(output) == "a4" ? "printA4" : "print58");
 if (!ShowDeskDialog(dialog) || closed || db != register) return;
 RequirePermission("customerDebtView");
 var type = ChoiceKey(statement);
@@ -239,7 +243,24 @@ if (file.ShowDialog(this) != true || closed || db != register) return;
 RequirePermission("customerDebtView");
 var document = CustomerBalanceDocument(customer, CustomerAccount(customer), type, included);
 // The document is built on the UI thread, and only the PDF save runs on the thread pool.
-await Task.Run(() => new SalesReceiptPdf([document], false, 58).Save(file.FileName));
+await Task.Run(() => SalesReceiptLayout.SavePdf([document], file.FileName));
+}
+
+/// <summary>
+/// Adds a muted heading and a select to the dialog form; each item carries its key in Tag and its
+/// translated label as content.
+/// </summary>
+ComboBox FormatChoice(DeskDialog dialog, string label, params (string, string)[] options)
+{
+    var heading = DeskParts.Text(13, true, "DeskMuted");
+    heading.Text = T(label);
+    heading.Margin = new Thickness(0, 12, 0, 6);
+    dialog.Form.Children.Add(heading);
+    var select = new ComboBox() { Style = (Style)dialog.FindResource("DeskSelect") };
+    AutomationProperties.SetName(select, T(label));
+    foreach (var option in options) select.Items.Add(new ComboBoxItem() { Tag = option.Item1, Content = T(option.Item2) });
+    dialog.Form.Children.Add(select);
+    return select;
 }
 
 /// <summary>
@@ -285,7 +306,7 @@ else if (type == "months")
 }
 totals.Add((T("customerDebtBalance"), Rm(balance)));
 return new SalesReceipt(SalesInvoiceRecord.StoreHeader((JObject)shop, T, title), details.ToArray(), entries, totals.ToArray(),
-    BoldTail: totals.Count - 1, ItemHeadings: headings, Title: title);
+    totals.Count - 1, headings, title, null, balanceStatement: true);
 }
 
 /// <summary>
@@ -296,7 +317,7 @@ static string DebtReceiptNumber(JObject sale) =>
 
 /// <summary>
 /// Lists the customer's debt receipts that still have a balance, lets staff tick some of them and
-/// enter an amount, and saves a "customerPayment" record. `selectedReceipt` pre-ticks the receipt
+/// enter an amount, and saves a "debtPayment" record. `selectedReceipt` pre-ticks the receipt
 /// with that id. If no receipt has a positive balance, only a message is shown.
 /// </summary>
 void CustomerPayment(JObject customer, Action back, string? selectedReceipt = null)
@@ -307,14 +328,9 @@ Card.MaxWidth = 1060;
 var ledger = CustomerAccount(customer);
 CustomerAccountCard(customer, ledger);
 var db = register;
-// A receipt is listed only if its total minus `ledger.Paid` is above zero.
-var rows = ledger.Debts.Where(sale => (long)Body(sale)["total"] - ledger.Paid(sale) > 0).Select(sale => new DebtPaymentOption
-{
-    Sale = sale,
-    Number = DebtReceiptNumber(sale),
-    Date = CustomerLedger.MalaysiaTime(CustomerLedger.Time(sale)).ToString("g", DisplayCulture),
-    Selected = Id(sale) == selectedReceipt
-}).ToList();
+// A receipt is listed only while something remains on it, oldest first as the ledger keeps them.
+var rows = ledger.Debts.Where(sale => ledger.Remaining(sale) > 0).Select(sale => new DebtPaymentOption(sale,
+    CustomerLedger.Time(sale).ToString("g", DisplayCulture), ledger.Remaining(sale), Id(sale) == selectedReceipt)).ToList();
 if (rows.Count == 0)
 {
     _ = Caption(() => T("customerNoDebtReceipt"), false);
@@ -322,7 +338,7 @@ if (rows.Count == 0)
     return;
 }
 var receiptsSection = SettingsCard("customerPaymentReceipts", null);
-_ = Caption(() => T("customerPaymentReceipts"), false);
+_ = Caption(() => T("customerPaymentOldestFirst"), false);
 var search = Input("customerSearchDebtReceipt", "");
 var table = StockTable(receiptsSection, ["receiptNumber", "invoiceDate", "balance", "customerReceiptAllocation"], []);
 table.CanUserSortColumns = false;
@@ -351,7 +367,7 @@ table.Columns.Insert(0, new DataGridTemplateColumn
     Width = new DataGridLength(75),
     CellTemplate = new DataTemplate { VisualTree = selectTemplate }
 });
-var empty = Caption(() => T("customerPaymentNoSelection"), false);
+var empty = Caption(() => T("customerPaymentSelectionRequired"), false);
 var summary = Caption(() => "", true);
 var message = Caption(() => "", false);
 // The amount box goes in the left column and the method choice in the right. The note then goes
@@ -366,70 +382,64 @@ note.MaxLength = 400;
 var confirm = ActionButton("complete", () => Screen(() =>
 {
     RequirePermission("customerDebtPay");
+    if (closed || db != register) return;
     // Rebuilds the ledger from the stored customer and its current sale and payment records. This
     // means payments made after the page opened are counted. A row is dropped if its receipt is no
     // longer an open debt or has nothing remaining.
-    var fresh = db.Find("customer", (string)customer["id"]!) ?? customer;
-    var available = new CustomerLedger(fresh, db.Records("sale", "customerPayment"), shop);
+    var fresh = db.Records("customer").FirstOrDefault(row => Id(row) == Id(customer)) ?? customer;
+    var available = CustomerAccount(fresh);
     var paid = rows.Where(row => row.Selected).Select(row => (Number: row.Number,
-        Sale: available.Debts.FirstOrDefault(sale => Id(sale) == Id(row.Sale)),
-        Remaining: available.Remaining(sale: row.Sale))).Where(row => row.Sale != null && row.Remaining > 0).ToArray();
+        Sale: available.Debts.FirstOrDefault(sale => Id(sale) == Id(row.Receipt)),
+        Remaining: available.Remaining(sale: row.Receipt))).Where(row => row.Sale != null && row.Remaining > 0).ToArray();
     // `total` is the sum of what remains on the ticked receipts. For example, receipts with 3000
     // and 2000 remaining give 5000, so 6000 is rejected and 4000 is accepted.
     var total = paid.Sum(row => row.Remaining);
     if (total <= 0)
     {
-        message.Text = T("customerPaymentNoSelection");
+        message.Text = T("customerPaymentSelectionRequired");
         return;
     }
-    var entered = MoneyText(amount.Text);
+    var entered = Units(amount.Text, 100, 1, MaximumCountedCash);
     if (entered > total)
     {
-        message.Text = T("customerPaymentTooLarge");
+        message.Text = T("customerReceiptAllocationAmount");
         return;
     }
-    // Each allocation records its receipt's full remaining amount. `creditSale` sums the ledger
-    // credit over all debts. `creditedTo` holds up to 12 receipt numbers that carry credit, with
-    // case-insensitive duplicates removed.
-    var payment = db.SaveAs("customerPayment", ("customerId", customer["id"]!), ("bodyId", customer["id"]!), ("deviceId", db.DeviceId),
-        ("customer", RecordName(customer)), ("amount", entered), ("method", (string)method.Tag!),
-        ("paidAt", CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow).ToString("O")),
-        ("creditSale", available.Debts.Aggregate(0L, (sum, sale) => sum + available.Credit(sale))),
-        ("creditedTo", available.Debts.Where(sale => available.Credit(sale) > 0)
-            .Select(sale => DebtReceiptNumber(sale)).Distinct(StringComparer.OrdinalIgnoreCase).Take(12).ToArray()),
-        ("note", note.Text.Trim()), ("allocations", paid.Select(row => new JObject
+    if (paid.Length > 500 || paid.Length > 1 && !customerReceiptAllocationsSupported)
+    {
+        message.Text = T(paid.Length > 500 ? "customerReceiptAllocationLimit" : "customerReceiptAllocationUnavailable");
+        return;
+    }
+    // The amount goes to the oldest ticked receipt first, each up to what remains on it: 4000 over
+    // receipts with 3000 and 2000 remaining puts 3000 on the first and 1000 on the second.
+    var allocations = new JArray();
+    var left = entered;
+    foreach (var row in paid)
+    {
+        if (left <= 0) break;
+        var part = Math.Min(left, row.Remaining);
+        allocations.Add(new JObject
         {
-            ["saleId"] = row.Sale!["id"],
-            ["bodyId"] = row.Sale["bodyId"],
+            ["saleId"] = Id(row.Sale),
             ["reference"] = Body(row.Sale)["reference"],
             ["receiptNumber"] = row.Number,
-            ["amount"] = row.Remaining
-        }).ToArray()));
-    // A partial payment against a single receipt is also tied directly to that sale through
-    // "saleId" and "saleBodyId".
-    if (paid.Length == 1 && entered < total)
-        payment.Update(("saleId", paid[0].Sale!["id"]!), ("saleBodyId", paid[0].Sale!["bodyId"]!));
-    // The payment is stored locally before the server call, so a failed capture leaves it saved. A
-    // `PortalError` is reported as a deferred save. An `HttpRequestException` gets the network
-    // warning, and any other error gets the general movement warning.
-    AddDocument(payment); db.AddOperationDevice();
-    var cloudSuccess = false;
-    try { server.CaptureCustomerPayment(payment); cloudSuccess = true; }
-    catch (PortalError) { DeferredSaveMessage(payment, "customerMovement", cloudSuccess); back(); }
-    catch (Exception error) { StatusMessage((error is HttpRequestException ? "syncNetworkUnavailable" : "customerMovement"), "StatusWarning", false); back(); }
-    // The receipt lines show the method badge text and the settled total. The balance figure comes
-    // from `available`, which was built before this payment was saved. The last total sums every
-    // "customerPayment" amount for this customer.
-    var receipt = new SalesReceipt(ShopName(shop), VisitTimer.VisitNumber(payment), CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow),
-        ((JObject)server.Login!["user"]!)["displayName"]!.ToString(), payment["customer"]!.ToString(), "",
-        null, [((InfoBadge)method.ContentTemplate.LoadContent()!).Text, "", F("customerPaymentSettled", Rm(total))], [
-            (T("amount"), Rm(entered)), (T("customerCashSales"), Rm(available.CashPurchases.Sum(available.Paid))),
-            (T("customerBalance"), Rm(available.Balance)),
-            (T("customerCash"), Rm(db.Records("customerPayment").Where(row => (string)row["body"]![(object)"customerId"] == (string)customer["id"]!)
-                .Sum(row => (long)((JObject)row["body"]!)[(object)"amount"]!)))], -1, T("receiptSubtitle"), "ReceiptReference") with
-            { PaymentHistory = true };
-    // After the receipt is output, the payment page reopens for the refreshed customer.
-    _ = OutputReceipt(receipt, paid.Select(row => row.Sale!).ToArray(), () => EachTask(() => CustomerPayment(fresh, back)));
+            ["amount"] = part
+        });
+        left -= part;
+    }
+    // The payment is saved in the register as a "debtPayment", which the ledger reads and the
+    // register sync sends; its receipt then opens, and going back reopens the payment page for
+    // the refreshed customer.
+    var payment = db.Save("debtPayment", new JObject
+    {
+        ["party"] = Id(fresh),
+        ["partyName"] = RecordName(fresh),
+        ["method"] = ChoiceKey(method),
+        ["total"] = entered,
+        ["note"] = note.Text.Trim(),
+        ["allocations"] = allocations
+    });
+    Receipt(payment, () => CustomerPayment(fresh, back), "back");
 }), true);
 var suggested = "";
 // `suggested` holds the last amount filled in automatically. The sum of the ticked balances
@@ -437,26 +447,37 @@ var suggested = "";
 // typed "10.00", ticking another receipt no longer changes it.
 void Update(bool suggest)
 {
+var selected = rows.Where(row => row.Selected).ToList();
+var balance = selected.Sum(row => ledger.Remaining(row.Receipt));
 if (suggest && amount.Text == suggested)
-    amount.Text = suggested = AmountText(rows.Where(row => row.Selected).Sum(row => ledger.Remaining(row.Sale)));
-TotalMoney entered, totalFirst; int totalSufficient;
-message.Text = SelectedDebtReceiptsStatus(amount.Text, rows, out entered, out totalFirst,
-    out _, friendlySelection:false, output:out totalSufficient);
-// The note box appears only when the entered amount exceeds `totalFirst` plus `totalSufficient` as
-// reported by `SelectedDebtReceiptsStatus`.
-note.Visibility = entered > totalFirst + totalSufficient ? Visibility.Visible : Visibility.Collapsed;
+    amount.Text = suggested = selected.Count == 0 ? "" : AmountText(balance);
+long entered;
+try { entered = Units(amount.Text, 100, 1, MaximumCountedCash); }
+catch (PortalError) { entered = 0; }
+// Each ticked row shows what this payment puts on it, oldest first; the others show a dash.
+var left = entered > balance ? 0 : entered;
+foreach (var row in rows)
+{
+    var part = row.Selected ? Math.Min(left, ledger.Remaining(row.Receipt)) : 0;
+    row.Payment = part > 0 ? Rm(part) : "—";
+    left -= part;
+}
+empty.Visibility = selected.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+summary.Text = selected.Count == 0 ? "" : F("customerPaymentSelectedBalance", selected.Count, Rm(balance));
+message.Text = selected.Count == 0 || amount.Text.Trim().Length == 0 ? ""
+    : entered <= 0 || entered > balance ? T("customerReceiptAllocationAmount")
+    : selected.Count > 500 ? T("customerReceiptAllocationLimit")
+    : selected.Count > 1 && !customerReceiptAllocationsSupported ? T("customerReceiptAllocationUnavailable") : "";
 }
 // Shows rows whose number, date or formatted balance matches the search text. It then refreshes
 // the table and reruns `Update(false)`, so filtering never refills the amount.
 void Filter(object? _ = null, object? __ = null)
 {
-foreach (var row in rows)
-    row.Visible = TextMatches(row.Number, search.Text) || TextMatches(row.Date, search.Text)
-        || TextMatches(Rm(row.Outstanding), search.Text);
-UpdateItemList(table, rows.Where(row => row.Visible), row => row.IsSelected, row => Scroll(() => table.ScrollIntoView(row)));
+table.ItemsSource = rows.Where(row => TextMatches(row.Number, search.Text) || TextMatches(row.Date, search.Text)
+    || TextMatches(row.Balance, search.Text)).ToList();
 Update(false);
 }
-foreach (var row in rows) row.PropertyChanged += (_, _) => Update(true);
+foreach (var row in rows) row.PropertyChanged += (_, change) => { if (change.PropertyName == nameof(DebtPaymentOption.Selected)) Update(true); };
 amount.TextChanged += (_, _) => Update(false);
 search.TextChanged += Filter;
 formColumn = null;
@@ -496,36 +517,55 @@ var canManage = CanManageCustomerPrices;
 var actions = new Dictionary<string, Func<JObject, Task>>();
 // A rule that is already "removed" is left unchanged. Removing saves the rule as "removed" and
 // reloads the list with the default search and offset.
-if (canManage) actions["customerPriceRemove"] = row => Confirming("CUSTOMER_PRICE_DELETE", T("customerPriceRemove") + "?", () =>
+if (canManage) actions["customerPriceRemove"] = row => Screen(() =>
 {
+    if (!ConfirmAction("customerPriceRemove", "customerPriceRemoveHelp", "customerPriceRemove", "cancel", "customer", false) || source != register || closed) return;
     var prior = Body(row);
     if ((string)prior["mode"] == "removed") return;
     SaveCustomerPrice((string)prior["customer"]!, (string)prior["product"]!, "removed", row);
     CustomerPrices(customer, back);
 });
+// The percent value is kept in hundredths of a percent, so 2500 shows as 25%.
 var productRows = rules.Select(row => PriceListRow(
     products.TryGetValue((string?)Body(row)["product"] ?? "", out var product) ? product : null,
     (string?)Body(row)["mode"] is { } mode
-        ? (mode == "removed" ? T("customerPriceUseRegular") : F("customerPriceFixed",
-            mode == "percent" ? Body(row)["value"] + "%" : Rm((long)Body(row)["value"]!)))
-        : T("catalogDisabled"), row))
+        ? (mode == "removed" ? T("customerPriceUseRegular") : mode == "percent"
+            ? F("customerPercentSummary", ((long)Body(row)["value"]! / 100m).ToString("0.##", DisplayCulture)) : F("customerFixedSummary", Rm((long)Body(row)["value"]!)))
+        : T("inactiveRecord"), row))
     .OrderBy(row => row.Cells[0], StringComparer.CurrentCultureIgnoreCase).ToList();
 // Adding and editing are possible only for staff who can manage prices, and only while the
 // customer is not marked `enabled` false. The search matches the name or barcode cells.
 inventoryList = new InventoryList(T, ["productName", "barcode", "customerPriceLabel", "catalogStatus"],
     productRows, "customerPriceAdd", canManage ? "customerPriceEdit" : null, "customerPrices",
     canManage && (bool?)Body(customer)["enabled"] != false,
-    row => Screen(() => EditCustomerPrice(customer, products[(string)Body(row)["product"]!], () => CustomerPrices(customer, back))),
-    async () =>
+    // Add opens with no row: a product is picked first, and only an enabled product goes on to the
+    // price form.
+    row => row is null ? Screen(() =>
     {
-        var product = await SearchRecord("product", T("customerSearchPriceProduct"), CatalogStatus);
-        if (product is null) return;
+        var product = FindSalesProduct(source.Records("product"), null);
+        if (product is null || (bool?)Body(product)["enabled"] == false || source != register || closed) return;
         EditCustomerPrice(customer, product, () => CustomerPrices(customer, back));
-    }, 10,
+    }) : Screen(() => EditCustomerPrice(customer, products[(string)Body(row)["product"]!], () => CustomerPrices(customer, back))),
+    // Refresh syncs the register, then rebuilds this list with its search and page unless the
+    // user has moved on meanwhile.
+    () => RunAction(async () =>
+    {
+        var list = inventoryList;
+        await SyncRegister();
+        if (!closed && source == register && list == inventoryList && statusKey == null) CustomerPrices(customer, back, list.Search, list.Offset);
+    }), 10,
     search, offset, "customerPriceSearch", (row, term) => TextMatches(row.Cells[0], term) || TextMatches(row.Cells[1], term),
-    null, null, null, actions, row => (bool?)Body(row)["deleted"] != true, "customerPricesEmpty");
+    null, null, null, actions, null, "customerPricesEmpty", row => (bool?)Body(row)["deleted"] != true);
 Fields.Children.Add(inventoryList);
 }
+
+/// <summary>
+/// A price-list row for one rule: the product's name and barcode (the product id when the product
+/// is gone), the rule label, and the product's catalogue status.
+/// </summary>
+InventoryList.Row PriceListRow(JObject? product, string label, JObject rule) => new InventoryList.Row(rule, new[] {
+    product is null ? (string)Body(rule)["product"] ?? "" : RecordName(product), product is null ? "" : ProductBarcode(product) ?? "",
+    label, T(product is null || (bool?)Body(product)["enabled"] == false ? "inactiveRecord" : "customerActive") });
 
 /// <summary>
 /// Opens the price form for one customer and product. A "removed" rule is treated as empty, so the

@@ -717,7 +717,7 @@ internal static class TextFeatures
 {
     public static void FontFeatures(TextBlock text)
     {
-        Typography.SetNumeralAlignment(text, FontNumeralAlignment.Tabular);
-        Typography.SetNumeralStyle(text, FontNumeralStyle.Lining);
+        System.Windows.Documents.Typography.SetNumeralAlignment(text, FontNumeralAlignment.Tabular);
+        System.Windows.Documents.Typography.SetNumeralStyle(text, FontNumeralStyle.Lining);
     }
 }

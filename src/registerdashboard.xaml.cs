@@ -95,6 +95,8 @@ namespace RenteRo.External
         private readonly int offerCount;
         private readonly string language;
         private readonly Action<string> changeLanguage;
+        private readonly Action<string> changeTheme;
+        private string theme;
         public string Section { get; private set; }
         private bool HasSupplierSection =>
             canOperate("supplierView") || canOperate("stockView") || canOperate("stockBookView");
@@ -104,7 +106,7 @@ namespace RenteRo.External
         public RegisterDashboard(string store, string role, string jobTitle, Func<string, bool> canOperate,
             string staff, int offers, bool ready, string section, Func<string, string> translate,
             Func<string, Task> activate, Func<string> savedPrinter, Action<string> savePrinter, string language,
-            Action<string> changeLanguage)
+            Action<string> changeLanguage, string theme = null, Action<string> changeTheme = null)
         {
             InitializeComponent();
             this.translate = translate;
@@ -114,6 +116,8 @@ namespace RenteRo.External
             this.savePrinter = savePrinter;
             this.language = language;
             this.changeLanguage = changeLanguage;
+            this.theme = theme ?? "system";
+            this.changeTheme = changeTheme;
             offerCount = offers;
             this.canOperate = canOperate;
             Section = section == "supplier" && !HasSupplierSection ? "customer" : section;
@@ -192,6 +196,18 @@ namespace RenteRo.External
                 languageMenu.Items.Add(languageItem);
             }
             menu.Items.Add(languageMenu);
+            // Appearance: follow Windows, or keep light or dark.
+            if (changeTheme != null)
+            {
+                var themeMenu = new MenuItem { Header = translate("theme") };
+                foreach (var code in new[] { "system", "light", "dark" })
+                {
+                    var themeItem = new MenuItem { Header = translate(code), IsCheckable = true, IsChecked = code == theme };
+                    themeItem.Click += (_, __) => { theme = code; changeTheme(code); };
+                    themeMenu.Items.Add(themeItem);
+                }
+                menu.Items.Add(themeMenu);
+            }
             void Item(string key)
             {
                 var item = new MenuItem { Header = translate(key), Icon = Icon(key, null, 16, "DeskMuted") };
