@@ -1,5 +1,5 @@
 /*
- * A customer's account as the shop's own register records it, with the time and money helpers that
+ * A customer's account as the shop's own register records it, with the time helpers that
  * the screens share. Record times are stamped in UTC and shown in Malaysia time (UTC+8, no daylight
  * saving).
  */

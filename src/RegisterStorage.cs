@@ -213,12 +213,6 @@ namespace RenteRo.External
                 .ToDictionary(row => (string)row["entity"], row => row["body"]?["at"]);
         }
         /// <summary>
-        /// The current version of one entity, chosen as Records chooses it, or null when that
-        /// entity has no version of the kind.
-        /// </summary>
-        public JObject Latest(string kind, string entity) => Records(kind).FirstOrDefault(row => (string)row["entity"] == entity);
-        public JObject Record(string kind, string entity) => Latest(kind, entity);
-        /// <summary>
         /// Saves a request for the CEO as a new invoiceRequest record, the kind the request list
         /// reads, in state requested and owned by User. An invoiceReturn request takes the action
         /// requestReturn; other requests carry their own action.

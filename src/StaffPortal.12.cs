@@ -381,7 +381,7 @@ namespace RenteRo.External {
 				case "sale": return "syncSaleRecord";
 				case "customerPrice": return "customerPrices";
 				case "loyaltyPolicy": return "loyaltySettings";
-				case "invoiceRequest": return "invoiceRequests";
+				case "invoiceRequest": return "invoiceRequest";
 				case "invoiceAdjustment": return "invoiceAdjustmentHistory";
 				case MyKasihProductKind: return "myKasih";
 				default: return kind;

@@ -428,7 +428,7 @@ namespace RenteRo.External
             StopRegister();
             expiryTimer.Stop();
             SystemEvents.UserPreferenceChanged -= SystemPreferenceChanged;
-            SystemEvents.TimeChanged -= NotificationTick;
+            SystemEvents.TimeChanged -= clockChanged;
             googleAttempt?.Cancel();
             http.Dispose();
         }

@@ -405,6 +405,12 @@ namespace RenteRo.External
                 tender.SelectAll();
                 return null;
             }
+            // A sale on debt must stay within the customer's debt limit; the message comes translated.
+            if (key == "debt")
+            {
+                string limit = DebtLimitMessage(buyer, total);
+                if (limit != null) { error.Text = limit; warning.Visibility = Visibility.Visible; return null; }
+            }
             return new SalePaymentChoice { Method = key, Paper = ChoiceKey(paper), Total = total, Tendered = tendered };
         }
 

@@ -514,6 +514,7 @@ namespace RenteRo.External {
 			screen.lines = draft?["lines"] as JArray ?? new JArray();
 			screen.initialCustomer = (string)draft?["party"] ?? (quotation == null ? null : (string)Body(quotation)["party"]);
 			screen.customer = register.Records("customer").FirstOrDefault(screen.IsInitialCustomer);
+			screen.PriceLines(screen.customer, false);
 
 			DeskPage(wholesale ? "wholesaleSale" : "sale", null);
 			Card.MaxWidth = double.PositiveInfinity; Card.Margin = new Thickness(12); Card.Padding = new Thickness(16);
@@ -534,7 +535,7 @@ namespace RenteRo.External {
 			}
 			screen.root = new Grid();
 			foreach (GridLength height in new[] { GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto, GridLength.Auto })
-				screen.root.RowDefinitions.Add(new RowDefinition { Height = height, MinHeight = height.IsStar ? 160 : 0 });
+				screen.root.RowDefinitions.Add(new RowDefinition { Height = height });
 
 			// Header: back, sale type, cashier, date, buyer and the quotation number.
 			var headerRow = new DockPanel();
@@ -731,7 +732,6 @@ namespace RenteRo.External {
 			Bind(screen.ShowDisplayToggle);
 			Bind(screen.ShowTotalsText);
 			Bind(screen.ShowPayText);
-			screen.PriceLines(screen.customer, false);
 			Bind(screen.RedrawAll);
 			screen.clock.Start();
 		}

@@ -1,5 +1,5 @@
 /*
- * Handles the staff window's checkout input: key, button and row events each hand a cached or
+ * Handles the staff window's checkout input: key, button and row events each hand a named or
  * per-row delegate to portal.RunAction rather than doing the work inline. CompleteSale reads and
  * changes the nested class's shared cart state (lines, customer, products, quotation, wholesale,
  * draftKey) in a fixed order. It checks permissions, revalidates the cart and customer, optionally

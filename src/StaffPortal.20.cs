@@ -1,6 +1,7 @@
 /*
- * Adds to the StaffPortal window the sale screen's keyboard shortcuts, its checks on typed
- * quantity and price, and small helpers over cart lines, products and sync state.
+ * Adds to the sale screen its keyboard shortcuts and quotation number, and the two small helpers
+ * it creates per use: dj (one row button click) and dk (one checkout's checks over cart lines,
+ * products, sync state and loyalty points).
  * SalesInvoicesView builds and drives the sales-invoice browser: LoadInvoices fills reads,
  * ApplyFilters copies the filter inputs into the applied fields, Filter narrows reads into
  * matches, and UpdateSelection cuts one page out of matches. UpdateSelection then calls

@@ -98,6 +98,10 @@ public partial class StaffPortal:Window{
 		internal void OnLoaded(object sender,RoutedEventArgs e){panels.LayoutUpdated+=fit;Fit();}
 		internal void OnUnloaded(object sender,RoutedEventArgs e){panels.LayoutUpdated-=fit;}
 	}
+	/// <summary>
+	/// Keeps panels as tall as the viewport leaves below them, never under minimumHeight, while they are loaded.
+	/// </summary>
+	void FitPanelHeight(FrameworkElement panels,Func<double> minimumHeight){var fit=new PanelFit{panels=panels,portal=this,minimumHeight=minimumHeight};fit.fit=fit.OnLayoutUpdated;panels.Loaded+=fit.OnLoaded;panels.Unloaded+=fit.OnUnloaded;}
 	private sealed class StaffProfileView{
 		public JObject query;
 		public StaffPortal portal;
@@ -143,7 +147,7 @@ public partial class StaffPortal:Window{
 			var identity=portal.SettingsCard(null,null);
 			portal.StaffIdentity(member);
 			// Staff with a monthly_salary show pay terms. Others show a position caption instead.
-			if(member.Value<string>("monthly_salary")!=null)portal.Terms(member);
+			if(member.Value<string>("monthly_salary")!=null)portal.PayTerms(member);
 			else portal.Caption(()=>PortalText.Position((string)member["position"],(string)member["job_title"],portal.language),false);
 			// Only an explicit 0 marks staff as disabled. A missing value shows nothing.
 			if((int?)member["enabled"]==0)portal.Caption(()=>portal.T("disabledStaff"),false);

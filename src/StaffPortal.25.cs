@@ -158,14 +158,14 @@ namespace RenteRo.External
                 return Id(record) == invoice.Id;
             }
             /// <summary>
-            /// Remove detaches the button from portal.Fields if ActionButton put it there, because
+            /// Remove detaches the button from portal.FormFields, where ActionButton put it, because
             /// a WPF element can belong to only one panel at a time. Adding it to commands without
             /// that step would throw.
             /// </summary>
             public void AddCommand(string key, Func<Task> action, bool primary = false)
             {
                 Button button = portal.ActionButton(key, action, primary, false, false);
-                portal.Fields.Children.Remove(button);
+                portal.FormFields.Children.Remove(button);
                 button.MinHeight = 34; button.Padding = new Thickness(12, 4, 12, 4); button.Margin = new Thickness(0, 0, 6, 4);
                 commands.Children.Add(button);
             }

@@ -73,19 +73,6 @@ namespace RenteRo.External
             settings.layout = new UniformGrid { Columns = 1 };
             settings.layout.SizeChanged += settings.OnLayoutSizeChanged;
             Fields.Children.Add(settings.layout);
-            StackPanel LoyaltyPanel()
-            {
-                var panel = new StackPanel();
-                var card = new Border
-                {
-                    Child = panel, CornerRadius = new CornerRadius(22), BorderThickness = new Thickness(1),
-                    Padding = new Thickness(24, 20, 24, 22), Margin = new Thickness(8, 16, 8, 0)
-                };
-                card.SetResourceReference(Border.BackgroundProperty, "DeskCard");
-                card.SetResourceReference(Border.BorderBrushProperty, "DeskStroke");
-                settings.layout.Children.Add(card);
-                return panel;
-            }
             CheckBox Flag(Panel parent, string key, bool value)
             {
                 var label = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -95,7 +82,7 @@ namespace RenteRo.External
                 parent.Children.Add(box);
                 return box;
             }
-            StackPanel form = LoyaltyPanel();
+            StackPanel form = SettingsCard(null, settings.layout);
             settings.Card(form, "loyaltyConfiguration", "loyaltySettings");
             settings.enabled = Flag(form, "loyaltyEnabled", (bool?)policy["enabled"] == true);
             settings.Text(form, "loyaltyThreshold").Margin = new Thickness(0, 12, 0, 5);
@@ -111,7 +98,7 @@ namespace RenteRo.External
             var actions = new WrapPanel();
             form.Children.Add(actions);
             SettingsAction(actions, "saveLocal", settings.Save, true);
-            StackPanel help = LoyaltyPanel();
+            StackPanel help = SettingsCard(null, settings.layout);
             settings.Card(help, "loyaltyCalculation", "loyaltySettings");
             settings.Text(help, "loyaltyCalculationHelp", 13, false, "DeskMuted").TextWrapping = TextWrapping.Wrap;
             settings.Text(help, "loyaltyExample", 14, true).Margin = new Thickness(0, 12, 0, 4);

@@ -4,9 +4,9 @@
  * one chosen company or falls back to the account options page, and the subscription prompt and
  * sign-out both lead back into that path. The profit-and-loss page joins server figures for
  * expenses and payroll with a month of locally synced sales, returns and costs, which
- * CalculateTradingMonth works out on a worker thread. The quotation page pages local records fifty
- * at a time through the local Refresh and Detail functions, which share the search matches and the
- * page offset. Async paths recheck `closed` and whether `register` is still the same storage
+ * CalculateTradingMonth works out on a worker thread; its state and expense actions live in
+ * ProfitLossScope. The quotation page builds a QuotationList, which pages the local quotation
+ * records ten at a time. Async paths recheck `closed` and whether `register` is still the same storage
  * object after each await, and drop their result if either changed.
  */
 using System;
@@ -36,6 +36,10 @@ using Newtonsoft.Json.Linq;
 
 namespace RenteRo.External {
     public partial class StaffPortal {
+        /// <summary>
+        /// Cost bases of the profit-and-loss page; each is also the text key of its option.
+        /// </summary>
+        private const string CatalogCost = "profitLossProductCost", StockInvoiceCost = "profitLossStockCost";
         /// <summary>
         /// Hands itself to OpeningRegister before loading the overview, and returns the overview
         /// task so callers can await the landing step.
@@ -93,7 +97,7 @@ namespace RenteRo.External {
                 row["trading_name"] ?? T("customerFallback"),
                 row["bill_issuer_name"] ?? T("customerFallback"),
                 row["compliance_id_text"] ?? F("tradingEntityIdFallback", T("tradingEntity")),
-                row["terms_version"], CustomerMoney((long)row["onlinePrice"])), false);
+                row["terms_version"], Rm((long)row["onlinePrice"])), false);
         }
         /// <summary>
         /// An explicit selection always wins, and when its id is not found the result is null with
@@ -316,43 +320,29 @@ namespace RenteRo.External {
                                     string mode, JObject query,
                                     JObject accounts, TradingMonth trading) {
             DeskPage("profitLoss", Dashboard);
+            // The view's state and its actions (month reload, add and void expense) live in a
+            // ProfitLossScope, which redraws through this method.
+            var scope = new ProfitLossScope {
+                owner = this, source = source, month = month, mode = mode, query = query,
+                accounts = accounts, trading = trading
+            };
             var settings = SettingsCard();
             DeskFieldPair(settings, out var first, out var second);
             // formColumn is pointed at each half of the field pair in turn, so the month picker
             // and the basis choice land side by side. It is reset to null on every exit path.
             formColumn = first;
-            var picker = CustomerHistoryDate("profitLossMonthPicker", month);
+            scope.picker = CustomerHistoryDate("profitLossMonthPicker", month);
             formColumn = second;
-            var basis = CatalogChoice("profitLossBasis", mode,
+            scope.basis = CatalogChoice("profitLossBasis", mode,
                 CatalogCost, StockInvoiceCost);
             var actions = new WrapPanel();
             settings.Children.Add(actions);
-            SettingsAction(actions, "viewReport", async () => {
-                // Years outside 1900–2099 reset the picker to the shown month and raise an error.
-                // Months are compared by their first day, so any date in the current month is
-                // accepted and any later month is rejected.
-                var selectedMonth = picker.SelectedDate ?? month;
-                if (selectedMonth.Year < 1900 || selectedMonth.Year > 2099) {
-                    picker.SelectedDate = month;
-                    throw new PortalError("customerLedgerInvalidDate");
-                }
-                var monthStart = new DateTime(selectedMonth.Year,
-                    selectedMonth.Month, 1);
-                var currentMonth = CustomerLedger.MalaysiaTime(
-                    DateTimeOffset.UtcNow).Date;
-                if (monthStart > new DateTime(currentMonth.Year,
-                        currentMonth.Month, 1)) {
-                    picker.SelectedDate = month;
-                    throw new PortalError("customerHistoryFutureDate");
-                }
-                // The whole page is rebuilt by LoadProfitLoss for the chosen month and basis.
-                await LoadProfitLoss(monthStart, WinChoice(basis,
-                    CatalogCost, StockInvoiceCost));
-            }, true, false);
+            // The whole page is rebuilt by LoadProfitLoss for the chosen month and basis.
+            SettingsAction(actions, "viewReport", scope.LoadSelectedMonth, true, false);
             var report = SettingsCard();
-            var heading = Caption(() => T("profitLossRealisedTitle"), true);
+            var heading = Caption(scope.MonthTitle, true);
             heading.Margin = new Thickness(0, 0, 0, 4);
-            Caption(() => T("profitLossRealisedHelp"), false).TextWrapping =
+            Caption(scope.Explanation, false).TextWrapping =
                 TextWrapping.Wrap;
             var expenseList = (JArray)accounts["expenses"];
             var expenses = expenseList.Sum(row => (long)row["amount"]);
@@ -364,7 +354,7 @@ namespace RenteRo.External {
             // sales 9500, cost 4000, payroll 3000 and expenses 1000 give 1500, shown in the
             // success colour. A negative result uses the danger colour, and null uses the warning
             // colour.
-            var net = trading.UncostedLines <= 0 ? netSales - trading.Cost -
+            scope.net = trading.UncostedLines <= 0 ? netSales - trading.Cost -
                 payroll - expenses : (long?)null;
             string[][] values = {
                 new[] { T("settlementTotalSales"), Rm(trading.Sales) },
@@ -386,51 +376,44 @@ namespace RenteRo.External {
             summary.Columns[0].Width = new DataGridLength(
                 3, DataGridLengthUnitType.Star);
             summary.MaxHeight = 330;
-            var netLabel = Caption(() => T("profitLossNet"), true);
+            var netLabel = Caption(scope.NetLine, true);
             netLabel.TextWrapping = TextWrapping.Wrap;
             netLabel.SetResourceReference(TextBlock.ForegroundProperty,
-                net == null ? "DeskWarning" : net >= 0 ? "DeskSuccess"
+                scope.net == null ? "DeskWarning" : scope.net >= 0 ? "DeskSuccess"
                     : "DeskDangerInk");
             if (trading.UncostedLines > 0)
-                Caption(() => F("profitLossUncosted",
-                    trading.UncostedLines), false).TextWrapping =
+                Caption(scope.MissingCostNote, false).TextWrapping =
                     TextWrapping.Wrap;
             if (trading.EstimatedLines > 0)
-                Caption(() => F("profitLossEstimatedCost",
-                    trading.EstimatedLines), false).TextWrapping =
+                Caption(scope.LegacyCostsNote, false).TextWrapping =
                     TextWrapping.Wrap;
             // The nullable cast makes a missing legacy_payroll_count field show no caption instead
             // of throwing.
             if ((int?)accounts["legacy_payroll_count"] > 0)
-                Caption(() => F("profitLossLegacyPayroll",
-                    (int)accounts["legacy_payroll_count"]), false).TextWrapping =
+                Caption(scope.LegacyPayNote, false).TextWrapping =
                     TextWrapping.Wrap;
             // Warns whenever sync is paused, offline or catching up, or local events are still
             // pending or rejected, since the local sales may then be incomplete.
             if (syncPaused || syncOffline || syncCatchUp
                 || source.PendingCount > 0 || source.RejectedCount > 0)
-                Caption(() => T("profitLossEventsPending"), false).TextWrapping =
+                Caption(scope.SyncPendingNote, false).TextWrapping =
                     TextWrapping.Wrap;
             if (trading.Refunds != 0)
-                Caption(() => T("profitLossRefundNote"), false).TextWrapping =
+                Caption(scope.RefundNote, false).TextWrapping =
                     TextWrapping.Wrap;
             var expenseCard = SettingsCard("profitLossExpenses", null);
             // `entries` keeps the table's row order, and the void action maps SelectedIndex back
             // into it. That is why column sorting is turned off.
-            var entries = expenseList.Cast<JObject>().ToList();
-            var expenseTable = StockTable(expenseCard, new[] {
+            scope.entries = expenseList.Cast<JObject>().ToList();
+            scope.expenseTable = StockTable(expenseCard, new[] {
                 "invoiceDate", "profitLossExpenseDescription", "amount"
-            }, entries.Select(row => new[] {
-                CustomerLedger.Time(row).ToString("yyyy-MM-dd",
-                    CultureInfo.InvariantCulture),
-                (string)Body(row)["description"], Rm((long)Body(row)["amount"])
-            }));
-            expenseTable.SelectionMode = DataGridSelectionMode.Single;
-            expenseTable.CanUserSortColumns = false;
-            expenseTable.Columns[1].Width = new DataGridLength(
+            }, scope.entries.Select(scope.ExpenseRow));
+            scope.expenseTable.SelectionMode = DataGridSelectionMode.Single;
+            scope.expenseTable.CanUserSortColumns = false;
+            scope.expenseTable.Columns[1].Width = new DataGridLength(
                 3, DataGridLengthUnitType.Star);
-            if (entries.Count == 0) {
-                Caption(() => T("profitLossEmpty"), false);
+            if (scope.entries.Count == 0) {
+                Caption(scope.NoExpensesText, false);
             }
             formColumn = null;
             // Only the CEO role gets the add and void actions. formColumn was already cleared
@@ -439,69 +422,13 @@ namespace RenteRo.External {
             var actionsRow = new WrapPanel();
             expenseCard.Children.Add(actionsRow);
             SettingsAction(actionsRow, "profitLossAddExpense",
-                () => AddExpense(source, month, mode), true, false);
-            var removeExpense = SettingsAction(actionsRow,
-                "profitLossVoidExpense", async () => {
-                    // Guards against no selection and an index outside the loaded entries.
-                    var selected = expenseTable.SelectedIndex;
-                    if (selected < 0 || selected >= entries.Count) return;
-                    var row = entries[selected];
-                    var body = Body(row);
-                    var expenseDay = DayDate(CustomerLedger.Time(row));
-                    // The user must confirm with OK, otherwise nothing is changed.
-                    if (WinMessage(F("profitLossExpenseVoidDetail",
-                            (string)body["description"],
-                            CustomerLedger.Time(row).ToString("yyyy-MM-dd",
-                                CultureInfo.InvariantCulture)),
-                            "profitLossExpenseVoidTitle",
-                            true, "profitLossExpenseVoid") != MessageBoxResult.OK)
-                        return;
-                    var entryId = Id(row);
-                    try {
-                        // Under the register's record gate, the expense is re-read from local
-                        // records. This catches one that is now missing or already voided since
-                        // the page loaded, before anything is appended.
-                        using (await source.RecordGate.LockAsync()) {
-                            var live = source.Records("expense")
-                                .FirstOrDefault(item => Id(item) == entryId);
-                            if (live == null) throw new PortalError("notFound");
-                            if (StockVoid(live))
-                                throw new PortalError("expenseVoided");
-                            // The void is a copy of the loaded body with voidedAt, actor and
-                            // voidReason added. It is appended under the same id, and its event
-                            // time is parsed as UTC from the logical clock value.
-                            var voided = new JObject(body);
-                            var time = QuotationClock.LogicalTime(
-                                source, "expenseVoidedTime");
-                            voided["voidedAt"] = time;
-                            voided["actor"] = signedInEmail;
-                            voided["voidReason"] =
-                                T("profitLossExpenseVoidReason");
-                            await source.AppendRecordAsync(
-                                StockEventTime.ForUtc(XmlConvert.ToDateTime(
-                                    time, XmlDateTimeSerializationMode.Utc)),
-                                "expense", entryId, voided, 2);
-                        }
-                        // The refresh is scheduled for the expense's day on both success and
-                        // failure, so the page reloads from the current state either way.
-                        query["_portal_updated"] = expenseDay;
-                        ScheduleForegroundRefresh(query);
-                        WinMessage(F("profitLossExpenseVoided",
-                            (string)body["description"]));
-                    } catch (Exception error) {
-                        query["_portal_updated"] = expenseDay;
-                        ScheduleForegroundRefresh(query);
-                        // An already-voided expense keeps its own message. Every other failure,
-                        // including notFound, is reported as unavailable.
-                        throw new PortalError(error.Message ==
-                            "expenseVoided"
-                            ? "expenseVoided" : "unavailable");
-                    }
-                }, false, false);
+                scope.OpenAddExpense, true, false);
+            // The void posts to the profit-loss route and redraws from its reply.
+            scope.remove = SettingsAction(actionsRow,
+                "profitLossVoidExpense", scope.VoidSelectedExpense, false, false);
             // The void button stays disabled until a row is selected.
-            removeExpense.IsEnabled = false;
-            expenseTable.SelectionChanged += (sender, args) =>
-                removeExpense.IsEnabled = expenseTable.SelectedIndex >= 0;
+            scope.remove.IsEnabled = false;
+            scope.expenseTable.SelectionChanged += scope.OnExpenseSelectionChanged;
             formColumn = null;
         }
         /// <summary>
@@ -519,31 +446,24 @@ namespace RenteRo.External {
             return ((long)item["qty"] * (long)item["price"] + 500) / 1000;
         }
         /// <summary>
-        /// Expects exactly yyyy-MM-dd in the invariant culture. A missing or malformed validUntil
-        /// gives null.
+        /// Reads the saved validUntil: a stored date string comes back from the register as a
+        /// date token, whose day is taken; a string must be exactly yyyy-MM-dd in the invariant
+        /// culture. A missing, empty or malformed validUntil gives null.
         /// </summary>
         private static DateTime? QuotationExpiry(JObject row) {
             DateTime value;
-            return DateTime.TryParseExact((string)Body(row)["validUntil"],
+            var saved = Body(row)["validUntil"];
+            if (saved?.Type == JTokenType.Date) return ((DateTime)saved).Date;
+            return DateTime.TryParseExact((string)saved,
                 "yyyy-MM-dd", CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out value) ? value : (DateTime?)null;
         }
         private void Quotations() { OpenQuotations(); }
 
         /// <summary>
-        /// One grid row. Cells are bound by index to the text columns, Mark feeds the selection
-        /// column, and Record and Company are read by the print, export and convert actions.
-        /// </summary>
-        private sealed class QuotationListRow {
-            public string Mark { get; set; }
-            public string[] Cells { get; set; }
-            public JObject Record { get; set; }
-            public JObject Company { get; set; }
-        }
-
-        /// <summary>
-        /// Builds the page once. Search, paging and selection then only rebind the grid through
-        /// Refresh and Detail, which share `offset`, `matches` and the button variables.
+        /// Builds the quotation list page around a QuotationList: the toolbar, the pager, the
+        /// table with its tick column beside the receipt preview, and the handlers that the list
+        /// state carries. focusedId, when given, is the quotation selected on the first page.
         /// </summary>
         private void OpenQuotations(string focusedId = null) {
             if (!CanOperate("quotations")) throw new PortalError("role_required");
@@ -551,35 +471,33 @@ namespace RenteRo.External {
             var source = register;
             if (source == null) return;
             Card.MaxWidth = 1720; Card.Margin = new Thickness(16, 16, 16, 18);
-            // Quotations are listed newest first by their record time.
-            var rows = source.Records("quotation").OrderByDescending(
-                CustomerLedger.Time).ToList();
-            var matches = new List<JObject>();
-            var selection = new HashSet<string>(StringComparer.Ordinal);
-            var offset = 0;
-            var search = Input("filterList", "");
+            var list = new QuotationList {
+                portal = this, source = source, focusedId = focusedId,
+                selection = new HashSet<string>(StringComparer.Ordinal)
+            };
+            list.search = Input("filterList", "");
             var toolbar = new WrapPanel { Margin = new Thickness(0, 7, 0, 4) };
             var pager = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             Fields.Children.Add(toolbar);
             Fields.Children.Add(pager);
             if (!quotationsSupported)
-                Caption(() => T("quotationRouteRequired"), false);
-            // A fixed-height grid with the table and the preview in a 1.75 to 1 split. Its second
-            // row is kept at zero height, and Detail sets both rows again.
-            var horizontal = new Grid {
+                Caption(list.ApiRequiredMessage, false);
+            // The table and the preview sit side by side in a 1.75 to 1 split; the second row is
+            // used only when the list is narrow and the preview stacks under the table.
+            list.panels = new Grid {
                 Height = 420, ClipToBounds = true
             };
-            horizontal.ColumnDefinitions.Add(new ColumnDefinition {
+            list.panels.ColumnDefinitions.Add(new ColumnDefinition {
                 Width = new GridLength(1.75, GridUnitType.Star)
             });
-            horizontal.ColumnDefinitions.Add(new ColumnDefinition {
+            list.panels.ColumnDefinitions.Add(new ColumnDefinition {
                 Width = new GridLength(1, GridUnitType.Star)
             });
-            horizontal.RowDefinitions.Add(new RowDefinition());
-            horizontal.RowDefinitions.Add(new RowDefinition {
+            list.panels.RowDefinitions.Add(new RowDefinition());
+            list.panels.RowDefinitions.Add(new RowDefinition {
                 Height = new GridLength(0)
             });
-            Fields.Children.Add(horizontal);
+            Fields.Children.Add(list.panels);
             var table = new DataGrid {
                 IsReadOnly = true, AutoGenerateColumns = false, CanUserAddRows = false,
                 CanUserDeleteRows = false, CanUserSortColumns = false,
@@ -588,6 +506,7 @@ namespace RenteRo.External {
                 SelectionUnit = DataGridSelectionUnit.FullRow,
                 HeadersVisibility = DataGridHeadersVisibility.Column
             };
+            list.table = table;
             AutomationProperties.SetName(table, T("quotations"));
             ScrollViewer.SetHorizontalScrollBarVisibility(
                 table, ScrollBarVisibility.Auto);
@@ -616,218 +535,50 @@ namespace RenteRo.External {
                     MinWidth = new[] { 175.0, 110, 88, 88, 90 }[c]
                 });
             }
-            horizontal.Children.Add(table);
+            list.panels.Children.Add(table);
             var preview = new DockPanel();
-            var title = DeskParts.Text(14, true, "DeskInk");
-            title.Margin = new Thickness(0, 0, 0, 5);
-            DockPanel.SetDock(title, Dock.Top);
-            preview.Children.Add(title);
-            var paper = new SalesReceiptPreview(T, false);
-            preview.Children.Add(paper);
-            var previewFrame = new Border {
+            list.title = DeskParts.Text(14, true, "DeskInk");
+            list.title.Margin = new Thickness(0, 0, 0, 5);
+            DockPanel.SetDock(list.title, Dock.Top);
+            preview.Children.Add(list.title);
+            list.preview = new SalesReceiptPreview(T, false);
+            preview.Children.Add(list.preview);
+            list.previewCard = new Border {
                 Child = preview, Margin = new Thickness(12, 0, 0, 0),
                 Padding = new Thickness(10), CornerRadius = new CornerRadius(14),
                 BorderThickness = new Thickness(1), ClipToBounds = true
             };
-            previewFrame.SetResourceReference(Border.BorderBrushProperty, "DeskStroke");
-            previewFrame.SetResourceReference(Border.BackgroundProperty, "DeskCard");
-            Grid.SetColumn(previewFrame, 1);
-            horizontal.Children.Add(previewFrame);
-            // The panels are fitted on every resize and once up front, both using the preview
-            // paper's width minus 90.
-            horizontal.SizeChanged += (sender, args) => FitDeskPanels(horizontal,
-                () => paper.ActualWidth - 90);
-            FitDeskPanels(horizontal, () => paper.ActualWidth - 90);
-            var count = DeskParts.Text(13, false, "DeskMuted");
-            count.Margin = new Thickness(0, 8, 12, 0);
-            pager.Children.Add(count);
-            // The buttons are declared before the actions because Detail captures them. Buttons
-            // not created for this role stay null, and Detail checks for that.
-            Button a4 = null, roll = null, pdf = null, previous = null, next = null,
-                retail = null, wholesale = null;
+            list.previewCard.SetResourceReference(Border.BorderBrushProperty, "DeskStroke");
+            list.previewCard.SetResourceReference(Border.BackgroundProperty, "DeskCard");
+            Grid.SetColumn(list.previewCard, 1);
+            list.panels.Children.Add(list.previewCard);
+            list.panels.SizeChanged += list.OnPanelsSizeChanged;
+            FitDeskPanels(list.panels, list.PreviewHeight);
+            list.count = DeskParts.Text(13, false, "DeskMuted");
+            list.count.Margin = new Thickness(0, 8, 12, 0);
+            pager.Children.Add(list.count);
             if (quotationsSupported)
-                SettingsAction(toolbar, "quotationNew", () => { OpenQuotationEditor(); return Task.CompletedTask; }, true, false);
-            SettingsAction(toolbar, "refresh", () => { OpenQuotations(); return Task.CompletedTask; }, false, false);
-            // The A4, 58mm and PDF actions differ only in their print CSS variables and file
-            // suffix. Company details come from the row's settings company, then the latest
-            // companyProfile, then the quotation itself.
-            a4 = SettingsAction(toolbar, "quotationPrintA4", () => {
-                var selected = (QuotationListRow)table.SelectedItem;
-                var quotation = selected.Record;
-                WinShare(BuildQuotationHtml(
-                    selected.Company
-                    ?? source.Latest("companyProfile", "company") ?? quotation,
-                    quotation, "--wide-print:210mm;--wide-pad:14mm 13mm;--wide-brand:21px;--wide-company:13px;--wide-table:11px;--wide-compact:10.5px",
-                    CustomerMoney((long)Body(quotation)["total"]),
-                    Wording.BrowserLanguageForWordingKey((string)Body(quotation)["wordingKey"])), QuotationNumber(quotation),
-                    "-quotation-a4.html", false);
-                return Task.CompletedTask;
-            }, false, false);
-            roll = SettingsAction(toolbar, "quotationPrint58", () => {
-                var selected = (QuotationListRow)table.SelectedItem;
-                var quotation = selected.Record;
-                WinShare(BuildQuotationHtml(
-                    selected.Company
-                    ?? source.Latest("companyProfile", "company") ?? quotation,
-                    quotation, "--wide-print:48mm;--wide-pad:1mm;--wide-brand:13px;--wide-company:9px;--wide-table:7.5px;--wide-compact:7px",
-                    CustomerMoney((long)Body(quotation)["total"]),
-                    Wording.BrowserLanguageForWordingKey((string)Body(quotation)["wordingKey"])), QuotationNumber(quotation),
-                    "-quotation-58mm.html", false);
-                return Task.CompletedTask;
-            }, false, false);
-            pdf = SettingsAction(toolbar, "quotationPdf", () => {
-                var selected = (QuotationListRow)table.SelectedItem;
-                var quotation = selected.Record;
-                WinShare(BuildQuotationHtml(
-                    selected.Company
-                    ?? source.Latest("companyProfile", "company") ?? quotation,
-                    quotation, "--wide-print:210mm;--wide-pad:12mm 11mm;--wide-brand:19px;--wide-company:12px;--wide-table:10px;--wide-compact:9.5px",
-                    CustomerMoney((long)Body(quotation)["total"]),
-                    Wording.BrowserLanguageForWordingKey((string)Body(quotation)["wordingKey"])),
-                    QuotationNumber(quotation), ".pdf", false, false);
-                return Task.CompletedTask;
-            }, false, false);
-            // Converting into a sale is offered only when the role can use both the cashier and
-            // cashier pricing.
+                SettingsAction(toolbar, "quotationNew", list.NewQuotation, true, false);
+            SettingsAction(toolbar, "refresh", list.Reload, false, false);
+            list.a4 = SettingsAction(toolbar, "quotationPrintA4", list.PrintA4, false, false);
+            list.roll = SettingsAction(toolbar, "quotationPrint58", list.PrintRoll, false, false);
+            list.pdf = SettingsAction(toolbar, "quotationPdf", list.SavePdf, false, false);
+            // Loading into the till is offered only when the role can use both the cashier and
+            // cashier pricing; otherwise retail and wholesale stay null.
             if (CanOperate("cashiering") && CanOperate("cashierPrice")) {
-                retail = SettingsAction(toolbar, "quotationToRetail", () => {
-                    var quotation = ((QuotationListRow)table.SelectedItem).Record;
-                    return OpenConvertedQuotationSale(".Retail", quotation);
-                }, false, false);
-                wholesale = SettingsAction(toolbar, "quotationToWholesale", () => {
-                    var quotation = ((QuotationListRow)table.SelectedItem).Record;
-                    return OpenConvertedQuotationSale(".Wholesale", quotation);
-                }, false, false);
+                list.retail = SettingsAction(toolbar, "quotationToRetail", list.UseRetail, false, false);
+                list.wholesale = SettingsAction(toolbar, "quotationToWholesale", list.UseWholesale, false, false);
             }
-            // Pages are 50 rows. Previous clamps at zero, and Next is only enabled while rows
-            // remain past the current page.
-            previous = SettingsAction(pager, "previousPage", () => { offset = Math.Max(0, offset - 50); Refresh(); return Task.CompletedTask; }, false, false);
-            next = SettingsAction(pager, "nextPage", () => { offset += 50; Refresh(); return Task.CompletedTask; }, false, false);
-            table.SelectionChanged += (sender, args) => Detail();
-            // Double-click opens the editor only when quotations are supported and the record
-            // carries a version.
-            table.MouseDoubleClick += (sender, args) => {
-                if (quotationsSupported
-                    && (table.SelectedItem as QuotationListRow)?.Record is JObject quotation
-                    && quotation.ContainsKey("version")) OpenQuotationEditor(quotation);
-            };
-            // A new search always starts again from the first page.
-            search.TextChanged += (sender, args) => { offset = 0; Refresh(); };
-            // The search text is lowercased and split on whitespace. With no words, `matches`
-            // becomes `rows` itself. Otherwise a quotation matches when every word is found in at
-            // least one of its number, customer, reference, dates or line names.
-            void Refresh() {
-                var words = search.Text.Trim().ToLowerInvariant()
-                    .Split(new[] { ' ', '\t', '\r', '\n' },
-                        StringSplitOptions.RemoveEmptyEntries);
-                matches = words.Length > 0 ? new List<JObject>() : rows;
-                foreach (var row in rows) {
-                    if (words.Length <= 0) break;
-                    var body = Body(row);
-                    var basis = new[] {
-                        QuotationNumber(row), (string)body["customer"],
-                        (string)body["reference"],
-                        CustomerLedger.Time(row).ToString("yyyy-MM-dd HH:mm",
-                            CultureInfo.InvariantCulture),
-                        body["validUntil"] == null ? null
-                            : CustomerLedger.Time(row, "validUntilDay").ToString(
-                                "yyyy-MM-dd", CultureInfo.InvariantCulture)
-                    };
-                    var lines = ((JArray)body["lines"]).Select(item => (string)item["name"]);
-                    var loadedProduct = (JObject)source.Record("product",
-                        Id(row))?["body"];
-                    if (loadedProduct != null)
-                        lines = lines.Concat(new[] {
-                            WordingName(loadedProduct),
-                            WordingName(StockInLocations.Group(loadedProduct))
-                        });
-                    if (words.All(word => basis.Concat(lines).Any(text =>
-                        CustomerContains(text, word, true))))
-                        matches.Add(row);
-                }
-                var page = new List<QuotationListRow>();
-                // A quotation is marked expired when its validUntilDay date is before today's
-                // MalaysiaTime date.
-                foreach (var row in matches.Skip(offset).Take(50)) {
-                    var body = Body(row);
-                    var expired = body["validUntil"] != null
-                        && CustomerLedger.Time(row,
-                            "validUntilDay").Date < CustomerLedger.MalaysiaTime(
-                            DateTimeOffset.UtcNow).Date;
-                    page.Add(new QuotationListRow {
-                        Mark = selection.Contains(Id(row)) ? "\uE73A" : "",
-                        Cells = new[] {
-                            QuotationNumber(row), (string)body["customer"],
-                            CustomerLedger.Time(row).ToString("yyyy-MM-dd HH:mm",
-                                CultureInfo.InvariantCulture),
-                            body["validUntil"] == null ? T("quotationAlwaysValid")
-                                : ((DateTime)body["validUntil"]).ToString("yyyy-MM-dd"),
-                            CustomerMoney((long)body["total"]) + (expired ? " · "
-                                + T("quotationExpired") : "")
-                        },
-                        Record = row,
-                        Company = source.Records("settings")
-                            .FirstOrDefault(item => Id(item) == "company")
-                    });
-                }
-                table.ItemsSource = page;
-                // Page numbers round up. Example: 230 matches at offset 100 show page 3 of (230 +
-                // 49) / 50 = 5. No matches show 0 of 0.
-                count.Text = F("paginationPage",
-                    matches.Count == 0 ? 0 : offset / 50 + 1,
-                    (matches.Count + 49) / 50);
-                Detail();
-            }
-            // The preview is drawn only for records that carry a version. Otherwise the title
-            // resets and the paper is cleared.
-            void Detail() {
-                var selected = table.SelectedItem as QuotationListRow;
-                var quotation = selected?.Record;
-                if (quotation != null && quotation.ContainsKey("version")) {
-                    var company = selected.Company
-                        ?? source.Latest("companyProfile", "company")
-                        ?? quotation;
-                    title.Text = (string)Body(quotation)["number"]
-                        ?? QuotationNumber(quotation);
-                    paper.Show(company, quotation, QuotationNumber(quotation),
-                        CustomerLedger.Time(quotation).ToString("yyyy-MM-dd HH:mm",
-                            CultureInfo.InvariantCulture), 0, 0, 0,
-                        CustomerMoney((long)Body(quotation)["total"]),
-                        T("quotationDocument"), QuotationExpiry(quotation) is DateTime due
-                            ? T("quotationValidUntil") + ": " + due.ToString("yyyy-MM-dd")
-                            : T("quotationAlwaysValid"),
-                        (string)Body(quotation)["complianceIdText"] ?? T("noTaxIdentifier"),
-                        false,
-                        Wording.LanguageFromQuotation(quotation));
-                    paper.Browser.NavigateToString(BuildQuotationHtml(company,
-                        quotation, "", CustomerMoney((long)Body(quotation)["total"]),
-                        Wording.LanguageFromQuotation(quotation)));
-                } else {
-                    title.Text = T("quotations");
-                    paper.Clear();
-                }
-                // The print, export and convert actions need a selected quotation that is still
-                // among the current matches.
-                var valid = quotation != null
-                    && matches.Any(row => Id(row) == Id(quotation));
-                if (a4 != null) a4.IsEnabled = valid;
-                if (roll != null) roll.IsEnabled = valid;
-                if (pdf != null) pdf.IsEnabled = valid;
-                if (retail != null) retail.IsEnabled = valid;
-                if (wholesale != null) wholesale.IsEnabled = valid;
-                previous.IsEnabled = offset > 0;
-                // Example: 50 matches at offset 0 leave Next disabled, because 0 + 50 is not below
-                // 50.
-                next.IsEnabled = offset + 50 < matches.Count;
-                title.Visibility = Visibility.Visible;
-                previewFrame.Visibility = Visibility.Visible;
-                Card.MaxWidth = 1720;
-                Card.Margin = new Thickness(16, 16, 16, 18);
-                horizontal.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star);
-                horizontal.RowDefinitions[1].Height = new GridLength(0);
-            }
-            // Draws the first page once the handlers are attached.
-            Refresh();
+            list.previous = SettingsAction(pager, "previousPage", list.PreviousPage, false, false);
+            list.next = SettingsAction(pager, "nextPage", list.NextPage, false, false);
+            list.search.TextChanged += list.OnSearchChanged;
+            table.SelectionChanged += list.OnTableSelectionChanged;
+            table.PreviewMouseLeftButtonUp += list.OnTableClick;
+            // Quotations are listed newest first by their record time; the first page is drawn
+            // once the handlers are attached.
+            list.rows = source.Records("quotation").OrderByDescending<JObject, DateTime>(
+                CustomerLedger.Time).ToList();
+            list.ApplyFilter();
         }
         /// <summary>
         /// The key is built from the quotation id, so each quotation maps to a single sale draft.

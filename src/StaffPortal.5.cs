@@ -132,11 +132,10 @@ namespace RenteRo.External
             // Index of the grid row that the next add will replace, or -1 when add appends a new
             // line.
             int editing = -1;
-            // The page's reload action reopens an empty editor rather than restoring the lines
-            // entered so far.
+            // Back returns to the quotation list; the lines entered so far are not kept.
             DeskPage("quotationNew", delegate
             {
-                QuotationEditor();
+                Quotations();
             });
             Card.MaxWidth = 1160.0;
             StackPanel details = SettingsCard();
@@ -175,16 +174,16 @@ namespace RenteRo.External
             formColumn = customerColumn;
             // With no customer chosen, the label shows walk-in, but saving still refuses a
             // quotation without a customer.
-            TextBlock customerName = Caption(() => (customer == null) ? T("saleWalkIn") : (((string)Body(customer)["name"]) ?? ""), emphasis: true);
+            TextBlock customerName = Caption(() => (customer == null) ? T("saleWalkIn") : (((string)Body(customer)["name"]) ?? ""), heading: true);
             ActionButton("saleSelectAccount", async delegate
             {
                 // Cancelling the chooser yields null, which resets the label to walk-in and clears
                 // any earlier choice.
-                customer = await ChooseCatalog("saleSelectAccount", source.Records("customer"));
+                customer = PickSalesCustomer(source.Records("customer"), customer, out JObject picked, false) ? picked : null;
                 customerName.Text = ((customer == null) ? T("saleWalkIn") : (((string)Body(customer)["name"]) ?? ""));
-            }, destructive: false, prominent: false, primary: false);
+            }, primary: false);
             formColumn = expiryColumn;
-            Caption(() => T("quotationValidUntil"), emphasis: false);
+            Caption(() => T("quotationValidUntil"), heading: false);
             // Today's date in the register's local time sets the earliest selectable expiry. The
             // save check also measures its 90-day upper limit from this date.
             DateTime today = CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow).Date;
@@ -214,7 +213,7 @@ namespace RenteRo.External
             Button clearDate = ActionButton("quotationClearDate", async delegate
             {
                 expires.SelectedDate = null;
-            }, destructive: false, prominent: false, primary: false);
+            }, primary: false);
             clearDate.HorizontalAlignment = HorizontalAlignment.Right;
             clearDate.Padding = new Thickness(10.0, 3.0, 10.0, 3.0);
             clearDate.MinHeight = 28.0;
@@ -247,7 +246,7 @@ namespace RenteRo.External
             TextBox price = null;
             Button chooseProduct = ActionButton("quotationChooseProduct", async delegate
             {
-                JObject chosen = await ChooseCatalog("quotationChooseProduct", source.Records("product"));
+                JObject chosen = FindSalesProduct(source.Records("product"));
                 if (chosen == null)
                 {
                     return;
@@ -258,10 +257,10 @@ namespace RenteRo.External
                 quantity.Text = "1";
                 // Catalogue prices are in hundredths. For example, 1250 is shown as 12.50 and
                 // becomes the editable default line price, with 0 when the product has no price.
-                price.Text = ((((long?)productBody["price"]) ?? 0) / 100m).ToString("0.00", DisplayCulture);
+                price.Text = ((((long?)productBody["retail"]) ?? 0) / 100m).ToString("0.00", DisplayCulture);
                 quantity.Focus();
                 quantity.SelectAll();
-            }, destructive: false, prominent: false, primary: false);
+            }, primary: false);
             // Keeps price entry disabled until a product is chosen. The null check covers the
             // moment before price has been created.
             Bind(delegate
@@ -334,9 +333,9 @@ namespace RenteRo.External
                 // Quantity accepts a comma as the decimal separator by replacing it with a dot and
                 // parsing invariantly. A product must be chosen, and both quantity and price must
                 // be positive, or a hint is shown and focus returns to quantity.
-                if (product == null || !decimal.TryParse(quantity.Text.Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out var qty) || qty <= 0m || !SaleParty.ParsePrice(price.Text, out var unitPrice) || unitPrice <= 0m)
+                if (product == null || !decimal.TryParse(quantity.Text.Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out var qty) || qty <= 0m || !decimal.TryParse(price.Text.Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out var unitPrice) || unitPrice <= 0m)
                 {
-                    Snack(SaleParty.Adding(quantity.Text, price.Text, productInputOnly: true, manualPriceAllowed: true));
+                    Snack(T("invalid_amount"));
                     quantity.Focus();
                     quantity.SelectAll();
                     return;
@@ -366,7 +365,7 @@ namespace RenteRo.External
                 price.Text = "";
                 paint();
                 focus(-1);
-            }, primary: true, compact: false);
+            }, primary: true);
             // In the quantity box, Enter or the numeric-pad plus key adds the line. Down moves to
             // the price box with its text selected.
             quantity.PreviewKeyDown += delegate(object _, KeyEventArgs e)
@@ -501,14 +500,14 @@ namespace RenteRo.External
                 }
                 Copy("name", "partyName");
                 Copy("address", "address");
-                Copy("phone", "contact");
+                Copy("contact", "contact");
                 Copy("email", "email");
                 body["party"] = Id(customer);
                 body["note"] = note.Text.Trim();
                 if (validUntil.HasValue)
                 {
-                    // Stored as the last second of the chosen day with a fixed +08:00 offset.
-                    body["validUntil"] = validUntil.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T23:59:59+08:00";
+                    // Stored as the chosen day, the form QuotationExpiry reads back.
+                    body["validUntil"] = validUntil.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 }
                 // The live lines array becomes part of the saved body as is, since the editor is
                 // left or reloaded after a successful save.
@@ -532,7 +531,7 @@ namespace RenteRo.External
                 {
                     Dashboard();
                 }
-            }, primary: true, compact: false);
+            }, primary: true);
         }
         /// <summary>
         /// Formats one quotation line for both the editor grid and the printed document. It gives
@@ -763,8 +762,9 @@ namespace RenteRo.External
             Dictionary<string, JObject> saleById = source.Records("sale").ToDictionary(Id);
             ActionButton("refresh", async delegate
             {
-                await RefreshCashierAsync();
-            }, destructive: false, prominent: false, primary: false);
+                await SyncRegister();
+                if (!closed && register == source) Requests(kind);
+            }, primary: false);
             foreach (JObject request in source.Records("invoiceRequest").Where((JObject row) => (string)row["kind"] == kind && ((string)Body(row)["state"] == "requested" || (ceo && (string)Body(row)["state"] == "approved"))))
             {
                 JObject body = Body(request);
@@ -775,7 +775,7 @@ namespace RenteRo.External
                 string number = (receipt == null) ? ((string)body["receipt"]) : new SalesInvoiceRecord(receipt).Number;
                 string state = (string)body["state"];
                 string action = (string)body["action"];
-                Caption(() => T((string)body["action"]) + " · " + number, emphasis: true);
+                Caption(() => T((string)body["action"]) + " · " + number, heading: true);
                 Caption(() => T("sale") + ": " + number + ((ceo && action == "editInvoice") ? (" · " + T((string)body["method"])) : ""));
                 Caption(() => T("saleQuantity") + ": " + (((long?)body["quantity"]) ?? 0));
                 if (body["method"] != null)
@@ -787,7 +787,7 @@ namespace RenteRo.External
                     JObject customer = source.Records("customer").FirstOrDefault((JObject value) => Id(value) == (string)body["party"]);
                     if (customer != null)
                     {
-                        Caption(() => T("customer") + ": " + ((string)customer["name"]));
+                        Caption(() => T("customer") + ": " + RecordName(customer));
                     }
                 }
                 JArray lines = ((receipt == null) ? null : (Body(receipt)["lines"] as JArray));
@@ -829,7 +829,7 @@ namespace RenteRo.External
                                     ["reason"] = body["reason"],
                                     ["method"] = body["method"],
                                     ["receiptVersion"] = body["receiptVersionAtRequest"],
-                                    ["requestVersion"] = request["version"]
+                                    ["requestVersion"] = request["id"]
                                 }, null);
                                 string id = (string)adjustment["id"];
                                 await SyncRegister();
@@ -851,7 +851,7 @@ namespace RenteRo.External
                                 {
                                     ShowStatus("invoiceOperationPending");
                                 }
-                            }, primary: true, compact: false);
+                            }, primary: true);
                         }
                     }
                     SettingsAction(actions, "rejectLoan", async delegate
@@ -860,7 +860,7 @@ namespace RenteRo.External
                         // sync.
                         source.Request(kind, request, "rejected");
                         Requests(kind);
-                    }, primary: false, compact: false);
+                    }, primary: false);
                 }
             }
             formColumn = null;
@@ -904,7 +904,7 @@ namespace RenteRo.External
             DeskPage("invoiceAdjustmentHistory", back);
             RegisterStorage source = register;
             SalesInvoiceRecord invoice = new SalesInvoiceRecord(receipt);
-            Caption(() => invoice.Number, emphasis: true);
+            Caption(() => invoice.Number, heading: true);
             // Refresh syncs and then rebuilds this page only if the window is still on the same
             // register.
             ActionButton("refresh", async delegate
@@ -914,7 +914,7 @@ namespace RenteRo.External
                 {
                     InvoiceAdjustmentHistory(receipt, back);
                 }
-            }, destructive: false, prominent: false, primary: false);
+            }, primary: false);
             // Adjustments are always shown. Requests appear only once approved, so requested or
             // rejected ones are left out.
             List<JObject> entries = (from row in source.Records("invoiceAdjustment", "invoiceRequest")
@@ -933,7 +933,7 @@ namespace RenteRo.External
                 // change, shown as old → new. If that version is missing, only the new method is
                 // shown.
                 JObject before = source.RecordVersion("sale", (string)body["receiptVersion"]);
-                Caption(() => T((string)body["action"]) + ((body["method"] == null) ? "" : (" · " + ((before == null) ? "" : (T((string)Body(before)["method"]) + " → ")) + T((string)body["method"]))), emphasis: true);
+                Caption(() => T((string)body["action"]) + ((body["method"] == null) ? "" : (" · " + ((before == null) ? "" : (T((string)Body(before)["method"]) + " → ")) + T((string)body["method"]))), heading: true);
                 // Shows the time, the actor number (0 when missing), and a pending marker for
                 // entries not yet synced.
                 Caption(() => CustomerLedger.Time(entry).ToString("g", DisplayCulture) + " · " + F("invoiceAdjustmentActor", ((long?)entry["actor"]) ?? 0) + ((source.SyncState((string)entry["id"]) == "saleSyncPending") ? (" · " + T("pendingRecord")) : ""));
@@ -976,7 +976,7 @@ namespace RenteRo.External
             }
             DeskPage(direct ? "invoiceAdjust" : "invoiceNewRequest", back);
             StackPanel card = SettingsCard();
-            Caption(() => invoice.Number + " · " + T(invoice.Method), emphasis: true);
+            Caption(() => invoice.Number + " · " + T(invoice.Method), heading: true);
             TextBox reason = Input(direct ? "invoiceAdjustmentReason" : "reason", "");
             // The actions offered depend on role and server support. Direct users get method
             // change and deactivation. For others the list depends on adjustment and return
@@ -999,7 +999,7 @@ namespace RenteRo.External
             StackPanel accountSection = new StackPanel();
             paymentSection.Children.Add(accountSection);
             formColumn = accountSection;
-            TextBox account = SearchCatalog("saleSelectAccount", source.Records("customer"), "", false, null);
+            var account = SearchCatalog("saleSelectAccount", source.Records("customer"), "", false, null);
             StackPanel returnSection = new StackPanel();
             List<TextBox> quantities = new List<TextBox>();
             // One quantity box is created per invoice item, in the same order, so a box's index
@@ -1018,11 +1018,11 @@ namespace RenteRo.External
             formColumn = card;
             void showSections()
             {
-                string key = (action.SelectedItem as ComboItem)?.Key;
+                string key = ChoiceKey(action);
                 paymentSection.Visibility = ((key == "changeMethod") ? Visibility.Visible : Visibility.Collapsed);
                 // The account search shows only for non-direct users changing a walk-in invoice to
                 // debt.
-                accountSection.Visibility = ((!direct && walkIn && (method.SelectedItem as ComboItem)?.Key == "debt") ? Visibility.Visible : Visibility.Collapsed);
+                accountSection.Visibility = ((!direct && walkIn && ChoiceKey(method) == "debt") ? Visibility.Visible : Visibility.Collapsed);
                 returnSection.Visibility = ((key == "requestReturn") ? Visibility.Visible : Visibility.Collapsed);
             }
             action.SelectionChanged += delegate
@@ -1041,10 +1041,10 @@ namespace RenteRo.External
                 RegisterStorage current = register;
                 if (!CanOperate("invoiceRequest") || current == null)
                 {
-                    Snack(SaleText.Get("role_required"));
+                    Snack(T("role_required"));
                     return;
                 }
-                string selectedAction = (action.SelectedItem as ComboItem)?.Key;
+                string selectedAction = ChoiceKey(action);
                 if (selectedAction == null)
                 {
                     return;
@@ -1061,7 +1061,7 @@ namespace RenteRo.External
                 }
                 if (selectedAction == "changeMethod" && method.SelectedItem == null)
                 {
-                    Snack(SaleText.Get("saleMethodInvalid"));
+                    Snack(T("saleMethodInvalid"));
                     return;
                 }
                 if (selectedAction == "requestReturn")
@@ -1074,7 +1074,7 @@ namespace RenteRo.External
                     {
                         if (!int.TryParse(quantities[index].Text, out var count))
                         {
-                            Snack(SaleText.Get("saleReturnLines"));
+                            Snack(T("saleReturnLines"));
                             return;
                         }
                         if (count > 0)
@@ -1088,15 +1088,15 @@ namespace RenteRo.External
                     }
                     if (items.Count == 0)
                     {
-                        Snack(SaleText.Get("saleReturnLines"));
+                        Snack(T("saleReturnLines"));
                         return;
                     }
                     // The return request records the receipt version at request time, is synced,
                     // and then the form goes back.
                     current.Request("invoiceReturn", new JObject
                     {
-                        ["receipt"] = (string)receipt["id"],
-                        ["receiptVersionAtRequest"] = receipt["version"],
+                        ["receipt"] = Id(receipt),
+                        ["receiptVersionAtRequest"] = receipt["id"],
                         ["reason"] = reason.Text.Trim(),
                         ["items"] = items
                     });
@@ -1110,14 +1110,14 @@ namespace RenteRo.External
                 // with a party keeps it.
                 if (selectedAction == "changeMethod" || (selectedAction == "deactivateInvoice" && registerRole != "CEO"))
                 {
-                    if (walkIn && (method.SelectedItem as ComboItem)?.Key == "debt")
+                    if (walkIn && ChoiceKey(method) == "debt")
                     {
-                        JObject chosen = await ChooseCatalog("saleSelectAccount", current.Records("customer"));
+                        JObject chosen = PickSalesCustomer(current.Records("customer"), null, out JObject picked, false) ? picked : null;
                         // Cancelling the customer chooser stops the save with a hint and writes
                         // nothing.
                         if (chosen == null)
                         {
-                            Snack(SaleText.Get("saleDebtCustomerRequired"));
+                            Snack(T("saleDebtCustomerRequired"));
                             return;
                         }
                         party = Id(chosen);
@@ -1133,12 +1133,12 @@ namespace RenteRo.External
                 {
                     await SaveInvoiceOperation("invoiceAdjustment", new JObject
                     {
-                        ["receipt"] = (string)receipt["id"],
+                        ["receipt"] = Id(receipt),
                         ["action"] = selectedAction,
                         ["reason"] = reason.Text.Trim(),
-                        ["method"] = ((ComboItem)method.SelectedItem).Key,
+                        ["method"] = ChoiceKey(method),
                         ["party"] = party,
-                        ["receiptVersion"] = receipt["version"]
+                        ["receiptVersion"] = receipt["id"]
                     }, null, back);
                 }
                 else if (direct)
@@ -1147,20 +1147,20 @@ namespace RenteRo.External
                     // none is.
                     await SaveInvoiceOperation("invoiceAdjustment", new JObject
                     {
-                        ["receipt"] = (string)receipt["id"],
+                        ["receipt"] = Id(receipt),
                         ["action"] = selectedAction,
                         ["reason"] = reason.Text.Trim(),
-                        ["method"] = (method.SelectedItem as ComboItem)?.Key,
+                        ["method"] = ChoiceKey(method),
                         ["party"] = party,
-                        ["receiptVersion"] = receipt["version"]
+                        ["receiptVersion"] = receipt["id"]
                     }, null, back);
                 }
                 else
                 {
                     JObject request = new JObject
                     {
-                        ["receipt"] = (string)receipt["id"],
-                        ["receiptVersionAtRequest"] = receipt["version"],
+                        ["receipt"] = Id(receipt),
+                        ["receiptVersionAtRequest"] = receipt["id"],
                         ["action"] = selectedAction,
                         ["reason"] = reason.Text.Trim()
                     };
@@ -1168,7 +1168,7 @@ namespace RenteRo.External
                     // chosen action.
                     if (method.SelectedItem != null)
                     {
-                        request["method"] = ((ComboItem)method.SelectedItem).Key;
+                        request["method"] = ChoiceKey(method);
                     }
                     if (selectedAction == "changeMethod" || (selectedAction == "deactivateInvoice" && registerRole != "CEO"))
                     {

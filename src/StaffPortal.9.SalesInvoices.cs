@@ -1,4 +1,10 @@
 /*
+ * Left out of the build (see the README): the first-commit SalesInvoices() of StaffPortal.9.cs,
+ * moved here unchanged. It reads another sale schema (customerName, postpaidService, items[].code),
+ * saves saleAdjustmentRequest records that nothing reads and needs about 40 names found nowhere
+ * else. The built page is SalesInvoicesView through SalesInvoices() in StaffPortal.9.cs.
+ */
+/*
  * Builds the sales invoice history page as part of StaffPortal, plus the receipt output and
  * settlement report helpers it shares. SalesInvoices creates filter controls, a paged DataGrid and
  * a receipt preview, and its local functions all share captured state: the filtered matches, the

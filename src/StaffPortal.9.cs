@@ -1,13 +1,12 @@
 /*
  * Builds the sales invoice history page as part of StaffPortal, plus the receipt output and
- * settlement report helpers it shares. SalesInvoices creates filter controls, a paged DataGrid and
- * a receipt preview, and its local functions all share captured state: the filtered matches, the
- * set of checked invoice ids, the page offset and size, and the filter values last applied.
- * Filters copies the control values, reloads sale records from the register, applies Matches and a
- * fixed sort, and then Page draws the current slice and the pager. Every command compares the
- * register captured when the page opened with the current one, both before acting and after each
- * await. The settlement helpers gather sales that no settlement lists yet, take a snapshot of
- * their totals, and lay that snapshot out as a receipt-style report.
+ * settlement helpers it shares. SalesInvoices creates a SalesInvoicesView (its state and handlers
+ * live in StaffPortal.20.cs and StaffPortal.5.xaml.cs), lays out its filters, paged DataGrid, receipt
+ * preview and commands, and wires them. OutputSalesInvoices prints or saves receipts rebuilt from
+ * the register's current sales. The settlement helpers gather sales that no settlement lists yet,
+ * take a snapshot of their totals and lay that snapshot out as a receipt-style report; Settlement
+ * closes the shift with a cash count, and the history pages list and reprint the closings. The
+ * delivery-note page and the plain-text receipt paginator are built here too.
  */
 using System;
 using System.Collections.Generic;
@@ -164,8 +163,9 @@ namespace RenteRo.External
             Fields.Children.Add(actions);
             var footer = new WrapPanel { Margin = new Thickness(0, 6, 0, 4) };
             Fields.Children.Add(footer);
-            // The preview sits beside the table until Resize stacks it under the table.
-            view.layout = new Grid { Height = 460, ClipToBounds = true };
+            // The preview sits beside the table until Resize stacks it under the table, and the
+            // grid fills the window height left below it.
+            view.layout = new Grid { ClipToBounds = true };
             view.layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.9, GridUnitType.Star) });
             view.layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             view.layout.RowDefinitions.Add(new RowDefinition());
@@ -222,7 +222,7 @@ namespace RenteRo.External
             Grid.SetColumn(view.previewCard, 1);
             view.layout.Children.Add(view.previewCard);
             view.layout.SizeChanged += view.Resize;
-            FitDeskPanels(view.layout, view.PreviewHeight);
+            FitPanelHeight(view.layout, view.PreviewHeight);
 
             view.summary = DeskParts.Text(13, false, "DeskMuted");
             view.summary.Margin = new Thickness(0, 8, 12, 0);
@@ -714,7 +714,7 @@ namespace RenteRo.External
             };
             var draft = view.source.Draft(view.draftKey);
             var party = Body(view.source.Records("customer").FirstOrDefault(view.IsParty) ?? new JObject { ["body"] = new JObject() });
-            view.panels = new Grid { Height = 560 };
+            view.panels = new Grid();
             view.panels.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             view.panels.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             view.panels.RowDefinitions.Add(new RowDefinition());
@@ -737,7 +737,7 @@ namespace RenteRo.External
             view.confirmation.Visibility = Visibility.Collapsed;
             view.commands = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
             form.Children.Add(view.commands);
-            // AddCommand takes its button back out of Fields, so FormFields must be Fields here.
+            // The form ends here; AddCommand moves each command button into the row under it.
             formColumn = null;
             view.AddCommand("deliverySave", view.SaveDraft, true);
             view.AddCommand("printA4", view.Print);
@@ -754,7 +754,7 @@ namespace RenteRo.External
             Grid.SetColumn(view.previewCard, 1);
             view.panels.Children.Add(view.previewCard);
             view.panels.SizeChanged += view.OnSizeChanged;
-            FitDeskPanels(view.panels, view.PreviewHeight);
+            FitPanelHeight(view.panels, view.PreviewHeight);
             view.previewDelay = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
             view.previewDelay.Tick += view.OnPreviewTimer;
             view.textChanged = view.OnTextChanged;

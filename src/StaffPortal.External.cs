@@ -351,7 +351,7 @@ public partial class StaffPortal : Window
             var role = new TextBlock { FontSize = 13, Margin = new Thickness(0, 3, 0, 0) }; role.SetResourceReference(TextBlock.ForegroundProperty, "DeskMuted");
             Bind(() => role.Text = PortalText.Position((string)active["position"], (string)active["job_title"], language)); identity.Children.Add(role);
             header.Children.Add(identity); settings.Children.Add(header);
-            if (active.Value<string>("monthly_salary") != null) Terms(active);
+            if (active.Value<string>("monthly_salary") != null) PayTerms(active);
             var actions = new WrapPanel(); settings.Children.Add(actions); SettingsAction(actions, "returnDashboard", () => Screen(Dashboard), true);
             // Only the CEO position gets the staff button, and it returns to this same page.
             if ((string)active["position"] == "CEO") SettingsAction(actions, "staff", () => Staff(active, () => ShowAccountOptions(overview, active)));
@@ -371,7 +371,7 @@ public partial class StaffPortal : Window
                 var button = ActionButton("open", () => OpenRegister(company), false);
                 button.HorizontalAlignment = HorizontalAlignment.Left;
                 Bind(() => button.Content = (string)company["store_name"] + " · " + PortalText.Position((string)company["position"], (string)company["job_title"], language));
-                if (company.Value<string>("monthly_salary") != null) Terms(company);
+                if (company.Value<string>("monthly_salary") != null) PayTerms(company);
             }
         }
         for (int index = 0; index < invitations.Count; index++)
@@ -380,7 +380,7 @@ public partial class StaffPortal : Window
             // Each invitation gets its own card, and only the first carries the section heading.
             var row = SettingsCard(index == 0 ? "storeInvites" : null);
             Caption(() => F("invitedBy", offer["store_name"]), true).Margin = new Thickness(0, 5, 0, 0);
-            Terms(offer);
+            PayTerms(offer);
             var actions = new WrapPanel(); row.Children.Add(actions);
             SettingsAction(actions, "accept", () => Decide("accept", offer, Home), true);
             // Accepting always returns Home. Declining returns to the account options when a store

@@ -1,8 +1,9 @@
 /*
  * Builds staff-portal screens for job permissions, customer debt statements, debt payments and
- * per-customer product prices. Job screens read each job's permission keys and hand the ticked
- * keys to `server`. The statement and payment flows read a `CustomerLedger` built from the current
- * `register`. Price screens read and write "customerPrice" records through `SaveCustomerPrice`.
+ * per-customer product prices. Job screens read each job's permission keys and post the ticked
+ * keys to the business API route "jobs/add". The statement and payment flows read a `CustomerLedger`
+ * built from the current `register`, and a payment is saved there as a "debtPayment" record.
+ * Price screens read and write "customerPrice" records through `SaveCustomerPrice`.
  * Most flows keep `register` in a local before a modal step and stop if it has changed or the
  * window has `closed`. They also recheck the permission after each modal step, because the user
  * may have changed while the step was open.
@@ -267,7 +268,7 @@ ComboBox FormatChoice(DeskDialog dialog, string label, params (string, string)[]
 /// Builds the statement as a `SalesReceipt` for one of three layouts. "receipts" lists debts and
 /// cash purchases, newest first. "months" lists the chosen months, and the balance becomes the sum
 /// of their outstanding amounts. Any other type has no rows and shows only the ledger's balance. In
-/// every layout the debt balance is the last total, and `BoldTail` points at it.
+/// every layout the debt balance is the last total, and the emphasized total points at it.
 /// </summary>
 SalesReceipt CustomerBalanceDocument(JObject customer, CustomerLedger ledger, string type, ISet<string> included)
 {

@@ -17,6 +17,14 @@ namespace RenteRo.External
 {
     public partial class StaffPortal : Window
     {
+        /// <summary>
+        /// Fills the balance table as of the picked date, or today when none is picked (cb.ash),
+        /// from the products and movements loaded once by StockBalanceLookup.
+        /// </summary>
+        void ShowStockBalances(DataGrid table, List<JObject> products, List<JObject> movements, DatePicker date, DateTime today)
+        {
+            new cb { products = products, movements = movements, date = date, today = today, table = table, asg = this }.ash();
+        }
         sealed partial class CatalogLookup
         {
             public JObject Selected => Value;

@@ -1,7 +1,8 @@
 /*
- * Shows the sync screen: run state and queue counts with PIN-guarded start and stop buttons, and a
- * log of sync records that can be searched, narrowed to errors and inspected. The records are read
- * once when the screen is built. ApplyFilter turns them into string-array rows mapped back to
+ * Shows the sync screen: run state and queue counts with PIN-guarded start and stop buttons, the
+ * PIN itself, and a log of sync records that can be searched, narrowed to errors, inspected and
+ * retried. The records are read when the screen is built and again whenever the register changes
+ * while it is shown (refreshSyncPage). ApplyFilter turns them into string-array rows mapped back to
  * their record and entry pair, and ShowDetails reads that map for the selected row. Both share the
  * selected pair, so refiltering can select the same entry again. Without a register, only an
  * unavailable notice is shown.
@@ -13,6 +14,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
 
 namespace RenteRo.External
 {
@@ -20,14 +24,19 @@ namespace RenteRo.External
     {
         void SyncStatus()
         {
+            RequirePermission("syncView");
+            DeskPage("syncStatus", Dashboard);
             var db = register;
+            Brush Negative = (Brush)FindResource("DeskDangerInk"), Inactive = (Brush)FindResource("DeskMuted");
+            // Each card is a settings card on the page, filled with the given parts in order.
+            void Add(Panel card, params UIElement[] parts) { foreach (var part in parts) card.Children.Add(part); }
 
             // The register reference is added in brackets only when one is known.
             string UnavailableText() => T("registerUnavailable") + (registerReference == null ? "" : " (" + registerReference + ")");
 
             if (db == null)
             {
-                Panel(T("syncRecordStatus"), new TextBlock { Text = UnavailableText(), Foreground = Negative, TextWrapping = TextWrapping.Wrap });
+                Add(SettingsCard("syncRecordStatus"), new TextBlock { Text = UnavailableText(), Foreground = Negative, TextWrapping = TextWrapping.Wrap });
                 return;
             }
 
@@ -35,7 +44,8 @@ namespace RenteRo.External
             (JObject, JObject) selected = default((JObject, JObject));
             var barcode = new TextBox { Width = 240 };
             var categoryName = new TextBox { Width = 240 };
-            var table = Grid(new[] { "syncTime", "syncDirection", "syncRecordKind", "syncRecordReference", "syncRecordStatus", "syncErrorCode" });
+            var tableHost = new StackPanel();
+            var table = StockTable(tableHost, new[] { "syncTime", "syncDirection", "syncDataType", "syncRecordReference", "syncRecordStatus", "syncErrorCode" }, Enumerable.Empty<string[]>());
             table.IsReadOnly = true;
             table.SelectionMode = DataGridSelectionMode.Single;
             // Keyed by the row arrays by reference, so identical-looking rows stay separate and
@@ -47,19 +57,20 @@ namespace RenteRo.External
             var barcodePanel = new StackPanel { Children = { new TextBlock { Text = T("barcode") }, barcode } };
             var categoryPanel = new StackPanel { Children = { new TextBlock { Text = T("categoryName") }, categoryName } };
             var correction = new StackPanel { Children = { barcodePanel, categoryPanel } };
+            var retryRow = new WrapPanel();
             details.Children.Add(recordIds);
             details.Children.Add(error);
             details.Children.Add(correction);
+            details.Children.Add(retryRow);
             var detailsBorder = new Border { Child = details, Visibility = Visibility.Collapsed };
-            var search = SearchBox();
+            var search = new TextBox { MinWidth = 260, Margin = new Thickness(0, 0, 12, 0) };
             var statusFilter = new ComboBox { MinWidth = 150 };
             // The Tag is the value compared with each row's status; invoiceAll turns the status
             // filter off.
             statusFilter.Items.Add(new ComboBoxItem { Content = T("invoiceAll"), Tag = "invoiceAll" });
             statusFilter.Items.Add(new ComboBoxItem { Content = T("syncRowError"), Tag = "syncRowError" });
             statusFilter.SelectedIndex = 0;
-            // One snapshot; the log, and the state and queue texts built below, do not change
-            // while the screen stays open.
+            // A snapshot, read again by refreshSyncPage below when the register has changed.
             var records = SyncRecords(db);
             var count = new TextBlock { Foreground = Inactive };
 
@@ -134,11 +145,13 @@ namespace RenteRo.External
                 recordIds.Visibility = recordIds.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
                 error.Text = string.IsNullOrEmpty(code) ? string.Empty : ErrorText(code);
                 error.Visibility = error.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
-                // Correction fields appear only for a user allowed syncManage, on an errored row
-                // whose record exists and can be retried. The kind must be category, product,
-                // customer or supplier, or the error code missing_reference.
-                bool correctable = CanOperate("syncManage") && record != null && CanRetryRecord(record, db) && SyncRowStatus(entry) == "syncRowError" &&
+                // Retry appears only for a user allowed syncManage, on an errored row whose record
+                // exists, is still rejected and can be retried. Correction fields also need the
+                // kind category, product, customer or supplier, or the error code missing_reference.
+                bool retryable = CanOperate("syncManage") && record != null && CanRetryRecord(record, db) && SyncRowStatus(entry) == "syncRowError" && db.SyncState((string)record["id"]) == "saleSyncReview";
+                bool correctable = retryable &&
                     (new[] { "category", "product", "customer", "supplier" }.Contains(kind) || code == "missing_reference");
+                retryRow.Visibility = retryable ? Visibility.Visible : Visibility.Collapsed;
                 correction.Visibility = correctable ? Visibility.Visible : Visibility.Collapsed;
                 barcodePanel.Visibility = kind == "product" ? Visibility.Visible : Visibility.Collapsed;
                 categoryPanel.Visibility = kind == "category" ? Visibility.Visible : Visibility.Collapsed;
@@ -200,19 +213,93 @@ namespace RenteRo.External
             var queue = new TextBlock { Text = QueueText(), Foreground = Inactive };
             // The PIN is checked before the pause state changes, so a wrong PIN raises wrongPin
             // and leaves sync as it was.
-            var start = Button("syncStart", () => RunAction(() => { VerifyPin(); return SetSyncPaused(false); }));
-            var stop = Button("syncStop", () => RunAction(() => { VerifyPin(); return SetSyncPaused(true); }));
+            var actions = new WrapPanel();
+            var start = SettingsAction(actions, "syncStart", () => { VerifyPin(); SetSyncPaused(false); return Task.CompletedTask; });
+            var stop = SettingsAction(actions, "syncStop", () => { VerifyPin(); SetSyncPaused(true); return Task.CompletedTask; });
+            // Retry puts the rejected change back in the queue, with the corrected barcode or
+            // category name when those fields are shown, and syncs at once.
+            SettingsAction(retryRow, "retryChange", async () =>
+            {
+                RequirePermission("syncManage");
+                var record = selected.Item1;
+                if (record == null || !ReferenceEquals(db, register)) return;
+                JObject corrected = null;
+                if (correction.Visibility == Visibility.Visible && barcodePanel.Visibility == Visibility.Visible) corrected = new JObject((JObject)record["body"]) { ["barcode"] = barcode.Text.Trim() };
+                if (correction.Visibility == Visibility.Visible && categoryPanel.Visibility == Visibility.Visible) corrected = new JObject((JObject)record["body"]) { ["name"] = categoryName.Text.Trim() };
+                db.Retry(record, corrected);
+                await SyncRegister();
+            });
+            // The sync settings of this PC, saved behind the same PIN check: automatic sync for
+            // stores not paused on their own (AutoSync), the base interval (SyncMinutes, 1 to 60),
+            // resuming the last store (ResumeRegister), and the PIN itself. A new PIN has 4 to 20
+            // digits and is typed twice; left blank, the PIN stays as it is; removing it leaves the
+            // setting empty.
+            var autoSync = new CheckBox { IsChecked = ReadSetting("AutoSync") != "off", Margin = new Thickness(0, 10, 0, 0) };
+            var interval = new TextBox { Text = ReadSetting("SyncMinutes") ?? "1" };
+            var resume = new CheckBox { IsChecked = ReadSetting("ResumeRegister") == "yes", Margin = new Thickness(0, 10, 0, 0) };
+            var newPin = new PasswordBox { MaxLength = 20 };
+            var repeatPin = new PasswordBox { MaxLength = 20 };
+            var removePin = new CheckBox { Margin = new Thickness(0, 10, 0, 0) };
+            Bind(() => { autoSync.Content = T("autoSync"); resume.Content = T("resumeRegister"); removePin.Content = T("removePin"); });
+            var saveSettings = new WrapPanel();
+            SettingsAction(saveSettings, "saveLocal", () =>
+            {
+                RequirePermission("syncManage");
+                string pin = newPin.Password, repeat = repeatPin.Password; bool remove = removePin.IsChecked == true;
+                VerifyPin();
+                newPin.Clear(); repeatPin.Clear();
+                long minutes = Units(interval.Text.Trim(), 1, 1, 60);
+                if (!remove && pin.Length > 0 && (pin.Length < 4 || !pin.All(c => c >= '0' && c <= '9'))) throw new PortalError("invalid");
+                if (!remove && pin != repeat) throw new PortalError("wrongPin");
+                SaveSetting("AutoSync", autoSync.IsChecked == true ? "on" : "off");
+                SaveSetting("SyncMinutes", minutes.ToString(CultureInfo.InvariantCulture));
+                SaveSetting("ResumeRegister", resume.IsChecked == true ? "yes" : "no");
+                if (remove || pin.Length > 0)
+                {
+                    var salt = new byte[16];
+                    using (var random = RandomNumberGenerator.Create()) random.GetBytes(salt);
+                    SaveSetting(PinSetting, remove ? "" : Convert.ToBase64String(salt) + "." + Convert.ToBase64String(PinHash(pin, salt)));
+                }
+                removePin.IsChecked = false;
+                // The new interval takes effect at once.
+                if (ReferenceEquals(db, register)) ApplyRegisterSchedule();
+                return Task.CompletedTask;
+            });
 
             search.TextChanged += (_, __) => ApplyFilter();
             statusFilter.SelectionChanged += (_, __) => ApplyFilter();
             table.SelectionChanged += (_, __) => ShowDetails();
 
-            Panel(T("syncRecordStatus"), state, queue, Row(start, stop));
-            Panel(T("syncPin"), authorization);
-            Panel(T("syncRecordStatus"), Row(search, statusFilter), count, table, detailsBorder);
+            Add(SettingsCard("syncRecordStatus"), state, queue, actions);
+            Add(SettingsCard("syncPin"), authorization);
+            Add(SettingsCard("syncSettings"), autoSync);
+            Caption(() => T("intervalMinutes")); Add(formColumn, interval, resume);
+            Caption(() => T("setSyncPin")); Add(formColumn, newPin); Caption(() => T("repeatPin")); Add(formColumn, repeatPin, removePin, saveSettings);
+            SettingsCard("syncRecordStatus");
+            Caption(() => T("syncSearch"));
+            Add(formColumn, new WrapPanel { Children = { search, statusFilter } }, count, tableHost, detailsBorder);
+            formColumn = null;
             // The first filter pass fills the table and the count; the handlers above keep them in
-            // step with the search box, the status filter and the selection.
+            // step with the search box, the status filter and the selection. Every sync step and
+            // every saved change calls refreshSyncPage, which updates the state and queue texts
+            // and, when the register's data changed, reads the records again.
             ApplyFilter();
+            long revision = db.RecordRevision;
+            refreshSyncPage = () =>
+            {
+                state.Text = StatusText(); queue.Text = QueueText();
+                if (db.RecordRevision == revision) return;
+                revision = db.RecordRevision; records = SyncRecords(db); ApplyFilter();
+            };
         }
+
+        /// <summary>
+        /// The queue first (rejected changes, then the newest waiting ones), then the log, newest
+        /// first. Each log event is paired with the stored version it names, or null when there is
+        /// none or it was rejected.
+        /// </summary>
+        static List<(JObject, JObject)> SyncRecords(RegisterStorage db) =>
+            db.SyncQueue().Select(item => (item.Record, item.Event))
+                .Concat(db.SyncHistory().Select(entry => (db.RecordVersion((string)entry["kind"], (string)entry["id"]), entry))).ToList();
     }
 }
