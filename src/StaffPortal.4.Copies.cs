@@ -8,6 +8,8 @@
  *   WinShare, Wording, CustomerMoney, a 13-argument SalesReceiptPreview.Show) found nowhere; the built
  *   OpenQuotations builds the QuotationList state of StaffPortal.14.cs (QuotationDocument preview,
  *   PrintSalesReceipts and PDF, LoadQuotationInCashier, QuotationEditor).
+ * - Terms: its body (registerDisclosureText, required onlinePrice) is wrong for every caller, which
+ *   passes staff, company or offer rows; they call PayTerms (StaffPortal.10.cs, the "terms" text).
  */
 using System;
 using System.Collections.Generic;
@@ -26,6 +28,19 @@ using Newtonsoft.Json.Linq;
 
 namespace RenteRo.External {
     public partial class StaffPortal : Window {
+        /// <summary>
+        /// Missing business, trading or issuer names fall back to the customerFallback text. A
+        /// missing compliance id falls back to the formatted trading-entity text. `onlinePrice`
+        /// must be present, because it is cast to a non-nullable long.
+        /// </summary>
+        private void Terms(JToken row) {
+            Caption(() => F("registerDisclosureText",
+                row["business_name"] ?? T("customerFallback"),
+                row["trading_name"] ?? T("customerFallback"),
+                row["bill_issuer_name"] ?? T("customerFallback"),
+                row["compliance_id_text"] ?? F("tradingEntityIdFallback", T("tradingEntity")),
+                row["terms_version"], CustomerMoney((long)row["onlinePrice"])), false);
+        }
         private void ShowProfitLoss(RegisterStorage source, DateTime month,
                                     string mode, JObject query,
                                     JObject accounts, TradingMonth trading) {

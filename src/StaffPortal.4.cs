@@ -87,19 +87,6 @@ namespace RenteRo.External {
             ActionButton("logout", SignOut, false, false, false);
         }
         /// <summary>
-        /// Missing business, trading or issuer names fall back to the customerFallback text. A
-        /// missing compliance id falls back to the formatted trading-entity text. `onlinePrice`
-        /// must be present, because it is cast to a non-nullable long.
-        /// </summary>
-        private void Terms(JToken row) {
-            Caption(() => F("registerDisclosureText",
-                row["business_name"] ?? T("customerFallback"),
-                row["trading_name"] ?? T("customerFallback"),
-                row["bill_issuer_name"] ?? T("customerFallback"),
-                row["compliance_id_text"] ?? F("tradingEntityIdFallback", T("tradingEntity")),
-                row["terms_version"], Rm((long)row["onlinePrice"])), false);
-        }
-        /// <summary>
         /// An explicit selection always wins, and when its id is not found the result is null with
         /// no fallback. Without one, a single company is used. Otherwise the recent id is matched.
         /// Example: two companies and no recent id give null, which leads to the options page.
