@@ -15,7 +15,11 @@
  *   a code that auth/google/exchange accepts is the stand-in's own redirect, opened by hand:
  *   /account/google/return?state=<state of that address>&email=<an account with "google": true>;
  * - no statutory payroll rules: EPF/SOCSO shares are taken as typed, no minimum wage or schedule is
- *   applied; a payslip only adds up base, overtime from the punch card, lines and loan repayment.
+ *   applied; a payslip only adds up base, overtime from the punch card, lines and loan repayment;
+ * - no phone attendance page: the QR's page lives elsewhere, so a phone check-in is confirmed by
+ *   POSTing {"code"} to /business?route=attendance/phone/confirm with the staff member's token.
+ * Since nothing is kept, a program whose local register has synced with an earlier run should start
+ * from a fresh register folder after the stand-in restarts.
  *
  * Start: dotnet run --project stubs/ApiStandIn
  */
@@ -132,6 +136,12 @@ sealed class StandIn(JsonObject seed)
         {
             status = fail.Status;
             reply = new JsonObject { ["error"] = new JsonObject { ["code"] = fail.Message } };
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            Console.WriteLine(error);
+            status = 500;
+            reply = new JsonObject { ["error"] = new JsonObject { ["code"] = "error" } };
         }
         Console.WriteLine($"{DateTime.Now:HH:mm:ss} {context.Request.Method} /{(account ? "account" : "business")} {route} -> {status}"
             + (status >= 400 ? " " + reply["error"]?["code"] : ""));
