@@ -114,6 +114,29 @@ namespace RenteRo.Tests
         }
 
         [Fact]
+        public void ADeliveryNoteListsTheSoldLinesAndOnlyTheGivenDetailsAndPrintsWithSignatures()
+        {
+            var sale = new SalesInvoiceRecord(new JObject
+            {
+                ["entity"] = "sale-1",
+                ["body"] = new JObject { ["reference"] = "INV-7", ["lines"] = new JArray(
+                    new JObject { ["name"] = "Gula", ["qty"] = 2000, ["price"] = 301, ["version"] = "p1" },
+                    new JObject { ["name"] = "", ["qty"] = 1500, ["price"] = 265, ["saleUnit"] = "kg", ["barcode"] = "B2" }) }
+            });
+            var note = DeliveryOrder.Document(sale, new JObject { ["store_name"] = "Kedai Runcit" },
+                new JObject { ["date"] = "2026-03-02", ["recipient"] = "Siti", ["address"] = " " },
+                key => "[" + key + "]", CultureInfo.InvariantCulture, version => version == "p1" ? new JObject { ["body"] = new JObject { ["barcode"] = "955001" } } : null);
+            Assert.Equal("DO-INV-7", DeliveryOrder.Number(sale));
+            Assert.Equal(new[] { "1", "Gula", "955001", "2" }, note.Items[0]);
+            Assert.Equal(new[] { "2", "—", "B2", "1.5 kg" }, note.Items[1]);
+            Assert.Equal(new[] { "[deliveryNumber]", "[deliverySource]", "[deliveryDateLabel]", "[deliveryRecipient]" }, note.Details.Select(detail => detail.Label));
+            Assert.Equal(2, note.Signatures.Length);
+            var path = Path.Combine(folder, "delivery.pdf");
+            SalesReceiptLayout.SavePdf(new[] { note }, path);
+            AssertPdf(path, 1);
+        }
+
+        [Fact]
         public void PayslipPdfWritesASlipAndTextPages()
         {
             var slip = Path.Combine(folder, "slip.pdf");
