@@ -86,6 +86,27 @@ namespace RenteRo.Tests
         }
 
         [Fact]
+        public void RequestsAreSavedUnderTheKindTheRequestListReadsAndMovedByNewVersions()
+        {
+            using (var register = Open("Cashier"))
+            {
+                var body = new JObject { ["receipt"] = "abc", ["action"] = "changeMethod" };
+                var returned = register.Request("invoiceReturn", new JObject { ["receipt"] = "abc" });
+                Assert.Equal(("invoiceRequest", "requested", 3L, "requestReturn"), ((string)returned["kind"], (string)returned["body"]["state"], (long)returned["body"]["owner"], (string)returned["body"]["action"]));
+                var change = register.Request("invoiceRequest", body);
+                Assert.Equal("changeMethod", (string)change["body"]["action"]);
+                Assert.Null(body["state"]);
+                Assert.Equal(2, register.Records("invoiceRequest").Count);
+                var rejected = register.Request("invoiceRequest", change, "rejected");
+                Assert.Equal((change["entity"], (string)change["id"]), (rejected["entity"], (string)rejected["previous"]));
+                Assert.Equal("rejected", (string)register.Records("invoiceRequest").Single(row => (string)row["entity"] == (string)change["entity"])["body"]["state"]);
+                // A request that is no longer current, or named under another kind, is refused.
+                Assert.Equal("record_conflict", Assert.Throws<PortalError>(() => register.Request("invoiceRequest", change, "approved")).Message);
+                Assert.Equal("record_conflict", Assert.Throws<PortalError>(() => register.Request("loan", rejected, "approved")).Message);
+            }
+        }
+
+        [Fact]
         public void DraftsAreKeptUntilASaveClosesThem()
         {
             using (var register = Open())
