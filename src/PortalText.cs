@@ -1053,7 +1053,23 @@ namespace RenteRo.External
             { "syncRecordOther", new[] { "Jenis rekod lain", "Other record type", "其他记录类型" } },
             { "syncErrorCode", new[] { "Kod ralat", "Error code", "错误代码" } },
             { "syncRecordKindCode", new[] { "Kod jenis data", "Data type code", "数据类型代码" } },
-            { "syncRecordError", new[] { "Rekod ini gagal disegerakkan.", "This record failed to sync.", "此记录同步失败。" } }
+            { "syncRecordError", new[] { "Rekod ini gagal disegerakkan.", "This record failed to sync.", "此记录同步失败。" } },
+            { "future_date_not_allowed", new[] { "Tarikh tidak boleh melebihi hari ini.", "The date cannot be later than today.", "日期不能晚于今天。" } },
+            { "quotationValidUntilOutOfRange", new[] { "Tarikh sah mesti antara hari ini dan 90 hari lagi.", "The valid-until date must be between today and 90 days from now.", "有效期必须在今天至90天之内。" } },
+            { "saleCartCustomerUnavailable", new[] { "Pilih pelanggan dan tambah sekurang-kurangnya satu item.", "Choose a customer and add at least one item.", "请选择客户并至少添加一件商品。" } },
+            { "saleDebtCustomerRequired", new[] { "Pilih akaun pelanggan untuk jualan hutang.", "Choose a customer account for a debt sale.", "赊账销售请选择客户账户。" } },
+            { "saleMethodInvalid", new[] { "Pilih kaedah bayaran yang sah.", "Choose a valid payment method.", "请选择有效的付款方式。" } },
+            { "saleQuantity", new[] { "Kuantiti", "Quantity", "数量" } },
+            { "saleReturnLines", new[] { "Kuantiti pulangan bagi setiap item (nombor bulat, sekurang-kurangnya satu item)", "Return quantity per item (whole units, at least one item)", "每件商品的退货数量（整数，至少一件）" } },
+            { "saleVoidReasonMissing", new[] { "Masukkan sebab permohonan.", "Enter a reason for the request.", "请输入申请原因。" } },
+            { "no_data", new[] { "Tiada item dipilih.", "No item selected.", "未选择任何项目。" } },
+            { "customerInvoicePrepayment", new[] { "Bayaran pendahuluan", "Prepayment", "预付款" } },
+            { "customerNoDebtReceipt", new[] { "Tiada resit hutang yang belum dijelaskan.", "No unpaid debt receipts.", "没有未结清的欠款收据。" } },
+            { "receiptCountLine", new[] { "{0} item · {1}", "{0} items · {1}", "{0} 件商品 · {1}" } },
+            { "salesRecordsEmpty", new[] { "Belum ada rekod", "No records yet", "暂无记录" } },
+            { "noResults", new[] { "Tiada hasil sepadan", "No matching results", "没有匹配的结果" } },
+            { "walkInCustomer", new[] { "Pelanggan biasa", "Walk-in customer", "散客" } },
+            { "invalid_description", new[] { "Masukkan keterangan perbelanjaan.", "Enter a description for the expense.", "请输入支出说明。" } },
         };
 
         /// <summary>
