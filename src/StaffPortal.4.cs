@@ -540,7 +540,7 @@ namespace RenteRo.External {
             Grid.SetColumn(list.previewCard, 1);
             list.panels.Children.Add(list.previewCard);
             list.panels.SizeChanged += list.OnPanelsSizeChanged;
-            FitDeskPanels(list.panels, list.PreviewHeight);
+            FitPanelHeight(list.panels, list.PreviewHeight);
             list.count = DeskParts.Text(13, false, "DeskMuted");
             list.count.Margin = new Thickness(0, 8, 12, 0);
             pager.Children.Add(list.count);

@@ -831,6 +831,8 @@ namespace RenteRo.External
                                     ["receiptVersion"] = body["receiptVersionAtRequest"],
                                     ["requestVersion"] = request["id"]
                                 }, null);
+                                // The request itself moves to approved, so it is not offered again.
+                                current.Request(kind, request, "approved");
                                 string id = (string)adjustment["id"];
                                 await SyncRegister();
                                 if (closed || register != current)

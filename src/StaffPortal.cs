@@ -469,7 +469,7 @@ public partial class StaffPortal : Window
         formColumn = form;
         var eligible = CatalogFlag("myKasihLabel", (bool?)old["myKasih"] ?? false);
         var active = CatalogFlag("available", (bool?)old["enabled"] != false);
-        // earnsPoints is null when loyalty is unsupported, and the save then stores true.
+        // earnsPoints is null when loyalty is unsupported, and the save then keeps the stored value.
         var earnsPoints = loyaltySupported ? CatalogFlag("loyaltyEligibleProduct", (bool?)old["earnsPoints"] ?? false) : null;
         formColumn = wrap;
         Caption(() => T("productPricing"), true);

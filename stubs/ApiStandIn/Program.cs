@@ -422,6 +422,31 @@ sealed class StandIn(JsonObject seed)
         shop.Records.Add(record);
         shop.ById[id] = record;
         shop.Head[entity] = id;
+        if (kind == "invoiceAdjustment") Adjust(shop, account, body);
+    }
+
+    /// <summary>
+    /// Applies an invoice adjustment as the office does: a new version of the sale it names, voided
+    /// (deactivateInvoice) or with its payment method and customer replaced (changeMethod).
+    /// </summary>
+    void Adjust(Shop shop, long account, JsonObject adjustment)
+    {
+        string receipt = S(adjustment, "receipt") ?? "", action = S(adjustment, "action");
+        if (!shop.Head.TryGetValue(receipt, out var head) || S(shop.ById[head], "kind") != "sale") return;
+        var sale = shop.ById[head]["body"].DeepClone().AsObject();
+        if (action == "deactivateInvoice") sale["voided"] = true;
+        else if (action == "changeMethod" && S(adjustment, "method") is string method)
+        {
+            sale["method"] = method;
+            if (S(adjustment, "party") is string party && shop.Head.TryGetValue(party, out var customer))
+                (sale["party"], sale["partyName"]) = (party, S(shop.ById[customer]["body"], "name"));
+        }
+        else return;
+        string id = Hex(16);
+        var version = new JsonObject { ["id"] = id, ["entity"] = receipt, ["previous"] = head, ["actor"] = account, ["kind"] = "sale", ["body"] = sale, ["seq"] = ++shop.Seq };
+        shop.Records.Add(version);
+        shop.ById[id] = version;
+        shop.Head[receipt] = id;
     }
 
     // ---------------------------------------------------------------- staff, invitations, jobs
