@@ -52,7 +52,9 @@ namespace RenteRo.External
         /// </summary>
         public CustomerLedger(IEnumerable<JObject> transactions, DateTime now)
         {
-            var rows = transactions.OrderBy(row => Time(row)).ToList();
+            // Records() lists the newest first: reversed, rows of the same second keep the order
+            // they were saved or synced in, oldest first.
+            var rows = transactions.Reverse().OrderBy(row => Time(row)).ToList();
             Debts = rows.Where(row => Kind(row) == "sale" && Method(row) == "debt").ToList();
             CashPurchases = rows.Where(row => Kind(row) == "sale" && Method(row) != "debt").ToList();
             Payments = rows.Where(row => Kind(row) == "debtPayment").ToList();

@@ -257,7 +257,7 @@ JObject result=db.Save("stockReturn",output);Receipt(result,()=>StockInvoiceDeta
     WrapPanel finish=new WrapPanel{VerticalAlignment=VerticalAlignment.Bottom,Margin=new Thickness(0,0,0,6)};fields.Children.Add(finish);
     // The stock book needs both dates, end not before start, and a span of at most 92 days; the
     // dates are captured when clicked and passed with the record filter.
-    SettingsAction(finish,"invoiceClearFilters",()=>{StockInvoices();return Task.CompletedTask;},false,false);if(CanOperate("stockBookView"))SettingsAction(finish,"stockBook",()=>{DateTime? first=start.SelectedDate,last=end.SelectedDate;if(first==null||last==null||last<first||(last.Value-first.Value).TotalDays>92)throw new PortalError("invalid");return Screen(()=>StockBook(reopen));},false,false);SettingsAction(finish,"stockBalanceLookup",()=>Screen(()=>StockBalanceLookup(reopen)),false,false);formColumn=null;
+    SettingsAction(finish,"invoiceClearFilters",()=>{StockInvoices();return Task.CompletedTask;},false,false);if(CanOperate("stockBookView"))SettingsAction(finish,"stockBook",()=>{DateTime? first=start.SelectedDate,last=end.SelectedDate;if(first==null||last==null||last<first||(last.Value-first.Value).TotalDays>92)throw new PortalError("invalid");return Screen(()=>StockBook(reopen,first,last));},false,false);SettingsAction(finish,"stockBalanceLookup",()=>Screen(()=>StockBalanceLookup(reopen)),false,false);formColumn=null;
     // Actions are added only when permission allows. Void and reactivate go through
     // ToggleStockInvoice, which confirms and flips the voided flag. Reactivate also needs
     // stockInvoicesSupported. Add payment opens PayInvoice for the current due.

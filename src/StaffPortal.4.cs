@@ -160,7 +160,7 @@ namespace RenteRo.External {
         }
         /// <summary>
         /// Covers the half-open window from `from` up to one month later. Sales sums the `total` of
-        /// every movement row dated in that window. Refunds come from the returns, and cost follows
+        /// every sale that is not voided and is dated in that window (PeriodFilter.IsSaleInPeriod). Refunds come from the returns, and cost follows
         /// `mode`: the stock report for StockInvoiceCost, otherwise per-line catalog costs.
         /// </summary>
         private static TradingMonth CalculateTradingMonth(
@@ -178,7 +178,7 @@ namespace RenteRo.External {
             bool Date(JObject row) {
                 return InMonth(CustomerLedger.Time(row).Date);
             }
-            var sales = movements.Where(Date).ToList();
+            var sales = movements.Where(new PeriodFilter { from = from, until = until }.IsSaleInPeriod).ToList();
             var report = new TradingMonth {
                 Sales = sales.Sum(row => (long)Body(row)["total"])
             };

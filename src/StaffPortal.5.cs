@@ -820,7 +820,7 @@ namespace RenteRo.External
                             {
                                 RegisterStorage current = register;
                                 // Approving saves an invoiceAdjustment with the request's receipt,
-                                // action, reason and method. It also carries the receipt version
+                                // action, reason, method and party. It also carries the receipt version
                                 // captured at request time and the request record's own version.
                                 JObject adjustment = current.Save("invoiceAdjustment", new JObject
                                 {
@@ -828,6 +828,7 @@ namespace RenteRo.External
                                     ["action"] = action,
                                     ["reason"] = body["reason"],
                                     ["method"] = body["method"],
+                                    ["party"] = body["party"],
                                     ["receiptVersion"] = body["receiptVersionAtRequest"],
                                     ["requestVersion"] = request["id"]
                                 }, null);

@@ -425,18 +425,18 @@ namespace RenteRo.External
         }
 
         /// <summary>
-        /// Each book action opens StockReport with a back action that reopens this page with the
-        /// same outer back.
+        /// Each book action opens StockReport on the given dates (the month to date when none are
+        /// given) with a back action that reopens this page with the same outer back and dates.
         /// </summary>
-        private void StockBook(Action back)
+        private void StockBook(Action back, DateTime? from = null, DateTime? to = null)
         {
             RequirePermission("stockBookView");
             DeskPage("stockBook", back);
             StackPanel card = SettingsCard(null, null);
             var actions = new WrapPanel();
             card.Children.Add(actions);
-            SettingsAction(actions, "bagBook", () => Screen(() => StockReport("bagBook", () => StockBook(back), null, null)), true, false);
-            SettingsAction(actions, "mykBook", () => Screen(() => StockReport("mykBook", () => StockBook(back), null, null)), true, false);
+            SettingsAction(actions, "bagBook", () => Screen(() => StockReport("bagBook", () => StockBook(back, from, to), from, to)), true, false);
+            SettingsAction(actions, "mykBook", () => Screen(() => StockReport("mykBook", () => StockBook(back, from, to), from, to)), true, false);
             formColumn = null;
         }
 

@@ -704,7 +704,7 @@ namespace RenteRo.External
         {
             RequirePermission("deliveryOrder");
             var invoice = new SalesInvoiceRecord(sale);
-            if (invoice.Voided) throw new PortalError("invoiceLocked");
+            if (invoice.Voided) throw new PortalError("invoiceDeactivatedUnavailable");
             DeskPage("deliveryOrder", back);
             Card.MaxWidth = 1320;
             var view = new DeliveryOrderView

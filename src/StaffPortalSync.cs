@@ -226,7 +226,10 @@ namespace RenteRo.External
                 JObject corrected = null;
                 if (correction.Visibility == Visibility.Visible && barcodePanel.Visibility == Visibility.Visible) corrected = new JObject((JObject)record["body"]) { ["barcode"] = barcode.Text.Trim() };
                 if (correction.Visibility == Visibility.Visible && categoryPanel.Visibility == Visibility.Visible) corrected = new JObject((JObject)record["body"]) { ["name"] = categoryName.Text.Trim() };
-                db.Retry(record, corrected);
+                // A change refused as record_conflict or missing_reference goes on top of the
+                // version of its record that the register now holds.
+                var code = (string)selected.Item2["code"];
+                db.Retry(record, corrected, code == "record_conflict" || code == "missing_reference" ? (string)db.Records((string)record["kind"]).FirstOrDefault(row => Id(row) == Id(record))?["id"] : null);
                 await SyncRegister();
             });
             // The sync settings of this PC, saved behind the same PIN check: automatic sync for

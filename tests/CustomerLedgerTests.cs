@@ -46,6 +46,11 @@ namespace RenteRo.Tests
             Assert.Equal("R-s1, R-s2", ledger.AppliedTo(ledger.Payments.Single(), Numbers, month => month));
             Assert.Equal(0, ledger.Remaining(c1));
             Assert.Equal((700, -4000), (CustomerLedger.Amount(c1), CustomerLedger.Amount(p1)));
+            // Two debt sales of one second, listed newest first as Records() gives them: the older is paid first.
+            var older = Sale("s4", "debt", 1000, "2026-03-10T01:00:00Z");
+            var newer = Sale("s5", "debt", 1000, "2026-03-10T01:00:00Z");
+            var sameSecond = new CustomerLedger(new[] { Payment("p2", 1000, "2026-03-10T02:00:00Z"), newer, older }, Now);
+            Assert.Equal((0, 1000), (sameSecond.Remaining(older), sameSecond.Remaining(newer)));
         }
 
         [Fact]
