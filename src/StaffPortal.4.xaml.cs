@@ -18,6 +18,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
+using RenteRo.Runtime;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QRCoder;
