@@ -8,7 +8,7 @@
  *
  * What it does not do:
  * - no real payment: a company's subscription is the flag subscription_active in seed.json, new
- *   companies start active, and the refund flag of staff/revoke changes nothing;
+ *   companies start active;
  * - no e-mail: sign-in codes (OTP) and invitations are printed on this console instead;
  * - no Google: auth/google/gaming/start answers an address on accounts.google.com as the program
  *   requires, but Google is never contacted and would not know this stand-in. The only way to get
@@ -61,9 +61,9 @@ sealed class StandIn(JsonObject seed)
         "staffInfo", "deviceSettings", "storeSettings", "loyaltyManage", "accountSettingsView" };
 
     static readonly HashSet<string> BusinessRoutes = new() {
-        "overview", "accept", "decline", "cancel", "company", "staff-profile", "attendance/phone/status", "attendance/phone/cancel",
-        "attendance/phone/confirm", "register", "staff", "search", "invite", "staff/pending", "staff/revoke", "employment", "jobs/list",
-        "jobs/add", "attendance/counter/scan", "attendance/phone/start", "attendance/history", "attendance-entries", "payroll/read",
+        "overview", "accept", "decline", "cancel", "company", "attendance/phone/status", "attendance/phone/cancel",
+        "attendance/phone/confirm", "register", "staff", "search", "invite", "employment", "jobs/list",
+        "jobs/add", "attendance/counter/scan", "attendance/phone/start", "attendance/history", "payroll/read",
         "payroll/calculate", "payroll/generate", "payroll/save", "payroll/confirm", "payroll/create", "payroll/history",
         "payroll/loan-payments", "profit-loss" };
 
@@ -84,7 +84,7 @@ sealed class StandIn(JsonObject seed)
         public JsonArray Jobs => Company["jobs"].AsArray();
     }
     sealed class Expense { public string Key, Date, Description; public long Amount; public bool Voided; }
-    sealed class Invite { public long Id, Company, Job; public string Email, Name, Salary, Ot, Kwsp, Perkeso, RegistrationKey; }
+    sealed class Invite { public long Id, Company, Job; public string Email, Name, Salary, Ot, Kwsp, Perkeso; }
     sealed class Phone { public string Code, State = "pending", Action; public Shop Shop; public DateTimeOffset Expires; }
     sealed class Otp { public long Account; public string Code; public DateTimeOffset Expires; public int Tries; }
 
@@ -271,7 +271,6 @@ sealed class StandIn(JsonObject seed)
             case "overview": return Overview(myId);
             case "accept": case "decline": case "cancel": return Decide(route, body, myId);
             case "company": return SaveCompany(body, myId);
-            case "staff-profile": return StaffProfile(body, myId);
             case "attendance/phone/status": case "attendance/phone/cancel": case "attendance/phone/confirm": return PhoneSession(route, body, myId);
         }
         var shop = shops.FirstOrDefault(s => L(s.Company, "id") == L(body, "company_id"));
@@ -281,11 +280,11 @@ sealed class StandIn(JsonObject seed)
         {
             case "register": return Register(shop, member, body);
             case "staff": return StaffList(shop, member);
-            case "search": case "invite": case "staff/pending": case "staff/revoke": return Invitations(route, shop, member, body);
+            case "search": case "invite": return Invitations(route, shop, member, body);
             case "employment": return Employment(shop, member, body);
             case "jobs/list": RequireCeo(shop, member); return new JsonObject { ["jobs"] = Jobs(shop) };
             case "jobs/add": return AddJob(shop, member, body);
-            case "attendance/counter/scan": case "attendance/phone/start": case "attendance/history": case "attendance-entries":
+            case "attendance/counter/scan": case "attendance/phone/start": case "attendance/history":
                 return Attendance(route, shop, member, body);
             case "payroll/read": case "payroll/calculate": case "payroll/generate": case "payroll/save":
             case "payroll/confirm": case "payroll/create": case "payroll/history": case "payroll/loan-payments":
@@ -307,7 +306,6 @@ sealed class StandIn(JsonObject seed)
             row["position"] = Role(shop, member);
             row["job_title"] = JobTitle(shop, member);
             Copy(member, row, "staff_acc_id", "job_id", "monthly_salary", "kwsp", "perkeso");
-            if (S(member, "monthly_salary") != null) Copy(seed["terms"].AsObject(), row);
             companies.Add(row);
         }
         return new JsonObject { ["companies"] = companies, ["invitations"] = new JsonArray(invites.Where(i => Mine(i, myId)).Select(View).ToArray()) };
@@ -417,6 +415,14 @@ sealed class StandIn(JsonObject seed)
             if (state == "rejected" && (S(body, "rejection_reason") ?? "").Trim().Length is 0 or > 400) throw new Fail(422, "invalid_rejection_reason");
             if (!(L(body, "total") > 0)) throw new Fail(422, "invalid_amount");
         }
+        if (kind is "product" or "category")
+        {
+            // A barcode or category name (trimmed, case ignored) that the current version of another entity holds is refused.
+            string field = kind == "product" ? "barcode" : "name", value = S(body, field)?.Trim();
+            if (!string.IsNullOrEmpty(value) && shop.Head.Any(h => h.Key != entity && S(shop.ById[h.Value], "kind") == kind
+                && string.Equals(S(shop.ById[h.Value]["body"], field)?.Trim(), value, StringComparison.OrdinalIgnoreCase)))
+                throw new Fail(409, kind == "product" ? "barcode_used" : "category_exists");
+        }
         var record = doc.DeepClone().AsObject();
         record["seq"] = ++shop.Seq;
         shop.Records.Add(record);
@@ -485,17 +491,10 @@ sealed class StandIn(JsonObject seed)
     {
         RequireCeo(shop, member);
         long company = L(shop.Company, "id").Value;
-        string email = S(body, route == "staff/revoke" ? "staff_email" : "email")?.Trim() ?? "";
+        string email = S(body, "email")?.Trim() ?? "";
         var pending = invites.FirstOrDefault(i => i.Company == company && string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase));
-        if (route == "staff/revoke")
-        {
-            // No payment is taken for an invitation, so there is nothing to refund.
-            if (pending == null) throw new Fail(404, "invite_not_found");
-            invites.Remove(pending);
-            return new JsonObject { ["status"] = "revoked", ["refunded"] = false };
-        }
         var account = AccountByEmail(email);
-        if (account == null && route != "staff/pending") throw new Fail(404, "account_not_found");
+        if (account == null) throw new Fail(404, "account_not_found");
         var existing = account == null ? null : MemberOf(shop, L(account, "id").Value);
         if (existing != null && L(existing, "enabled") != 0) throw new Fail(409, "already_member");
         if (pending != null) throw new Fail(409, "invite_pending");
@@ -507,37 +506,9 @@ sealed class StandIn(JsonObject seed)
             (invite.Salary, invite.Ot, invite.Kwsp, invite.Perkeso) = (Money(body, "monthly_salary"), Money(body, "ot_hourly"), Scheme(body, "kwsp"), Scheme(body, "perkeso"));
             invite.Name = S(account, "name");
         }
-        else
-        {
-            if (!Regex.IsMatch(email, @"\A[^@\s]+@[^@\s]+\.[^@\s]+\z") || email.Length > 254) throw new Fail(400, "invalid");
-            long gross = L(body["terms"], "monthly_gross") ?? 0;
-            if (gross < 0) throw new Fail(400, "invalid_amount");
-            invite.Salary = (gross / 100m).ToString("0.00", Invariant);
-            invite.Ot = S(shop.Company, "ot_hourly");
-            invite.Name = S(account, "name") ?? Text(body, "name", 0, 200, "invalid");
-            invite.RegistrationKey = account == null ? S(body, "registration_key") ?? Hex(16) : null;
-        }
         invites.Add(invite);
         Console.WriteLine($"Invitation {invite.Id} to {invite.Email} for {S(shop.Company, "store_name")} (no e-mail is sent)");
-        return route == "invite" ? new JsonObject { ["email_status"] = "not_sent", ["id"] = invite.Id }
-            : new JsonObject { ["id"] = invite.Id, ["registration"] = invite.RegistrationKey == null ? null : new JsonObject { ["key"] = invite.RegistrationKey } };
-    }
-
-    /// <summary>An owner's look-up of an e-mail across the companies they run (staff-profile).</summary>
-    JsonObject StaffProfile(JsonObject body, long myId)
-    {
-        var owned = shops.Where(s => MemberOf(s, myId) is JsonObject m && Role(s, m) == "CEO" && L(m, "enabled") != 0).Select(s => L(s.Company, "id").Value).ToHashSet();
-        if (owned.Count == 0) throw new Fail(403, "ceo_required");
-        string email = S(body, "email")?.Trim() ?? "";
-        var account = AccountByEmail(email);
-        var mine = invites.Where(i => owned.Contains(i.Company) && string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase)).ToList();
-        var registration = mine.FirstOrDefault(i => i.RegistrationKey != null);
-        return new JsonObject
-        {
-            ["registered"] = account != null, ["name"] = S(account, "name"), ["email"] = email,
-            ["pending"] = new JsonArray(mine.Select(i => (JsonNode)new JsonObject { ["id"] = i.Id, ["job_id"] = i.Job }).ToArray()),
-            ["registration"] = registration == null ? null : new JsonObject { ["key"] = registration.RegistrationKey, ["job_id"] = registration.Job }
-        };
+        return new JsonObject { ["email_status"] = "not_sent", ["id"] = invite.Id };
     }
 
     JsonObject Employment(Shop shop, JsonObject member, JsonObject body)
@@ -608,17 +579,8 @@ sealed class StandIn(JsonObject seed)
         RequireCeo(shop, member);
         var target = shop.Members.Select(m => m.AsObject()).FirstOrDefault(m => L(m, "staff_acc_id") == L(body, "staff_id")) ?? throw new Fail(404, "invalid");
         long id = L(target, "staff_acc_id").Value;
-        if (route == "attendance/history")
-        {
-            if (!DateTime.TryParseExact(S(body, "date"), "yyyy-MM-dd", Invariant, DateTimeStyles.None, out var day)) throw new Fail(400, "invalid_date");
-            return new JsonObject { ["history"] = Punches(shop, id, p => Local(p.At).Date == day) };
-        }
-        string month = Period(body, "month");
-        return new JsonObject
-        {
-            ["entries"] = Punches(shop, id, p => Local(p.At).ToString("yyyy-MM", Invariant) == month),
-            ["ledger"] = new JsonArray(shop.Slips.Where(s => s.Staff == id).Select(s => s.Slip.DeepClone()).ToArray())
-        };
+        if (!DateTime.TryParseExact(S(body, "date"), "yyyy-MM-dd", Invariant, DateTimeStyles.None, out var day)) throw new Fail(400, "invalid_date");
+        return new JsonObject { ["history"] = Punches(shop, id, p => Local(p.At).Date == day) };
     }
 
     JsonObject PhoneSession(string route, JsonObject body, long myId)
@@ -842,7 +804,7 @@ sealed class StandIn(JsonObject seed)
             RequireCeo(shop, member);
             string key = Text(body, "expense_key", 1, 64, "invalid");
             var expense = shop.Expenses.FirstOrDefault(e => e.Key == key);
-            if (action == "void") (expense ?? throw new Fail(404, "not_found")).Voided = true;
+            if (action == "void") (expense ?? throw new Fail(404, "invalid")).Voided = true;
             else if (action != "add") throw new Fail(400, "invalid");
             else if (expense == null)
             {
@@ -890,7 +852,7 @@ sealed class StandIn(JsonObject seed)
             ["position"] = S(job, "access_role"), ["monthly_salary"] = invite.Salary, ["ot_hourly"] = invite.Ot,
             ["kwsp"] = invite.Kwsp, ["perkeso"] = invite.Perkeso
         };
-        return Copy(seed["terms"].AsObject(), view);
+        return view;
     }
 
     // ---------------------------------------------------------------- JSON and value helpers
