@@ -222,8 +222,8 @@ namespace RenteRo.External
             {
                 if (table.CurrentRow?.Tag is JObject row) open(row);
             }
-            // FilterKey is always a valid key whenever recordFilters is non-null.
-            bool recordMatches(JObject row) => recordFilters == null || recordFilters[FilterKey].Invoke(row);
+            // FilterKey is always a valid key whenever the recordFilter box exists.
+            bool recordMatches(JObject row) => recordFilter == null || recordFilters[FilterKey].Invoke(row);
             List<JObject> selectedRecords(ISet<string> ids) => records().Where(row => ids.Contains((string)row["entity"])).ToList();
         }
         readonly DataGridView table = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, MultiSelect = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect,
