@@ -10,6 +10,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -69,6 +70,11 @@ internal sealed class InventoryList : StackPanel {
     /// for each button.
     /// </summary>
     private readonly Dictionary<Button, string> recordActions = new Dictionary<Button, string>();
+    /// <summary>
+    /// Column index that Render orders the whole filtered list by, or -1 for the given order.
+    /// </summary>
+    private int sortColumn = -1;
+    private ListSortDirection sortDirection;
 
     public InventoryList(Func<string, string> translate, string[] columns, List<Row> rows, string addKey, string editKey,
         string title, bool canAdd, Func<JObject, Task> open, Func<Task> refresh, int pageSize, string query, int offset,
@@ -176,6 +182,15 @@ internal sealed class InventoryList : StackPanel {
             });
         }
         table.SelectionChanged += (_, __) => UpdateSelection();
+        // Sorting orders every filtered row in Render, not just the visible page.
+        table.Sorting += (_, e) => {
+            e.Handled = true;
+            sortDirection = e.Column.SortDirection == ListSortDirection.Ascending ? ListSortDirection.Descending : ListSortDirection.Ascending;
+            sortColumn = table.Columns.IndexOf(e.Column);
+            foreach (DataGridColumn column in table.Columns) column.SortDirection = null;
+            Offset = 0;
+            Render();
+        };
         table.MouseDoubleClick += async (_, e) => {
             // A ghost or gridline occupies a cell too. Only a genuine row can open an editor.
             if (ItemsControl.ContainerFromElement(table, e.OriginalSource as DependencyObject) is DataGridRow item && item.Item is Row row && CanEdit(row)) await open(row.Record);
@@ -358,10 +373,15 @@ internal sealed class InventoryList : StackPanel {
         var filtered = matchingRows.Where(row => (rowFilter?.Invoke(row.Record) ?? true) &&
                 (term.Length == 0 || (matches?.Invoke(row, term) ?? row.Cells.Any(value =>
                     (value ?? "").IndexOf(term, StringComparison.CurrentCultureIgnoreCase) >= 0)))).ToList();
+        if (sortColumn >= 0)
+            filtered = (sortDirection == ListSortDirection.Ascending
+                ? filtered.OrderBy(row => row.Cells[sortColumn], StringComparer.CurrentCulture)
+                : filtered.OrderByDescending(row => row.Cells[sortColumn], StringComparer.CurrentCulture)).ToList();
         // Clamps Offset to the start of the last page. With 45 matches and pageSize 20, (44 / 20)
         // * 20 = 40. With 0 matches, integer division gives (−1 / 20) = 0, so Offset becomes 0.
         Offset = Math.Min(Offset, Math.Max(0, ((filtered.Count - 1) / pageSize) * pageSize));
         table.ItemsSource = filtered.Skip(Offset).Take(pageSize).ToList();
+        if (sortColumn >= 0) table.Columns[sortColumn].SortDirection = sortDirection;
         // Clearing the selection lets UpdateSelection disable edit and row commands until a row on
         // the new page is picked.
         table.SelectedIndex = -1;
