@@ -53,7 +53,7 @@ namespace RenteRo.External {
         var card = Card("");
         card.Children.Add(SmallLabel("jobPermissionGroup_" + section));
         // The section buttons at the top scroll to their card.
-        sections.Children.Add(Secondary("jobPermissionGroup_" + section, () => Screen(() => card.BringIntoView())));
+        sections.Children.Add(Secondary("jobPermissionGroup_" + section, () => card.BringIntoView()));
         foreach (var key in PosModel.ServerPermissions) {
           if (JobPermissionGroup(key) != section) continue;
           var choice = Check("jobPerm_" + key, keys.Contains(key));
@@ -83,7 +83,7 @@ namespace RenteRo.External {
         var response = await Request("jobs/add", request, false);
         // The jobs list returned by the server replaces the local one before the screen is
         // rebuilt.
-        ShowJobs(company, (JArray)response["jobs"], back);
+        Screen(delegate { ShowJobs(company, (JArray)response["jobs"], back); });
       }); save.Margin = new Thickness(0, 16, 0, 0); actions.Children.Add(save);
       actions.Children.Add(Secondary("cancel", () => Screen(cancel)));
       actions.Children.Add(Secondary("back", back));
