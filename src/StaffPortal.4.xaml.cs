@@ -187,11 +187,11 @@ public partial class StaffPortal : Window
         open.IsEnabled = false;
         var empty = Text(() => T("saleReturnNoRecords")); empty.Visibility = Visibility.Collapsed; card.Children.Add(empty);
         // This syncs in the background and reloads only if the window and register are unchanged
-        // and Fields still holds the card's parent.
+        // and Fields still holds the card.
         async Task Refresh()
         {
             await SyncRegister();
-            if (!closed && source == register && Fields.Children.Contains(card.Parent as UIElement)) Reload();
+            if (!closed && source == register && Fields.Children.Contains(card)) Reload();
         }
         void Reload()
         {
