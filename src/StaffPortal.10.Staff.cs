@@ -3,9 +3,9 @@
  * OpenStaffProfile's first body (route attendance-entries, missing RenderStaffProfile; the built
  * copy shows StaffProfileView from StaffPortal.21.cs), the first StaffLoans (review saved a
  * clone of the whole record with a sha string and loan_payment records; the built copy reviews
- * through fd/LoanDecision in StaffPortal.22.cs) and the first ShowStaff (staff-profile,
+ * through LoanCard/LoanDecision in StaffPortal.22.cs) and the first ShowStaff (staff-profile,
  * staff/pending, staff/revoke with helpers found nowhere; the built copy wires the handlers of
- * fh/PayrollTerms/fk in StaffPortal.22.cs).
+ * StaffTeamScope/PayrollTerms/PendingInvitation in StaffPortal.22.cs).
  */
 using System;
 using System.Collections.Generic;

@@ -424,9 +424,9 @@ namespace RenteRo.External
             UniformGrid actions = new UniformGrid { Columns = 2, Margin = new Thickness(-7, 13, -7, 0) };
             actions.SizeChanged += (_, sizeEvent) => actions.Columns = sizeEvent.NewSize.Width < 335 ? 1 : 2;
             Fields.Children.Add(actions);
-            // Each tile is built by fb into the action grid.
-            fb tiles = new fb { bji = this, actions = actions };
-            tiles.bjn("loan", "staffLoans", "#395AC0", () => Screen(StaffLoans));
+            // Each tile is built by StaffMenuTiles into the action grid.
+            StaffMenuTiles tiles = new StaffMenuTiles { portal = this, actions = actions };
+            tiles.AddTile("loan", "staffLoans", "#395AC0", () => Screen(StaffLoans));
         }
 
         /// <summary>
@@ -456,13 +456,13 @@ namespace RenteRo.External
             foreach (JObject row in loans)
             {
                 StackPanel panel = SettingsCard();
-                // The card's texts and review buttons come from fd, which keeps this row's body,
+                // The card's texts and review buttons come from LoanCard, which keeps this row's body,
                 // state, requester and date for them.
-                fd loan = new fd { row = row, body = Body(row), bjr = this };
+                LoanCard loan = new LoanCard { row = row, body = Body(row), portal = this };
                 loan.state = (string)loan.body["state"];
                 TextBlock chip = new TextBlock { FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
                 loan.status = chip;
-                Bind(loan.bjs);
+                Bind(loan.ShowState);
                 Border badge = new Border {
                     Child = chip, CornerRadius = new CornerRadius(16),
                     Padding = new Thickness(11, 5, 11, 5), Margin = new Thickness(0, 0, 0, 5),
@@ -470,10 +470,10 @@ namespace RenteRo.External
                 };
                 badge.SetResourceReference(Border.BackgroundProperty, "DeskPrimary");
                 panel.Children.Add(badge);
-                Caption(loan.bjt, true).Margin = new Thickness(0, 5, 0, 0);
+                Caption(loan.TotalText, true).Margin = new Thickness(0, 5, 0, 0);
                 if (loan.state == "rejected" && !string.IsNullOrWhiteSpace((string)loan.body["rejection_reason"]))
-                    Caption(loan.bju);
-                Caption(loan.bjv).Margin = new Thickness(0, 5, 0, 0);
+                    Caption(loan.RejectionText);
+                Caption(loan.ReasonText).Margin = new Thickness(0, 5, 0, 0);
                 // The request time is shown in local time with the display culture's short
                 // date-time pattern. When it cannot be parsed, the raw string is shown unchanged.
                 string date = (string)loan.body["at"];
@@ -488,7 +488,7 @@ namespace RenteRo.External
                 string owner = (string)loan.body["owner"], name = null;
                 loan.name = staffNames != null && staffNames.TryGetValue(owner, out name)
                     ? name : F("loanStaffId", owner);
-                Caption(loan.bjw)
+                Caption(loan.RequesterText)
                     .SetResourceReference(TextBlock.ForegroundProperty, "DeskMuted");
                 if (registerRole != "CEO") continue;
                 loan.review = new WrapPanel();
@@ -497,10 +497,10 @@ namespace RenteRo.External
                 // rejection asks for its reason first) and then redraws this page.
                 if (loan.state == "requested")
                 {
-                    loan.bjx("approveLoan", "approved", true);
-                    loan.bjx("rejectLoan", "rejected", false);
+                    loan.AddReviewButton("approveLoan", "approved", true);
+                    loan.AddReviewButton("rejectLoan", "rejected", false);
                 }
-                if (loan.state == "approved") loan.bjx("disburseLoan", "disbursed", true);
+                if (loan.state == "approved") loan.AddReviewButton("disburseLoan", "disbursed", true);
             }
             // Like the other page builders, this one resets formColumn to null when it finishes.
             formColumn = null;
@@ -565,14 +565,14 @@ namespace RenteRo.External
         {
             DeskPage("staffLoans", back);
             Card.MaxWidth = 900;
-            // The page's state and handlers live in fh. returnToTeam redraws from the same data
+            // The page's state and handlers live in StaffTeamScope. returnToTeam redraws from the same data
             // with the current filter, while refresh fetches the list again first.
-            fh staff = new fh {
-                bkj = this, company = company, team = team, back = back, profilesFilter = profilesFilter,
+            StaffTeamScope staff = new StaffTeamScope {
+                portal = this, company = company, team = team, back = back, profilesFilter = profilesFilter,
                 staffRows = new Dictionary<string[], JToken>()
             };
-            staff.returnToTeam = staff.bkk;
-            staff.refresh = staff.bkl;
+            staff.returnToTeam = staff.RedrawTeam;
+            staff.refresh = staff.ReloadTeam;
             staffOverview = staff.returnToTeam;
             // Only active members with an account_id go into staffNames, keyed by that id, for
             // StaffLoans to show requester names.
@@ -583,16 +583,16 @@ namespace RenteRo.External
             staff.jobs = (JArray)team["jobs"] ?? new JArray();
             WrapPanel actions = new WrapPanel();
             Fields.Children.Add(actions);
-            SettingsAction(actions, "loan", staff.bkm);
+            SettingsAction(actions, "loan", staff.OpenLoans);
             SettingsAction(actions, "refresh", staff.refresh);
             StackPanel form = SettingsCard();
             staff.email = Input("findEmail", "");
             WrapPanel addActions = new WrapPanel();
             form.Children.Add(addActions);
-            if (staff.jobs.Count == 0) Caption(staff.bkn);
+            if (staff.jobs.Count == 0) Caption(staff.JobsNeededText);
             // Looks the email up through search and opens the pay terms form that sends the
             // invitation.
-            SettingsAction(addActions, "find", staff.bko, true).IsEnabled = staff.jobs.Count > 0;
+            SettingsAction(addActions, "find", staff.FindByEmail, true).IsEnabled = staff.jobs.Count > 0;
             formColumn = null;
             StackPanel currentList = SettingsCard("active");
             staff.profileFilter = Input("attendanceSearchStaff", profilesFilter);
@@ -611,17 +611,17 @@ namespace RenteRo.External
             currentList.Children.Add(currentActions);
             // Opens the selected member's profile with their pay terms and the team's flags; it
             // does nothing when no mapped row is selected.
-            staff.profile = SettingsAction(currentActions, "staffOpenProfile", staff.bkp, true, false);
-            staff.empty = Caption(staff.bkr);
+            staff.profile = SettingsAction(currentActions, "staffOpenProfile", staff.OpenSelectedProfile, true, false);
+            staff.empty = Caption(staff.NoMatchText);
             // The open button is enabled only while a row is selected, and a double-click on a
             // row opens it.
-            table.SelectionChanged += staff.bks;
-            table.MouseDoubleClick += staff.bkt;
-            staff.profileFilter.TextChanged += staff.bkv;
-            Bind(staff.bku);
+            table.SelectionChanged += staff.OnSelectionChanged;
+            table.MouseDoubleClick += staff.OnRowDoubleClick;
+            staff.profileFilter.TextChanged += staff.OnFilterChanged;
+            Bind(staff.ApplyFilter);
             formColumn = null;
             if (team["pending"].Any())
-                Caption(staff.bkw, true);
+                Caption(staff.PendingHeading, true);
             // Each pending invitation gets a card with the person's identity, their terms and a
             // button that cancels the invitation.
             foreach (JToken pending in team["pending"])
@@ -631,8 +631,8 @@ namespace RenteRo.External
                 PayTerms(pending);
                 WrapPanel buttons = new WrapPanel();
                 panel.Children.Add(buttons);
-                fk invitation = new fk { pending = pending, blb = staff };
-                SettingsAction(buttons, "revoke", invitation.blc);
+                PendingInvitation invitation = new PendingInvitation { pending = pending, staff = staff };
+                SettingsAction(buttons, "revoke", invitation.Revoke);
             }
             formColumn = null;
         }

@@ -1,5 +1,5 @@
 /*
- * Second copy of the quotation editor state (closure `ag`, first half), moved unchanged out of
+ * Second copy of the quotation editor state (closure `QuotationEditorState`, first half), moved unchanged out of
  * StaffPortal.14.cs. Left out of the build: StaffPortal.5.cs QuotationEditor is the editor that is built.
  */
 using System;
@@ -19,7 +19,7 @@ namespace RenteRo.External
 {
     public partial class StaffPortal : Window
     {
-        private sealed partial class ag
+        private sealed partial class QuotationEditorState
         {
             /// <summary>
             /// Quote lines being built. Each holds product, version, name, barcode, qty and price.

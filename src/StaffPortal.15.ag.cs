@@ -1,5 +1,5 @@
 /*
- * Second copy of the quotation editor state (closure `ag`, second half), moved unchanged out of
+ * Second copy of the quotation editor state (closure `QuotationEditorState`, second half), moved unchanged out of
  * StaffPortal.15.cs. Left out of the build: StaffPortal.5.cs QuotationEditor is the editor that is built.
  */
 using System;
@@ -19,7 +19,7 @@ using Newtonsoft.Json.Linq;
 namespace RenteRo.External;
 
 public partial class StaffPortal : Window {
-    private sealed partial class ag {
+    private sealed partial class QuotationEditorState {
         /// <summary>
         /// A plain Enter in the quantity box is consumed and passed on to sz with the price box.
         /// Auto-repeat events from a held key are also consumed but do nothing, so one press acts

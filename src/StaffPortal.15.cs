@@ -267,7 +267,7 @@ public partial class StaffPortal : Window {
         public DatePicker end;
         public string book;
         public Action back;
-        public bool oil;
+        public bool isOilBook;
         public DateTime first;
         public DateTime last;
         public string[] dailyColumns;
@@ -361,7 +361,7 @@ public partial class StaffPortal : Window {
         /// </summary>
         internal string[] MovementRow(BookMovement move) {
             string[] cells = { DateText(move.Date), portal.T(move.Kind), move.Reference, move.Name, move.Party, Kg(move.Kg), Money(move.Amount) };
-            if (!oil) {
+            if (!isOilBook) {
                 return cells;
             }
             return cells.Concat(new[] { move.BuyerId }).ToArray();
@@ -444,11 +444,11 @@ public partial class StaffPortal : Window {
         }
     }
 
-    private sealed partial class ba {
+    private sealed partial class PhoneAttendancePoll {
         public int expiresIn;
         public Stopwatch timer;
         public Action<int> countdown;
-        public StaffPortal anu;
+        public StaffPortal portal;
         public JObject query;
         public string confirmed;
         public DeskDialog dialog;

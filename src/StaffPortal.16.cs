@@ -23,13 +23,13 @@ namespace RenteRo.External
 {
     public partial class StaffPortal : Window
     {
-        private sealed partial class ba {
+        private sealed partial class PhoneAttendancePoll {
             /// <summary>
             /// Polls until one of three outcomes: confirmed sets DialogResult true, a failure sets
             /// it false, and expiry returns with the countdown at zero. Cancelling polling ends the
             /// loop quietly at any await and leaves the dialog alone.
             /// </summary>
-            internal async Task anw()
+            internal async Task PollStatus()
             {
                 try
                 {
@@ -48,7 +48,7 @@ namespace RenteRo.External
                             attempt.CancelAfter(TimeSpan.FromSeconds(3));
                             // The request is sent even when remaining is already 0, so one final
                             // status check happens before giving up.
-                            JObject status = await anu.Request("attendance/phone/status", query, false, attempt.Token).ConfigureAwait(true);
+                            JObject status = await portal.Request("attendance/phone/status", query, false, attempt.Token).ConfigureAwait(true);
                             // A reply that lands after the dialog was cancelled is ignored instead
                             // of closing the dialog.
                             if (polling.IsCancellationRequested) {return;}
@@ -91,33 +91,33 @@ namespace RenteRo.External
                 }
             }
         }
-        private sealed class bb {
+        private sealed class AttendancePollStarter {
             /// <summary>
             /// The handler stores the polling task in poll, so it can be awaited or inspected after
             /// the loop finishes.
             /// </summary>
-            public Task poll; public ba anx; internal void any(object b, RoutedEventArgs __) { poll = anx.anw(); } }
-        private sealed class bi {
+            public Task poll; public PhoneAttendancePoll state; internal void any(object b, RoutedEventArgs __) { poll = state.PollStatus(); } }
+        private sealed class ActionButtonScope {
             /// <summary>
-            /// aom rereads the label function on every call, so the button text can be refreshed in
+            /// RefreshLabel rereads the label function on every call, so the button text can be refreshed in
             /// place.
             /// </summary>
-            public Button button; public Func<string> label; public StaffPortal aok; public Action action; public Func<Task> aol; internal void aom() {
+            public Button button; public Func<string> label; public StaffPortal portal; public Action action; public Func<Task> aol; internal void RefreshLabel() {
             button.Content = label();
             }
             /// <summary>
-            /// The click handler runs action inside Screen through RunAction, while aoo returns the
+            /// The click handler runs action inside Screen through RunAction, while ScreenAction returns the
             /// same Screen task for callers that await it directly.
             /// </summary>
-            internal async void aon(object b, RoutedEventArgs __) { await aok.RunAction(() => aok.Screen(action)).ConfigureAwait(true); }
-            internal Task aoo() { return aok.Screen(action); }
+            internal async void RunClicked(object b, RoutedEventArgs __) { await portal.RunAction(() => portal.Screen(action)).ConfigureAwait(true); }
+            internal Task ScreenAction() { return portal.Screen(action); }
         }
-        private sealed class bk {
+        private sealed class PagedListScope {
             /// <summary>
-            /// aoy rebuilds the visible page from rows, the search term and offset, and every
+            /// ShowPage rebuilds the visible page from rows, the search term and offset, and every
             /// paging and search handler below calls it through refresh.
             /// </summary>
-            public TextBox search; public List<JObject> rows; public Func<JObject, string> searchable; public int offset; public List<JObject> page; public ListBox list; public Func<JObject, string> display; public TextBlock count; public Action refresh; public Action<JObject> open; public StaffPortal aov; public Action choose; public Func<Task> aow; public Func<Task> aox; internal void aoy() {
+            public TextBox search; public List<JObject> rows; public Func<JObject, string> searchable; public int offset; public List<JObject> page; public ListBox list; public Func<JObject, string> display; public TextBlock count; public Action refresh; public Action<JObject> open; public StaffPortal portal; public Action choose; public Func<Task> aow; public Func<Task> aox; internal void ShowPage() {
             string term = search.Text.Trim();
             // An empty term matches every row. Otherwise a row matches when its searchable text
             // contains the term anywhere, ignoring case under the current culture.
@@ -132,39 +132,39 @@ namespace RenteRo.External
             // only 0.
             count.Text = matches.Count == 0 ? "0" : (offset + 1) + "–" + (offset + page.Count) + " / " + matches.Count;
             }
-            internal void aoz(object b, TextChangedEventArgs __) {
+            internal void SearchChanged(object b, TextChangedEventArgs __) {
                 // A new search term always starts again from the first page.
                 offset = 0; refresh();
             }
             /// <summary>
             /// SelectedIndex counts from the top of the shown page, so it indexes page, not rows.
             /// </summary>
-            internal void apa() { if (list.SelectedIndex >= 0) { open(page[list.SelectedIndex]); } }
-            internal async void apb(object b, MouseButtonEventArgs __) { await aov.RunAction(() => aov.Screen(choose)).ConfigureAwait(true); }
-            internal Task apc() { return aov.Screen(choose); }
+            internal void OpenSelected() { if (list.SelectedIndex >= 0) { open(page[list.SelectedIndex]); } }
+            internal async void DoubleClicked(object b, MouseButtonEventArgs __) { await portal.RunAction(() => portal.Screen(choose)).ConfigureAwait(true); }
+            internal Task ScreenClickChoice() { return portal.Screen(choose); }
             /// <summary>
             /// Only the Return key triggers choose. Marking it handled stops other handlers from
             /// also acting on that keypress.
             /// </summary>
-            internal async void apd(object b, KeyEventArgs e) {
+            internal async void ReturnPressed(object b, KeyEventArgs e) {
             if (e.Key != Key.Return) { return; }
             e.Handled = true;
-            await aov.RunAction(() => aov.Screen(choose)).ConfigureAwait(true);
+            await portal.RunAction(() => portal.Screen(choose)).ConfigureAwait(true);
             }
-            internal Task ape() { return aov.Screen(choose); }
+            internal Task ScreenKeyChoice() { return portal.Screen(choose); }
             /// <summary>
-            /// Going back stops at offset 0. Going forward has no upper bound here, because aoy
+            /// Going back stops at offset 0. Going forward has no upper bound here, because ShowPage
             /// clamps an overshoot to the last page.
             /// </summary>
-            internal void apf() { offset = Math.Max(0, offset - SyncBatchCount); refresh(); }
-            internal void apg() { offset += SyncBatchCount; refresh(); }
+            internal void PreviousPage() { offset = Math.Max(0, offset - SyncBatchCount); refresh(); }
+            internal void NextPage() { offset += SyncBatchCount; refresh(); }
         }
-        private sealed class bo {
+        private sealed class ProductEditorScope {
             /// <summary>
-            /// aps wraps a form section in a rounded card whose border and background brushes come
+            /// AddCard wraps a form section in a rounded card whose border and background brushes come
             /// from the DeskStroke and DeskCard resources, so they follow theme changes.
             /// </summary>
-            public Grid panels; public StaffPortal apr; public JObject original; public ComboBox saleUnit; public ComboBox packaging; public StackPanel packRules; public CatalogLookup parent; public ComboBox pricingMode; public ComboBox offer; public ComboBox member; public ComboBox book; public TextBlock byWeight; public TextBlock bookKg; public JObject old; public TextBox name; public CatalogLookup category; public TextBox barcode; public CheckBox eligible; public CheckBox earnsPoints; public CheckBox active; public TextBox cost; public TextBox retail; public TextBox packSize; public TextBox percent; public TextBox fixedPrice; public TextBox promoPrice; public TextBox memberPrice; public TextBox kg; public Action back; public WrapPanel actions; internal void aps(StackPanel content) {
+            public Grid panels; public StaffPortal portal; public JObject original; public ComboBox saleUnit; public ComboBox packaging; public StackPanel packRules; public CatalogLookup parent; public ComboBox pricingMode; public ComboBox offer; public ComboBox member; public ComboBox book; public TextBlock byWeight; public TextBlock bookKg; public JObject old; public TextBox name; public CatalogLookup category; public TextBox barcode; public CheckBox eligible; public CheckBox earnsPoints; public CheckBox active; public TextBox cost; public TextBox retail; public TextBox packSize; public TextBox percent; public TextBox fixedPrice; public TextBox promoPrice; public TextBox memberPrice; public TextBox kg; public Action back; public WrapPanel actions; internal void AddCard(StackPanel content) {
         Border section = new Border { Child = content, BorderThickness = new Thickness(1), Margin = new Thickness(0, 0, 10, 10), CornerRadius = new CornerRadius(22), Padding = new Thickness(4) };
         section.SetResourceReference(Border.BorderBrushProperty, "DeskStroke");
         section.SetResourceReference(Border.BackgroundProperty, "DeskCard");
@@ -174,56 +174,56 @@ namespace RenteRo.External
         /// At 720 pixels or wider, the second card moves into column 1 beside the first. Narrower,
         /// that column shrinks to zero width and the card drops to row 1 under the first.
         /// </summary>
-        internal void apt(double width) {
+        internal void ArrangeCards(double width) {
             bool wide = width >= 720;
             panels.ColumnDefinitions[1].Width = wide ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
             Grid.SetColumn(panels.Children[1], wide ? 1 : 0); Grid.SetRow(panels.Children[1], wide ? 0 : 1);
             }
-            internal void apu(object b, SizeChangedEventArgs e) { if (e.WidthChanged) { apt(e.NewSize.Width); } }
-            internal string apv() { return apr.T("productBasic"); }
-            internal string apw() { return apr.T("barcodeAuto"); }
+            internal void PanelsResized(object b, SizeChangedEventArgs e) { if (e.WidthChanged) { ArrangeCards(e.NewSize.Width); } }
+            internal string BasicTitle() { return portal.T("productBasic"); }
+            internal string BarcodeHint() { return portal.T("barcodeAuto"); }
             /// <summary>
             /// Keeps the product being edited out of a lookup, so it cannot be picked as related to
             /// itself.
             /// </summary>
-            internal bool apx(JObject r) { return Id(r) != Id(original); }
-            internal string apy() { return apr.T("productPricing"); }
-            internal string apz() { return apr.T("productKgPricing"); }
-            internal bool aqa() { return ChoiceKey(saleUnit) == "kg"; }
-            internal void aqb() {
+            internal bool IsOtherProduct(JObject r) { return Id(r) != Id(original); }
+            internal string PricingTitle() { return portal.T("productPricing"); }
+            internal string KgPricingNote() { return portal.T("productKgPricing"); }
+            internal bool SellsByKg() { return ChoiceKey(saleUnit) == "kg"; }
+            internal void RefreshPackaging() {
             // Pack rules are hidden for single units. A pack may only have a unit as its parent,
             // and a carton may have a unit or a pack. Rows without packType count as units.
             string pack = ChoiceKey(packaging); packRules.Visibility = pack == "unit" ? Visibility.Collapsed : Visibility.Visible;
             parent.SetAllowed(row => { string kind = (string)Body(row)["packType"] ?? "unit"; return kind == "unit" || (pack == "carton" && kind == "pack"); });
             }
-            internal void aqc(object b, SelectionChangedEventArgs __) { aqb(); }
-            internal bool aqd() { return ChoiceKey(pricingMode) == "priceMode"; }
-            internal bool aqe() { return ChoiceKey(pricingMode) == "percentMode"; }
-            internal bool aqf() { return ChoiceKey(offer) == "offerOn"; }
-            internal bool aqg() { return ChoiceKey(member) == "memberOn"; }
+            internal void PackagingChanged(object b, SelectionChangedEventArgs __) { RefreshPackaging(); }
+            internal bool IsPriceMode() { return ChoiceKey(pricingMode) == "priceMode"; }
+            internal bool IsPercentMode() { return ChoiceKey(pricingMode) == "percentMode"; }
+            internal bool HasOffer() { return ChoiceKey(offer) == "offerOn"; }
+            internal bool HasMemberPrice() { return ChoiceKey(member) == "memberOn"; }
             /// <summary>
             /// The kg-per-item field applies only when a weighed stock book is chosen and the item
             /// is not itself sold by kg.
             /// </summary>
-            internal bool aqh() { return ChoiceKey(book) != "generalBook" && !aqa(); }
-            internal string aqi() { return apr.T("stockBookMeasuredKg"); }
+            internal bool NeedsKgPerItem() { return ChoiceKey(book) != "generalBook" && !SellsByKg(); }
+            internal string MeasuredKgNote() { return portal.T("stockBookMeasuredKg"); }
             /// <summary>
             /// Shows the by-weight note whenever the item sells by kg. The book note shows only
             /// when it also uses a non-general stock book.
             /// </summary>
-            internal void aqj() {
-            byWeight.Visibility = aqa() ? Visibility.Visible : Visibility.Collapsed;
-            bookKg.Visibility = aqa() && ChoiceKey(book) != "generalBook" ? Visibility.Visible : Visibility.Collapsed;
+            internal void RefreshWeightNotes() {
+            byWeight.Visibility = SellsByKg() ? Visibility.Visible : Visibility.Collapsed;
+            bookKg.Visibility = SellsByKg() && ChoiceKey(book) != "generalBook" ? Visibility.Visible : Visibility.Collapsed;
             }
-            internal void aqk(object b, SelectionChangedEventArgs __) { aqj(); }
-            internal void aql(object b, SelectionChangedEventArgs __) { aqj(); }
+            internal void SaleUnitChanged(object b, SelectionChangedEventArgs __) { RefreshWeightNotes(); }
+            internal void BookChanged(object b, SelectionChangedEventArgs __) { RefreshWeightNotes(); }
             /// <summary>
             /// Builds the saved record from a clone of old, so stored fields this form does not
             /// touch are kept. Any failed check throws PortalError before the permission check and
             /// save, leaving nothing written.
             /// </summary>
-            internal void aqm() {
-            List<JObject> catalog = apr.register.Records("product");
+            internal void SaveProduct() {
+            List<JObject> catalog = portal.register.Records("product");
             JObject item = (JObject)old.DeepClone();
             item["name"] = CatalogName(name.Text);
             // A category is required for new products and for products that already had one. An
@@ -248,7 +248,7 @@ namespace RenteRo.External
             string pack = ChoiceKey(packaging);
             if (pack != "unit" && parent.Value == null) { throw new PortalError("parentRequired"); }
             // A product that already has children cannot become a carton, and cannot become a pack
-            // while a pack lists it as parent. This keeps the parent rule enforced by aqb.
+            // while a pack lists it as parent. This keeps the parent rule enforced by RefreshPackaging.
             if (original != null && pack != "unit" && catalog.Any(row => (string)Body(row)["parent"] == Id(original) && (pack == "carton" || (string)Body(row)["packType"] == "pack"))) { throw new PortalError("packUsed"); }
             item["packType"] = pack;
             item["parent"] = pack == "unit" ? "" : Id(parent.Value);
@@ -265,81 +265,81 @@ namespace RenteRo.External
             item["memberPrice"] = ChoiceKey(member) == "memberOn" ? Units(memberPrice.Text, 100, 1, 99999999) : 0;
             item["book"] = ChoiceKey(book);
             item["saleUnit"] = ChoiceKey(saleUnit);
-            if (!aqa() && ChoiceKey(book) != "generalBook" && string.IsNullOrWhiteSpace(kg.Text)) { throw new PortalError("stockBookWeightRequired"); }
+            if (!SellsByKg() && ChoiceKey(book) != "generalBook" && string.IsNullOrWhiteSpace(kg.Text)) { throw new PortalError("stockBookWeightRequired"); }
             // Items sold by kg always get 1000. A general book keeps the stored kgUnit, or 1000
             // when there is none. Otherwise the entered weight is read with Units at a scale of
             // 1000.
-            item["kgUnit"] = aqa() ? 1000 : ChoiceKey(book) == "generalBook" ? (long?)old["kgUnit"] ?? 1000 : Units(kg.Text, 1000, 1, 99999999);
+            item["kgUnit"] = SellsByKg() ? 1000 : ChoiceKey(book) == "generalBook" ? (long?)old["kgUnit"] ?? 1000 : Units(kg.Text, 1000, 1, 99999999);
             // The permission checked depends on whether a new product is being added or an
             // existing one edited.
-            apr.RequirePermission(original == null ? "productAdd" : "productEdit");
-            apr.register.Save("product", item, original);
+            portal.RequirePermission(original == null ? "productAdd" : "productEdit");
+            portal.register.Save("product", item, original);
             back();
             }
-            internal async void aqn() {
+            internal async void SaveAndReport() {
             // Validation messages are shown in the status line and scrolled into view, so the form
             // stays open for correction.
-            try { await apr.Screen(aqm).ConfigureAwait(true); }
-            catch (PortalError p) { apr.ShowStatus(p.Message); apr.Status.BringIntoView(); }
+            try { await portal.Screen(SaveProduct).ConfigureAwait(true); }
+            catch (PortalError p) { portal.ShowStatus(p.Message); portal.Status.BringIntoView(); }
             }
-            internal void aqo(string key, Action execute, bool primary) {
-        Button button = apr.ActionButton(key, () => apr.Screen(execute), primary);
+            internal void AddActionButton(string key, Action execute, bool primary) {
+        Button button = portal.ActionButton(key, () => portal.Screen(execute), primary);
         // A WPF element can have only one parent, so the button is taken out of Fields before it
         // joins the actions row.
-        apr.Fields.Children.Remove(button);
+        portal.Fields.Children.Remove(button);
         button.Margin = new Thickness(8, 10, 10, 0); button.MinWidth = 110;
         actions.Children.Add(button);
             }
         }
-        private sealed class bq {
+        private sealed class ProductSaveScope {
             /// <summary>
-            /// aqr and aqs apply the same duplicate-barcode and child-pack tests that aqm uses.
+            /// BarcodeTaken and BlocksPackChange apply the same duplicate-barcode and child-pack tests that SaveProduct uses.
             /// </summary>
-            public string code; public string pack; public bo aqq; internal bool aqr(JObject row) { return Id(row) != Id(aqq.original) && string.Equals(((string)Body(row)["barcode"])?.Trim(), code, StringComparison.OrdinalIgnoreCase); }
-            internal bool aqs(JObject row) { return (string)Body(row)["parent"] == Id(aqq.original) && (pack == "carton" || (string)Body(row)["packType"] == "pack"); }
+            public string code; public string pack; public ProductEditorScope editor; internal bool BarcodeTaken(JObject row) { return Id(row) != Id(editor.original) && string.Equals(((string)Body(row)["barcode"])?.Trim(), code, StringComparison.OrdinalIgnoreCase); }
+            internal bool BlocksPackChange(JObject row) { return (string)Body(row)["parent"] == Id(editor.original) && (pack == "carton" || (string)Body(row)["packType"] == "pack"); }
         }
-        private sealed class br { public Action execute; public bo aqt; internal Task aqu() { return aqt.apr.Screen(execute); } }
-        private sealed class bx {
+        private sealed class EditorActionScope { public Action execute; public ProductEditorScope editor; internal Task ScreenExecute() { return editor.portal.Screen(execute); } }
+        private sealed class ReceiptPaginatorScope {
             /// <summary>
             /// Uses the printer's imageable extent and origin when area is known. Otherwise it
             /// falls back to the dialog's printable size with a zero origin.
             /// </summary>
-            public PageImageableArea area; public PrintDialog dialog; public bool thermal; internal DocumentPaginator arr(string receipt) { return ReceiptPrintLayout.Create(receipt, area?.ExtentWidth ?? dialog.PrintableAreaWidth, area?.ExtentHeight ?? dialog.PrintableAreaHeight, area?.OriginWidth ?? 0, area?.OriginHeight ?? 0, thermal); }
+            public PageImageableArea area; public PrintDialog dialog; public bool thermal; internal DocumentPaginator CreatePaginator(string receipt) { return ReceiptPrintLayout.Create(receipt, area?.ExtentWidth ?? dialog.PrintableAreaWidth, area?.ExtentHeight ?? dialog.PrintableAreaHeight, area?.OriginWidth ?? 0, area?.OriginHeight ?? 0, thermal); }
         }
-        private sealed class cb {
+        private sealed class StockBalanceView {
             /// <summary>
-            /// ash recomputes every balance as of the picked date, or today when none is picked. It
+            /// RefreshBalances recomputes every balance as of the picked date, or today when none is picked. It
             /// expects StockBalances to hold an entry for every product's Id.
             /// </summary>
-            public List<JObject> products; public List<JObject> movements; public DatePicker date; public DateTime today; public DataGrid table; public StaffPortal asg; internal void ash() {
+            public List<JObject> products; public List<JObject> movements; public DatePicker date; public DateTime today; public DataGrid table; public StaffPortal portal; internal void RefreshBalances() {
             Dictionary<string, decimal> balances = StockBalances(products, movements, date.SelectedDate ?? today);
             // Each row is name, barcode (empty when missing) and balance, with up to three
             // decimals in the display culture, so 2.5 shows as 2.5 and 3 as 3.
             table.ItemsSource = products.Select(product => new[] {
                 RecordName(product), (string)Body(product)["barcode"] ?? "",
-                balances[Id(product)].ToString("0.###", asg.DisplayCulture)
+                balances[Id(product)].ToString("0.###", portal.DisplayCulture)
             }).ToList();
             }
-            internal void asi(object b, SelectionChangedEventArgs __) { ash(); }
+            internal void DateChanged(object b, SelectionChangedEventArgs __) { RefreshBalances(); }
         }
-        private sealed class cc {
+        private sealed class StockBalanceRows {
             /// <summary>
-            /// Builds the same three-column row as ash from an already computed balance map.
+            /// Builds the same three-column row as RefreshBalances from an already computed balance map.
             /// </summary>
-            public Dictionary<string, decimal> balances; public StaffPortal.cb asj; internal string[] ask(JObject product) {
+            public Dictionary<string, decimal> balances; public StaffPortal.StockBalanceView view; internal string[] BalanceRow(JObject product) {
             return new[] {
                 RecordName(product), (string)Body(product)["barcode"] ?? "",
-                balances[Id(product)].ToString("0.###", asj.asg.DisplayCulture)
+                balances[Id(product)].ToString("0.###", view.portal.DisplayCulture)
             };
             }
         }
-        private sealed partial class cd {
+        private sealed partial class SalePaymentScope {
             /// <summary>
             /// Shares the payment dialog's controls and state: subtotal, tender, change and due,
             /// the points lookup pointsFor, the buyer record, the paper choice, and the chosen
             /// result.
             /// </summary>
-            public StaffPortal asl; public DeskDialog dialog; public TextBlock error; public Border warning; public ComboBox method; public long subtotal; public TextBox tender; public TextBlock due; public Func<string, long> pointsFor; public TextBlock pointsLabel; public StackPanel cash; public JObject buyer; public TextBlock change; public SalePaymentChoice result; public ComboBox paper;
+            public StaffPortal portal; public DeskDialog dialog; public TextBlock error; public Border warning; public ComboBox method; public long subtotal; public TextBox tender; public TextBlock due; public Func<string, long> pointsFor; public TextBlock pointsLabel; public StackPanel cash; public JObject buyer; public TextBlock change; public SalePaymentChoice result; public ComboBox paper;
         }
 
         /// <summary>

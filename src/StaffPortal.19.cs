@@ -67,10 +67,10 @@ namespace RenteRo.External
 
             internal async void OnRowButtonClick(RoutedEventArgs e)
             {
-                // Each click gets its own dj, so the row captured for the queued action cannot be
+                // Each click gets its own SaleRowClick, so the row captured for the queued action cannot be
                 // overwritten by a later click.
-                dj rowState = new dj();
-                rowState.bap = this;
+                SaleRowClick rowState = new SaleRowClick();
+                rowState.screen = this;
                 Button button = e.OriginalSource as Button;
                 if (button == null)
                 {
@@ -96,8 +96,8 @@ namespace RenteRo.External
 
             internal async Task CompleteSale()
             {
-                dk state = new dk();
-                state.baw = this;
+                CheckoutChecks state = new CheckoutChecks();
+                state.screen = this;
                 // Permissions are checked here and again just before saving, so the save is gated
                 // by the state at that moment and not only at the start.
                 portal.RequirePermission("cashiering");

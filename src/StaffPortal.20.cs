@@ -1,6 +1,6 @@
 /*
  * Adds to the sale screen its keyboard shortcuts and quotation number, and the two small helpers
- * it creates per use: dj (one row button click) and dk (one checkout's checks over cart lines,
+ * it creates per use: SaleRowClick (one row button click) and CheckoutChecks (one checkout's checks over cart lines,
  * products, sync state and loyalty points).
  * SalesInvoicesView builds and drives the sales-invoice browser: LoadInvoices fills reads,
  * ApplyFilters copies the filter inputs into the applied fields, Filter narrows reads into
@@ -101,22 +101,22 @@ namespace RenteRo.External {
         /// <summary>
         /// One row button click: the sale screen and the row it was pressed on.
         /// </summary>
-        private sealed class dj {
-            public SaleScreen bap;
+        private sealed class SaleRowClick {
+            public SaleScreen screen;
             public SaleRow row;
         internal Task RemoveRow(SaleRow row) {
-            return bap.portal.Screen(() => bap.remove(row.Index));
+            return screen.portal.Screen(() => screen.remove(row.Index));
         }
         internal Task EditRow(SaleRow row) {
-            return bap.portal.Screen(() => bap.edit(row.Index));
+            return screen.portal.Screen(() => screen.edit(row.Index));
         }
         }
         /// <summary>
         /// One checkout's checks: the register it started on, the enabled products (id to weighed),
         /// and the loyalty policy and membership the points are computed from.
         /// </summary>
-        private sealed class dk {
-            public SaleScreen baw;
+        private sealed class CheckoutChecks {
+            public SaleScreen screen;
             public RegisterStorage current;
             public Dictionary<string, bool> activeProducts;
             public JObject policy;
@@ -145,7 +145,7 @@ namespace RenteRo.External {
             return current.SyncState(id) != "saleSyncComplete";
         }
         internal long EarnedPoints(string method) {
-            return Loyalty.Earned(policy, isMember, baw.wholesale, method, baw.lines);
+            return Loyalty.Earned(policy, isMember, screen.wholesale, method, screen.lines);
         }
         }
 

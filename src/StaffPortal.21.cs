@@ -24,22 +24,22 @@ using Newtonsoft.Json.Linq;
 namespace RenteRo.External{
 public partial class StaffPortal:Window{
 	private sealed partial class SettlementHistoryView{
-		internal async Task bfr(string format){
+		internal async Task OutputChecked(string format){
 			// Stop if the window closed, the register changed or this card is no longer on the
 			// page, so the reports never come from a stale view.
-			if(bfl.closed||!ReferenceEquals(bfl.register,db)||!bfl.Fields.Children.Contains((UIElement)card.Parent))return;
+			if(portal.closed||!ReferenceEquals(portal.register,db)||!portal.Fields.Children.Contains((UIElement)card.Parent))return;
 			var records=visible.Where(item=>item.Checked).Select(item=>item.Record).ToArray();
 			if(records.Length==0)return;
-			var reports=bfl.SettlementHistoryDocuments(db,records);
+			var reports=portal.SettlementHistoryDocuments(db,records);
 			// Any format other than "pdf" prints receipts, and only "58" sets the narrow-paper
 			// flag.
-			if(format!="pdf"){bfl.PrintSalesReceipts(reports,format=="58",58,bfl.T("settlementHistory"));return;}
+			if(format!="pdf"){portal.PrintSalesReceipts(reports,format=="58",58,portal.T("settlementHistory"));return;}
 			// The suggested file name ends with the current day in Malaysia time, formatted
 			// yyyy-MM-dd with the invariant culture.
-			var now=CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture);var file=bfl.PdfSaveDialog($"{bfl.T("settlementHistory")} {now}.pdf");
+			var now=CustomerLedger.MalaysiaTime(DateTimeOffset.UtcNow).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture);var file=portal.PdfSaveDialog($"{portal.T("settlementHistory")} {now}.pdf");
 			// The dialog is modal, so the portal state is checked again after it closes. The PDF
 			// is then written on a worker thread.
-			if((file.ShowDialog(bfl)==true)&&!bfl.closed&&ReferenceEquals(bfl.register,db))await Task.Run(()=>SalesReceiptLayout.SavePdf(reports,file.FileName));
+			if((file.ShowDialog(portal)==true)&&!portal.closed&&ReferenceEquals(portal.register,db))await Task.Run(()=>SalesReceiptLayout.SavePdf(reports,file.FileName));
 		}
 	}
 	private sealed class RowSelection{
@@ -48,7 +48,7 @@ public partial class StaffPortal:Window{
 		/// <summary>
 		/// Holds one row and its view so a callback can select that row by its Id.
 		/// </summary>
-		internal void Select(){view.bfq(Id(row));}
+		internal void Select(){view.Reopen(Id(row));}
 	}
 	private sealed class RowMatch{
 		public string focus;

@@ -32,15 +32,15 @@ using WinForms = System.Windows.Forms;
 
 namespace RenteRo.External {
     public partial class StaffPortal {
-        private sealed partial class fb {
-            public StaffPortal bji;
+        private sealed partial class StaffMenuTiles {
+            public StaffPortal portal;
             public Panel actions;
             /// <summary>
             /// Builds one tile: icon badge, chevron and a label row. The label text is only set by
             /// Relabel, which is registered through Bind rather than assigned here. Clicks go
             /// through the tile's OnClick so every tile action runs inside RunAction.
             /// </summary>
-            internal void bjn(string title, string icon, string color, Func<Task> open) { ActionTile b = new ActionTile(); b.owner = this; b.title = title; b.open = open; Grid content = new Grid(); content.RowDefinitions.Add(new RowDefinition()); content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); content.Children.Add(new Border { Width = 46, Height = 46, CornerRadius = new CornerRadius(15), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Background = DeskPalette.Brush(color), Child = RegisterDashboard.Icon(icon, Brushes.White, 24, "DeskInk") }); Viewbox chevron = RegisterDashboard.Icon("arrow", null, 15, "DeskMuted"); chevron.HorizontalAlignment = HorizontalAlignment.Right; chevron.VerticalAlignment = VerticalAlignment.Top; content.Children.Add(chevron); b.label = new TextBlock { FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) }; Grid.SetRow(b.label, 1); content.Children.Add(b.label); b.button = new Button { Style = (Style)bji.FindResource("Tile"), Content = content }; bji.Bind(new Action(b.Relabel)); b.button.Click += new RoutedEventHandler(b.OnClick); actions.Children.Add(b.button); }
+            internal void AddTile(string title, string icon, string color, Func<Task> open) { ActionTile b = new ActionTile(); b.owner = this; b.title = title; b.open = open; Grid content = new Grid(); content.RowDefinitions.Add(new RowDefinition()); content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); content.Children.Add(new Border { Width = 46, Height = 46, CornerRadius = new CornerRadius(15), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Background = DeskPalette.Brush(color), Child = RegisterDashboard.Icon(icon, Brushes.White, 24, "DeskInk") }); Viewbox chevron = RegisterDashboard.Icon("arrow", null, 15, "DeskMuted"); chevron.HorizontalAlignment = HorizontalAlignment.Right; chevron.VerticalAlignment = VerticalAlignment.Top; content.Children.Add(chevron); b.label = new TextBlock { FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) }; Grid.SetRow(b.label, 1); content.Children.Add(b.label); b.button = new Button { Style = (Style)portal.FindResource("Tile"), Content = content }; portal.Bind(new Action(b.Relabel)); b.button.Click += new RoutedEventHandler(b.OnClick); actions.Children.Add(b.button); }
         }
 
         /// <summary>
@@ -52,22 +52,22 @@ namespace RenteRo.External {
             public string title;
             public Button button;
             public Func<Task> open;
-            public fb owner;
+            public StaffMenuTiles owner;
             public ActionTile() {
             }
             /// <summary>
             /// The automation name is copied from the translated label so assistive tools read the
             /// same text that is shown.
             /// </summary>
-            internal void Relabel() { label.Text = owner.bji.T(title); AutomationProperties.SetName(button, label.Text); }
+            internal void Relabel() { label.Text = owner.portal.T(title); AutomationProperties.SetName(button, label.Text); }
             /// <summary>
             /// async void because it is a routed event handler; the work itself is awaited inside
             /// RunAction.
             /// </summary>
-            internal async void OnClick(object b, RoutedEventArgs __) { await owner.bji.RunAction(open); }
+            internal async void OnClick(object b, RoutedEventArgs __) { await owner.portal.RunAction(open); }
         }
         
-        private sealed class fd {
+        private sealed class LoanCard {
             public JObject row;
             public TextBlock status;
             public string state;
@@ -75,37 +75,37 @@ namespace RenteRo.External {
             public string name;
             public string date;
             public WrapPanel review;
-            public StaffPortal bjr;
-            public fd() {
+            public StaffPortal portal;
+            public LoanCard() {
             }
             /// <summary>
             /// Shows the translated loan state in the row's status text.
             /// </summary>
-            internal void bjs() { status.Text = bjr.T(state); }
+            internal void ShowState() { status.Text = portal.T(state); }
             /// <summary>
             /// Expects total to be present and numeric; the cast fails on a missing or non-numeric
             /// value.
             /// </summary>
-            internal string bjt() { return Rm((long)body["total"]); }
-            internal string bju() { return bjr.F("loanRejectedReason", body["rejection_reason"]); }
-            internal string bjv() { return (string)body["reason"]; }
-            internal string bjw() { return name + " · " + date; }
+            internal string TotalText() { return Rm((long)body["total"]); }
+            internal string RejectionText() { return portal.F("loanRejectedReason", body["rejection_reason"]); }
+            internal string ReasonText() { return (string)body["reason"]; }
+            internal string RequesterText() { return name + " · " + date; }
             /// <summary>
             /// Each review button gets its own LoanDecision, so the target state is fixed per
             /// button and never shared between them.
             /// </summary>
-            internal void bjx(string label, string next, bool primary) { LoanDecision b = new LoanDecision(); b.loan = this; b.next = next; bjr.SettingsAction(review, label, new Func<Task>(b.Run), primary, false); }
+            internal void AddReviewButton(string label, string next, bool primary) { LoanDecision b = new LoanDecision(); b.loan = this; b.next = next; portal.SettingsAction(review, label, new Func<Task>(b.Run), primary, false); }
         }
 
         private sealed class LoanDecision {
             public string next;
-            public fd loan;
+            public LoanCard loan;
             public LoanDecision() {
             }
             /// <summary>
             /// Apply is run through Screen rather than called directly.
             /// </summary>
-            internal Task Run() { return loan.bjr.Screen(new Action(this.Apply)); }
+            internal Task Run() { return loan.portal.Screen(new Action(this.Apply)); }
             internal void Apply() {
                 // Works on a clone so a cancelled rejection dialog leaves the loaded loan body
                 // unchanged.
@@ -113,23 +113,23 @@ namespace RenteRo.External {
                 body["state"] = next;
                 if (next == "rejected") {
                     string reason = null;
-                    DeskDialog dialog = new DeskDialog(loan.bjr, loan.bjr.darkPalette, loan.bjr.T("rejectLoan"), null, "staffLoans", loan.bjr.T("cancel"), 520);
+                    DeskDialog dialog = new DeskDialog(loan.portal, loan.portal.darkPalette, loan.portal.T("rejectLoan"), null, "staffLoans", loan.portal.T("cancel"), 520);
                     // The validator trims the input and accepts 1 to 400 characters by returning
                     // null; otherwise it returns the rejectionRequired message. The trimmed text
                     // reaches reason through the closure.
-                    dialog.AddTextField(loan.bjr.T("rejectionReason"), "", loan.bjr.T("rejectLoan"), new Func<string, string>(delegate (string text) { reason = text.Trim(); if (reason.Length != 0 && reason.Length <= 400) return null; return loan.bjr.T("rejectionRequired"); }));
+                    dialog.AddTextField(loan.portal.T("rejectionReason"), "", loan.portal.T("rejectLoan"), new Func<string, string>(delegate (string text) { reason = text.Trim(); if (reason.Length != 0 && reason.Length <= 400) return null; return loan.portal.T("rejectionRequired"); }));
                     // The register is captured before the modal dialog so a switch of register
                     // while it is open can be detected afterwards.
-                    RegisterStorage owner = loan.bjr.register;
+                    RegisterStorage owner = loan.portal.register;
                     // Nothing is saved if the dialog is cancelled, the register changed, or the
                     // portal closed, so a decision never lands in a different register.
-                    if (!loan.bjr.ShowDeskDialog(dialog) || !object.ReferenceEquals(owner, loan.bjr.register) || loan.bjr.closed) return;
+                    if (!loan.portal.ShowDeskDialog(dialog) || !object.ReferenceEquals(owner, loan.portal.register) || loan.portal.closed) return;
                     body["rejection_reason"] = reason;
                 }
                 // Saves the clone with the new state, passing the original row, then reloads the
                 // loan list so the change shows.
-                loan.bjr.register.Save("loan", body, loan.row, null);
-                loan.bjr.StaffLoans();
+                loan.portal.register.Save("loan", body, loan.row, null);
+                loan.portal.StaffLoans();
             }
         }
         
@@ -137,8 +137,8 @@ namespace RenteRo.External {
         /// Holds the state shared by the staff team screen's filter, table handlers, search and
         /// profile opening.
         /// </summary>
-        private sealed class fh {
-            public StaffPortal bkj;
+        private sealed class StaffTeamScope {
+            public StaffPortal portal;
             public Newtonsoft.Json.Linq.JToken company;
             public Newtonsoft.Json.Linq.JObject team;
             public Action back;
@@ -150,7 +150,7 @@ namespace RenteRo.External {
             public DataGrid table;
             /// <summary>
             /// Keys are the row arrays themselves, compared by reference, so SelectedItem finds its
-            /// member only while the grid shows the same arrays built in bku. Two staff with
+            /// member only while the grid shows the same arrays built in ApplyFilter. Two staff with
             /// identical text still get separate entries.
             /// </summary>
             public Dictionary<string[], Newtonsoft.Json.Linq.JToken> staffRows;
@@ -158,47 +158,47 @@ namespace RenteRo.External {
             public Button profile;
             public Newtonsoft.Json.Linq.JToken[] active;
             public TextBlock empty;
-            public fh() {
+            public StaffTeamScope() {
             }
-            internal void bkk() { bkj.ShowStaff(company, team, back, profilesFilter); }
-            internal Task bkl() { return bkj.Staff(company, back); }
-            internal Task bkm() { return bkj.Screen(new Action(bkj.StaffLoans)); }
-            internal string bkn() { return bkj.T("jobsNeeded"); }
-            internal async Task bko() {
+            internal void RedrawTeam() { portal.ShowStaff(company, team, back, profilesFilter); }
+            internal Task ReloadTeam() { return portal.Staff(company, back); }
+            internal Task OpenLoans() { return portal.Screen(new Action(portal.StaffLoans)); }
+            internal string JobsNeededText() { return portal.T("jobsNeeded"); }
+            internal async Task FindByEmail() {
                 // Searches by the trimmed email within the current company. StaffTerms receives
                 // true here, while OpenTerms passes false.
-                JObject result = await bkj.Request("search", new JObject { ["company_id"] = company["id"], ["email"] = email.Text.Trim() }, false, default(CancellationToken));
-                bkj.StaffTerms(company, result, jobs, returnToTeam, refresh, true);
+                JObject result = await portal.Request("search", new JObject { ["company_id"] = company["id"], ["email"] = email.Text.Trim() }, false, default(CancellationToken));
+                portal.StaffTerms(company, result, jobs, returnToTeam, refresh, true);
             }
-            internal async Task bkp() {
+            internal async Task OpenSelectedProfile() {
                 PayrollTerms payroll = new PayrollTerms();
                 payroll.staff = this;
                 string[] row = table.SelectedItem as string[];
                 // Returns quietly when nothing is selected or the selected array is no longer a
                 // key, for example after a rebuild.
                 if (row == null || !staffRows.TryGetValue(row, out payroll.member)) return;
-                payroll.closeProfile = new Action(bkq);
+                payroll.closeProfile = new Action(ReturnFromProfile);
                 // A CEO gets no terms action unless the team reports ceo_payroll_supported.
                 // Missing team flags count as false here and in the next call.
                 Action ceo = (string)payroll.member["position"] == "CEO" && !((bool?)team["ceo_payroll_supported"]).GetValueOrDefault() ? null : new Action(payroll.OpenTerms);
-                await bkj.OpenStaffProfile(company, payroll.member, payroll.closeProfile, ceo, ((bool?)team["loan_payments_supported"]).GetValueOrDefault(), ((bool?)team["staff_history_supported"]).GetValueOrDefault());
+                await portal.OpenStaffProfile(company, payroll.member, payroll.closeProfile, ceo, ((bool?)team["loan_payments_supported"]).GetValueOrDefault(), ((bool?)team["staff_history_supported"]).GetValueOrDefault());
             }
             /// <summary>
             /// Reopens the list with the current filter text, so the filter survives a return from
             /// a profile.
             /// </summary>
-            internal void bkq() { bkj.ShowStaff(company, team, back, profileFilter.Text); }
-            internal string bkr() { return bkj.T("attendanceNoMatch"); }
-            internal void bks(object b, SelectionChangedEventArgs __) { profile.IsEnabled = table.SelectedItem != null; }
+            internal void ReturnFromProfile() { portal.ShowStaff(company, team, back, profileFilter.Text); }
+            internal string NoMatchText() { return portal.T("attendanceNoMatch"); }
+            internal void OnSelectionChanged(object b, SelectionChangedEventArgs __) { profile.IsEnabled = table.SelectedItem != null; }
             /// <summary>
             /// Only clicks that land inside a DataGridRow open a profile. Clicks on headers or
             /// empty grid space are ignored.
             /// </summary>
-            internal async void bkt(object b, MouseButtonEventArgs e) {
+            internal async void OnRowDoubleClick(object b, MouseButtonEventArgs e) {
                 if (e.OriginalSource is DependencyObject source
                     && ItemsControl.ContainerFromElement(table, source) is DataGridRow)
                 {
-                    await bkj.RunAction(new Func<Task>(bkp));
+                    await portal.RunAction(new Func<Task>(OpenSelectedProfile));
                 }
             }
             /// <summary>
@@ -208,42 +208,42 @@ namespace RenteRo.External {
             /// selection, so the profile button is disabled, and the empty notice appears when no
             /// rows remain.
             /// </summary>
-            internal void bku() { string term = profileFilter.Text.Trim(); staffRows.Clear(); foreach (JToken member in active) { bool disabled = (int?)member["enabled"] == 0; string status = disabled ? bkj.T("disabledStaff") : bkj.AttendanceStatus(member["attendance"] as JObject); string[] row = new[] { (string)member["name"] ?? "", (string)member["email"] ?? "", PortalText.Position((string)member["position"], (string)member["job_title"], bkj.language), status }; if (!(term.Length == 0 || row.Any(delegate (string value) { return TextMatches(value, term); }))) continue; staffRows.Add(row, member); } table.ItemsSource = staffRows.Keys.ToList(); profile.IsEnabled = false; empty.Visibility = staffRows.Count == 0 ? Visibility.Visible : Visibility.Collapsed; }
+            internal void ApplyFilter() { string term = profileFilter.Text.Trim(); staffRows.Clear(); foreach (JToken member in active) { bool disabled = (int?)member["enabled"] == 0; string status = disabled ? portal.T("disabledStaff") : portal.AttendanceStatus(member["attendance"] as JObject); string[] row = new[] { (string)member["name"] ?? "", (string)member["email"] ?? "", PortalText.Position((string)member["position"], (string)member["job_title"], portal.language), status }; if (!(term.Length == 0 || row.Any(delegate (string value) { return TextMatches(value, term); }))) continue; staffRows.Add(row, member); } table.ItemsSource = staffRows.Keys.ToList(); profile.IsEnabled = false; empty.Visibility = staffRows.Count == 0 ? Visibility.Visible : Visibility.Collapsed; }
             /// <summary>
             /// The table is refiltered on every keystroke.
             /// </summary>
-            internal void bkv(object b, TextChangedEventArgs __) { bku(); }
-            internal string bkw() { return bkj.T("pending"); }
+            internal void OnFilterChanged(object b, TextChangedEventArgs __) { ApplyFilter(); }
+            internal string PendingHeading() { return portal.T("pending"); }
         }
 
         private sealed class PayrollTerms {
             public Newtonsoft.Json.Linq.JToken member;
             public Action closeProfile;
-            public fh staff;
+            public StaffTeamScope staff;
             public PayrollTerms() {
             }
             /// <summary>
             /// Opens the member's terms with closeProfile as the return action, reusing the
             /// screen's jobs and refresh.
             /// </summary>
-            internal void OpenTerms() { staff.bkj.StaffTerms(staff.company, member, staff.jobs, closeProfile, staff.refresh, false); }
+            internal void OpenTerms() { staff.portal.StaffTerms(staff.company, member, staff.jobs, closeProfile, staff.refresh, false); }
         }
         
-        private sealed class fk {
+        private sealed class PendingInvitation {
             public JToken pending;
-            public fh blb;
-            public fk() {
+            public StaffTeamScope staff;
+            public PendingInvitation() {
             }
             /// <summary>
             /// Sends the cancel decision for this pending item and uses the screen's refresh to
             /// reload afterwards.
             /// </summary>
-            internal Task blc() { return blb.bkj.Decide("cancel", pending, blb.refresh); }
+            internal Task Revoke() { return staff.portal.Decide("cancel", pending, staff.refresh); }
         }
         
-        private sealed class fp {
+        private sealed class StockInvoiceEditorScope {
             public TextBox unitCost;
-            public StaffPortal blq;
+            public StaffPortal portal;
             public JArray lines;
             public ComboBox method;
             public TextBox paid;
@@ -261,55 +261,55 @@ namespace RenteRo.External {
             public JObject old;
             public TextBox note;
             public Action back;
-            public fp() {
+            public StockInvoiceEditorScope() {
             }
             /// <summary>
             /// The unit-cost box may be absent. When it exists it is filled from the chosen
             /// product's cost, with a missing cost taken as 0.
             /// </summary>
-            internal void blr(JObject row) { if (unitCost != null) { unitCost.Text = AmountText(((long?)Body(row)["cost"]).GetValueOrDefault()); } }
-            internal string bls() { return blq.T("stockServerUpgrade"); }
+            internal void FillUnitCost(JObject row) { if (unitCost != null) { unitCost.Text = AmountText(((long?)Body(row)["cost"]).GetValueOrDefault()); } }
+            internal string UpgradeNoticeText() { return portal.T("stockServerUpgrade"); }
             /// <summary>
             /// Gross is the sum of StockLineTotal over all lines.
             /// </summary>
-            internal long blt() { return lines.Sum(new Func<JToken, long>(StaffPortal.StockLineTotal)); }
+            internal long GrossTotal() { return lines.Sum(new Func<JToken, long>(StaffPortal.StockLineTotal)); }
             /// <summary>
             /// The debt method pays 0. When stock invoices are supported, the paid text is parsed
             /// by Units at scale 100 within 0..max. Without that support payment is always the full
             /// gross. Units can throw PortalError.
             /// </summary>
-            internal long blu(long max) { return ChoiceKey(method) == "debt" ? 0 : blq.stockInvoicesSupported ? Units(paid.Text.Trim(), 100, 0, max) : max; }
+            internal long PaidAmount(long max) { return ChoiceKey(method) == "debt" ? 0 : portal.stockInvoicesSupported ? Units(paid.Text.Trim(), 100, 0, max) : max; }
             /// <summary>
             /// Paid is editable only with stockPay permission, invoice support and a non-debt
             /// method. Autofill sets 0 for debt and the gross on reset or without support;
             /// otherwise the typed amount is kept.
             /// </summary>
-            internal void blv(bool autofill = false, bool reset = false) {
-                long gross = blt();
-                paid.IsEnabled = blq.CanOperate("stockPay") && blq.stockInvoicesSupported && ChoiceKey(method) != "debt";
-                if (autofill && blq.CanOperate("stockPay")) {
+            internal void RefreshPayment(bool autofill = false, bool reset = false) {
+                long gross = GrossTotal();
+                paid.IsEnabled = portal.CanOperate("stockPay") && portal.stockInvoicesSupported && ChoiceKey(method) != "debt";
+                if (autofill && portal.CanOperate("stockPay")) {
                     if (ChoiceKey(method) == "debt") paid.Text = AmountText(0L);
-                    else if (reset || !blq.stockInvoicesSupported) paid.Text = AmountText(gross);
+                    else if (reset || !portal.stockInvoicesSupported) paid.Text = AmountText(gross);
                 }
                 string text;
                 try {
-                    long p = blu(gross);
-                    text = blq.T("stockPaid") + " " + Rm(p) + "   ·   " + blq.T("balance") + " " + Rm(gross - p);
-                } catch (PortalError) { text = blq.T("invalid_amount"); }
-                summary.Text = blq.T("stockGross") + " " + Rm(gross) + "   ·   " + text;
+                    long p = PaidAmount(gross);
+                    text = portal.T("stockPaid") + " " + Rm(p) + "   ·   " + portal.T("balance") + " " + Rm(gross - p);
+                } catch (PortalError) { text = portal.T("invalid_amount"); }
+                summary.Text = portal.T("stockGross") + " " + Rm(gross) + "   ·   " + text;
             }
-            internal void blw(bool carryFullPayment) {
+            internal void RefreshLines(bool carryFullPayment) {
                 // Quantities are stored in thousandths, so a qty of 1500 shows as "1.5".
                 table.ItemsSource = lines.Select(delegate (JToken line) { return new[] { (string)line["name"], (string)line["barcode"] ?? "—", ((decimal)(long)line["qty"] / 1000m).ToString("0.###"), StockUnitCost(line), Rm(StockLineTotal(line)) }; }).ToList();
                 // Autofill runs with reset only when the invoice was fully paid before the change,
                 // so a full payment follows the new gross.
-                blv(true, carryFullPayment);
+                RefreshPayment(true, carryFullPayment);
             }
             /// <summary>
             /// True when the current paid amount equals the gross; an invalid amount counts as
             /// false. Callers capture this before changing lines.
             /// </summary>
-            internal bool blx() { try { return blu(blt()) == blt(); } catch (PortalError) { return false; } }
+            internal bool IsFullyPaid() { try { return PaidAmount(GrossTotal()) == GrossTotal(); } catch (PortalError) { return false; } }
             /// <summary>
             /// Cost is held at a finer scale: a blank box takes the catalog cost times 1,000,000,
             /// and the non-supported path multiplies a scale-100 value by 1,000,000. Price keeps
@@ -319,29 +319,29 @@ namespace RenteRo.External {
             /// parent missing from products throws missing_reference. At most 100 lines are
             /// allowed, and the running total is capped at MaximumCountedCash.
             /// </summary>
-            internal void bly() { JObject catalogProduct = product.Value; if (catalogProduct == null || lines.Count >= 100) throw new PortalError("invalid_lines"); bool fullPayment = blx(); JObject value = Body(catalogProduct); long qty = Units(quantity.Text, 1000, 1, 99999999); long cost = string.IsNullOrWhiteSpace(unitCost.Text) ? ((long?)value["cost"]).GetValueOrDefault() * 1000000 : blq.stockInvoicesSupported ? Units(unitCost.Text, StaffPortal.CostScale, 0, 99999999999999) : Units(unitCost.Text, 100, 0, 99999999) * 1000000; JObject baseProduct = catalogProduct; long factor = 1; JArray packVersions = new JArray(); for (int level = 0; level < 2 && !string.IsNullOrEmpty((string)Body(baseProduct)["parent"]); level++) { factor = checked(factor * ((long?)Body(baseProduct)["packSize"]).GetValueOrDefault(1)); string parent = (string)Body(baseProduct)["parent"]; baseProduct = products.FirstOrDefault(delegate (JObject row) { return StaffPortal.Id(row) == parent; }) ?? throw new PortalError("missing_reference"); packVersions.Add(baseProduct["id"]); } JObject line = new JObject { ["product"] = StaffPortal.Id(catalogProduct), ["version"] = catalogProduct["id"], ["name"] = RecordName(catalogProduct), ["barcode"] = value["barcode"], ["qty"] = qty, ["price"] = cost / 1000000, ["book"] = value["book"] ?? "generalBook", ["kgUnit"] = value["kgUnit"] ?? 1000, ["saleUnit"] = value["saleUnit"] ?? "unit", ["baseProduct"] = StaffPortal.Id(baseProduct), ["factor"] = factor, ["packVersions"] = packVersions }; if (cost % 1000000 != 0) line["costRemainder"] = cost % 1000000; if (blt() + StaffPortal.StockLineTotal(line) > StaffPortal.MaximumCountedCash) throw new PortalError("invalid_amount"); lines.Add(line); quantity.Text = "1"; blw(fullPayment); table.SelectedIndex = lines.Count - 1; }
+            internal void AddItem() { JObject catalogProduct = product.Value; if (catalogProduct == null || lines.Count >= 100) throw new PortalError("invalid_lines"); bool fullPayment = IsFullyPaid(); JObject value = Body(catalogProduct); long qty = Units(quantity.Text, 1000, 1, 99999999); long cost = string.IsNullOrWhiteSpace(unitCost.Text) ? ((long?)value["cost"]).GetValueOrDefault() * 1000000 : portal.stockInvoicesSupported ? Units(unitCost.Text, StaffPortal.CostScale, 0, 99999999999999) : Units(unitCost.Text, 100, 0, 99999999) * 1000000; JObject baseProduct = catalogProduct; long factor = 1; JArray packVersions = new JArray(); for (int level = 0; level < 2 && !string.IsNullOrEmpty((string)Body(baseProduct)["parent"]); level++) { factor = checked(factor * ((long?)Body(baseProduct)["packSize"]).GetValueOrDefault(1)); string parent = (string)Body(baseProduct)["parent"]; baseProduct = products.FirstOrDefault(delegate (JObject row) { return StaffPortal.Id(row) == parent; }) ?? throw new PortalError("missing_reference"); packVersions.Add(baseProduct["id"]); } JObject line = new JObject { ["product"] = StaffPortal.Id(catalogProduct), ["version"] = catalogProduct["id"], ["name"] = RecordName(catalogProduct), ["barcode"] = value["barcode"], ["qty"] = qty, ["price"] = cost / 1000000, ["book"] = value["book"] ?? "generalBook", ["kgUnit"] = value["kgUnit"] ?? 1000, ["saleUnit"] = value["saleUnit"] ?? "unit", ["baseProduct"] = StaffPortal.Id(baseProduct), ["factor"] = factor, ["packVersions"] = packVersions }; if (cost % 1000000 != 0) line["costRemainder"] = cost % 1000000; if (GrossTotal() + StaffPortal.StockLineTotal(line) > StaffPortal.MaximumCountedCash) throw new PortalError("invalid_amount"); lines.Add(line); quantity.Text = "1"; RefreshLines(fullPayment); table.SelectedIndex = lines.Count - 1; }
             /// <summary>
             /// Full-payment state is read before the removal so the paid amount can follow the
             /// smaller gross.
             /// </summary>
-            internal void blz() { if (table.SelectedIndex < 0) return; bool fullPayment = blx(); lines.RemoveAt(table.SelectedIndex); blw(fullPayment); }
-            internal void bma(object b, TextChangedEventArgs __) { blv(); }
+            internal void RemoveItem() { if (table.SelectedIndex < 0) return; bool fullPayment = IsFullyPaid(); lines.RemoveAt(table.SelectedIndex); RefreshLines(fullPayment); }
+            internal void OnPaidChanged(object b, TextChangedEventArgs __) { RefreshPayment(); }
             /// <summary>
             /// Changing the method resets the paid amount.
             /// </summary>
-            internal void bmb(object b, SelectionChangedEventArgs __) { blv(true, true); }
-            internal void bmc() {
+            internal void OnMethodChanged(object b, SelectionChangedEventArgs __) { RefreshPayment(true, true); }
+            internal void SaveInvoice() {
                 // Refuses when the register changed since the editor opened. New invoices need
                 // stockAdd and existing ones need stockEdit.
-                if (!object.ReferenceEquals(db, blq.register) || !blq.CanOperate(source == null ? "stockAdd" : "stockEdit")) throw new PortalError("role_required");
+                if (!object.ReferenceEquals(db, portal.register) || !portal.CanOperate(source == null ? "stockAdd" : "stockEdit")) throw new PortalError("role_required");
                 // Void invoices and invoices with recorded activity cannot be edited.
-                if (source != null && (StaffPortal.StockVoid(blq.CurrentStockInvoice(source)) || blq.HasStockActivity(source))) throw new PortalError("invoiceLocked");
+                if (source != null && (StaffPortal.StockVoid(portal.CurrentStockInvoice(source)) || portal.HasStockActivity(source))) throw new PortalError("invoiceLocked");
                 JObject selectedSupplier = supplier.Value;
                 if (selectedSupplier == null || string.IsNullOrWhiteSpace(reference.Text)) throw new PortalError("invalid");
                 if (invoiceDate.SelectedDate == null || receivedDate.SelectedDate == null) throw new PortalError("invalid_date");
                 if (lines.Count == 0) throw new PortalError("invalid_lines");
-                long gross = blt();
-                long initialPaid = blu(gross);
+                long gross = GrossTotal();
+                long initialPaid = PaidAmount(gross);
                 string initialMethod = ChoiceKey(method);
                 // Starts from a clone of the old body so fields not handled here are carried over.
                 JObject body = (JObject)old.DeepClone();
@@ -364,18 +364,18 @@ namespace RenteRo.External {
                 // Without stockPay the initial paid amount must stay as before. When something was
                 // paid, the method and supplier must also stay, with the old method taken from
                 // initialMethod or else method.
-                if (!blq.CanOperate("stockPay")) {
+                if (!portal.CanOperate("stockPay")) {
                     long oldPaid = source == null ? 0 : StaffPortal.InitialStockPaid(source);
                     if (initialPaid != oldPaid || (initialPaid > 0 && (initialMethod != ((string)old["initialMethod"] ?? (string)old["method"]) || StaffPortal.Id(selectedSupplier) != (string)old["party"]))) throw new PortalError("role_required");
                 }
                 JObject invoice = db.Save("stockIn", body, source, null);
                 // After saving, the screen moves to the details of the returned invoice record.
-                blq.StockInvoiceDetails(invoice, back);
+                portal.StockInvoiceDetails(invoice, back);
             }
         }
         
-        private sealed partial class fr {
-            public StaffPortal bme;
+        private sealed partial class StockReturnEditorScope {
+            public StaffPortal portal;
             public JObject invoice;
             public Action back;
             public JObject original;
@@ -387,12 +387,12 @@ namespace RenteRo.External {
             public RegisterStorage db;
             public TextBox note;
             public Action bmf;
-            public fr() {
+            public StockReturnEditorScope() {
             }
             /// <summary>
             /// Reopens this invoice's details with the same back action.
             /// </summary>
-            internal void bmg() { bme.StockInvoiceDetails(invoice, back); }
+            internal void ReopenDetails() { portal.StockInvoiceDetails(invoice, back); }
         }
     }
 }

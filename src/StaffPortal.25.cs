@@ -26,7 +26,7 @@ namespace RenteRo.External
 {
     public partial class StaffPortal : Window
     {
-        private sealed partial class it
+        private sealed partial class RecordTableView
         {
             /// <summary>
             /// Acts only when the double-click lands inside a DataGridRow of table.
@@ -36,19 +36,19 @@ namespace RenteRo.External
             private async void table_MouseDoubleClick(object _, MouseButtonEventArgs e)
             {
                 if (ItemsControl.ContainerFromElement(table, e.OriginalSource as DependencyObject) is DataGridRow)
-                    await cbb.RunAction(cce);
+                    await portal.RunAction(openRow);
             }
         }
 
         /// <summary>
-        /// A row matches when any cell string from owner.cbt passes TextMatches against term. Rows
+        /// A row matches when any cell string from owner.rowCells passes TextMatches against term. Rows
         /// whose kind is "sale" can also match on their record id.
         /// </summary>
         private sealed class RowSearch
         {
-            public string term; public it owner; public bool Matches(JObject row)
+            public string term; public RecordTableView owner; public bool Matches(JObject row)
             {
-                return owner.cbt(row).Any(CellMatches)
+                return owner.rowCells(row).Any(CellMatches)
                     || ((string)row["kind"] == "sale" && TextMatches(Id(row), term));
             }
             /// <summary>
@@ -500,8 +500,8 @@ namespace RenteRo.External
             }
             public async Task Add()
             {
-                jg add = new jg { cfl = this, list = portal.inventoryList };
-                await portal.RunAction(add.cfm);
+                InventoryAdd add = new InventoryAdd { view = this, list = portal.inventoryList };
+                await portal.RunAction(add.AddAsync);
             }
         }
         /// <summary>
@@ -544,33 +544,33 @@ namespace RenteRo.External
                 edit.view.Reopen(term, start);
             }
         }
-        private sealed partial class jg
+        private sealed partial class InventoryAdd
         {
-            public InventoryList list; public StaffPortal.InventoryView cfl;
+            public InventoryList list; public StaffPortal.InventoryView view;
             /// <summary>
             /// Adds a product or category and, as an edit does, returns to the list at the search
             /// and offset captured before the editor opened.
             /// </summary>
-            internal Task cfm()
+            internal Task AddAsync()
             {
-                return cfl.portal.Screen(() =>
+                return view.portal.Screen(() =>
                 {
                     string term = list.Search;
                     int start = list.Offset;
-                    Action back = () => cfl.Reopen(term, start);
-                    if (cfl.product)
+                    Action back = () => view.Reopen(term, start);
+                    if (view.product)
                     {
-                        cfl.portal.EditProduct(null, back);
+                        view.portal.EditProduct(null, back);
                         return;
                     }
-                    if (cfl.portal.EditCategory(null) && ReferenceEquals(cfl.db, cfl.portal.register) && !cfl.portal.closed)
+                    if (view.portal.EditCategory(null) && ReferenceEquals(view.db, view.portal.register) && !view.portal.closed)
                         back();
                 });
             }
         }
-        private sealed partial class it
+        private sealed partial class RecordTableView
         {
-            public DataGrid table; public StaffPortal cbb; public Func<Task> cce; public Func<JObject, IEnumerable<string>> cbt;
+            public DataGrid table; public StaffPortal portal; public Func<Task> openRow; public Func<JObject, IEnumerable<string>> rowCells;
         }
         private sealed partial class InventoryRefresh
         {

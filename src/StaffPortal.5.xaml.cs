@@ -43,18 +43,18 @@ namespace RenteRo.External {
                 }
                 return portal.OutputSalesInvoices(selectedInvoices, store, source, format);
             }
-            internal bool bdi(SalesInvoiceRecord invoice) {
+            internal bool IsChecked(SalesInvoiceRecord invoice) {
                 return selected.Contains(invoice.Id);
             }
-            internal void bdj(object b, SelectionChangedEventArgs __) {
+            internal void OnGridSelectionChanged(object b, SelectionChangedEventArgs __) {
                 RefreshPreview();
             }
-            internal void bdk(object b, MouseButtonEventArgs e) {
+            internal void ViewOnDoubleClick(object b, MouseButtonEventArgs e) {
                 // Only clicks that land inside a DataGridRow and outside the first column call
                 // ViewSelected, so header clicks, empty grid space and the first column do nothing here.
                 if (!ReferenceEquals(table.CurrentColumn, table.Columns[0]) && ItemsControl.ContainerFromElement(table, e.OriginalSource as DependencyObject) is DataGridRow) ViewSelected();
             }
-            internal async void bdl(object b, KeyEventArgs e) {
+            internal async void RefreshOnF5(object b, KeyEventArgs e) {
                 if (e.Key == Key.F5) {
                     // Handled is set even for auto-repeat, so a held F5 never reaches other
                     // handlers, while RefreshAction runs only once per physical press.
@@ -62,29 +62,29 @@ namespace RenteRo.External {
                     if (!e.IsRepeat) await portal.RunAction(RefreshAction);
                 }
             }
-            internal void bdm(object b, RoutedEventArgs __) {
+            internal void DetachKeyboard(object b, RoutedEventArgs __) {
                 // Removal needs the same delegate instance that was added to
                 // Fields.PreviewKeyDown, otherwise the handler stays attached.
                 portal.Fields.PreviewKeyDown -= keyboard;
             }
-            internal void bdn(object b, SelectionChangedEventArgs __) {
+            internal void ChangePageSize(object b, SelectionChangedEventArgs __) {
                 pageSize = (int)pageLength.SelectedItem;
                 // Paging restarts at the first page; with offset 40 and a new size of 100, keeping
                 // the offset would start mid-page.
                 offset = 0;
                 UpdateSelection();
             }
-            internal async void bdo(object b, KeyEventArgs e) {
+            internal async void ApplyOnReturn(object b, KeyEventArgs e) {
                 if (e.Key == Key.Return) {
                     e.Handled = true;
-                    // The delegate is cached in bbm, so every Return press reuses one instance.
-                    await portal.RunAction(bbm ?? (bbm = bdp));
+                    // The delegate is cached in cachedReturnAction, so every Return press reuses one instance.
+                    await portal.RunAction(cachedReturnAction ?? (cachedReturnAction = ReturnKeyAction));
                 }
             }
-            internal Task bdp() {
+            internal Task ReturnKeyAction() {
                 return portal.Screen(ApplyFilters);
             }
-            public Func<Task> bbm;
+            public Func<Task> cachedReturnAction;
             /// <summary>
             /// F5 and the refresh button sync first, then reload the sales and reapply the filters
             /// in force, unless the register, the window or the page changed during the sync.
@@ -96,14 +96,14 @@ namespace RenteRo.External {
                 Filter();
             }
         }
-        private sealed class dn {
+        private sealed class DateFilterScope {
             public DatePicker input;
-            internal void bdq(object b, RoutedEventArgs __) {
+            internal void MakeTextReadOnly(object b, RoutedEventArgs __) {
                 // The text part is made read-only, so a date can only come from the calendar; if
                 // the template has no PART_TextBox, nothing changes.
                 if (input.Template?.FindName("PART_TextBox", input) is TextBox text) text.IsReadOnly = true;
             }
-            internal void bdr(object b, KeyEventArgs e) {
+            internal void ClearOnDelete(object b, KeyEventArgs e) {
                 // While the calendar drop-down is open, Delete is left to the calendar; otherwise
                 // it clears the date.
                 if (e.Key != Key.Delete || input.IsDropDownOpen) return;
@@ -111,48 +111,48 @@ namespace RenteRo.External {
                 e.Handled = true;
             }
         }
-        private sealed class dp {
+        private sealed class InvoiceActionButtonScope {
             public System.Func<Task> action;
-            public StaffPortal.SalesInvoicesView bds;
-            internal async void bdt(object b, RoutedEventArgs __) {
-                await bds.portal.RunAction(action);
+            public StaffPortal.SalesInvoicesView view;
+            internal async void RunOnClick(object b, RoutedEventArgs __) {
+                await view.portal.RunAction(action);
             }
         }
-        private sealed class dq {
+        private sealed class PageButtonScope {
             public System.Func<int> page;
-            public StaffPortal.SalesInvoicesView bdu;
-            public System.Action bdv;
-            internal Task bdw() {
-                return bdu.portal.Screen(bdv ?? (bdv = new Action(bdx)));
+            public StaffPortal.SalesInvoicesView view;
+            public System.Action showPage;
+            internal Task ShowPageAction() {
+                return view.portal.Screen(showPage ?? (showPage = new Action(ShowRequestedPage)));
             }
-            internal void bdx() {
+            internal void ShowRequestedPage() {
                 // page is invoked when the action runs, not when the handler was built, so it
                 // yields the current page number.
-                bdu.ShowPage(page.Invoke());
+                view.ShowPage(page.Invoke());
             }
         }
-        private sealed class dr {
+        private sealed class SelectionUpdateScope {
             public string current;
-            public StaffPortal.SalesInvoicesView bdy;
-            internal bool bdz(StaffPortal.InvoiceGridRow row) {
+            public StaffPortal.SalesInvoicesView view;
+            internal bool IsCurrentRow(StaffPortal.InvoiceGridRow row) {
                 return row.Invoice.Id == current;
             }
         }
-        private sealed class ds {
+        private sealed class PageNumberScope {
             public int target;
-            public StaffPortal.dr bea;
-            public System.Action beb;
-            internal Task bec() {
-                return bea.bdy.portal.Screen(beb ?? (beb = new Action(bed)));
+            public StaffPortal.SelectionUpdateScope selectionUpdate;
+            public System.Action showPage;
+            internal Task ShowPageAction() {
+                return selectionUpdate.view.portal.Screen(showPage ?? (showPage = new Action(ShowTargetPage)));
             }
-            internal void bed() {
-                bea.bdy.ShowPage(target);
+            internal void ShowTargetPage() {
+                selectionUpdate.view.ShowPage(target);
             }
         }
-        private sealed class dt {
+        private sealed class InvoiceOutputScope {
             public RegisterStorage source;
             public System.Collections.Generic.IReadOnlyList<SalesInvoiceRecord> invoices;
-            public StaffPortal bee;
+            public StaffPortal portal;
             public Newtonsoft.Json.Linq.JObject store;
             public SalesReceipt[] pages;
             public Microsoft.Win32.SaveFileDialog save;
@@ -161,42 +161,42 @@ namespace RenteRo.External {
             /// current state rather than the list's copy. A missing or voided invoice throws
             /// PortalError and aborts the whole batch, so no partial set is produced.
             /// </summary>
-            internal SalesReceipt[] bef() {
+            internal SalesReceipt[] RenderReceipts() {
                 var latest = source.Records("sale").ToDictionary(Id);
                 return invoices.Select(invoice => {
                     if (!latest.TryGetValue(invoice.Id, out var current) || StockVoid(current)) throw new PortalError("invoiceDeactivatedUnavailable");
-                    return bee.RenderableReceipt(new SalesInvoiceRecord(current), store, source);
+                    return portal.RenderableReceipt(new SalesInvoiceRecord(current), store, source);
                 }).ToArray();
             }
-            internal void beg() {
-                // pages must already be filled, as bef fills them; the file goes to the path
+            internal void SavePdf() {
+                // pages must already be filled, as RenderReceipts fills them; the file goes to the path
                 // chosen in save.
                 SalesReceiptLayout.SavePdf(pages, save.FileName);
             }
         }
-        private sealed class du {
+        private sealed class ReceiptRenderScope {
             public System.Collections.Generic.Dictionary<string, Newtonsoft.Json.Linq.JObject> latest;
-            public StaffPortal.dt beh;
-            internal SalesReceipt bei(SalesInvoiceRecord invoice) {
-                // Same availability check as bef, applied to one invoice against the shared latest
+            public StaffPortal.InvoiceOutputScope output;
+            internal SalesReceipt RenderReceipt(SalesInvoiceRecord invoice) {
+                // Same availability check as RenderReceipts, applied to one invoice against the shared latest
                 // dictionary.
                 if (!latest.TryGetValue(invoice.Id, out var current) || StockVoid(current)) throw new PortalError("invoiceDeactivatedUnavailable");
-                return beh.bee.RenderableReceipt(new SalesInvoiceRecord(current), beh.store, beh.source);
+                return output.portal.RenderableReceipt(new SalesInvoiceRecord(current), output.store, output.source);
             }
         }
-        private sealed class dw {
+        private sealed class ConditionalInputScope {
             public System.Windows.Controls.StackPanel @field;
             public System.Func<bool> visible;
-            public System.Windows.Controls.SelectionChangedEventHandler bek;
-            internal void bel() {
-                // visible is re-evaluated on every call, and bem reruns it after each selection
+            public System.Windows.Controls.SelectionChangedEventHandler triggerHandler;
+            internal void Refresh() {
+                // visible is re-evaluated on every call, and OnTriggerChanged reruns it after each selection
                 // change.
                 @field.Visibility = visible() ? Visibility.Visible : Visibility.Collapsed;
             }
-            internal void bem(object b, SelectionChangedEventArgs __) => bel();
+            internal void OnTriggerChanged(object b, SelectionChangedEventArgs __) => Refresh();
         }
-        private sealed class ed {
-            public StaffPortal bfi;
+        private sealed class SettlementCloseScope {
+            public StaffPortal portal;
             public RegisterStorage db;
             public System.Collections.Generic.HashSet<string> versions;
             public System.Windows.Controls.TextBox cash;
@@ -206,24 +206,24 @@ namespace RenteRo.External {
             /// settled since versions was taken makes it false, which blocks settling against a
             /// stale list.
             /// </summary>
-            internal bool bfj() {
-                var current = bfi.UnsettledSales(db).Select(row => (string)row["id"]).ToHashSet();
+            internal bool SalesUnchanged() {
+                var current = portal.UnsettledSales(db).Select(row => (string)row["id"]).ToHashSet();
                 return current.SetEquals(versions);
             }
-            internal string bfk() {
+            internal string CheckCountedCash() {
                 // Returns null when the entry is valid and a translated message otherwise; on
                 // success counted holds the parsed value.
-                if (string.IsNullOrWhiteSpace(cash.Text)) return bfi.T("settlementCashRequired");
+                if (string.IsNullOrWhiteSpace(cash.Text)) return portal.T("settlementCashRequired");
                 // A PortalError from Units becomes invalid_amount, and counted keeps its previous
                 // value.
-                try { counted = Units(cash.Text.Trim(), 100, 0, MaximumCountedCash); return null; } catch (PortalError) { return bfi.T("invalid_amount"); }
+                try { counted = Units(cash.Text.Trim(), 100, 0, MaximumCountedCash); return null; } catch (PortalError) { return portal.T("invalid_amount"); }
             }
         }
         private sealed partial class SettlementHistoryView {
             public DataGrid table;
             public HashSet<string> selection;
             public List<SelectableRegisterRow> visible;
-            public StaffPortal bfl;
+            public StaffPortal portal;
             public DatePicker from, to;
             public TextBox search;
             public RegisterStorage db;
@@ -232,16 +232,16 @@ namespace RenteRo.External {
             public Button open, a4, roll, pdf;
             public TextBlock status;
             public Action bfm;
-            public Action bfn;
-            internal JObject bfo() {
+            public Action clearDates;
+            internal JObject FocusedRecord() {
                 return (table.SelectedItem as SelectableRegisterRow)?.Record;
             }
             /// <summary>
             /// The grid's current row wins. Otherwise exactly one checked visible row is used, so
             /// with two checked this returns null and Open stays disabled.
             /// </summary>
-            internal JObject bfp() {
-                var row = bfo();
+            internal JObject RecordToOpen() {
+                var row = FocusedRecord();
                 if (row == null) {
                     if (selection.Count != 1) return null;
                     var selected = visible.FirstOrDefault(item => item.Checked);
@@ -250,75 +250,75 @@ namespace RenteRo.External {
                 }
                 return row;
             }
-            internal void bfq(string focus) {
+            internal void Reopen(string focus) {
                 // The history is reopened with the current dates, search text and selection,
                 // focused on the given id.
-                bfl.OpenSettlementHistory(from.SelectedDate, to.SelectedDate, search.Text, selection, focus);
+                portal.OpenSettlementHistory(from.SelectedDate, to.SelectedDate, search.Text, selection, focus);
             }
-            internal Task bfs() {
-                return bfl.Screen(bft);
+            internal Task ViewClosingAction() {
+                return portal.Screen(ViewClosing);
             }
-            internal void bft() {
-                var row = bfp();
+            internal void ViewClosing() {
+                var row = RecordToOpen();
                 if (row != null) {
                     // The same refresh is passed for both callbacks, so either outcome reopens the
                     // history focused on this settlement.
-                    Action refresh = () => bfq(Id(row));
-                    bfl.SettlementDetails(row, refresh, refresh);
+                    Action refresh = () => Reopen(Id(row));
+                    portal.SettlementDetails(row, refresh, refresh);
                 }
             }
-            internal async Task bfu() {
-                // The a4, 58 and pdf handlers differ only in the format string they pass to bfr.
-                await bfr("a4");
+            internal async Task PrintA4Action() {
+                // The a4, 58 and pdf handlers differ only in the format string they pass to OutputChecked.
+                await OutputChecked("a4");
             }
-            internal async Task bfv() {
-                await bfr("58");
+            internal async Task Print58Action() {
+                await OutputChecked("58");
             }
-            internal async Task bfw() {
-                await bfr("pdf");
+            internal async Task PdfAction() {
+                await OutputChecked("pdf");
             }
-            internal Task bfx() {
-                return bfl.Screen(bfn ?? (bfn = new Action(bfy)));
+            internal Task ClearDatesAction() {
+                return portal.Screen(clearDates ?? (clearDates = new Action(ClearDates)));
             }
-            internal void bfy() {
+            internal void ClearDates() {
                 from.SelectedDate = null;
                 to.SelectedDate = null;
             }
-            internal async Task bfz() {
-                await bfl.SyncRegister();
+            internal async Task RefreshAction() {
+                await portal.SyncRegister();
                 // The register, the window or the card may have changed during the sync await; in
                 // that case the method stops so stale data is not shown.
-                if (db != bfl.register || bfl.closed || !bfl.Fields.Children.Contains((UIElement)card.Parent)) return;
+                if (db != portal.register || portal.closed || !portal.Fields.Children.Contains((UIElement)card.Parent)) return;
                 // Newest first, with ties ordered by id so equal times keep a stable order.
                 records = db.Records("settlement").OrderByDescending(CustomerLedger.Time).ThenBy(Id).ToList();
-                bgc(Id(bfo()));
+                ApplyFilters(Id(FocusedRecord()));
             }
-            internal bool bga() {
+            internal bool RangeValid() {
                 // Either bound may be empty; only both set with from after to is invalid, for
                 // example from the 10th to the 9th.
                 return !from.SelectedDate.HasValue || !to.SelectedDate.HasValue || from.SelectedDate <= to.SelectedDate;
             }
-            internal void bgb() {
-                open.IsEnabled = bfp() != null;
-                // Output needs at least one checked row and a valid range, but Open only needs bfp
+            internal void UpdateActions() {
+                open.IsEnabled = RecordToOpen() != null;
+                // Output needs at least one checked row and a valid range, but Open only needs RecordToOpen
                 // to find a row.
-                a4.IsEnabled = roll.IsEnabled = pdf.IsEnabled = selection.Count > 0 && bga();
+                a4.IsEnabled = roll.IsEnabled = pdf.IsEnabled = selection.Count > 0 && RangeValid();
                 // Status precedence: an invalid range first, then no records at all versus no
                 // matches, then the visible and selected counts.
-                status.Text = !bga() ? bfl.T("settlementHistoryRangeInvalid") : visible.Count == 0 ? bfl.T(records.Count == 0 ? "settlementNoHistory" : "settlementHistoryNoMatches") : bfl.F("settlementHistorySelection", visible.Count, selection.Count);
+                status.Text = !RangeValid() ? portal.T("settlementHistoryRangeInvalid") : visible.Count == 0 ? portal.T(records.Count == 0 ? "settlementNoHistory" : "settlementHistoryNoMatches") : portal.F("settlementHistorySelection", visible.Count, selection.Count);
             }
-            internal void bgc(string focus) {
+            internal void ApplyFilters(string focus) {
                 var needle = search.Text.Trim();
                 var filtered = new List<SelectableRegisterRow>();
                 // An invalid range leaves filtered empty, so the grid shows nothing until the
                 // dates are corrected.
-                if (bga()) foreach (var row in records) {
+                if (RangeValid()) foreach (var row in records) {
                     var time = CustomerLedger.Time(row);
                     // Only calendar dates are compared, and both bounds are inclusive: a record at
                     // 14:30 on the to date is kept.
                     if (from.SelectedDate.HasValue && time.Date < from.SelectedDate.Value || to.SelectedDate.HasValue && time.Date > to.SelectedDate.Value) continue;
                     var number = SalesInvoiceRecord.DisplayNumber(null, Id(row));
-                    var formatted = time.ToString("g", bfl.DisplayCulture);
+                    var formatted = time.ToString("g", portal.DisplayCulture);
                     // The search is case-insensitive, and a hit in the display number, the raw id
                     // or the formatted time keeps the row.
                     if (needle.Length > 0 && number.IndexOf(needle, StringComparison.OrdinalIgnoreCase) < 0 && Id(row).IndexOf(needle, StringComparison.OrdinalIgnoreCase) < 0 && formatted.IndexOf(needle, StringComparison.OrdinalIgnoreCase) < 0) continue;
@@ -326,27 +326,27 @@ namespace RenteRo.External {
                     // Column order is number, time, receipt count, one value per settlement
                     // method, total and counted cash; a missing method or counted-cash value shows
                     // a dash.
-                    var values = new[] { number, formatted, ((JArray)body["receipts"]).Count.ToString("N0", bfl.DisplayCulture) }.Concat(SettlementMethods.Select(method => (long?)body["salesByMethod"]?[method] is long sold ? Rm(sold) : "—")).Concat(new[] { Rm((long)body["total"]), (long?)body["countedCash"] is long counted ? Rm(counted) : "—" }).ToArray();
-                    filtered.Add(new SelectableRegisterRow(row, values, selection, bgb));
+                    var values = new[] { number, formatted, ((JArray)body["receipts"]).Count.ToString("N0", portal.DisplayCulture) }.Concat(SettlementMethods.Select(method => (long?)body["salesByMethod"]?[method] is long sold ? Rm(sold) : "—")).Concat(new[] { Rm((long)body["total"]), (long?)body["countedCash"] is long counted ? Rm(counted) : "—" }).ToArray();
+                    filtered.Add(new SelectableRegisterRow(row, values, selection, UpdateActions));
                 }
                 visible = filtered;
                 // The selection is trimmed to visible rows only when the range is valid, so an
                 // invalid range keeps earlier choices until it is fixed.
-                if (bga()) selection.IntersectWith(visible.Select(item => Id(item.Record)));
+                if (RangeValid()) selection.IntersectWith(visible.Select(item => Id(item.Record)));
                 table.ItemsSource = visible;
                 // The previously focused row is reselected by id; if it is filtered out, nothing
                 // is selected.
                 table.SelectedItem = visible.FirstOrDefault(item => Id(item.Record) == focus);
-                bgb();
+                UpdateActions();
             }
             /// <summary>
             /// Text and date changes rebuild the rows while keeping the current row's focus; a grid
             /// selection change only refreshes buttons and status.
             /// </summary>
-            internal void bgd(object b, TextChangedEventArgs __) => bgc(Id(bfo()));
-            internal void bge(object b, SelectionChangedEventArgs __) => bgc(Id(bfo()));
-            internal void bgf(object b, SelectionChangedEventArgs __) => bgc(Id(bfo()));
-            internal void bgg(object b, SelectionChangedEventArgs __) => bgb();
+            internal void OnSearchChanged(object b, TextChangedEventArgs __) => ApplyFilters(Id(FocusedRecord()));
+            internal void OnFromChanged(object b, SelectionChangedEventArgs __) => ApplyFilters(Id(FocusedRecord()));
+            internal void OnToChanged(object b, SelectionChangedEventArgs __) => ApplyFilters(Id(FocusedRecord()));
+            internal void OnGridSelectionChanged(object b, SelectionChangedEventArgs __) => UpdateActions();
         }
     }
 }

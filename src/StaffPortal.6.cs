@@ -73,7 +73,7 @@ namespace RenteRo.External {
             // BuyerId cell under the same flag so row and header lengths agree.
             var oil = book == "mykBook"; var movementColumns = new[] { "invoiceDate", "stockBookMovementType", "stockBookReference", "productName", "stockBookParty", "stockBookWeight", "amount" };
             if (oil) movementColumns = movementColumns.Concat(new[] { "saleBuyerId" }).ToArray();
-            view.oil = oil; var movementRows = report.Movements.Select(view.MovementRow).ToList();
+            view.isOilBook = oil; var movementRows = report.Movements.Select(view.MovementRow).ToList();
             view.dailyColumns = dailyColumns; view.dailyRows = dailyRows; view.sizesColumns = sizesColumns; view.sizeRows = sizeRows; view.movementColumns = movementColumns; view.movementRows = movementRows;
             view.AddTable("stockBookDaily", dailyColumns, dailyRows, 400);
             if (sizeRows.Count > 0) view.AddTable("stockBookRiceSizes", sizesColumns, sizeRows, 320);

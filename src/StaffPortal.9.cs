@@ -265,15 +265,15 @@ namespace RenteRo.External
                 view.ActionButton(actions, "saleReturns", view.NewSaleReturnAction);
             }
 
-            view.table.SelectionChanged += view.bdj;
-            view.table.MouseDoubleClick += view.bdk;
-            // The same delegate instance is removed again by bdm when the page unloads.
-            view.keyboard = view.bdl;
+            view.table.SelectionChanged += view.OnGridSelectionChanged;
+            view.table.MouseDoubleClick += view.ViewOnDoubleClick;
+            // The same delegate instance is removed again by DetachKeyboard when the page unloads.
+            view.keyboard = view.RefreshOnF5;
             Fields.PreviewKeyDown += view.keyboard;
-            view.layout.Unloaded += view.bdm;
-            view.pageLength.SelectionChanged += view.bdn;
-            view.query.PreviewKeyDown += view.bdo;
-            view.amount.PreviewKeyDown += view.bdo;
+            view.layout.Unloaded += view.DetachKeyboard;
+            view.pageLength.SelectionChanged += view.ChangePageSize;
+            view.query.PreviewKeyDown += view.ApplyOnReturn;
+            view.amount.PreviewKeyDown += view.ApplyOnReturn;
             view.reads = view.LoadInvoices();
             view.ApplyFilters();
         }
@@ -295,8 +295,8 @@ namespace RenteRo.External
                 return;
             // Each receipt is rebuilt from the register's current version of its sale; a missing
             // or voided sale stops the whole batch with invoiceDeactivatedUnavailable.
-            var output = new dt { source = source, invoices = invoices, bee = this, store = store };
-            SalesReceipt[] Receipts() => output.bef();
+            var output = new InvoiceOutputScope { source = source, invoices = invoices, portal = this, store = store };
+            SalesReceipt[] Receipts() => output.RenderReceipts();
             // The format print58 goes to a thermal printer. Any other format except pdf, printA4
             // included, is printed as a non-thermal page.
             if (format != "pdf")
@@ -319,7 +319,7 @@ namespace RenteRo.External
             // run on a worker thread.
             output.save = saveDialog;
             output.pages = Receipts();
-            await Task.Run(output.beg);
+            await Task.Run(output.SavePdf);
         }
 
         /// <summary>
@@ -561,7 +561,7 @@ namespace RenteRo.External
             var sales = UnsettledSales(db);
             var snapshot = SettlementSnapshot(sales);
             var report = SettlementDocument(snapshot, null);
-            var close = new ed { bfi = this, db = db, versions = sales.Select(row => (string)row["id"]).ToHashSet() };
+            var close = new SettlementCloseScope { portal = this, db = db, versions = sales.Select(row => (string)row["id"]).ToHashSet() };
             var card = SettingsCard();
             if (sales.Count == 0) Caption(() => T("settlementEmpty"));
             else
@@ -584,7 +584,7 @@ namespace RenteRo.External
                         F("settlementExpectedCash", Rm((long)snapshot["salesByMethod"]["cash"])), "settlement", T("cancel"));
                     close.cash = dialog.AddInput(T("settlementCountedCashInput"), "");
                     dialog.FocusOnOpen(close.cash);
-                    dialog.SetFormSubmit(T("closeSettlement"), () => close.bfk() ?? (close.bfj() ? null : T("settlementSalesChanged")));
+                    dialog.SetFormSubmit(T("closeSettlement"), () => close.CheckCountedCash() ?? (close.SalesUnchanged() ? null : T("settlementSalesChanged")));
                     if (!ShowDeskDialog(dialog) || closed || !ReferenceEquals(register, db)) return;
                     var body = (JObject)snapshot.DeepClone();
                     body["countedCash"] = close.counted;
@@ -641,19 +641,19 @@ namespace RenteRo.External
             RequirePermission("settlementView");
             DeskPage("settlementHistory", Settlement);
             Card.MaxWidth = 1200;
-            var view = new SettlementHistoryView { bfl = this, db = register, selection = selection, visible = new List<SelectableRegisterRow>() };
+            var view = new SettlementHistoryView { portal = this, db = register, selection = selection, visible = new List<SelectableRegisterRow>() };
             view.card = SettingsCard();
             view.from = CustomerHistoryDate("invoiceFrom", from);
             view.to = CustomerHistoryDate("invoiceTo", to);
             view.search = Input("settlementSearch", search ?? "");
             var actions = new WrapPanel();
             view.card.Children.Add(actions);
-            view.open = SettingsAction(actions, "settlementViewClosing", view.bfs, true);
-            view.roll = SettingsAction(actions, "settlementPrint58", view.bfv);
-            view.a4 = SettingsAction(actions, "printA4", view.bfu);
-            view.pdf = SettingsAction(actions, "settlementSaveA4", view.bfw);
-            SettingsAction(actions, "invoiceClearFilters", view.bfx);
-            SettingsAction(actions, "refresh", view.bfz);
+            view.open = SettingsAction(actions, "settlementViewClosing", view.ViewClosingAction, true);
+            view.roll = SettingsAction(actions, "settlementPrint58", view.Print58Action);
+            view.a4 = SettingsAction(actions, "printA4", view.PrintA4Action);
+            view.pdf = SettingsAction(actions, "settlementSaveA4", view.PdfAction);
+            SettingsAction(actions, "invoiceClearFilters", view.ClearDatesAction);
+            SettingsAction(actions, "refresh", view.RefreshAction);
             view.table = new DataGrid
             {
                 IsReadOnly = true, AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false,
@@ -673,26 +673,26 @@ namespace RenteRo.External
             view.status = DeskParts.Text(13, false, "DeskMuted");
             view.status.Margin = new Thickness(0, 8, 0, 0);
             view.card.Children.Add(view.status);
-            view.search.TextChanged += view.bgd;
-            view.from.SelectedDateChanged += view.bge;
-            view.to.SelectedDateChanged += view.bgf;
-            view.table.SelectionChanged += view.bgg;
+            view.search.TextChanged += view.OnSearchChanged;
+            view.from.SelectedDateChanged += view.OnFromChanged;
+            view.to.SelectedDateChanged += view.OnToChanged;
+            view.table.SelectionChanged += view.OnGridSelectionChanged;
             view.table.MouseDoubleClick += async (_, e) =>
             {
                 if (ItemsControl.ContainerFromElement(view.table, e.OriginalSource as DependencyObject) is DataGridRow)
-                    await RunAction(view.bfs);
+                    await RunAction(view.ViewClosingAction);
             };
             view.records = view.db.Records("settlement").OrderByDescending(CustomerLedger.Time).ThenBy(Id).ToList();
-            view.bgc(focus);
+            view.ApplyFilters(focus);
             formColumn = null;
         }
 
         /// <summary>
-        /// Lays out a plain-text receipt for the chosen printer through bx.
+        /// Lays out a plain-text receipt for the chosen printer through ReceiptPaginatorScope.
         /// </summary>
         System.Windows.Documents.DocumentPaginator ReceiptPaginator(string receipt, bool thermal, PrintDialog dialog,
             System.Printing.PageImageableArea area) =>
-            new bx { area = area, dialog = dialog, thermal = thermal }.arr(receipt);
+            new ReceiptPaginatorScope { area = area, dialog = dialog, thermal = thermal }.CreatePaginator(receipt);
 
         /// <summary>
         /// Opens the delivery note of one sale (the record row): recipient, address, contact, date

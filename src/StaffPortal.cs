@@ -180,9 +180,9 @@ public partial class StaffPortal : Window
         // Cancelled from the dialog's Closed handler; the using disposes it when the method exits.
         using var polling = new CancellationTokenSource();
         var dialog = PhoneAttendanceDialog(code, expiresIn, out var qr, out var countdown);
-        // The status poll (ba/bb) starts when the dialog loads and confirms or closes it.
-        var state = new ba { expiresIn = expiresIn, timer = watch, countdown = countdown, anu = this, query = query, dialog = dialog, polling = polling };
-        var poller = new bb { anx = state };
+        // The status poll (PhoneAttendancePoll/AttendancePollStarter) starts when the dialog loads and confirms or closes it.
+        var state = new PhoneAttendancePoll { expiresIn = expiresIn, timer = watch, countdown = countdown, portal = this, query = query, dialog = dialog, polling = polling };
+        var poller = new AttendancePollStarter { state = state };
         dialog.Loaded += poller.any;
         dialog.Loaded += (_, _) =>
         {
@@ -545,7 +545,7 @@ public partial class StaffPortal : Window
             if (!CanEditCatalog("product", original == null)) { ShowStatus("role_required"); return; }
             try
             {
-                // Checks and the stored row as in the catalogue rules (bo.aqm): fields the form does
+                // Checks and the stored row as in the catalogue rules (ProductEditorScope.SaveProduct): fields the form does
                 // not touch are kept from a clone of old; any failed check throws before saving.
                 var catalog = db.Records("product");
                 var row = (JObject)old.DeepClone();

@@ -18,12 +18,12 @@ namespace RenteRo.External
     public partial class StaffPortal : Window
     {
         /// <summary>
-        /// Fills the balance table as of the picked date, or today when none is picked (cb.ash),
+        /// Fills the balance table as of the picked date, or today when none is picked (StockBalanceView.RefreshBalances),
         /// from the products and movements loaded once by StockBalanceLookup.
         /// </summary>
         void ShowStockBalances(DataGrid table, List<JObject> products, List<JObject> movements, DatePicker date, DateTime today)
         {
-            new cb { products = products, movements = movements, date = date, today = today, table = table, asg = this }.ash();
+            new StockBalanceView { products = products, movements = movements, date = date, today = today, table = table, portal = this }.RefreshBalances();
         }
         sealed partial class CatalogLookup
         {
