@@ -1,5 +1,5 @@
 /*
- * The window's responsive two-column layout, moved unchanged out of the left-out StaffPortal.23.cs
+ * The window's responsive two-column layout, moved unchanged out of the left-out StaffPortal.JobsAndStock.Copies.cs
  * because it stands nowhere else: ResponsiveLayout with its size handler and the fields layout and side.
  */
 using System.Windows;

@@ -1,6 +1,6 @@
 /*
  * Holds the job permission tables and runs the window-mode logic for the staff portal. (The old
- * sync page SyncMenu now sits, left out, in StaffPortal.13.SyncMenu.cs; SyncStatus is the sync
+ * sync page SyncMenu now sits, left out, in StaffPortal.SyncMenu.cs; SyncStatus is the sync
  * page.) The window code keeps a restored borderless window
  * inside its monitor's work area and caps how far it can maximise, using queued fits and a native
  * message hook. CatalogLookup is a type-ahead record picker; the remaining helpers build flow

@@ -1,8 +1,8 @@
 /*
- * Left out of the build (see the README): the first-commit SalesInvoices() of StaffPortal.9.cs,
+ * Left out of the build (see the README): the first-commit SalesInvoices() of StaffPortal.SalesInvoices.cs,
  * moved here unchanged. It reads another sale schema (customerName, postpaidService, items[].code),
  * saves saleAdjustmentRequest records that nothing reads and needs about 40 names found nowhere
- * else. The built page is SalesInvoicesView through SalesInvoices() in StaffPortal.9.cs.
+ * else. The built page is SalesInvoicesView through SalesInvoices() in StaffPortal.SalesInvoices.cs.
  */
 /*
  * Builds the sales invoice history page as part of StaffPortal, plus the receipt output and

@@ -1,11 +1,11 @@
 /*
- * LEFT OUT OF THE BUILD (LeftOut group). Second copies moved unchanged out of StaffPortal.10.cs:
+ * LEFT OUT OF THE BUILD (LeftOut group). Second copies moved unchanged out of StaffPortal.StaffAndLoans.cs:
  * OpenStaffProfile's first body (route attendance-entries, missing RenderStaffProfile; the built
- * copy shows StaffProfileView from StaffPortal.21.cs), the first StaffLoans (review saved a
+ * copy shows StaffProfileView from StaffPortal.SettlementReportsAndStaffProfile.cs), the first StaffLoans (review saved a
  * clone of the whole record with a sha string and loan_payment records; the built copy reviews
- * through LoanCard/LoanDecision in StaffPortal.22.cs) and the first ShowStaff (staff-profile,
+ * through LoanCard/LoanDecision in StaffPortal.StaffMenuLoansAndStockIn.cs) and the first ShowStaff (staff-profile,
  * staff/pending, staff/revoke with helpers found nowhere; the built copy wires the handlers of
- * StaffTeamScope/PayrollTerms/PendingInvitation in StaffPortal.22.cs).
+ * StaffTeamScope/PayrollTerms/PendingInvitation in StaffPortal.StaffMenuLoansAndStockIn.cs).
  */
 using System;
 using System.Collections.Generic;

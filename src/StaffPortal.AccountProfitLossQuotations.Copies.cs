@@ -1,15 +1,15 @@
 /*
- * LEFT OUT OF THE BUILD (LeftOut group). Second copies moved unchanged out of StaffPortal.4.cs:
+ * LEFT OUT OF THE BUILD (LeftOut group). Second copies moved unchanged out of StaffPortal.AccountProfitLossQuotations.cs:
  * - ShowProfitLoss's first body: voided expenses as local `expense` records through RecordGate,
  *   AppendRecordAsync, QuotationClock, StockEventTime, WinMessage, ScheduleForegroundRefresh and an
- *   AddExpense found nowhere; the built copy draws around ProfitLossScope (StaffPortal.3.xaml.cs),
+ *   AddExpense found nowhere; the built copy draws around ProfitLossScope (StaffPortal.ProfitLossScope.cs),
  *   which adds and voids expenses through the `profit-loss` route.
  * - QuotationListRow and OpenQuotations' first body: an HTML quotation path (BuildQuotationHtml,
  *   WinShare, Wording, CustomerMoney, a 13-argument SalesReceiptPreview.Show) found nowhere; the built
- *   OpenQuotations builds the QuotationList state of StaffPortal.14.cs (QuotationDocument preview,
+ *   OpenQuotations builds the QuotationList state of StaffPortal.QuotationListAndExpenses.cs (QuotationDocument preview,
  *   PrintSalesReceipts and PDF, LoadQuotationInCashier, QuotationEditor).
  * - Terms: its body (registerDisclosureText, required onlinePrice) is wrong for every caller, which
- *   passes staff, company or offer rows; they call PayTerms (StaffPortal.10.cs, the "terms" text).
+ *   passes staff, company or offer rows; they call PayTerms (StaffPortal.StaffAndLoans.cs, the "terms" text).
  */
 using System;
 using System.Collections.Generic;

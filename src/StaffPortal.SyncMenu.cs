@@ -1,6 +1,6 @@
 /*
  * LEFT OUT of the build (second copy of the sync page; SyncStatus in StaffPortalSync.cs is built).
- * SyncMenu, moved unchanged out of StaffPortal.13.cs: it leans on a sync model found nowhere in the
+ * SyncMenu, moved unchanged out of StaffPortal.JobPermissionsAndWindowMode.cs: it leans on a sync model found nowhere in the
  * program (API<T>, PortalJson, OrganisationJson, syncTimer, QueueStaffReports, RetrySyncError,
  * RegisterStorage.VerifyPin/QueueCount) and never assigns the refreshSyncPage it invokes.
  */

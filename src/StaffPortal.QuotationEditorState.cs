@@ -1,6 +1,6 @@
 /*
  * Second copy of the quotation editor state (closure `QuotationEditorState`, first half), moved unchanged out of
- * StaffPortal.14.cs. Left out of the build: StaffPortal.5.cs QuotationEditor is the editor that is built.
+ * StaffPortal.QuotationListAndExpenses.cs. Left out of the build: StaffPortal.QuotationsDisplayRequests.cs QuotationEditor is the editor that is built.
  */
 using System;
 using System.Collections;

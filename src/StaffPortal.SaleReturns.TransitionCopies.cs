@@ -1,9 +1,9 @@
 /*
  * The transition-plan copies of SaleReturnEditor and SaleReturnDetails, moved unchanged out of
- * StaffPortal.8.cs. Left out of the build: they send through SendStorage/ReturnPlan/PrepareTransition,
- * which nothing else in the program has; the built copies in StaffPortal.8.cs save through
- * SaveInvoiceOperation (the editor's confirm step from StaffPortal.4.xaml.cs, the detail actions of
- * SaleReturnDetail in StaffPortal.17.cs).
+ * StaffPortal.SaleReturns.cs. Left out of the build: they send through SendStorage/ReturnPlan/PrepareTransition,
+ * which nothing else in the program has; the built copies in StaffPortal.SaleReturns.cs save through
+ * SaveInvoiceOperation (the editor's confirm step from StaffPortal.SaleReturns.Copies.cs, the detail actions of
+ * SaleReturnDetail in StaffPortal.SaleReturnDetailAndPricing.cs).
  */
 using System;
 using System.Collections.Generic;

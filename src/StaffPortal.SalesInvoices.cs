@@ -1,7 +1,7 @@
 /*
  * Builds the sales invoice history page as part of StaffPortal, plus the receipt output and
  * settlement helpers it shares. SalesInvoices creates a SalesInvoicesView (its state and handlers
- * live in StaffPortal.20.cs and StaffPortal.5.xaml.cs), lays out its filters, paged DataGrid, receipt
+ * live in StaffPortal.SaleShortcutsAndInvoiceBrowser.cs and StaffPortal.InvoiceAndSettlementViews.cs), lays out its filters, paged DataGrid, receipt
  * preview and commands, and wires them. OutputSalesInvoices prints or saves receipts rebuilt from
  * the register's current sales. The settlement helpers gather sales that no settlement lists yet,
  * take a snapshot of their totals and lay that snapshot out as a receipt-style report; Settlement

@@ -1,10 +1,10 @@
 /*
- * LEFT OUT OF THE BUILD (LeftOut group). Second copies moved unchanged out of StaffPortal.3.cs:
- * - EditPayslip's first body: its state is PayrollPostScope/PayrollOvertimeScope (StaffPortal.26.cs),
+ * LEFT OUT OF THE BUILD (LeftOut group). Second copies moved unchanged out of StaffPortal.MyKasihPayslipsSignIn.cs:
+ * - EditPayslip's first body: its state is PayrollPostScope/PayrollOvertimeScope (StaffPortal.LoyaltyPayrollPayslipScopes.cs),
  *   whose text keys exist; this one used keys and helpers found nowhere (Confirm, ShowMinutes, Field).
- * - ShowPayslip's first body: its state is PayslipScope (StaffPortal.26.cs: Money, PositionText, Print,
+ * - ShowPayslip's first body: its state is PayslipScope (StaffPortal.LoyaltyPayrollPayslipScopes.cs: Money, PositionText, Print,
  *   SavePdf); this one called Rm(string), Catalog(...) as a value, PrintPdf and Save, found nowhere.
- * - Login's first body: the password reveal is LoginScope (StaffPortal.26.cs), whose keys exist; this
+ * - Login's first body: the password reveal is LoginScope (StaffPortal.LoyaltyPayrollPayslipScopes.cs), whose keys exist; this
  *   one used absent keys (browserLogin, scanSignInHelp) and a ScanSignIn page found nowhere.
  * The built copies keep these names and signatures.
  */

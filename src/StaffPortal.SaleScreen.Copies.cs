@@ -1,7 +1,7 @@
 /*
- * Second copies of sale-screen helpers from StaffPortal.20.cs, kept unchanged and out of the
- * build: IsProduct and ReviewLine (the PriceLines lambda, 17.cs), ReadQuantity (the weight
- * validator in AddProduct, 18.cs) and Apply (the EditLine submit lambda, 18.cs).
+ * Second copies of sale-screen helpers from StaffPortal.SaleShortcutsAndInvoiceBrowser.cs, kept unchanged and out of the
+ * build: IsProduct and ReviewLine (the PriceLines lambda, StaffPortal.SaleReturnDetailAndPricing.cs), ReadQuantity (the weight
+ * validator in AddProduct, StaffPortal.SaleScreen.cs) and Apply (the EditLine submit lambda, StaffPortal.SaleScreen.cs).
  */
 using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
