@@ -298,7 +298,7 @@ namespace RenteRo.External
                     // For example, cost 1000 with value 2500 gives 12,505,000 / 10000, which is
                     // 1250.
                     long unit = mode == "fixed" ? value : (cost * (10000 + value) + 5000) / 10000;
-                    if (unit > 99999999) throw new PortalError("invalid_customer_price");
+                    if (unit > SaleAmounts.MaxUnitPrice) throw new PortalError("invalid_customer_price");
                     priced["price"] = unit;
                     // Records which customer price record set this line's price.
                     priced["customerPrice"] = price["id"];

@@ -270,7 +270,7 @@ namespace RenteRo.External {
 					// to accept.
 					dialog.AddTextField(portal.T("saleWeightKg"), "", portal.T("addItem"), delegate(string value) {
 						try {
-							qty = Units(value.Trim(), 1000, 1, 99999999);
+							qty = Units(value.Trim(), 1000, 1, SaleAmounts.MaxQuantity);
 						} catch (PortalError error) { return portal.T(error.Message); }
 						return null;
 					});
@@ -368,7 +368,7 @@ namespace RenteRo.External {
 					try {
 						long qty = ReadSaleQuantity(qtyField.Text, (string)line["saleUnit"]);
 						field = priceField;
-						long price = Units(priceField.Text, 100, 0, 99999999);
+						long price = Units(priceField.Text, 100, 0, SaleAmounts.MaxUnitPrice);
 						// The permission check is repeated here, so a changed price is refused
 						// with `role_required` even if the field was edited.
 						if (price != priorPrice && (!portal.saleManualPriceSupported || !portal.CanOperate("cashierPrice"))) return portal.T("role_required");
