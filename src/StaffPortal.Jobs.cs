@@ -497,7 +497,7 @@ bool CanManageCustomerPrices => customerPricingSupported && CanOperate("customer
 /// Returns the first rule for this customer and product, including one whose mode is "removed".
 /// </summary>
 JObject? CustomerPrice(string customer, string product) => register.Records("customerPrice")
-    .FirstOrDefault(row => (string?)row["body"]?[(object)"customer"] == customer && (string?)row["body"]?[(object)"product"] == product);
+    .FirstOrDefault(row => (string?)row["body"]?["customer"] == customer && (string?)row["body"]?["product"] == product);
 
 /// <summary>
 /// Lists this customer's price rules with the product name, barcode, rule label and status. A

@@ -78,7 +78,7 @@ namespace RenteRo.External {
 
       public string MonthTitle()
       {
-        return this.month.ToString("MMMM yyyy", (IFormatProvider) this.owner.DisplayCulture);
+        return this.month.ToString("MMMM yyyy", this.owner.DisplayCulture);
       }
 
       public string Explanation()
@@ -126,7 +126,7 @@ namespace RenteRo.External {
       {
         return new string[3]
         {
-          DateTime.ParseExact((string) row["expense_date"], "yyyy-MM-dd", (IFormatProvider) CultureInfo.InvariantCulture).ToString("d", (IFormatProvider) this.owner.DisplayCulture),
+          DateTime.ParseExact((string) row["expense_date"], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("d", this.owner.DisplayCulture),
           (string) row["description"],
           StaffPortal.Rm((long) row["amount"])
         };
@@ -210,7 +210,7 @@ namespace RenteRo.External {
 
       public string MonthCaption()
       {
-        return this.month.ToString("MMMM yyyy", (IFormatProvider) this.owner.DisplayCulture);
+        return this.month.ToString("MMMM yyyy", this.owner.DisplayCulture);
       }
     }
 
@@ -311,12 +311,12 @@ namespace RenteRo.External {
 
       internal long LineAmount1(JToken line)
       {
-        return (long) line[(object) "amount"];
+        return (long) line["amount"];
       }
 
       internal long LineAmount2(JToken line)
       {
-        return (long) line[(object) "amount"];
+        return (long) line["amount"];
       }
 
       internal bool IsEnabledRow1(JObject row)
@@ -328,13 +328,13 @@ namespace RenteRo.External {
 
       internal IEnumerable<string> SectionIds((string key, string[] ids) section)
       {
-        return (IEnumerable<string>) section.ids;
+        return section.ids;
       }
 
       internal bool IsMyKasihLine(JToken l)
       {
         // A missing or null myKasih flag counts as false.
-        return ((bool?) l[(object) "myKasih"]).GetValueOrDefault();
+        return ((bool?) l["myKasih"]).GetValueOrDefault();
       }
 
       internal long LineTotal(JToken l)
@@ -342,17 +342,17 @@ namespace RenteRo.External {
         // Divides qty times price by 1000, rounding half up for non-negative products. For
         // example, qty 1500 and price 333 give 499500 + 500 = 500000, and dividing by 1000 gives
         // 500.
-        return ((long) l[(object) "qty"] * (long) l[(object) "price"] + 500L) / 1000L;
+        return ((long) l["qty"] * (long) l["price"] + 500L) / 1000L;
       }
 
       internal bool IsManualPrice1(JToken line)
       {
-        return ((bool?) line[(object) "manualPrice"]).GetValueOrDefault();
+        return ((bool?) line["manualPrice"]).GetValueOrDefault();
       }
 
       internal bool IsManualPrice2(JToken line)
       {
-        return ((bool?) line[(object) "manualPrice"]).GetValueOrDefault();
+        return ((bool?) line["manualPrice"]).GetValueOrDefault();
       }
 
       internal bool IsEnabledRow2(JObject row)
@@ -377,7 +377,7 @@ namespace RenteRo.External {
       /// </summary>
       internal bool IsAutomaticPrice(JToken line)
       {
-        return !((bool?) line[(object) "manualPrice"]).GetValueOrDefault();
+        return !((bool?) line["manualPrice"]).GetValueOrDefault();
       }
 
       internal string RuleId(JObject rule)
@@ -387,17 +387,17 @@ namespace RenteRo.External {
 
       internal bool IsCustomerPricePending(JToken line)
       {
-        return ((bool?) line[(object) "customerPricePending"]).GetValueOrDefault();
+        return ((bool?) line["customerPricePending"]).GetValueOrDefault();
       }
 
       internal bool IsMyKasihBook(JToken l)
       {
-        return (string) l[(object) "book"] == "mykBook";
+        return (string) l["book"] == "mykBook";
       }
 
       internal bool IsManualPrice3(JToken line)
       {
-        return ((bool?) line[(object) "manualPrice"]).GetValueOrDefault();
+        return ((bool?) line["manualPrice"]).GetValueOrDefault();
       }
 
       internal string RecordId(JObject row)
@@ -427,7 +427,7 @@ namespace RenteRo.External {
 
       internal string Period(JToken row)
       {
-        return (string) row[(object) "period"];
+        return (string) row["period"];
       }
 
       internal bool IsStockReturn1(JObject row)
@@ -452,17 +452,17 @@ namespace RenteRo.External {
 
       internal long LineQty1(JToken line)
       {
-        return (long) line[(object) "qty"];
+        return (long) line["qty"];
       }
 
       internal long LineQty2(JToken line)
       {
-        return (long) line[(object) "qty"];
+        return (long) line["qty"];
       }
 
       internal long LineQty3(JToken line)
       {
-        return (long) line[(object) "qty"];
+        return (long) line["qty"];
       }
 
       internal bool IsNotNull(string value)

@@ -308,7 +308,7 @@ namespace RenteRo.External
                 this.offset = Math.Max(0, Math.Min(this.offset, Math.Max(0, (this.matches.Count - 1) / 10 * 10)));
                 // Each row gets the shared selection set and UpdateStatus as its callback.
                 List<StaffPortal.SelectableRegisterRow> list = this.matches.Skip(this.offset).Take(10).Select(row => new StaffPortal.SelectableRegisterRow(row, this.Cells(row), this.selection, new Action(this.UpdateStatus))).ToList();
-                this.table.ItemsSource = (IEnumerable)list;
+                this.table.ItemsSource = list;
                 // Focus goes to the pending focusedId, otherwise the previously focused id,
                 // otherwise the first row on the page.
                 this.table.SelectedItem = list.FirstOrDefault(row => StaffPortal.Id(row.Record) == (this.focusedId ?? id)) ?? list.FirstOrDefault();
