@@ -27,17 +27,17 @@ namespace RenteRo.External
             {
                 // The search term and offset are read now, not when the delegate runs, so
                 // returning restores the list as it was before another screen replaced it.
-                string term=bxf.inventoryList.Search;
-                int start=bxf.inventoryList.Offset;
-                return () => bxf.CustomerPrices(customer, back, term, start);
+                string term=portal.inventoryList.Search;
+                int start=portal.inventoryList.Offset;
+                return () => portal.CustomerPrices(customer, back, term, start);
             }
 
             internal Task Select(JObject rule)
             {
-                return bxf.RunAction(() => bxf.Screen(() => {
+                return portal.RunAction(() => portal.Screen(() => {
                     // The window may have closed, the register may have changed or the permission
                     // may have been lost since the click; any of these ends the action silently.
-                    if(bxf.closed || source!=bxf.register || !bxf.CanManageCustomerPrices)
+                    if(portal.closed || source!=portal.register || !portal.CanManageCustomerPrices)
                         return;
                     // Taken before the product lookup, so the return delegate reflects the list as
                     // it stood when the action started.
@@ -45,45 +45,45 @@ namespace RenteRo.External
                     // With no rule, a product is picked from the register's product records
                     // instead; a null from either path ends the action without opening the editor.
                     JObject product=rule!=null ? ProductForRule(rule)
-                        : bxf.FindSalesProduct(source.Records(new[] {"product"}), null);
+                        : portal.FindSalesProduct(source.Records(new[] {"product"}), null);
                     // Only an explicit enabled=false blocks editing, because a missing value gives
                     // a null that is not equal to false. The register and closed checks are
                     // repeated because the lookup ran in between.
-                    if(product!=null && (bool?)Body(product)["enabled"]!=false && source==bxf.register && !bxf.closed)
-                        bxf.EditCustomerPrice(customer, product, reopen);
+                    if(product!=null && (bool?)Body(product)["enabled"]!=false && source==portal.register && !portal.closed)
+                        portal.EditCustomerPrice(customer, product, reopen);
                 }));
             }
 
             internal Task Refresh()
             {
-                return bxf.RunAction(RefreshAsync);
+                return portal.RunAction(RefreshAsync);
             }
 
             internal async Task RefreshAsync()
             {
-                InventoryList list=bxf.inventoryList;
+                InventoryList list=portal.inventoryList;
                 Action reopen=Reopen();
                 // The list and reopen delegate were captured before this await. Afterwards the
                 // list reference is compared, so a newer list instance means the user moved on and
                 // is not pulled back.
-                await bxf.SyncRegister();
-                if(!bxf.closed && source==bxf.register && list==bxf.inventoryList && bxf.statusKey==null)
+                await portal.SyncRegister();
+                if(!portal.closed && source==portal.register && list==portal.inventoryList && portal.statusKey==null)
                     reopen();
             }
 
             internal Task Remove(JObject rule)
             {
-                return bxf.RunAction(() => bxf.Screen(() => {
+                return portal.RunAction(() => portal.Screen(() => {
                     // A cancelled confirmation, or a register change or window close during the
                     // dialog, ends the action without saving.
-                    if(!bxf.ConfirmAction("customerPriceRemove", "customerPriceRemoveHelp",
+                    if(!portal.ConfirmAction("customerPriceRemove", "customerPriceRemoveHelp",
                                           "customerPriceRemove", "cancel", "customer", false) ||
-                       source!=bxf.register || bxf.closed)
+                       source!=portal.register || portal.closed)
                         return;
                     Action reopen=Reopen();
                     // The removal is saved with state "removed", amount 0 and the existing rule
                     // passed along, and then the price list is reopened.
-                    bxf.SaveCustomerPrice(customerId, (string)Body(rule)["product"], "removed", rule, 0L, null);
+                    portal.SaveCustomerPrice(customerId, (string)Body(rule)["product"], "removed", rule, 0L, null);
                     reopen();
                 }));
             }

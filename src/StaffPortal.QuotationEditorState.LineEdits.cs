@@ -55,11 +55,11 @@ public partial class StaffPortal : Window {
         }
 
         /// <summary>
-        /// UpdateButtons runs after aks so the add caption and the cancel button match whatever
-        /// editing state aks leaves behind.
+        /// UpdateButtons runs after ResetEntry so the add caption and the cancel button match whatever
+        /// editing state ResetEntry leaves behind.
         /// </summary>
         internal void CancelEdit() {
-            aks();
+            ResetEntry();
             UpdateButtons();
         }
 
@@ -94,7 +94,7 @@ public partial class StaffPortal : Window {
         /// <summary>
         /// Removing a row shifts every later index down by one. editing is decremented when it
         /// pointed past the removed row: if editing is 3 and row 1 is removed, it becomes 2 and
-        /// still names the same line. If the line being edited is removed, aks is called instead.
+        /// still names the same line. If the line being edited is removed, ResetEntry is called instead.
         /// </summary>
         internal void RemoveSelected() {
             if (grid.SelectedIndex < 0) {
@@ -103,11 +103,11 @@ public partial class StaffPortal : Window {
             int index = grid.SelectedIndex;
             lines.RemoveAt(index);
             if (editing == index) {
-                aks();
+                ResetEntry();
             } else if (editing > index) {
                 editing--;
             }
-            akr();
+            ShowLines();
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ public partial class StaffPortal : Window {
             quotation["validUntil"] = validUntil?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
             quotation["note"] = CustomerText(note, 500);
             quotation["lines"] = lines;
-            quotation["total"] = akq();
+            quotation["total"] = Total();
             ajp.OpenQuotations(Id(source.Save("quotation", quotation, null, null)));
         }
 
