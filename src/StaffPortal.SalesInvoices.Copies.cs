@@ -1,5 +1,5 @@
 /*
- * Left out of the build (see the README): the first-commit SalesInvoices() of StaffPortal.SalesInvoices.cs,
+ * Left out of the build (see the README): the first SalesInvoices() of StaffPortal.SalesInvoices.cs,
  * moved here unchanged. It reads another sale schema (customerName, postpaidService, items[].code),
  * saves saleAdjustmentRequest records that nothing reads and needs about 40 names found nowhere
  * else. The built page is SalesInvoicesView through SalesInvoices() in StaffPortal.SalesInvoices.cs.
