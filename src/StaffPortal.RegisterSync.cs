@@ -160,6 +160,9 @@ namespace RenteRo.External {
         async Task OpenRegister(JToken company) {
             StopRegister();
             OpeningRegister(() => EnterBusinesses((string)company["id"], false));
+            // The opening page's retry button marks this attempt: once the window closes or any
+            // other page replaces it, the reply is dropped and no store is created.
+            var opening = openingRetry;
             var id = (long)company["id"];
             var paused = ReadSetting(SyncPauseSetting(id));
             syncPaused = paused == null ? ReadSetting("AutoSync") == "off" : paused == "yes";
@@ -167,7 +170,8 @@ namespace RenteRo.External {
             // When the server is unavailable, the dashboard still opens, using the company's
             // position and the default permissions. register stays null, so the sync methods do
             // nothing.
-            try { response = await Request("register", new JObject { ["company_id"] = id, ["cursor"] = syncPaused ? long.MaxValue : 0 }, false); } catch (PortalError error) when (error.Message == "pos_unavailable") { registerReference = error.Data["reference"] as string; shop = company; registerRole = (string)company["position"]; registerJobTitle = (string)company["job_title"]; registerPermissions = new HashSet<string>(ExpandLegacyJobPermissions(DefaultPermissions(registerRole), registerRole)); Dashboard(); return; }
+            try { response = await Request("register", new JObject { ["company_id"] = id, ["cursor"] = syncPaused ? long.MaxValue : 0 }, false); } catch (PortalError error) when (error.Message == "pos_unavailable") { if (closed || !ReferenceEquals(openingRetry, opening)) return; registerReference = error.Data["reference"] as string; shop = company; registerRole = (string)company["position"]; registerJobTitle = (string)company["job_title"]; registerPermissions = new HashSet<string>(ExpandLegacyJobPermissions(DefaultPermissions(registerRole), registerRole)); Dashboard(); return; }
+            if (closed || !ReferenceEquals(openingRetry, opening)) return;
             registerRole = (string)response["role"]; registerJobTitle = (string)response["job_title"]; registerPermissions = new HashSet<string>(ReadPermissions(response));
             loyaltySupported = (bool?)response["loyalty_supported"] == true; customerPricingSupported = (bool?)response["customer_pricing_supported"] == true; quotationsSupported = (bool?)response["quotations_supported"] == true; stockInvoicesSupported = (bool?)response["stock_invoices_supported"] == true;
             registerBatchSupported = (bool?)response["register_batch_supported"] == true;
