@@ -48,15 +48,15 @@ namespace RenteRo.External
 
         /// <summary>
         /// Caps a panel to the window. On each window resize, MaxHeight becomes the larger of the
-        /// caller's minimum and the panel's own height less 2. MaxWidth drops from 900 to 430 once
-        /// that height is under 640. For example, an actual height of 602 gives 600 available, so
+        /// caller's minimum and the window's height less 2. MaxWidth drops from 900 to 430 once
+        /// that height is under 640. For example, a window height of 602 gives 600 available, so
         /// MaxWidth is 430 and MaxHeight is at least 600.
         /// </summary>
         private void FitDeskPanels(FrameworkElement panels, Func<double> minimumHeight)
         {
             SizeChangedEventHandler fit = delegate
             {
-                double available = panels.ActualHeight - 2;
+                double available = ActualHeight - 2;
                 panels.MaxHeight = Math.Max(minimumHeight(), available);
                 panels.MaxWidth = available < 640 ? 430 : 900;
             };
