@@ -1,6 +1,6 @@
 /*
  * Left out of the build (see the README): the first SalesInvoices() of StaffPortal.SalesInvoices.cs,
- * moved here unchanged. It reads another sale schema (customerName, postpaidService, items[].code),
+ * moved here. It reads another sale schema (customerName, postpaidService, items[].code),
  * saves saleAdjustmentRequest records that nothing reads and needs about 40 names found nowhere
  * else. The built page is SalesInvoicesView through SalesInvoices() in StaffPortal.SalesInvoices.cs.
  */
@@ -322,7 +322,7 @@ namespace RenteRo.External
                 if (appliedMethod.Length > 0 && (string)body["method"] != appliedMethod) return false;
                 if (appliedKind.Length > 0 && invoice.DisplayType != appliedKind) return false;
                 if (appliedAmount != null && (long)body["total"] != appliedAmount.Value) return false;
-                if (appliedMyKasih && (bool)body["postpaidService"] != true) return false;
+                if (appliedMyKasih && (bool?)body["postpaidService"] != true) return false;
                 var number = SalesInvoiceRecord.DisplayNumber(body, invoice.Id);
                 var customer = (string)body["customerName"] ?? "";
                 // Each item contributes its code and its name as separate search texts, with
